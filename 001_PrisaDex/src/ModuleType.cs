@@ -1,0 +1,11 @@
+namespace PrisaDex
+{
+    /// <summary>
+    /// Tells which kind of module a slot holds.
+    /// </summary>
+    public enum ModuleType
+    {
+        Source,
+        Measure
+    }
+}
