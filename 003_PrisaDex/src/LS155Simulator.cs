@@ -162,9 +162,9 @@ namespace PrisaDex
                 if (AutoRange)
                 {
                     var range = validCurrentRanges.Last();
-                    if (CurrentAmplitude < range)
+                    if (Math.Abs(CurrentAmplitude) < range)
                     {
-                        range = validCurrentRanges.FirstOrDefault(r => r >= CurrentAmplitude);
+                        range = validCurrentRanges.FirstOrDefault(r => r >= Math.Abs(CurrentAmplitude));
                     }
                     currentRange = range;
                 }
@@ -193,9 +193,9 @@ namespace PrisaDex
                 if (AutoRange)
                 {
                     var range = validVoltageRanges.Last();
-                    if (VoltageAmplitude < range)
+                    if (Math.Abs(VoltageAmplitude) < range)
                     {
-                        range = validVoltageRanges.FirstOrDefault(r => r >= VoltageAmplitude);
+                        range = validVoltageRanges.FirstOrDefault(r => r >= Math.Abs(VoltageAmplitude));
                     }
                     voltageRange = range;
                 }
@@ -247,7 +247,7 @@ namespace PrisaDex
         /// This cast assumes the first configured interface is a SimulatorSettings and throws
         /// otherwise.
         /// </summary>
-        private SimulatorSettings SimulatorSettings => (SimulatorSettings)settings.Interfaces[0];
+        private SimulatorSettings SimulatorSettings => (SimulatorSettings)settings.SupportedInterfaces[0];
         private double ClampToLimitHelper(double value, double maxValue)
         {
             // Zero takes the negative sign, but it is never clamped because its absolute value

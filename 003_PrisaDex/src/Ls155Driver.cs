@@ -15,6 +15,7 @@ namespace PrisaDex
     using static MCSPlatformCommon.Drivers.ScpiUtilities;
     using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Settings;
+    using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
 
     [Scriptable]
     public sealed class Ls155Driver : InstrumentDriverBase, ISource
@@ -266,8 +267,7 @@ namespace PrisaDex
 
         /// <summary>
         /// Peak amplitude is stored on the instrument; the driver converts to and from RMS on its
-        /// own side. On real hardware the conversion applies only when the shape is Sinusoid and
-        /// the mode is Rms. In simulation it depends only on the mode.
+        /// own side. The conversion applies only when the shape is Sinusoid and the mode is Rms.
         /// </summary>
         [Scriptable]
         public double VoltageAmplitude
@@ -280,20 +280,20 @@ namespace PrisaDex
                 {
                     // For a sine, RMS is the peak divided by √2; for example, a 10 V peak reads as
                     // about 7.07 V.
-                    value = this.AcValueMode == AcValueMode.Rms ? MathHelper.ToRms(this.Simulator.VoltageAmplitude) : this.Simulator.VoltageAmplitude;
-                    this.voltageOutputDataChannel.UpdateCurrentValue(value);
+                    value = this.AcValueMode == AcValueMode.Rms && this.Simulator.Shape == SourceShape.Sine ? MathHelper.ToRms(this.Simulator.VoltageAmplitude) : this.Simulator.VoltageAmplitude;
+                    this.voltageOutputDataChannel?.UpdateCurrentValue(value);
                     return value;
                 }
 
                 value = this.Query<double>("SOURce:VOLTage?");
                 // The Shape check is an extra instrument query on every read, including each
                 // refresh tick.
-                if (this.Shape == SourceShape.Sinusoid && this.AcValueMode == AcValueMode.Rms)
+                if (this.Shape == SourceShape.Sine && this.AcValueMode == AcValueMode.Rms)
                 {
                     value = MathHelper.ToRms(value);
                 }
 
-                this.voltageOutputDataChannel.UpdateCurrentValue(value);
+                this.voltageOutputDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -304,11 +304,11 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.Simulator.VoltageAmplitude = this.AcValueMode == AcValueMode.Rms ? MathHelper.FromRms(value) : value;
+                    this.Simulator.VoltageAmplitude = this.AcValueMode == AcValueMode.Rms && this.Simulator.Shape == SourceShape.Sine ? MathHelper.FromRms(value) : value;
                     return;
                 }
 
-                if (this.Shape == SourceShape.Sinusoid && this.AcValueMode == AcValueMode.Rms)
+                if (this.Shape == SourceShape.Sine && this.AcValueMode == AcValueMode.Rms)
                 {
                     value = MathHelper.FromRms(value);
                 }
@@ -329,18 +329,18 @@ namespace PrisaDex
                 double value;
                 if (this.IsSimulated)
                 {
-                    value = this.AcValueMode == AcValueMode.Rms ? MathHelper.ToRms(this.Simulator.CurrentAmplitude) : this.Simulator.CurrentAmplitude;
-                    this.currentOutputDataChannel.UpdateCurrentValue(value);
+                    value = this.AcValueMode == AcValueMode.Rms && this.Simulator.Shape == SourceShape.Sine ? MathHelper.ToRms(this.Simulator.CurrentAmplitude) : this.Simulator.CurrentAmplitude;
+                    this.currentOutputDataChannel?.UpdateCurrentValue(value);
                     return value;
                 }
 
                 value = this.Query<double>("SOURce:CURRent?");
-                if (this.Shape == SourceShape.Sinusoid && this.AcValueMode == AcValueMode.Rms)
+                if (this.Shape == SourceShape.Sine && this.AcValueMode == AcValueMode.Rms)
                 {
                     value = MathHelper.ToRms(value);
                 }
 
-                this.currentOutputDataChannel.UpdateCurrentValue(value);
+                this.currentOutputDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -349,11 +349,11 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.Simulator.CurrentAmplitude = this.AcValueMode == AcValueMode.Rms ? MathHelper.FromRms(value) : value;
+                    this.Simulator.CurrentAmplitude = this.AcValueMode == AcValueMode.Rms && this.Simulator.Shape == SourceShape.Sine ? MathHelper.FromRms(value) : value;
                     return;
                 }
 
-                if (this.Shape == SourceShape.Sinusoid && this.AcValueMode == AcValueMode.Rms)
+                if (this.Shape == SourceShape.Sine && this.AcValueMode == AcValueMode.Rms)
                 {
                     value = MathHelper.FromRms(value);
                 }
@@ -370,12 +370,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.frequencyDataChannel.UpdateCurrentValue(this.Simulator.Frequency);
+                    this.frequencyDataChannel?.UpdateCurrentValue(this.Simulator.Frequency);
                     return this.Simulator.Frequency;
                 }
 
                 var value = this.Query<double>("SOURce:FREQuency?");
-                this.frequencyDataChannel.UpdateCurrentValue(value);
+                this.frequencyDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -400,12 +400,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.phaseDataChannel.UpdateCurrentValue(this.Simulator.Phase);
+                    this.phaseDataChannel?.UpdateCurrentValue(this.Simulator.Phase);
                     return this.Simulator.Phase;
                 }
 
                 var value = this.Query<double>("SOURce:PHASe?");
-                this.phaseDataChannel.UpdateCurrentValue(value);
+                this.phaseDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -465,12 +465,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.rangeDataChannel.UpdateCurrentValue(this.Simulator.CurrentRange);
+                    this.rangeDataChannel?.UpdateCurrentValue(this.Simulator.CurrentRange);
                     return this.Simulator.CurrentRange;
                 }
 
                 var value = this.Query<double>("SOURce:CURRent:RANGe?");
-                this.rangeDataChannel.UpdateCurrentValue(value);
+                this.rangeDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -495,12 +495,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.rangeDataChannel.UpdateCurrentValue(this.Simulator.VoltageRange);
+                    this.rangeDataChannel?.UpdateCurrentValue(this.Simulator.VoltageRange);
                     return this.Simulator.VoltageRange;
                 }
 
                 double value = this.Query<double>("SOURce:VOLTage:RANGe?");
-                this.rangeDataChannel.UpdateCurrentValue(value);
+                this.rangeDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -673,12 +673,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.dcOffsetDataChannel.UpdateCurrentValue(this.Simulator.CurrentOffset);
+                    this.dcOffsetDataChannel?.UpdateCurrentValue(this.Simulator.CurrentOffset);
                     return this.Simulator.CurrentOffset;
                 }
 
                 var value = this.Query<double>("SOURce:CURRent:OFFSet?");
-                this.dcOffsetDataChannel.UpdateCurrentValue(value);
+                this.dcOffsetDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -703,12 +703,12 @@ namespace PrisaDex
                 this.ThrowIfNotConnected();
                 if (this.IsSimulated)
                 {
-                    this.dcOffsetDataChannel.UpdateCurrentValue(this.Simulator.VoltageOffset);
+                    this.dcOffsetDataChannel?.UpdateCurrentValue(this.Simulator.VoltageOffset);
                     return this.Simulator.VoltageOffset;
                 }
 
                 var value = this.Query<double>("SOURce:VOLTage:OFFSet?");
-                this.dcOffsetDataChannel.UpdateCurrentValue(value);
+                this.dcOffsetDataChannel?.UpdateCurrentValue(value);
                 return value;
             }
 
@@ -809,7 +809,7 @@ namespace PrisaDex
                     case "DC":
                         return SourceShape.Dc;
                     case "SINUSOID":
-                        return SourceShape.Sinusoid;
+                        return SourceShape.Sine;
                     default:
                         throw new InstrumentCommunicationException(this.Name, $"Unexpected mode {value} returned");
                 }
@@ -825,14 +825,14 @@ namespace PrisaDex
                     return;
                 }
 
-                if (value == SourceShape.Sinusoid)
+                if (value == SourceShape.Sine)
                 {
                     // The AC check comes before the check for supported shapes, so a unit without
                     // AC that asks for Sinusoid gets the AC error message.
                     this.ThrowIfNotAC();
                 }
 
-                if (value != SourceShape.Sinusoid && value != SourceShape.Dc)
+                if (value != SourceShape.Sine && value != SourceShape.Dc)
                 {
                     throw new InvalidOperationException($"This instrument does not support the {value.GetDescription()} shape");
                 }
@@ -861,7 +861,7 @@ namespace PrisaDex
                     return new List<SourceShape> { SourceShape.Dc };
                 }
 
-                return new List<SourceShape> { SourceShape.Dc, SourceShape.Sinusoid };
+                return new List<SourceShape> { SourceShape.Dc, SourceShape.Sine };
             }
         }
 
@@ -1106,7 +1106,7 @@ namespace PrisaDex
         {
             this.ThrowIfNotAC();
             this.OutputEnabled = false;
-            this.Shape = SourceShape.Sinusoid;
+            this.Shape = SourceShape.Sine;
             this.SourceMode = SourceMode.Current;
             this.CurrentAmplitude = currentInAmps;
             this.Frequency = frequencyInHz;
@@ -1130,7 +1130,7 @@ namespace PrisaDex
         {
             this.ThrowIfNotAC();
             this.OutputEnabled = false;
-            this.Shape = SourceShape.Sinusoid;
+            this.Shape = SourceShape.Sine;
             // The AC voltage overload forces peak mode, so voltageInVolts is always a peak value.
             // The change to peak mode persists after this call.
             this.AcValueMode = AcValueMode.Peak;

@@ -174,7 +174,7 @@ namespace PrisaDex
             {
                 this.inRefreshCycle = true;
                 // Set before UpdateOutput and UpdateStatus, since both branch on AC mode.
-                this.IsAcValueMode = this.model.Shape == SourceShape.Ac;
+                this.IsAcValueMode = this.model.Shape == SourceShape.Sine;
                 this.UpdateOutput();
                 this.UpdateStatus();
 

@@ -29,6 +29,20 @@ namespace PrisaDex
         private IContainerProvider container;
 
         /// <summary>
+        /// Registers the views that are navigated to by name.
+        /// </summary>
+        /// <param name="containerRegistry">An instance of the IContainerRegistry interface.</param>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            RegisterViews(containerRegistry);
+        }
+
+        private static void RegisterViews(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<Ls155SettingsView, Ls155SettingsViewModel>("Ls155SettingsView");
+        }
+
+        /// <summary>
         /// Method that will be called when the module has been initialized.
         /// </summary>
         /// <param name="containerProvider">An instance of the IContainerProvider interface.</param>

@@ -47,7 +47,7 @@ namespace PrisaDex
 
             this.AcValueMode = AcValueMode.Peak;
 
-            // Expects the first entry of Interfaces to be a SimulatorSettings; the cast throws
+            // Expects the first entry of SupportedInterfaces to be a SimulatorSettings; the cast throws
             // otherwise.
             this.SetupDefaultSimulatorSettings();
 
@@ -85,7 +85,7 @@ namespace PrisaDex
             this.SupportedInterfaces.Add(serialSettings);
             this.SupportedInterfaces.Add(socketSettings);
 
-            // Selects the first supported interface, the native serial one, as the default.
+            // Selects the first supported interface, the simulator, as the default.
             this.CurrentInterface = this.SupportedInterfaces.First().Name;
 
             // Default setup is a DC voltage source with 100 V and 100 mA ranges and limits, 10 V
@@ -430,6 +430,7 @@ namespace PrisaDex
             clone.ApplyCurrentAtFinish = this.ApplyCurrentAtFinish;
             clone.VoltageAtFinish = this.VoltageAtFinish;
             clone.ApplyVoltageAtFinish = this.ApplyVoltageAtFinish;
+            clone.SimulateAC = this.SimulateAC;
 
             return clone;
         }
@@ -489,7 +490,8 @@ namespace PrisaDex
                    MathHelper.AreEqual(this.CurrentAtFinish, settings.CurrentAtFinish) &&
                    this.ApplyCurrentAtFinish == settings.ApplyCurrentAtFinish &&
                    MathHelper.AreEqual(this.VoltageAtFinish, settings.VoltageAtFinish) &&
-                   this.ApplyVoltageAtFinish == settings.ApplyVoltageAtFinish;
+                   this.ApplyVoltageAtFinish == settings.ApplyVoltageAtFinish &&
+                   this.SimulateAC == settings.SimulateAC;
         }
 
         /// <inheritdoc/>
@@ -531,7 +533,7 @@ namespace PrisaDex
 
         private void SetupDefaultSimulatorSettings()
         {
-            SimulatorSettings settings = (SimulatorSettings)this.Interfaces[0];
+            SimulatorSettings settings = (SimulatorSettings)this.SupportedInterfaces[0];
             // Command lookup ignores case, so "*idn?" gets the same reply as "*IDN?".
             settings.SimulatedCommands = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {

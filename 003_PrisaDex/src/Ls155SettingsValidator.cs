@@ -51,29 +51,29 @@ namespace PrisaDex
                 .InclusiveBetween(-100, 100)
                 .WithMessage("Voltage must be between -100 V and 100 V when the output shape is set to DC")
                 .When(s => s.ApplyVoltage)
-                .When(s => s.OutputShape.Equals(SourceShape.DC));
+                .When(s => s.OutputShape.Equals(SourceShape.Dc));
 
             RuleFor(s => s.VoltageAtFinish)
                 .InclusiveBetween(-100, 100)
                 .WithMessage("Voltage at finish must be between -100 V and 100 V when the output shape is set to DC")
                 .When(s => s.ApplyVoltageAtFinish)
-                .When(s => s.OutputShape.Equals(SourceShape.DC));
+                .When(s => s.OutputShape.Equals(SourceShape.Dc));
 
             // In AC with RMS entry the value is converted with FromRms before the 0 to 100 V
             // check, so the bound always applies to the converted value, never to the typed RMS
             // number. In DC or non-RMS mode the value is checked as entered.
             RuleFor(s => new { s.Voltage, s.OutputShape, s.AcValueMode })
-                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.Voltage) : s.Voltage) <= 100 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.Voltage) : s.Voltage) >= 0)
+                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.Voltage) : s.Voltage) <= 100 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.Voltage) : s.Voltage) >= 0)
                 .WithMessage("Peak Voltage must be between 0 V and 100 V when the output shape is set to AC")
                 .When(s => s.ApplyVoltage)
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .WithName("AcPeakVoltageRule");
 
             RuleFor(s => new { s.VoltageAtFinish, s.OutputShape, s.AcValueMode })
-                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.VoltageAtFinish) : s.VoltageAtFinish) <= 100 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.VoltageAtFinish) : s.VoltageAtFinish) >= 0)
+                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.VoltageAtFinish) : s.VoltageAtFinish) <= 100 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.VoltageAtFinish) : s.VoltageAtFinish) >= 0)
                 .WithMessage("Peak Voltage at finish must be between 0 V and 100 V when the output shape is set to AC")
                 .When(s => s.ApplyVoltageAtFinish)
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .WithName("AcPeakVoltageAtFinishRule");
 
             // The offset is checked only for AC output, so any offset held while in DC is ignored
@@ -82,7 +82,7 @@ namespace PrisaDex
                 .InclusiveBetween(-100, 100)
                 .WithMessage("Voltage DC Offset must be between -100 V and 100 V")
                 .When(s => s.ApplyVoltageDCOffset)
-                .When(s => s.OutputShape.Equals(SourceShape.AC));
+                .When(s => s.OutputShape.Equals(SourceShape.Sine));
 
             RuleFor(s => s.MaxVoltage)
                 .InclusiveBetween(0, 100)
@@ -94,22 +94,22 @@ namespace PrisaDex
             // passes against a limit of 90 V and fails against 89 V. Absolute values are used, so
             // the sign of the offset does not matter.
             RuleFor(s => new { s.Voltage, s.VoltageDCOffset, s.MaxVoltage, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.Voltage)
                                             : s.Voltage) + Math.Abs(s.VoltageDCOffset) <= s.MaxVoltage)
                 .WithMessage("Combined Peak Voltage and Voltage DC Offset cannot exceed Voltage limit")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Voltage))
                 .When(s => s.ApplyMaxVoltage);
 
             // This is the same swing check as above, applied to the finish value. The offset is
             // shared by the start and finish values.
             RuleFor(s => new { s.VoltageAtFinish, s.VoltageDCOffset, s.MaxVoltage, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.VoltageAtFinish)
                                             : s.VoltageAtFinish) + Math.Abs(s.VoltageDCOffset) <= s.MaxVoltage)
                 .WithMessage("Combined Peak Voltage a finish and Voltage DC Offset cannot exceed Voltage limit")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Voltage))
                 .When(s => s.ApplyMaxVoltage);
 
@@ -117,21 +117,21 @@ namespace PrisaDex
             // MaxVoltage. These ceiling rules and the limit rules never both run, because they
             // test opposite values of ApplyMaxVoltage.
             RuleFor(s => new { s.Voltage, s.VoltageDCOffset, s.MaxVoltage, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.Voltage)
                                             : s.Voltage) + Math.Abs(s.VoltageDCOffset) <= 100)
                 .WithMessage("Combined Peak Voltage and Voltage DC Offset cannot exceed 100V")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Voltage))
                 .When(s => !s.ApplyMaxVoltage)
                 .When(s => s.Voltage <= 100);
 
             RuleFor(s => new { s.VoltageAtFinish, s.VoltageDCOffset, s.MaxVoltage, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.VoltageAtFinish)
                                             : s.VoltageAtFinish) + Math.Abs(s.VoltageDCOffset) <= 100)
                 .WithMessage("Combined Peak Voltage at finish and Voltage DC Offset cannot exceed 100V")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Voltage))
                 .When(s => !s.ApplyMaxVoltage)
                 .When(s => s.Voltage <= 100);
@@ -142,7 +142,7 @@ namespace PrisaDex
                 .InclusiveBetween(0.0000001, 0.1)
                 .WithMessage("Current limit must be between 0.1 μA and 100 mA when operating as a DC voltage source")
                 .When(s => s.Mode.Equals(SourceMode.Voltage))
-                .When(s => s.OutputShape.Equals(SourceShape.DC))
+                .When(s => s.OutputShape.Equals(SourceShape.Dc))
                 .When(s => s.ApplyMaxCurrent);
             
             // Current values are in amperes, so ±0.1 is ±100 mA.
@@ -150,73 +150,73 @@ namespace PrisaDex
                 .InclusiveBetween(-0.1, 0.1)
                 .WithMessage("Current must be between -100 mA and 100 mA when the output shape is set to DC")
                 .When(s => s.ApplyCurrent)
-                .When(s => s.OutputShape.Equals(SourceShape.DC));
+                .When(s => s.OutputShape.Equals(SourceShape.Dc));
 
             RuleFor(s => s.CurrentAtFinish)
                 .InclusiveBetween(-0.1, 0.1)
                 .WithMessage("Current must be between -100 mA and 100 mA when the output shape is set to DC")
                 .When(s => s.ApplyCurrentAtFinish)
-                .When(s => s.OutputShape.Equals(SourceShape.DC));
+                .When(s => s.OutputShape.Equals(SourceShape.Dc));
 
             // As with voltage, an RMS entry in AC is converted to a peak value first, and the peak
             // must be 0 to 0.1 A.
             RuleFor(s => new { s.Current, s.OutputShape, s.AcValueMode })
-                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.Current) : s.Current) <= 0.1 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.Current) : s.Current) >= 0)
+                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.Current) : s.Current) <= 0.1 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.Current) : s.Current) >= 0)
                 .WithMessage("Peak current must be between 0 and 100 mA when the output shape is set to AC")
                 .When(s => s.ApplyCurrent)
-                .When(s => s.OutputShape.Equals(SourceShape.AC));
+                .When(s => s.OutputShape.Equals(SourceShape.Sine));
 
             RuleFor(s => new { s.CurrentAtFinish, s.OutputShape, s.AcValueMode })
-                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.CurrentAtFinish) : s.CurrentAtFinish) <= 0.1 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC ? MathHelper.FromRms(s.CurrentAtFinish) : s.CurrentAtFinish) >= 0)
+                .Must(s => (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.CurrentAtFinish) : s.CurrentAtFinish) <= 0.1 && (s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine ? MathHelper.FromRms(s.CurrentAtFinish) : s.CurrentAtFinish) >= 0)
                 .WithMessage("Peak current at finish must be between 0 and 100 mA when the output shape is set to AC")
                 .When(s => s.ApplyCurrentAtFinish)
-                .When(s => s.OutputShape.Equals(SourceShape.AC));
+                .When(s => s.OutputShape.Equals(SourceShape.Sine));
 
             RuleFor(s => s.CurrentDCOffset)
                 .InclusiveBetween(-0.1, 0.1)
                 .WithMessage("Current DC Offset must be between -100 mA and 100 mA")
                 .When(s => s.ApplyCurrentDCOffset)
-                .When(s => s.OutputShape.Equals(SourceShape.AC));
+                .When(s => s.OutputShape.Equals(SourceShape.Sine));
 
             // In AC current mode with a current limit being applied, the peak plus the absolute
             // offset must not exceed MaxCurrent. For example, 0.05 + |-0.02| = 0.07 A passes
             // against a limit of 0.08 A. MaxCurrent itself is range-checked above only for DC
             // voltage operation.
             RuleFor(s => new { s.Current, s.CurrentDCOffset, s.MaxCurrent, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                         ? MathHelper.FromRms(s.Current)
                                         : s.Current) + Math.Abs(s.CurrentDCOffset) <= s.MaxCurrent)
                 .WithMessage("Combined Peak Current and Current DC Offset cannot exceed Current limit")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => s.ApplyMaxCurrent);
 
             RuleFor(s => new { s.CurrentAtFinish, s.CurrentDCOffset, s.MaxCurrent, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.CurrentAtFinish)
                                             : s.CurrentAtFinish) + Math.Abs(s.CurrentDCOffset) <= s.MaxCurrent)
                 .WithMessage("Combined Peak Current at finish and Current DC Offset cannot exceed Current limit")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => s.ApplyMaxCurrent);
 
             // When no current limit is being applied, the fixed 0.1 A ceiling is used instead.
             // Unlike the voltage ceiling, this rule has no extra gate on the value itself.
             RuleFor(s => new { s.Current, s.CurrentDCOffset, s.MaxCurrent, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                         ? MathHelper.FromRms(s.Current)
                                         : s.Current) + Math.Abs(s.CurrentDCOffset) <= 0.1)
                 .WithMessage("Combined Peak Current and Current DC Offset cannot exceed 100mA")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => !s.ApplyMaxCurrent);
 
             RuleFor(s => new { s.CurrentAtFinish, s.CurrentDCOffset, s.MaxCurrent, s.AcValueMode, s.OutputShape })
-                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.AC
+                .Must(s => Math.Abs(s.AcValueMode == AcValueMode.Rms && s.OutputShape == SourceShape.Sine
                                             ? MathHelper.FromRms(s.CurrentAtFinish)
                                             : s.CurrentAtFinish) + Math.Abs(s.CurrentDCOffset) <= 0.1)
                 .WithMessage("Combined Peak Current at finish and Current DC Offset cannot exceed 100mA")
-                .When(s => s.OutputShape.Equals(SourceShape.AC))
+                .When(s => s.OutputShape.Equals(SourceShape.Sine))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => !s.ApplyMaxCurrent);
             
@@ -226,7 +226,7 @@ namespace PrisaDex
             RuleFor(s => s.VoltageCompliance)
                 .InclusiveBetween(1, 100)
                 .WithMessage("Compliance Voltage must be between 1 V and 100 V when operating as a DC current source in the 1 μA to 10 mA range")
-                .When(s => s.OutputShape.Equals(SourceShape.DC))
+                .When(s => s.OutputShape.Equals(SourceShape.Dc))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => s.CurrentRange <= 0.01)
                 .When(s => s.ApplyVoltageCompliance);
@@ -236,7 +236,7 @@ namespace PrisaDex
             RuleFor(s => s.VoltageCompliance)
                 .InclusiveBetween(1, 10)
                 .WithMessage("Compliance Voltage must be between 1 V and 10 V when operating as a DC current source in the 100 mA range")
-                .When(s => s.OutputShape.Equals(SourceShape.DC))
+                .When(s => s.OutputShape.Equals(SourceShape.Dc))
                 .When(s => s.Mode.Equals(SourceMode.Current))
                 .When(s => s.CurrentRange > 0.01)
                 .When(s => s.ApplyVoltageCompliance);

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.MLInfrastructure.DataModels;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 
@@ -39,8 +38,8 @@ namespace PrisaDex
             // display text "AC (Sine)".
             AvailableOutputShapes = new List<KeyValuePair<string, Enum>>
             {
-                new KeyValuePair<string, Enum>(SourceShape.DC.GetDescription (), SourceShape.DC),
-                new KeyValuePair<string, Enum>("AC (Sine)", SourceShape.AC)
+                new KeyValuePair<string, Enum>(SourceShape.Dc.GetDescription (), SourceShape.Dc),
+                new KeyValuePair<string, Enum>("AC (Sine)", SourceShape.Sine)
             };
 
             AvailableAcValueModes = typeof(AcValueMode).ToKeyValueList();
@@ -299,7 +298,7 @@ namespace PrisaDex
         /// True only when the AC value mode is applied and the shape is AC. Both OutputShape and
         /// ApplyAcValueMode raise this name, because it depends on each of them.
         /// </summary>
-        public bool SetAcValueMode { get => ApplyAcValueMode && OutputShape == SourceShape.AC; }
+        public bool SetAcValueMode { get => ApplyAcValueMode && OutputShape == SourceShape.Sine; }
 
         public SourceMode Mode
         {

@@ -205,6 +205,10 @@ namespace PrisaDex.MeasurementSteps
                 subRoutines.Append($"{command.Indent(currentIndent)}");
             }
 
+            if (Settings.ApplyCurrentRange)
+            {
+                AppendLine($@"{InstrumentName}.CurrentRange = {Settings.CurrentRange}");
+            }
             if (Settings.ApplyVoltageRange)
             {
                 AppendLine($@"{InstrumentName}.VoltageRange = {Settings.VoltageRange}");

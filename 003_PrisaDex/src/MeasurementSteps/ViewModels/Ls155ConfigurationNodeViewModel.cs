@@ -13,10 +13,7 @@ namespace PrisaDex.MeasurementSteps.ViewModels
 {
     public sealed class Ls155ConfigurationNodeViewModel : ProfileNodeViewModelBase<Ls155ConfigurationNode>
     {
-        /// <summary>
-        /// Null is passed as the second base argument.
-        /// </summary>
-        public Ls155ConfigurationNodeViewModel(IHelpService helpService, IUserPreferences userPreferences, IGlobalExecutionService globalExecutionService, IEventAggregator eventAggregator) : base(helpService, null)
+        public Ls155ConfigurationNodeViewModel(IHelpService helpService, IUserPreferences userPreferences, IGlobalExecutionService globalExecutionService, IEventAggregator eventAggregator) : base(helpService)
         {
             IsEnabled = true;
             // The settings view model is created once here and gets its model later, in SetModel.

@@ -1,0 +1,44 @@
+// Stand-in for the host's driver enums (MCSPlatformCommon.Drivers). One member per value.
+namespace MCSPlatformCommon.Drivers
+{
+    using System.ComponentModel;
+    using PrisaDex.MLInfrastructure;
+
+    [Scriptable]
+    public enum SourceShape
+    {
+        [Description("DC")]
+        Dc,
+        [Description("Sine")]
+        Sine,
+        [Description("Square")]
+        Square,
+        [Description("Triangle")]
+        Triangle,
+    }
+
+    [Scriptable]
+    public enum SourceMode
+    {
+        [Description("Voltage")]
+        Voltage,
+        [Description("Current")]
+        Current,
+    }
+
+    [Scriptable]
+    public enum AcValueMode
+    {
+        [Description("Peak")]
+        Peak,
+        [Description("RMS")]
+        Rms,
+    }
+
+    public enum DriverCategory
+    {
+        Source,
+        Measurement,
+        SourceMeasure,
+    }
+}

@@ -1,0 +1,54 @@
+// Stand-in for the host's source contract (MCSPlatformCommon.Drivers): what the general steps need of any source.
+namespace MCSPlatformCommon.Drivers
+{
+    using System.Collections.Generic;
+
+    public interface ISource
+    {
+        string Name { get; }
+
+        bool Connected { get; set; }
+
+        bool IsAcSupported { get; }
+
+        bool IsCurrentSource { get; }
+
+        bool IsVoltageSource { get; }
+
+        List<SourceShape> AvailableSourceShapes { get; }
+
+        SourceMode SourceMode { get; set; }
+
+        SourceShape Shape { get; set; }
+
+        AcValueMode AcValueMode { get; set; }
+
+        double CurrentAmplitude { get; set; }
+
+        double VoltageAmplitude { get; set; }
+
+        double CurrentDcOffset { get; set; }
+
+        double VoltageDcOffset { get; set; }
+
+        double Frequency { get; set; }
+
+        double Phase { get; set; }
+
+        bool OutputEnabled { get; set; }
+
+        double MaxCurrent { get; }
+
+        double MaxVoltage { get; }
+
+        double MinFrequency { get; }
+
+        double MaxFrequency { get; }
+
+        bool InCompliance { get; }
+
+        double ComplianceLimit { get; set; }
+
+        bool DisableOnCompliance { get; set; }
+    }
+}

@@ -1,0 +1,49 @@
+// Stand-in for the host's SCPI helpers, status registers and driver exceptions (MCSPlatformCommon.Drivers).
+namespace MCSPlatformCommon.Drivers
+{
+    using System;
+
+    public static class ScpiUtilities
+    {
+        /// <summary>Reads an instrument's boolean reply: 1 or ON is true.</summary>
+        public static bool FromScpi(string reply)
+        {
+            string text = (reply ?? string.Empty).Trim().ToUpperInvariant();
+            return text == "1" || text == "ON" || text == "TRUE";
+        }
+
+        public static string ToScpi(bool value) => value ? "1" : "0";
+    }
+
+    [Flags]
+    public enum StatusRegister
+    {
+        None = 0,
+        ErrorEventQueue = 1 << 2,
+        QuestionableSummary = 1 << 3,
+        MessageAvailable = 1 << 4,
+        EventSummary = 1 << 5,
+        RequestService = 1 << 6,
+        OperationSummary = 1 << 7,
+    }
+
+    [Flags]
+    public enum StandardEventStatusRegister
+    {
+        None = 0,
+        OperationComplete = 1 << 0,
+        QueryError = 1 << 2,
+        DeviceSpecificError = 1 << 3,
+        ExecutionError = 1 << 4,
+        CommandError = 1 << 5,
+        PowerOn = 1 << 7,
+    }
+
+    public class InstrumentCommunicationException : Exception
+    {
+        public InstrumentCommunicationException(string instrumentName, string message)
+            : base(message) => this.InstrumentName = instrumentName;
+
+        public string InstrumentName { get; }
+    }
+}

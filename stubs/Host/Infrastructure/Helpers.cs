@@ -1,0 +1,164 @@
+// Stand-in for the host's infrastructure helpers (PrisaDex.MLInfrastructure, .PrismExtensions): images,
+// serializer known types, property-changed helpers, engineering notation, container extensions.
+namespace PrisaDex.MLInfrastructure
+{
+    using System;
+    using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Globalization;
+    using System.Linq;
+    using System.Reflection;
+    using System.Runtime.CompilerServices;
+    using System.Windows.Controls;
+    using System.Windows.Media.Imaging;
+
+    /// <summary>Loads the palette and node images (WPF resources at Images/ in an assembly); WPF objects are made on Windows only.</summary>
+    public static class ImageResourceLoader
+    {
+        public static Image LoadImageFromAssembly(string assemblyName, string fileName) => CreateImage(PackUri(assemblyName, fileName));
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Image LoadCallingAssemblyImage(string fileName) => CreateImage(PackUri(Assembly.GetCallingAssembly().GetName().Name, fileName));
+
+        /// <summary>A node's icon: a bitmap on Windows, null where WPF can't load.</summary>
+        public static object LoadBitmapFromAssembly(string assemblyName, string fileName) => OperatingSystem.IsWindows() ? CreateBitmap(PackUri(assemblyName, fileName)) : null;
+
+        private static Uri PackUri(string assemblyName, string fileName) => new Uri($"pack://application:,,,/{assemblyName};component/Images/{fileName}");
+
+        private static Image CreateImage(Uri uri) => new Image { Source = (BitmapImage)CreateBitmap(uri) };
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static object CreateBitmap(Uri uri)
+        {
+            try
+            {
+                return new BitmapImage(uri);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>The types the DataContract serializer must know for each container type of a saved sequence.</summary>
+    public static class SerializerKnownTypes
+    {
+        private static readonly Dictionary<Type, List<Type>> Known = new Dictionary<Type, List<Type>>();
+
+        public static void RegisterType(Type containerType, Type knownType)
+        {
+            lock (Known)
+            {
+                if (!Known.TryGetValue(containerType, out var types))
+                {
+                    Known[containerType] = types = new List<Type>();
+                }
+
+                if (!types.Contains(knownType))
+                {
+                    types.Add(knownType);
+                }
+            }
+        }
+
+        public static IReadOnlyList<Type> GetKnownTypes(Type containerType)
+        {
+            lock (Known)
+            {
+                return Known.TryGetValue(containerType, out var types) ? types.ToList() : new List<Type>();
+            }
+        }
+
+        /// <summary>Every type registered for any container.</summary>
+        public static IReadOnlyList<Type> GetAllKnownTypes()
+        {
+            lock (Known)
+            {
+                return Known.Values.SelectMany(t => t).Distinct().ToList();
+            }
+        }
+    }
+
+    public static class Utilities
+    {
+        public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null)
+            {
+                source.PropertyChanged += handler;
+            }
+        }
+    }
+
+    /// <summary>A value written with an SI prefix, e.g. 1.234 k.</summary>
+    public readonly struct EngineeringNotationWithUnitPrefix
+    {
+        private static readonly string[] Prefixes = { "f", "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
+
+        public EngineeringNotationWithUnitPrefix(double value, int significantDigits)
+        {
+            this.Value = value;
+            this.SignificantDigits = significantDigits;
+        }
+
+        public double Value { get; }
+
+        public int SignificantDigits { get; }
+
+        public override string ToString()
+        {
+            if (double.IsNaN(this.Value) || double.IsInfinity(this.Value) || this.Value == 0)
+            {
+                return this.Value.ToString(CultureInfo.CurrentCulture) + " ";
+            }
+
+            int exponent = (int)Math.Floor(Math.Log10(Math.Abs(this.Value)) / 3) * 3;
+            exponent = Math.Max(-15, Math.Min(12, exponent));
+            double scaled = this.Value / Math.Pow(10, exponent);
+            int decimals = Math.Max(0, this.SignificantDigits - 1 - (int)Math.Floor(Math.Log10(Math.Abs(scaled))));
+            return scaled.ToString("F" + decimals, CultureInfo.CurrentCulture) + " " + Prefixes[(exponent / 3) + 5];
+        }
+    }
+
+    public static class EngineeringNotationExtensions
+    {
+        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(this double value, int significantDigits) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.PrismExtensions
+{
+    using System;
+    using PrisaDex.MLInfrastructure.Enums;
+    using PrisaDex.MLInfrastructure.Interfaces;
+    using Prism.Ioc;
+    using Prism.Regions;
+
+    public static class ContainerProviderExtensions
+    {
+        /// <summary>Each resolve of T calls the factory.</summary>
+        public static void RegisterCustomFactory<T>(this IContainerProvider containerProvider, Func<T> factory)
+        {
+            ((IContainerRegistry)containerProvider).Register(typeof(T), () => factory());
+        }
+    }
+
+    public static class NavigationUtility
+    {
+        /// <summary>Logs a navigation that did not reach its target.</summary>
+        public static void Callback(NavigationResult result)
+        {
+            if (result.Result != true)
+            {
+                ContainerLocator.Container?.Resolve<ILoggerFacade>().Log($"Navigation to {result.Context?.Uri} failed", Category.Warn);
+            }
+        }
+    }
+
+    /// <summary>What a step editor hands back to the host when it is left.</summary>
+    public class NavigationReturnParameter
+    {
+        public object ReturnValue { get; set; }
+    }
+}

@@ -1,0 +1,38 @@
+// Stand-in for the host's services and resources (MCSPlatformCommon.Interfaces, PrisaDex.MCSPlatform.*).
+namespace MCSPlatformCommon.Interfaces
+{
+    using System.ComponentModel;
+
+    public interface IUserPreferences : INotifyPropertyChanged
+    {
+        int PreferredVoltageDigits { get; set; }
+
+        int PreferredCurrentDigits { get; set; }
+
+        bool MonitorPaneEnabled { get; set; }
+    }
+
+    /// <summary>Tells whether the host is running a sequence.</summary>
+    public interface IGlobalExecutionService
+    {
+        bool IsExecuting { get; set; }
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Interfaces
+{
+    public interface IHelpService
+    {
+        void ShowHelp(string helpTarget, string helpContext);
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Resources
+{
+    public static class McsPlatformResources
+    {
+        public static string Instrument_NotSelected => "No instrument is selected.";
+
+        public static string Instrument_NotPresent => "The selected instrument is not present.";
+    }
+}

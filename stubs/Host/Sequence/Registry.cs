@@ -1,0 +1,116 @@
+// Stand-in for the host's step palette and sequence file (PrisaDex.MCSPlatform.Sequence.*): what modules register,
+// and a sequence saved and loaded with the DataContract serializer and the registered known types.
+namespace PrisaDex.MCSPlatform.Sequence.Enums
+{
+    public enum NodeCategory
+    {
+        Action,
+        Configuration,
+        Measurement,
+        MeasuringAndSourcing,
+        Loop,
+        InstructionAndControl,
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Sequence.Models
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Runtime.Serialization;
+    using System.Xml;
+    using PrisaDex.MCSPlatform.Models;
+    using PrisaDex.MCSPlatform.Sequence.Enums;
+    using PrisaDex.MLInfrastructure;
+
+    /// <summary>A palette entry: the step type, the arguments its constructor takes, and where it is shown.</summary>
+    public class StepNodeInfo
+    {
+        public StepNodeInfo(Type nodeType, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
+            : this(nodeType, new object[0], category, name, description, groupName, subGroupName, iconImage)
+        {
+        }
+
+        public StepNodeInfo(Type nodeType, object[] constructorArguments, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
+        {
+            this.NodeType = nodeType;
+            this.ConstructorArguments = constructorArguments ?? new object[0];
+            this.Category = category;
+            this.Name = name;
+            this.Description = description;
+            this.GroupName = groupName;
+            this.SubGroupName = subGroupName;
+            this.IconImage = iconImage;
+        }
+
+        public Type NodeType { get; }
+
+        public object[] ConstructorArguments { get; }
+
+        public NodeCategory Category { get; }
+
+        public string Name { get; }
+
+        public string Description { get; }
+
+        public string GroupName { get; }
+
+        public string SubGroupName { get; }
+
+        public object IconImage { get; }
+
+        /// <summary>Creates the step as the palette does.</summary>
+        public Node CreateNode() => (Node)Activator.CreateInstance(this.NodeType, this.ConstructorArguments);
+    }
+
+    [CollectionDataContract(Namespace = "")]
+    public class NodeList : List<Node>
+    {
+    }
+
+    /// <summary>A saved sequence.</summary>
+    [DataContract(Namespace = "")]
+    public class ProfileSequence
+    {
+        [DataMember]
+        public string Name { get; set; }
+
+        [DataMember]
+        public NodeList Nodes { get; set; } = new NodeList();
+
+        public void Save(Stream stream)
+        {
+            using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true }))
+            {
+                CreateSerializer().WriteObject(writer, this);
+            }
+        }
+
+        public static ProfileSequence Load(Stream stream) => (ProfileSequence)CreateSerializer().ReadObject(stream);
+
+        private static DataContractSerializer CreateSerializer()
+        {
+            var known = new List<Type>(SerializerKnownTypes.GetKnownTypes(typeof(ProfileSequence)));
+            known.AddRange(SerializerKnownTypes.GetKnownTypes(typeof(NodeList)));
+            return new DataContractSerializer(typeof(ProfileSequence), known);
+        }
+    }
+}
+
+namespace PrisaDex.MCSPlatform.Sequence.Interfaces
+{
+    using System.Collections.Generic;
+    using PrisaDex.MCSPlatform.Sequence.Models;
+
+    public interface IGeneratedSequenceNodeRegistry
+    {
+        IReadOnlyDictionary<string, object> Groups { get; }
+
+        IReadOnlyList<StepNodeInfo> Nodes { get; }
+
+        void AddGroup(string groupName, object groupImage);
+
+        void Register(StepNodeInfo nodeInfo);
+    }
+}

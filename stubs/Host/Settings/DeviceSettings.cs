@@ -1,0 +1,100 @@
+// Stand-in for the host's device settings model (MCSPlatformCommon.Settings): a driver's settings with its
+// communication interfaces, saved with the DataContract serializer.
+namespace MCSPlatformCommon.Settings
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Runtime.Serialization;
+    using FluentValidation;
+    using MCSPlatformCommon.Drivers;
+    using PrisaDex.MLInfrastructure;
+    using PrisaDex.MLInfrastructure.Models;
+    using Prism.Regions;
+
+    [DataContract(Namespace = "")]
+    [KnownType(typeof(SimulatorSettings))]
+    [KnownType(typeof(SerialSettings))]
+    [KnownType(typeof(TcpipSocketSettings))]
+    [KnownType(typeof(NativeSerialSettings))]
+    [KnownType(typeof(NativeTcpipSocketSettings))]
+    public abstract class DeviceSettings : ModelBase
+    {
+        public const string SimulatorInterfaceName = SimulatorSettings.InterfaceName;
+
+        private string name;
+
+        /// <summary>Every device can be simulated: the simulator interface comes first.</summary>
+        protected DeviceSettings()
+        {
+            this.SupportedInterfaces = new List<InterfaceSettings> { new SimulatorSettings() };
+        }
+
+        [DataMember]
+        public virtual string Name
+        {
+            get => this.name;
+            set => this.SetProperty(ref this.name, value);
+        }
+
+        [DataMember]
+        public string CommunicationLoggerName { get; set; }
+
+        [DataMember]
+        public string InstrumentSignature { get; set; }
+
+        [DataMember]
+        public List<InterfaceSettings> SupportedInterfaces { get; private set; }
+
+        [DataMember]
+        public string CurrentInterface { get; set; }
+
+        public InterfaceSettings CurrentInterfaceSettings => this.SupportedInterfaces?.FirstOrDefault(i => i.Name == this.CurrentInterface);
+
+        public bool IsSimulated => this.CurrentInterface == SimulatorInterfaceName;
+
+        public abstract DriverCategory DriverCategory { get; }
+
+        public virtual string HelpTarget => string.Empty;
+
+        public virtual string HelpContext => string.Empty;
+
+        public virtual DeviceSettings Copy()
+        {
+            DeviceSettings clone = this.CreateNewSettings();
+            clone.Name = this.Name;
+            clone.CommunicationLoggerName = this.CommunicationLoggerName;
+            clone.InstrumentSignature = this.InstrumentSignature;
+            clone.SupportedInterfaces = this.SupportedInterfaces.Select(i => i.Copy()).ToList();
+            clone.CurrentInterface = this.CurrentInterface;
+            return clone;
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is DeviceSettings settings
+                && other.GetType() == this.GetType()
+                && this.Name == settings.Name
+                && this.CurrentInterface == settings.CurrentInterface
+                && this.SupportedInterfaces.Count == settings.SupportedInterfaces.Count
+                && this.SupportedInterfaces.Zip(settings.SupportedInterfaces, (a, b) => a.Equals(b)).All(e => e);
+        }
+
+        public override int GetHashCode() => (this.GetType().Name + this.Name).GetHashCode();
+
+        public abstract void ShowProperties(IRegionManager regionManager, DeviceSettings deviceSettings);
+
+        protected abstract DeviceSettings CreateNewSettings();
+    }
+
+    /// <summary>The rules every device's settings share.</summary>
+    public class DeviceSettingsValidator : FluentValidator<DeviceSettings>
+    {
+        public DeviceSettingsValidator()
+        {
+            this.RuleFor(s => s.Name).NotEmpty().WithMessage("The device name must not be blank.");
+            this.RuleFor(s => s.CurrentInterface)
+                .Must((s, current) => s.SupportedInterfaces.Any(i => i.Name == current))
+                .WithMessage("The current interface must be one of the supported interfaces.");
+        }
+    }
+}

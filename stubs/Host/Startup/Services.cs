@@ -1,0 +1,240 @@
+// Stand-in for the host program's services: timer, data feed, preferences, execution state, help, monitor panes
+// and utilities, the driver and palette registries. Plain objects: the host's windows are not rebuilt.
+namespace PrisaDex.MCSPlatform.Host
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Linq;
+    using System.Threading;
+    using MCSPlatformCommon.DataFeed;
+    using MCSPlatformCommon.Drivers;
+    using MCSPlatformCommon.Interfaces;
+    using MCSPlatformCommon.Settings;
+    using PrisaDex.MCSPlatform.Interfaces;
+    using PrisaDex.MCSPlatform.Sequence.Interfaces;
+    using PrisaDex.MCSPlatform.Sequence.Models;
+    using PrisaDex.MLInfrastructure.Interfaces;
+    using Prism.Mvvm;
+
+    /// <summary>A periodic timer whose ticks never overlap; a failing tick is traced and the timer goes on.</summary>
+    public sealed class PeriodicTimer : PrisaDex.MLInfrastructure.Interfaces.ITimer, IDisposable
+    {
+        private readonly object tickLock = new object();
+        private Timer timer;
+
+        public event EventHandler Tick;
+
+        public TimeSpan Interval { get; set; } = TimeSpan.FromSeconds(1);
+
+        public bool IsEnabled { get; private set; }
+
+        public void Start()
+        {
+            this.IsEnabled = true;
+            this.timer ??= new Timer(_ => this.OnTick());
+            this.timer.Change(this.Interval, this.Interval);
+        }
+
+        public void Stop()
+        {
+            this.IsEnabled = false;
+            this.timer?.Change(Timeout.Infinite, Timeout.Infinite);
+        }
+
+        public void Dispose()
+        {
+            this.Stop();
+            this.timer?.Dispose();
+        }
+
+        private void OnTick()
+        {
+            if (!Monitor.TryEnter(this.tickLock))
+            {
+                return;
+            }
+
+            try
+            {
+                this.Tick?.Invoke(this, EventArgs.Empty);
+            }
+            catch (Exception exception)
+            {
+                Trace.TraceWarning($"Timer tick failed: {exception.Message}");
+            }
+            finally
+            {
+                Monitor.Exit(this.tickLock);
+            }
+        }
+    }
+
+    public sealed class DataFeedEngine : IDataFeedEngine
+    {
+        private readonly List<IDataChannel> channels = new List<IDataChannel>();
+
+        public IReadOnlyCollection<IDataChannel> Channels
+        {
+            get
+            {
+                lock (this.channels)
+                {
+                    return this.channels.ToList();
+                }
+            }
+        }
+
+        public void AddRange(IEnumerable<IDataChannel> newChannels)
+        {
+            lock (this.channels)
+            {
+                this.channels.AddRange(newChannels);
+            }
+        }
+    }
+
+    public sealed class UserPreferences : BindableBase, IUserPreferences
+    {
+        private int preferredVoltageDigits = 6;
+        private int preferredCurrentDigits = 6;
+        private bool monitorPaneEnabled = true;
+
+        public int PreferredVoltageDigits
+        {
+            get => this.preferredVoltageDigits;
+            set => this.SetProperty(ref this.preferredVoltageDigits, value);
+        }
+
+        public int PreferredCurrentDigits
+        {
+            get => this.preferredCurrentDigits;
+            set => this.SetProperty(ref this.preferredCurrentDigits, value);
+        }
+
+        public bool MonitorPaneEnabled
+        {
+            get => this.monitorPaneEnabled;
+            set => this.SetProperty(ref this.monitorPaneEnabled, value);
+        }
+    }
+
+    public sealed class GlobalExecutionService : IGlobalExecutionService
+    {
+        public bool IsExecuting { get; set; }
+    }
+
+    /// <summary>Keeps the help pages asked for; the host's help viewer is not rebuilt.</summary>
+    public sealed class HelpService : IHelpService
+    {
+        public List<(string Target, string Context)> Requests { get; } = new List<(string Target, string Context)>();
+
+        public void ShowHelp(string helpTarget, string helpContext) => this.Requests.Add((helpTarget, helpContext));
+    }
+
+    /// <summary>A monitor pane as plain values; the host's window shows it.</summary>
+    public sealed class MonitorPaneTemplate : IMonitorPaneTemplate
+    {
+        public event EventHandler TemplateClosing;
+
+        public string Header { get; set; }
+
+        public object EmbeddedView { get; set; }
+
+        public string Value { get; set; }
+
+        public string Status { get; set; }
+
+        public bool ValueVisible { get; set; }
+
+        public bool StatusVisible { get; set; }
+
+        public bool ConnectionSwitchEnabled { get; set; }
+
+        public PrisaDex.MLInfrastructure.Interfaces.ITimer RefreshTimer { get; } = new PeriodicTimer();
+
+        public string Fault { get; private set; }
+
+        public void SetFault(string fault) => this.Fault = fault;
+
+        public void ClearFault() => this.Fault = null;
+
+        public void ReportMonitorPaneOperationException(Exception exception, string message) => this.Fault = message + ": " + exception.Message;
+
+        public void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string message) => this.ReportMonitorPaneOperationException(exception, message);
+
+        public void Close() => this.TemplateClosing?.Invoke(this, EventArgs.Empty);
+    }
+
+    public sealed class MonitorPaneTemplateService : IMonitorPaneTemplateService
+    {
+        private readonly Dictionary<string, MonitorPaneTemplate> templates = new Dictionary<string, MonitorPaneTemplate>();
+
+        public string AddTemplate(InstrumentDriverBase driver)
+        {
+            string id = $"{driver.Name}#{this.templates.Count + 1}";
+            this.templates.Add(id, new MonitorPaneTemplate());
+            return id;
+        }
+
+        public IMonitorPaneTemplate GetTemplate(string templateId) => this.templates[templateId];
+    }
+
+    public sealed class UtilityTemplateService : IUtilityTemplateService
+    {
+        public List<(InstrumentDriverBase Driver, string Header, object View)> Templates { get; } = new List<(InstrumentDriverBase Driver, string Header, object View)>();
+
+        public void AddTemplate(InstrumentDriverBase driver, string header, object view) => this.Templates.Add((driver, header, view));
+    }
+
+    public sealed class DriverRegistry : IDriverRegistry
+    {
+        private readonly List<InstrumentDriverBase> drivers = new List<InstrumentDriverBase>();
+        private readonly Dictionary<string, Func<DeviceSettings, InstrumentDriverBase>> factories = new Dictionary<string, Func<DeviceSettings, InstrumentDriverBase>>();
+
+        public IReadOnlyList<InstrumentDriverBase> Drivers => this.drivers;
+
+        public void Register(InstrumentDriverBase driver, Func<DeviceSettings, InstrumentDriverBase> factory)
+        {
+            this.drivers.Add(driver);
+            this.factories[driver.DriverName] = factory;
+        }
+
+        public InstrumentDriverBase Create(string driverName, DeviceSettings settings)
+        {
+            if (!this.factories.TryGetValue(driverName, out var factory))
+            {
+                throw new KeyNotFoundException($"No driver named {driverName} is registered.");
+            }
+
+            return factory(settings);
+        }
+
+        /// <summary>Adds a device as the host does: the driver's default settings, under the given name.</summary>
+        public InstrumentDriverBase CreateWithDefaultSettings(string driverName, string deviceName = null)
+        {
+            var template = this.drivers.First(d => d.DriverName == driverName);
+            DeviceSettings settings = template.GetDefaultSettings();
+            if (deviceName != null)
+            {
+                settings.Name = deviceName;
+            }
+
+            return this.Create(driverName, settings);
+        }
+    }
+
+    public sealed class GeneratedSequenceNodeRegistry : IGeneratedSequenceNodeRegistry
+    {
+        private readonly Dictionary<string, object> groups = new Dictionary<string, object>();
+        private readonly List<StepNodeInfo> nodes = new List<StepNodeInfo>();
+
+        public IReadOnlyDictionary<string, object> Groups => this.groups;
+
+        public IReadOnlyList<StepNodeInfo> Nodes => this.nodes;
+
+        public void AddGroup(string groupName, object groupImage) => this.groups[groupName] = groupImage;
+
+        public void Register(StepNodeInfo nodeInfo) => this.nodes.Add(nodeInfo);
+    }
+}

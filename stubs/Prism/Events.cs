@@ -1,0 +1,69 @@
+// Stand-in for Prism's event aggregator (Prism.Events).
+namespace Prism.Events
+{
+    using System;
+    using System.Collections.Generic;
+
+    public interface IEventAggregator
+    {
+        TEventType GetEvent<TEventType>() where TEventType : EventBase, new();
+    }
+
+    public sealed class EventAggregator : IEventAggregator
+    {
+        private readonly Dictionary<Type, EventBase> events = new Dictionary<Type, EventBase>();
+
+        public TEventType GetEvent<TEventType>() where TEventType : EventBase, new()
+        {
+            lock (this.events)
+            {
+                if (!this.events.TryGetValue(typeof(TEventType), out EventBase found))
+                {
+                    found = new TEventType();
+                    this.events.Add(typeof(TEventType), found);
+                }
+
+                return (TEventType)found;
+            }
+        }
+    }
+
+    public abstract class EventBase
+    {
+    }
+
+    public class PubSubEvent<TPayload> : EventBase
+    {
+        private readonly List<Action<TPayload>> subscribers = new List<Action<TPayload>>();
+
+        public void Subscribe(Action<TPayload> action)
+        {
+            lock (this.subscribers)
+            {
+                this.subscribers.Add(action);
+            }
+        }
+
+        public void Unsubscribe(Action<TPayload> action)
+        {
+            lock (this.subscribers)
+            {
+                this.subscribers.Remove(action);
+            }
+        }
+
+        public void Publish(TPayload payload)
+        {
+            Action<TPayload>[] current;
+            lock (this.subscribers)
+            {
+                current = this.subscribers.ToArray();
+            }
+
+            foreach (var action in current)
+            {
+                action(payload);
+            }
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System.IO;
+using System.Runtime.Serialization;
+using PrisaDex.MCSPlatform.Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PrisaDex.Tests
+{
+    /// <summary>Starts the stand-in host with the project's modules, as the example does.</summary>
+    internal static class TestHost
+    {
+        public static StandInHost Start()
+        {
+            var host = new StandInHost();
+            host.LoadModules(typeof(Ls155Module));
+            return host;
+        }
+
+        /// <summary>Saves and loads an object through the DataContract serializer.</summary>
+        public static T RoundTrip<T>(T value, params System.Type[] knownTypes)
+        {
+            var serializer = new DataContractSerializer(typeof(T), knownTypes);
+            using var stream = new MemoryStream();
+            serializer.WriteObject(stream, value);
+            stream.Position = 0;
+            return (T)serializer.ReadObject(stream);
+        }
+    }
+}
