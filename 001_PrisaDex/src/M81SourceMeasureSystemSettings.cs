@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.Serialization;
 using Prism.Regions;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using Ivi.Visa;

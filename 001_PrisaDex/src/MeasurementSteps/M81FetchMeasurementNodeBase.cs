@@ -1,4 +1,4 @@
-using PrisaDex.MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Drivers;
 using PrisaDex.MeasurementSteps.Models;
 using PrisaDex.Sources;
 using System;

@@ -1,10 +1,10 @@
 using FluentValidation.Results;
 using PrisaDex.MCSPlatform.Scripting.Scripting;
-using PrisaDex.MCSPlatformCommon.DataChannels;
-using PrisaDex.MCSPlatformCommon.DataFeed;
-using PrisaDex.MCSPlatformCommon.Drivers;
-using PrisaDex.MCSPlatformCommon.Interfaces;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.DataChannels;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.Sources.ViewModels;

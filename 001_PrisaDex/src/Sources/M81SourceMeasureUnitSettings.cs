@@ -1,7 +1,7 @@
 using FluentValidation.Results;
 using PrisaDex.Measures;
-using PrisaDex.MCSPlatformCommon.Drivers;
-using PrisaDex.MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Settings;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.Sources.Validators;
 using Prism.Ioc;

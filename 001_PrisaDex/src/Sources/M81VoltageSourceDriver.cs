@@ -12,12 +12,12 @@ using PrisaDex.Sources.ViewModels;
 using PrisaDex.Sources.Views;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.MCSPlatformCommon.Communicators;
-using PrisaDex.MCSPlatformCommon.DataFeed;
-using PrisaDex.MCSPlatformCommon.Drivers;
-using PrisaDex.MCSPlatformCommon.Interfaces;
-using PrisaDex.MCSPlatformCommon.Settings;
-using PrisaDex.MCSPlatformCommon.Utility;
+using MCSPlatformCommon.Communicators;
+using MCSPlatformCommon.DataFeed;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Interfaces;
+using MCSPlatformCommon.Settings;
+using MCSPlatformCommon.Utility;
 using Prism.Ioc;
 using Prism.Regions;
 

@@ -1,5 +1,5 @@
 using System.Linq;
-using PrisaDex.MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Drivers;
 
 namespace PrisaDex.Sources
 {

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
-using PrisaDex.MCSPlatformCommon.Drivers;
-using PrisaDex.MCSPlatformCommon.Utility;
+using MCSPlatformCommon.Drivers;
+using MCSPlatformCommon.Utility;
 using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex.Sources

@@ -16,7 +16,16 @@ namespace MCSPlatformCommon.Communicators
 
         string Query(string command);
 
+        string Query(string command, int timeoutOverrideInMilliseconds);
+
         void Write(string command);
+
+        string Read();
+    }
+
+    /// <summary>The host instrument's connection, as its hosted module drivers use it.</summary>
+    public interface IHostCommunicator : IScpiCommunicator
+    {
     }
 
     public sealed class ScpiCommunicator : IScpiCommunicator
@@ -46,7 +55,15 @@ namespace MCSPlatformCommon.Communicators
             throw new InstrumentCommunicationException(this.instrumentName, $"The simulator has no reply to {command}");
         }
 
+        public string Query(string command, int timeoutOverrideInMilliseconds) => this.Query(command);
+
         public void Write(string command) => this.ThrowIfNotConnected();
+
+        public string Read()
+        {
+            this.ThrowIfNotConnected();
+            throw new InstrumentCommunicationException(this.instrumentName, "The simulator has nothing to read");
+        }
 
         private void ThrowIfNotConnected()
         {

@@ -41,4 +41,39 @@ namespace MCSPlatformCommon.Drivers
         Measurement,
         SourceMeasure,
     }
+
+    [Scriptable]
+    public enum MeasureMode
+    {
+        [Description("DC")]
+        Dc,
+        [Description("AC")]
+        Ac,
+        [Description("Lock-in")]
+        Lia,
+    }
+
+    [Scriptable]
+    public enum MeasureFunction
+    {
+        [Description("Voltage")]
+        Voltage,
+        [Description("Current")]
+        Current,
+        [Description("Resistance")]
+        Resistance,
+        [Description("Unknown")]
+        Unknown,
+    }
+
+    [Scriptable]
+    public enum SourceSweepSpacing
+    {
+        [Description("Linear")]
+        Linear,
+        [Description("Logarithmic")]
+        Logarithmic,
+        [Description("Inverse parameter")]
+        InverseParameter,
+    }
 }

@@ -4,24 +4,39 @@ namespace MCSPlatformCommon.Drivers
 {
     using System;
     using System.Collections.Generic;
+    using System.ComponentModel;
+    using System.Linq;
     using System.Globalization;
     using System.Threading;
     using MCSPlatformCommon.Communicators;
     using MCSPlatformCommon.DataFeed;
+    using MCSPlatformCommon.Interfaces;
     using MCSPlatformCommon.Settings;
     using PrisaDex.MLInfrastructure;
     using PrisaDex.MLInfrastructure.Interfaces;
     using Prism.Mvvm;
 
-    public abstract class InstrumentDriverBase : BindableBase
+    /// <summary>What the host and the steps know of any driver.</summary>
+    public interface IDriver : INotifyPropertyChanged
+    {
+        string Name { get; }
+
+        string DriverName { get; }
+
+        string FriendlyName { get; }
+
+        DeviceSettings Settings { get; set; }
+
+        bool Connected { get; set; }
+
+        bool IsSimulated { get; }
+    }
+
+    /// <summary>What the drivers share: settings, identity, connection state, data channels and SCPI helpers.</summary>
+    public abstract class DriverBase : BindableBase, IDriver
     {
         private readonly List<(Action Callback, int TimeoutInMs)> disconnectCallbacks = new List<(Action Callback, int TimeoutInMs)>();
         private bool connected;
-
-        protected InstrumentDriverBase(IScpiCommunicator communicator)
-        {
-            this.Communicator = communicator;
-        }
 
         public event EventHandler ConnectionComplete;
 
@@ -39,13 +54,15 @@ namespace MCSPlatformCommon.Drivers
 
         public virtual bool IsSimulated => this.Settings?.IsSimulated == true;
 
-        public string LastIdQueryResponse { get; private set; } = string.Empty;
+        public string LastIdQueryResponse { get; protected set; } = string.Empty;
+
+        /// <summary>The firmware version the identification reports; a simulator models the newest firmware.</summary>
+        public virtual int FirmwareVersion => this.GetXipFirmwareVersion();
 
         public Dictionary<string, IDataChannel> DataChannels { get; } = new Dictionary<string, IDataChannel>();
 
-        protected IScpiCommunicator Communicator { get; }
+        public IMonitorPaneTemplate MonitorPaneTemplate { get; protected set; }
 
-        /// <summary>Opens the settings' current interface and reads the identification; closing runs the disconnect callbacks.</summary>
         public virtual bool Connected
         {
             get => this.connected;
@@ -58,8 +75,7 @@ namespace MCSPlatformCommon.Drivers
 
                 if (value)
                 {
-                    this.Communicator.Connect(this.Name, this.Settings?.CurrentInterfaceSettings);
-                    this.LastIdQueryResponse = this.Communicator.Query("*IDN?");
+                    this.OpenConnection();
                     this.connected = true;
                 }
                 else
@@ -67,16 +83,17 @@ namespace MCSPlatformCommon.Drivers
                     this.connected = false;
                     foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
                     {
-                        var call = System.Threading.Tasks.Task.Run(callback);
-                        call.Wait(timeoutInMs);
+                        System.Threading.Tasks.Task.Run(callback).Wait(timeoutInMs);
                     }
 
-                    this.Communicator.Disconnect();
+                    this.CloseConnection();
                 }
 
                 this.RaisePropertyChanged(nameof(this.Connected));
             }
         }
+
+        protected abstract IScpiCommunicator ScpiCommunicator { get; }
 
         public abstract void Initialize();
 
@@ -90,7 +107,27 @@ namespace MCSPlatformCommon.Drivers
 
         public abstract InstrumentFinishOperation GetFinishOperation();
 
+        public virtual void Disconnect() => this.Connected = false;
+
         public void RegisterDisconnectCallback(Action callback, int timeoutInMs) => this.disconnectCallbacks.Add((callback, timeoutInMs));
+
+        public string Query(string command) => this.ScpiCommunicator.Query(command);
+
+        public string Query(string command, int timeoutOverrideInMilliseconds) => this.ScpiCommunicator.Query(command, timeoutOverrideInMilliseconds);
+
+        public T Query<T>(string format, params object[] args)
+        {
+            string command = args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
+            return this.Query(command).ScpiConvert<T>();
+        }
+
+        public void Write(string command) => this.ScpiCommunicator.Write(command);
+
+        public string Read() => this.ScpiCommunicator.Read();
+
+        protected abstract void OpenConnection();
+
+        protected abstract void CloseConnection();
 
         protected void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
 
@@ -102,16 +139,162 @@ namespace MCSPlatformCommon.Drivers
             }
         }
 
-        protected string Query(string command) => this.Communicator.Query(command);
-
-        protected T Query<T>(string command)
+        protected int GetXipFirmwareVersion()
         {
-            string reply = this.Query(command).Trim();
-            object value = typeof(T) == typeof(bool) ? ScpiUtilities.FromScpi(reply) : Convert.ChangeType(reply, typeof(T), CultureInfo.InvariantCulture);
-            return (T)value;
+            string[] fields = (this.LastIdQueryResponse ?? string.Empty).Split(',');
+            string version = fields.Length > 3 ? fields[3].Trim().Split('.').Last() : string.Empty;
+            if (int.TryParse(version, NumberStyles.Integer, CultureInfo.InvariantCulture, out int firmware))
+            {
+                return firmware;
+            }
+
+            return this.IsSimulated ? int.MaxValue : 0;
+        }
+    }
+
+    /// <summary>A driver with its own connection to the instrument.</summary>
+    public abstract class InstrumentDriverBase : DriverBase
+    {
+        protected InstrumentDriverBase(IScpiCommunicator communicator)
+        {
+            this.Communicator = communicator;
         }
 
-        protected void Write(string command) => this.Communicator.Write(command);
+        protected IScpiCommunicator Communicator { get; }
+
+        protected override IScpiCommunicator ScpiCommunicator => this.Communicator;
+
+        /// <summary>Opens the settings' current interface and reads the identification.</summary>
+        protected override void OpenConnection()
+        {
+            this.Communicator.Connect(this.Name, this.Settings?.CurrentInterfaceSettings);
+            var simulator = this.Settings?.CurrentInterfaceSettings as SimulatorSettings;
+            this.LastIdQueryResponse = simulator != null && !simulator.TryGetReply("*IDN?", out _)
+                ? this.Settings.InstrumentSignature
+                : this.Communicator.Query("*IDN?");
+        }
+
+        protected override void CloseConnection() => this.Communicator.Disconnect();
+    }
+
+    /// <summary>
+    /// An instrument that hosts module drivers: the host program links the devices whose hosted settings name this
+    /// device, and they connect and disconnect with it through its communicator.
+    /// </summary>
+    public abstract class HostDriverBase : InstrumentDriverBase
+    {
+        protected HostDriverBase(IScpiCommunicator communicator, IGlobalExecutionService globalExecutionService)
+            : base(communicator)
+        {
+            this.GlobalExecutionService = globalExecutionService;
+        }
+
+        public List<HostedDriverBase> HostedDevices { get; } = new List<HostedDriverBase>();
+
+        protected IGlobalExecutionService GlobalExecutionService { get; }
+
+        public override bool Connected
+        {
+            get => base.Connected;
+            set
+            {
+                if (value == base.Connected)
+                {
+                    return;
+                }
+
+                if (value)
+                {
+                    this.ValidateHostedDevices();
+                    base.Connected = true;
+                    this.UpdateHostedDevicesConnectedState(true);
+                }
+                else
+                {
+                    this.UpdateHostedDevicesConnectedState(false);
+                    base.Connected = false;
+                }
+            }
+        }
+
+        /// <summary>Called by the host program when a sequence is halted.</summary>
+        public void HaltMeasurement() => this.MeasurementHalted();
+
+        protected virtual bool ValidateHostedDevices() => true;
+
+        protected virtual void UpdateHostedDevicesConnectedState(bool connectedState)
+        {
+            foreach (var hosted in this.HostedDevices)
+            {
+                if (connectedState)
+                {
+                    hosted.SetHostCommunicator(new HostCommunicator(this.Communicator));
+                    hosted.SetLastIdQueryResponse(this.LastIdQueryResponse);
+                    hosted.Host = this;
+                }
+
+                hosted.Connected = connectedState;
+            }
+        }
+
+        protected virtual void MeasurementHalted()
+        {
+        }
+
+        private sealed class HostCommunicator : IHostCommunicator
+        {
+            private readonly IScpiCommunicator communicator;
+
+            public HostCommunicator(IScpiCommunicator communicator) => this.communicator = communicator;
+
+            public bool IsConnected => this.communicator.IsConnected;
+
+            public void Connect(string instrumentName, InterfaceSettings interfaceSettings)
+            {
+            }
+
+            public void Disconnect()
+            {
+            }
+
+            public string Query(string command) => this.communicator.Query(command);
+
+            public string Query(string command, int timeoutOverrideInMilliseconds) => this.communicator.Query(command, timeoutOverrideInMilliseconds);
+
+            public void Write(string command) => this.communicator.Write(command);
+
+            public string Read() => this.communicator.Read();
+        }
+    }
+
+    /// <summary>A module driver inside a host instrument: it talks through the host's communicator and is simulated when the host is.</summary>
+    public abstract class HostedDriverBase : DriverBase
+    {
+        private IHostCommunicator communicator;
+
+        public HostDriverBase Host { get; internal set; }
+
+        public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
+
+        protected IHostCommunicator Communicator => this.communicator;
+
+        protected override IScpiCommunicator ScpiCommunicator => this.communicator;
+
+        public virtual void SetHostCommunicator(IHostCommunicator hostCommunicator) => this.communicator = hostCommunicator;
+
+        public virtual void SetLastIdQueryResponse(string hostIdQueryResponse) => this.LastIdQueryResponse = hostIdQueryResponse;
+
+        protected override void OpenConnection()
+        {
+            if (this.communicator == null)
+            {
+                throw new InstrumentCommunicationException(this.Name, $"{this.Name} connects with its host instrument.");
+            }
+        }
+
+        protected override void CloseConnection()
+        {
+        }
     }
 
     /// <summary>What a driver does when a sequence ends.</summary>
@@ -143,11 +326,11 @@ namespace MCSPlatformCommon.Drivers
     /// <summary>The drivers the modules offer, each with the factory that builds one from settings.</summary>
     public interface IDriverRegistry
     {
-        IReadOnlyList<InstrumentDriverBase> Drivers { get; }
+        IReadOnlyList<DriverBase> Drivers { get; }
 
-        void Register(InstrumentDriverBase driver, Func<DeviceSettings, InstrumentDriverBase> factory);
+        void Register(DriverBase driver, Func<DeviceSettings, DriverBase> factory);
 
-        InstrumentDriverBase Create(string driverName, DeviceSettings settings);
+        DriverBase Create(string driverName, DeviceSettings settings);
     }
 
     /// <summary>A pane of the host's monitor window: WPF, shown only by the host.</summary>
@@ -187,13 +370,13 @@ namespace PrisaDex.MLInfrastructure.Interfaces
 
     public interface IMonitorPaneTemplateService
     {
-        string AddTemplate(InstrumentDriverBase driver);
+        string AddTemplate(DriverBase driver);
 
         IMonitorPaneTemplate GetTemplate(string templateId);
     }
 
     public interface IUtilityTemplateService
     {
-        void AddTemplate(InstrumentDriverBase driver, string header, object view);
+        void AddTemplate(DriverBase driver, string header, object view);
     }
 }

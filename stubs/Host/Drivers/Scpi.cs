@@ -13,6 +13,29 @@ namespace MCSPlatformCommon.Drivers
         }
 
         public static string ToScpi(bool value) => value ? "1" : "0";
+
+        /// <summary>An instrument's reply as a value: numbers in the invariant culture, booleans as 1/ON, enums by name.</summary>
+        public static T ScpiConvert<T>(this string reply)
+        {
+            string text = (reply ?? string.Empty).Trim().Trim('"');
+            Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (type == typeof(string))
+            {
+                return (T)(object)text;
+            }
+
+            if (type == typeof(bool))
+            {
+                return (T)(object)FromScpi(text);
+            }
+
+            if (type.IsEnum)
+            {
+                return (T)Enum.Parse(type, text, true);
+            }
+
+            return (T)Convert.ChangeType(text, type, System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 
     [Flags]

@@ -15,7 +15,7 @@ namespace MCSPlatformCommon.Models
         {
         }
 
-        public DeviceInfo(InstrumentDriverBase device)
+        public DeviceInfo(IDriver device)
         {
             this.Device = device;
             this.Name = device.Name;
@@ -29,7 +29,7 @@ namespace MCSPlatformCommon.Models
         public string DriverName { get; set; }
 
         [IgnoreDataMember]
-        public InstrumentDriverBase Device { get; set; }
+        public IDriver Device { get; set; }
 
         /// <summary>The named device is not present.</summary>
         public bool Invalid => this.Device == null;

@@ -3,21 +3,41 @@ namespace MCSPlatformCommon.Settings
 {
     using System;
     using System.Collections.Generic;
+    using FluentValidation;
     using System.Linq;
     using System.Runtime.Serialization;
+    using FluentValidation.Results;
+    using Ivi.Visa;
+    using PrisaDex.MLInfrastructure.Models;
 
     [DataContract(Namespace = "")]
-    public abstract class InterfaceSettings
+    public abstract class InterfaceSettings : ModelBase
     {
+        protected InterfaceSettings()
+        {
+        }
+
         protected InterfaceSettings(string name) => this.Name = name;
 
         [DataMember]
-        public string Name { get; private set; }
+        public string Name { get; protected set; }
 
         [DataMember]
         public string CommunicationLoggerName { get; set; }
 
-        public InterfaceSettings Copy() => (InterfaceSettings)this.MemberwiseClone();
+        /// <summary>The VISA resource string of a real interface.</summary>
+        public virtual string ConnectionString => this.Name;
+
+        /// <summary>The view that edits these settings.</summary>
+        public virtual string SettingsViewName => null;
+
+        public virtual InterfaceSettings Copy() => (InterfaceSettings)this.MemberwiseClone();
+
+        public virtual void ConfigureSession(IMessageBasedSession session)
+        {
+        }
+
+        protected override ValidationResult Validate() => new ValidationResult();
 
         public override bool Equals(object obj) => obj is InterfaceSettings other && other.GetType() == this.GetType() && other.Name == this.Name;
 
@@ -102,6 +122,12 @@ namespace MCSPlatformCommon.Settings
         public int BaudRate { get; set; } = 9600;
 
         [DataMember]
+        public SerialParity Parity { get; set; }
+
+        [DataMember]
+        public SerialFlowControlModes FlowControl { get; set; }
+
+        [DataMember]
         public bool DisableSerialSettingsChanges { get; set; }
 
         [DataMember]
@@ -109,6 +135,18 @@ namespace MCSPlatformCommon.Settings
 
         [DataMember]
         public int MaximumQueryStringLength { get; set; } = 1024;
+    }
+
+    [DataContract(Namespace = "")]
+    public class GpibSettings : RealInterfaceSettings
+    {
+        public GpibSettings()
+            : base("GPIB")
+        {
+        }
+
+        [DataMember]
+        public int Address { get; set; }
     }
 
     /// <summary>The host's own serial port driver, set up from serial settings.</summary>
@@ -138,6 +176,85 @@ namespace MCSPlatformCommon.Settings
             this.Port = settings.Port;
             this.TimeoutInMilliseconds = settings.TimeoutInMilliseconds;
             this.CommunicationLoggerName = settings.CommunicationLoggerName;
+        }
+    }
+
+    /// <summary>
+    /// A module inside a host instrument: it names its host device, and the host program links it to that device.
+    /// Siblings are the hosted settings of every module on the same host.
+    /// </summary>
+    [DataContract(Namespace = "")]
+    public abstract class HostedSettings : InterfaceSettings
+    {
+        private bool hasDuplicates;
+
+        protected HostedSettings()
+        {
+        }
+
+        protected HostedSettings(HostedSettings source)
+            : base(source.Name)
+        {
+            this.CommunicationLoggerName = source.CommunicationLoggerName;
+            this.HostDeviceType = source.HostDeviceType;
+            this.HostDeviceName = source.HostDeviceName;
+            this.HostDeviceHashCode = source.HostDeviceHashCode;
+        }
+
+        public Type HostDeviceType { get; set; }
+
+        [DataMember]
+        public string HostDeviceName { get; set; }
+
+        [DataMember]
+        public int HostDeviceHashCode { get; set; }
+
+        public virtual string FullHostName => this.HostDeviceName;
+
+        public IList<HostedSettings> Siblings { get; set; }
+
+        public bool HasDuplicates
+        {
+            get => this.hasDuplicates;
+            set
+            {
+                if (this.SetProperty(ref this.hasDuplicates, value))
+                {
+                    this.ValidateModel();
+                }
+            }
+        }
+
+        public override bool Equals(object obj) => obj is HostedSettings other && other.GetType() == this.GetType() && other.Name == this.Name;
+
+        public override int GetHashCode() => base.GetHashCode();
+
+        /// <summary>Checks every sibling, this one included, for conflicts with the others.</summary>
+        public void CheckAllSiblingsForConflicts()
+        {
+            if (this.Siblings == null)
+            {
+                this.CheckForSiblingConflicts();
+                return;
+            }
+
+            foreach (var sibling in this.Siblings.ToList())
+            {
+                sibling.CheckForSiblingConflicts();
+            }
+        }
+
+        protected virtual void CheckForSiblingConflicts()
+        {
+        }
+    }
+
+    /// <summary>The rules every hosted module's interface shares.</summary>
+    public class HostedSettingsValidator : PrisaDex.MLInfrastructure.FluentValidator<HostedSettings>
+    {
+        public HostedSettingsValidator()
+        {
+            this.RuleFor(s => s.HostDeviceName).NotEmpty().WithMessage("The host device must be selected.");
         }
     }
 }

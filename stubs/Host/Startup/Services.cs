@@ -70,6 +70,11 @@ namespace PrisaDex.MCSPlatform.Host
         }
     }
 
+    public sealed class Waiter : IWaiter
+    {
+        public void WaitUntilWaitTimeElapsed(double waitTimeInSeconds, CancellationToken cancellationToken) => cancellationToken.WaitHandle.WaitOne(TimeSpan.FromSeconds(waitTimeInSeconds));
+    }
+
     public sealed class DataFeedEngine : IDataFeedEngine
     {
         private readonly List<IDataChannel> channels = new List<IDataChannel>();
@@ -170,7 +175,7 @@ namespace PrisaDex.MCSPlatform.Host
     {
         private readonly Dictionary<string, MonitorPaneTemplate> templates = new Dictionary<string, MonitorPaneTemplate>();
 
-        public string AddTemplate(InstrumentDriverBase driver)
+        public string AddTemplate(DriverBase driver)
         {
             string id = $"{driver.Name}#{this.templates.Count + 1}";
             this.templates.Add(id, new MonitorPaneTemplate());
@@ -182,25 +187,25 @@ namespace PrisaDex.MCSPlatform.Host
 
     public sealed class UtilityTemplateService : IUtilityTemplateService
     {
-        public List<(InstrumentDriverBase Driver, string Header, object View)> Templates { get; } = new List<(InstrumentDriverBase Driver, string Header, object View)>();
+        public List<(DriverBase Driver, string Header, object View)> Templates { get; } = new List<(DriverBase Driver, string Header, object View)>();
 
-        public void AddTemplate(InstrumentDriverBase driver, string header, object view) => this.Templates.Add((driver, header, view));
+        public void AddTemplate(DriverBase driver, string header, object view) => this.Templates.Add((driver, header, view));
     }
 
     public sealed class DriverRegistry : IDriverRegistry
     {
-        private readonly List<InstrumentDriverBase> drivers = new List<InstrumentDriverBase>();
-        private readonly Dictionary<string, Func<DeviceSettings, InstrumentDriverBase>> factories = new Dictionary<string, Func<DeviceSettings, InstrumentDriverBase>>();
+        private readonly List<DriverBase> drivers = new List<DriverBase>();
+        private readonly Dictionary<string, Func<DeviceSettings, DriverBase>> factories = new Dictionary<string, Func<DeviceSettings, DriverBase>>();
 
-        public IReadOnlyList<InstrumentDriverBase> Drivers => this.drivers;
+        public IReadOnlyList<DriverBase> Drivers => this.drivers;
 
-        public void Register(InstrumentDriverBase driver, Func<DeviceSettings, InstrumentDriverBase> factory)
+        public void Register(DriverBase driver, Func<DeviceSettings, DriverBase> factory)
         {
             this.drivers.Add(driver);
             this.factories[driver.DriverName] = factory;
         }
 
-        public InstrumentDriverBase Create(string driverName, DeviceSettings settings)
+        public DriverBase Create(string driverName, DeviceSettings settings)
         {
             if (!this.factories.TryGetValue(driverName, out var factory))
             {
@@ -211,7 +216,7 @@ namespace PrisaDex.MCSPlatform.Host
         }
 
         /// <summary>Adds a device as the host does: the driver's default settings, under the given name.</summary>
-        public InstrumentDriverBase CreateWithDefaultSettings(string driverName, string deviceName = null)
+        public DriverBase CreateWithDefaultSettings(string driverName, string deviceName = null)
         {
             var template = this.drivers.First(d => d.DriverName == driverName);
             DeviceSettings settings = template.GetDefaultSettings();

@@ -10,6 +10,7 @@ namespace PrisaDex.MCSPlatform.Host
     using MCSPlatformCommon.Communicators;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Interfaces;
+    using MCSPlatformCommon.Settings;
     using PrisaDex.MCSPlatform.Interfaces;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
     using PrisaDex.MLInfrastructure.Interfaces;
@@ -39,6 +40,8 @@ namespace PrisaDex.MCSPlatform.Host
             unity.RegisterType<IUserPreferences, UserPreferences>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IDataFeedEngine, DataFeedEngine>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IScpiCommunicator, ScpiCommunicator>();
+            unity.RegisterType<IScpiQueryBuilder, ScpiQueryBuilder>();
+            unity.RegisterType<IWaiter, Waiter>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IMonitorPaneTemplateService, MonitorPaneTemplateService>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IUtilityTemplateService, UtilityTemplateService>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IRegionManager, RegionManager>(new ContainerControlledLifetimeManager());
@@ -57,6 +60,44 @@ namespace PrisaDex.MCSPlatform.Host
 
         /// <summary>Each module started: its name, and where its start stopped (empty when it ran through).</summary>
         public List<(string Module, string StoppedAt)> Started { get; } = new List<(string Module, string StoppedAt)>();
+
+        /// <summary>The devices added, in order.</summary>
+        public List<DriverBase> Devices { get; } = new List<DriverBase>();
+
+        /// <summary>
+        /// Adds a device as the host does: the driver's factory with the driver's default settings, named as given. A
+        /// hosted device whose hosted settings name a host device is linked to it, and the hosted settings of one
+        /// host's modules become each other's siblings.
+        /// </summary>
+        public T AddDevice<T>(string driverName, string deviceName, Action<DeviceSettings> configure = null)
+            where T : DriverBase
+        {
+            var driver = this.Drivers.CreateWithDefaultSettings(driverName, deviceName);
+            configure?.Invoke(driver.Settings);
+            this.Devices.Add(driver);
+            this.LinkHostedDevices();
+            return (T)driver;
+        }
+
+        /// <summary>Links every hosted device to the host device its hosted settings name.</summary>
+        public void LinkHostedDevices()
+        {
+            foreach (var host in this.Devices.OfType<HostDriverBase>())
+            {
+                var hosted = this.Devices.OfType<HostedDriverBase>()
+                    .Where(d => d.Settings?.CurrentInterfaceSettings is HostedSettings settings && settings.HostDeviceName == host.Name)
+                    .ToList();
+                host.HostedDevices.Clear();
+                host.HostedDevices.AddRange(hosted);
+                var siblings = hosted.Select(d => (HostedSettings)d.Settings.CurrentInterfaceSettings).ToList();
+                foreach (var settings in siblings)
+                {
+                    settings.Siblings = siblings;
+                }
+
+                siblings.FirstOrDefault()?.CheckAllSiblingsForConflicts();
+            }
+        }
 
         /// <summary>Starts the modules in dependency order: RegisterTypes, then OnInitialized.</summary>
         public void LoadModules(params Type[] moduleTypes)
