@@ -5,6 +5,7 @@ using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.Models;
 using PrisaDex.ViewModels;
+using PrisaDex.Views;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 using System.Diagnostics;
@@ -25,6 +26,17 @@ namespace PrisaDex
     [ModuleDependency("ScriptingModule")]
     public sealed class ElectricalMeasurementsModule : IModule
     {
+        /// <summary>
+        /// Registers the four step editors, which the host navigates to by view name.
+        /// </summary>
+        public void RegisterTypes(IContainerRegistry containerRegistry)
+        {
+            containerRegistry.RegisterForNavigation<DCElectricalMeasurementNodeView, DCElectricalMeasurementNodeViewModel>(nameof(DCElectricalMeasurementNodeView));
+            containerRegistry.RegisterForNavigation<DiscreteElectricalSourceLoopNodeView, DiscreteElectricalSourceLoopNodeViewModel>(nameof(DiscreteElectricalSourceLoopNodeView));
+            containerRegistry.RegisterForNavigation<ResistanceMeasurementNodeView, ResistanceMeasurementNodeViewModel>(nameof(ResistanceMeasurementNodeView));
+            containerRegistry.RegisterForNavigation<GoToElectricalSourceValueNodeView, GoToElectricalSourceValueNodeViewModel>(nameof(GoToElectricalSourceValueNodeView));
+        }
+
         public void OnInitialized(IContainerProvider containerProvider)
         {
             // Each node type is registered for both ProfileSequence and NodeList so that it can be

@@ -60,7 +60,44 @@ namespace Prism.Regions
 
     public interface IRegionManager
     {
+        /// <summary>The regions the views have named; asking for a region no view named fails.</summary>
+        IRegionCollection Regions { get; }
+
         void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
+    }
+
+    public interface IRegion
+    {
+        string Name { get; }
+    }
+
+    public interface IRegionCollection
+    {
+        IRegion this[string regionName] { get; }
+
+        bool ContainsRegionWithName(string regionName);
+
+        void Add(IRegion region);
+    }
+
+    public class Region : IRegion
+    {
+        public Region(string name) => this.Name = name;
+
+        public string Name { get; }
+    }
+
+    public class RegionCollection : IRegionCollection
+    {
+        private readonly Dictionary<string, IRegion> regions = new Dictionary<string, IRegion>();
+
+        public IRegion this[string regionName] => this.regions.TryGetValue(regionName, out var region)
+            ? region
+            : throw new KeyNotFoundException($"The region manager does not contain the {regionName} region.");
+
+        public bool ContainsRegionWithName(string regionName) => this.regions.ContainsKey(regionName);
+
+        public void Add(IRegion region) => this.regions.Add(region.Name, region);
     }
 
     /// <summary>Keeps the view names registered for navigation and the requests made.</summary>
@@ -69,6 +106,8 @@ namespace Prism.Regions
         public static ISet<string> NavigationTargets { get; } = new HashSet<string>();
 
         public List<(string Region, string Source)> Requests { get; } = new List<(string Region, string Source)>();
+
+        public IRegionCollection Regions { get; } = new RegionCollection();
 
         public void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
         {

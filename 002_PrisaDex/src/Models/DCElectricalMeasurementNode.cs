@@ -8,6 +8,7 @@ using PrisaDex.Enums;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
+using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Models;
 using static PrisaDex.MCSPlatform.Sequence.Constants;
 using static PrisaDex.MCSPlatform.Sequence.ScriptGenerator.ScriptHelpers;

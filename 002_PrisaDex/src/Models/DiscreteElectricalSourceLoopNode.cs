@@ -775,8 +775,8 @@ namespace PrisaDex.Models
                     case SourceShape.Dc:
                         loop.StartLoopCode.AppendLine($"{InstrumentName}.Shape = SourceShape.Dc");
                         break;
-                    case SourceShape.Ac:
-                        loop.StartLoopCode.AppendLine($"{InstrumentName}.Shape = SourceShape.Ac");
+                    case SourceShape.Sine:
+                        loop.StartLoopCode.AppendLine($"{InstrumentName}.Shape = SourceShape.Sine");
                         break;
                     case SourceShape.Triangle:
                         loop.StartLoopCode.AppendLine($"{InstrumentName}.Shape = SourceShape.Triangle");
@@ -797,7 +797,7 @@ namespace PrisaDex.Models
                 if (!SourceDevice.IsAcSupported) return;
 
                 // Set AC value mode only if Source shape is AC
-                if (InstrumentSourceShape == SourceShape.Ac)
+                if (InstrumentSourceShape == SourceShape.Sine)
                 {
                     switch (InstrumentSourceAcValueMode)
                     {

@@ -3,13 +3,11 @@ using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Validators;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Enums;
 using MCSPlatformCommon.Models;
 using PrisaDex.Models.Validators;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Attributes;
 using PrisaDex.MLInfrastructure.Extensions;
 using PrisaDex.MLInfrastructure.Types;
 using System;
@@ -118,7 +116,6 @@ namespace PrisaDex.Models
         /// True only when every setting equals its constructor default. The defaults compared here
         /// must be kept in step with the constructor.
         /// </summary>
-        [DataMember]
         public bool IsDefault =>
             SourceMode == DefaultMode && settleTimeout.AreEqual(DefaultSettleTimeout) && !sourceReversal
                 && averageSamples && !turnOffSourceAfterLoop && numberOfSamples == DefaultNumberOfSamples
@@ -431,14 +428,14 @@ namespace PrisaDex.Models
                 columnArray[1] = new ColumnInfo(Id, "Source " + sourceBase + "-", SourceMode.ToDataType(), "Source " + sourceBase + "- (" + sourceUnits + ")");
                 columnArray[2] = new ColumnInfo(Id, "Measured " + measureBase + "+", SourceMode.ToMeasurementModeDataType(), "Measured " + measureBase + "+ (" + measureUnits + ")");
                 columnArray[3] = new ColumnInfo(Id, "Measured " + measureBase + "-", SourceMode.ToMeasurementModeDataType(), "Measured " + measureBase + "- (" + measureUnits + ")");
-                columnArray[4] = new ColumnInfo(Id, "Resistance", DataType.DOUBLE, "Resistance (Ω)");
+                columnArray[4] = new ColumnInfo(Id, "Resistance", DataType.Double, "Resistance (Ω)");
             }
             else
             {
                 columnArray = new ColumnInfo[3];
                 columnArray[0] = new ColumnInfo(Id, "Source " + sourceBase, SourceMode.ToDataType(), "Source " + sourceBase + " (" + sourceUnits + ")");
                 columnArray[1] = new ColumnInfo(Id, "Measured " + measureBase, SourceMode.ToMeasurementModeDataType(), "Measured " + measureBase + " (" + measureUnits + ")");
-                columnArray[2] = new ColumnInfo(Id, "Resistance", DataType.DOUBLE, "Resistance (Ω)");
+                columnArray[2] = new ColumnInfo(Id, "Resistance", DataType.Double, "Resistance (Ω)");
             }
 
             rawMetadata = this.GetMeasurementResultsMetadata(ScriptFriendlyAddress, getMrText, getMrCols, metadataBuilder.Loops, columnArray);
@@ -461,8 +458,8 @@ namespace PrisaDex.Models
                 columnInfoArray[3] = new ColumnInfo(SummaryMeasurementResultsId, measureBase + "+ StdErr", SourceMode.ToMeasurementModeDataType(), "Std. Err. " + measureBase + "+ (" + measureUnits + ")");
                 columnInfoArray[4] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Measured " + measureBase + "-", SourceMode.ToMeasurementModeDataType(), "Mean Measured " + measureBase + "- (" + measureUnits + ")");
                 columnInfoArray[5] = new ColumnInfo(SummaryMeasurementResultsId, measureBase + "- StdErr", SourceMode.ToMeasurementModeDataType(), "Std. Err. " + measureBase + "- (" + measureUnits + ")");
-                columnInfoArray[6] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Resistance", DataType.DOUBLE, "Mean Resistance (Ω)");
-                columnInfoArray[7] = new ColumnInfo(SummaryMeasurementResultsId, "Resistance StdErr", DataType.FLOAT, "Std. Err. Resistance (Ω)");
+                columnInfoArray[6] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Resistance", DataType.Double, "Mean Resistance (Ω)");
+                columnInfoArray[7] = new ColumnInfo(SummaryMeasurementResultsId, "Resistance StdErr", DataType.Float, "Std. Err. Resistance (Ω)");
             }
             else
             {
@@ -470,8 +467,8 @@ namespace PrisaDex.Models
                 columnInfoArray[0] = new ColumnInfo(SummaryMeasurementResultsId, "Source " + sourceBase, SourceMode.ToDataType(), "Mean Source " + sourceBase + " (" + sourceUnits + ")");
                 columnInfoArray[1] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Measured " + measureBase, SourceMode.ToMeasurementModeDataType(), "Mean Measured " + measureBase + " (" + measureUnits + ")");
                 columnInfoArray[2] = new ColumnInfo(SummaryMeasurementResultsId, measureBase + " StdErr", SourceMode.ToMeasurementModeDataType(), "Std. Err. " + measureBase + " (" + measureUnits + ")");
-                columnInfoArray[3] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Resistance", DataType.DOUBLE, "Mean Resistance (Ω)");
-                columnInfoArray[4] = new ColumnInfo(SummaryMeasurementResultsId, "Resistance StdErr", DataType.FLOAT, "Std. Err. Resistance (Ω)");
+                columnInfoArray[3] = new ColumnInfo(SummaryMeasurementResultsId, "Mean Resistance", DataType.Double, "Mean Resistance (Ω)");
+                columnInfoArray[4] = new ColumnInfo(SummaryMeasurementResultsId, "Resistance StdErr", DataType.Float, "Std. Err. Resistance (Ω)");
             }
 
             summaryMetadata = this.GetMeasurementResultsMetadata(
@@ -721,7 +718,7 @@ namespace PrisaDex.Models
 
             BuildDelays(scriptBuilder);
 
-            sb.Append($"{measureBase} = {meterName}.{MeterMethods.Read}(0)"
+            sb.Append($"{measureBase} = {meterName}.{nameof(IMultimeter.Read)}(0)"
                 .Indent(scriptBuilder.CurrentIndent));
 
             if (SourceReversal)
@@ -731,7 +728,7 @@ namespace PrisaDex.Models
 
                 BuildDelays(scriptBuilder);
 
-                sb.Append($"{measureBase}Rev = {meterName}.{MeterMethods.Read}(0)"
+                sb.Append($"{measureBase}Rev = {meterName}.{nameof(IMultimeter.Read)}(0)"
                     .Indent(scriptBuilder.CurrentIndent));
             }
 
@@ -932,9 +929,9 @@ namespace PrisaDex.Models
 
             var sourceName = ScriptSourceName;
 
-            var turnSourceOn = sourceName + "." + SourceMethods.OutputEnabled + " = True" ;
+            var turnSourceOn = sourceName + "." + nameof(ISource.OutputEnabled) + " = True" ;
 
-            header.Append(("If Not " + sourceName + "." + SourceMethods.OutputEnabled + " Then").Indent(initial));
+            header.Append(("If Not " + sourceName + "." + nameof(ISource.OutputEnabled) + " Then").Indent(initial));
 
             // Indent and then UnIndent only to measure the size of one indent step. The net indent
             // is unchanged, and the step is added to initial for the nested enable line.
@@ -950,7 +947,7 @@ namespace PrisaDex.Models
             header.AppendLine(("End If").Indent(initial));
 
 
-            var turnOffCode = sourceName + "." + SourceMethods.OutputEnabled + " = False";
+            var turnOffCode = sourceName + "." + nameof(ISource.OutputEnabled) + " = False";
 
             // The Contains check stops the same turn-off line from being added twice when several
             // nodes share a loop's return code.
@@ -970,13 +967,13 @@ namespace PrisaDex.Models
             switch (LoopSpacing)
             {
                 case SourceSweepSpacing.Linear:
-                    loopValuesMethodName = LoopValuesMethods.LoopByPoints;
+                    loopValuesMethodName = nameof(IScript.LoopByPoints);
                     break;
-                case SourceSweepSpacing.Log:
-                    loopValuesMethodName = LoopValuesMethods.LoopLogSpacing;
+                case SourceSweepSpacing.Logarithmic:
+                    loopValuesMethodName = nameof(IScript.LoopLogSpacing);
                     break;
                 case SourceSweepSpacing.InverseParameter:
-                    loopValuesMethodName = LoopValuesMethods.LoopInverseParameterSpacing;
+                    loopValuesMethodName = nameof(IScript.LoopInverseParameterSpacing);
                     break;
                 default:
                     // Any new SourceSweepSpacing value must have its method mapped here, or
@@ -984,8 +981,8 @@ namespace PrisaDex.Models
                     throw new NotImplementedException("Missing SourceSweepSpacing enum value");
             }
 
-            var direction = LoopRoundTrip ? LoopTravel.Forward_Backward : LoopTravel.Forward;
-            string travelCode = $"{LoopTravelObject}.{direction}";
+            var direction = LoopRoundTrip ? LoopTravel.RoundTrip : LoopTravel.OneWay;
+            string travelCode = $"{nameof(LoopTravel)}.{direction}";
 
             // Invariant formatting keeps decimal points in the script regardless of culture. Null
             // amplitudes or a null point count would be written as empty arguments.
@@ -1004,7 +1001,7 @@ namespace PrisaDex.Models
 
             string sourceName = ScriptSourceName;
             scriptBuilder.Subroutines.AppendLine(
-                $"{sourceName}.{SourceMethods.SourceMode} = {SourceModeObject.Name}.{SourceMode}"
+                $"{sourceName}.{nameof(ISource.SourceMode)} = {nameof(SourceMode)}.{SourceMode}"
                     .Indent(scriptBuilder.CurrentIndent));
         }
 
@@ -1025,7 +1022,7 @@ namespace PrisaDex.Models
             var mode = SourceMode == SourceMode.Current ? MeasureFunction.Voltage : MeasureFunction.Current;
 
             scriptBuilder.Subroutines.AppendLine(
-                $"{meterName}.{MeterMethods.MeasureFunction} = {MeasureFunctionObject.Name}.{mode}"
+                $"{meterName}.{nameof(IMultimeter.MeasureFunction)} = {nameof(MeasureFunction)}.{mode}"
                     .Indent(scriptBuilder.CurrentIndent));
         }
 
@@ -1050,7 +1047,7 @@ namespace PrisaDex.Models
                 // 500. The invariant format keeps "0.5" from being written as "0,5" on other
                 // cultures.
                 scriptBuilder.Subroutines.AppendLine(
-                    FormattableString.Invariant($"Script.{ScriptMethods.Pause}({MeasurementTimeDelay} * 1000)")
+                    FormattableString.Invariant($"Script.{nameof(IScript.Pause)}({MeasurementTimeDelay} * 1000)")
                         .Indent(scriptBuilder.CurrentIndent));
             }
         }

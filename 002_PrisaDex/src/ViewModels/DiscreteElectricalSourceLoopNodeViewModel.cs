@@ -474,7 +474,7 @@ namespace PrisaDex.ViewModels
 					// "AC" and "Sine" both map to SourceShape.Sine.
 					AvailableSourceShapes.Add(new KeyValuePair<string, Enum>("AC", SourceShape.Sine));
 					AvailableSourceShapes.Add(new KeyValuePair<string, Enum>("Sine", SourceShape.Sine));
-					AvailableSourceShapes.Add(new KeyValuePair<string, Enum>(SourceShape.SquareWave.GetDescription(), SourceShape.SquareWave));
+					AvailableSourceShapes.Add(new KeyValuePair<string, Enum>(SourceShape.Square.GetDescription(), SourceShape.Square));
 					AvailableSourceShapes.Add(new KeyValuePair<string, Enum>(SourceShape.Triangle.GetDescription(), SourceShape.Triangle));
 					return;
                 }

@@ -29,7 +29,7 @@ namespace PrisaDex.ViewModels
         public GoToElectricalSourceValueNodeViewModel(
             IHelpService helpService,
             IUserPreferences userPreferences)
-            : base(helpService, null)
+            : base(helpService)
         {
             this.userPreferences = userPreferences;
             // A weak subscription, so the long-lived preferences object does not keep this view
@@ -156,12 +156,12 @@ namespace PrisaDex.ViewModels
         {
             // Also true when the shape is null, so AC controls stay enabled for "Do not change".
             // EnableAcValueMode excludes null.
-            get { return SelectedSourceShape != SourceShape.DirectCurrent; }
+            get { return SelectedSourceShape != SourceShape.Dc; }
         }
 
         public bool EnableAcValueMode
         {
-            get { return SelectedSourceShape != SourceShape.DirectCurrent && SelectedSourceShape != null; }
+            get { return SelectedSourceShape != SourceShape.Dc && SelectedSourceShape != null; }
         }
 
         public bool EnableShape
@@ -259,9 +259,9 @@ namespace PrisaDex.ViewModels
 
             if (SelectedSourceShape.HasValue)
             {
-                // A stored shape the new device cannot produce falls back to DirectCurrent.
+                // A stored shape the new device cannot produce falls back to Dc.
                 if (!device.AvailableSourceShapes.Contains(SelectedSourceShape.Value))
-                    SelectedSourceShape = SourceShape.DirectCurrent;
+                    SelectedSourceShape = SourceShape.Dc;
             }
 
             if (!SelectedSourceShape.HasValue)

@@ -28,7 +28,7 @@ namespace PrisaDex.ViewModels
 
         private readonly IUserPreferences userPreferences;
         public ResistanceMeasurementNodeViewModel(IUserPreferences userPreferences, IHelpService helpService)
-            : base(helpService, null)
+            : base(helpService)
         {
             this.userPreferences = userPreferences;
             WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.AddHandler(this.userPreferences, "PropertyChanged", UserPreferences_PropertyChanged);

@@ -1,5 +1,6 @@
 // Stand-in for the host's infrastructure helpers (PrisaDex.MLInfrastructure, .PrismExtensions): images,
-// serializer known types, property-changed helpers, engineering notation, container extensions.
+// serializer known types, property-changed helpers, engineering notation, value-with-units text, container
+// extensions, editor region scopes.
 namespace PrisaDex.MLInfrastructure
 {
     using System;
@@ -102,9 +103,25 @@ namespace PrisaDex.MLInfrastructure
             this.SignificantDigits = significantDigits;
         }
 
+        /// <summary>The options the callers name; the value is written as above (significant digits, a space, the prefix) whatever they are.</summary>
+        [Flags]
+        public enum OptionFlags
+        {
+            None = 0,
+            On = 1,
+            Significant = 2,
+            MultiplyToEliminateNonZeroDecimals = 4,
+            IncludeUnitPrefixSymbol = 8,
+            SpaceBetweenValueAndUnitPrefixSymbol = 16,
+            EnsureMinimumMantissaPlusDecimal = 32,
+            ExcludeSubUnitPrefixes = 64,
+        }
+
         public double Value { get; }
 
         public int SignificantDigits { get; }
+
+        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(double value, int significantDigits, OptionFlags options = OptionFlags.None) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
 
         public override string ToString()
         {
@@ -124,6 +141,48 @@ namespace PrisaDex.MLInfrastructure
     public static class EngineeringNotationExtensions
     {
         public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(this double value, int significantDigits) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
+    }
+
+    /// <summary>The text the host's value-with-units controls show: a value with its SI prefix and no space, e.g. 12.5m.</summary>
+    public static class UnitUserControlHelper
+    {
+        private const string DefaultPrefixes = "pnµmkMG";
+        private static readonly string AllPrefixes = "qryzafpnµm kMGTPEZYRQ";
+
+        /// <summary>The (converted) value with the largest allowed prefix that keeps it at 1 or more; empty for no value.</summary>
+        public static string GetTextValueHelper(double? value, int significantDigits, Func<double, double> convert, string allowedPrefixes = DefaultPrefixes)
+        {
+            if (value == null)
+            {
+                return string.Empty;
+            }
+
+            double converted = convert(value.Value);
+            if (double.IsNaN(converted) || double.IsInfinity(converted) || converted == 0)
+            {
+                return Format(converted, significantDigits);
+            }
+
+            int exponent = (int)Math.Floor(Math.Log10(Math.Abs(converted)) / 3) * 3;
+            while (exponent != 0 && !IsAllowed(exponent, allowedPrefixes))
+            {
+                exponent += exponent > 0 ? -3 : 3;
+            }
+
+            string prefix = exponent == 0 ? string.Empty : AllPrefixes[(exponent / 3) + 10].ToString();
+            return Format(converted / Math.Pow(10, exponent), significantDigits) + prefix;
+        }
+
+        /// <summary>The (converted) value without a prefix.</summary>
+        public static string GetTextValueHelperWithNoPrefix(double value, int significantDigits, Func<double, double> convert) => Format(convert(value), significantDigits);
+
+        private static bool IsAllowed(int exponent, string allowedPrefixes)
+        {
+            int index = (exponent / 3) + 10;
+            return index >= 0 && index < AllPrefixes.Length && (allowedPrefixes ?? string.Empty).IndexOf(AllPrefixes[index]) >= 0;
+        }
+
+        private static string Format(double value, int significantDigits) => value.ToString("G" + Math.Max(1, significantDigits), CultureInfo.CurrentCulture);
     }
 }
 
@@ -160,5 +219,11 @@ namespace PrisaDex.MLInfrastructure.PrismExtensions
     public class NavigationReturnParameter
     {
         public object ReturnValue { get; set; }
+    }
+
+    /// <summary>An editor that asks the host for a region manager of its own (its result tabs have their own regions).</summary>
+    public interface ICreateRegionManagerScope
+    {
+        bool CreateRegionManagerScope { get; }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the host's infrastructure library (PrisaDex.MLInfrastructure): attributes, math and enum helpers.
+// Stand-in for the host's infrastructure library (PrisaDex.MLInfrastructure, .Extensions, .Interfaces): attributes,
+// math and enum helpers, and the UI dispatcher contract.
 namespace PrisaDex.MLInfrastructure
 {
     using System;
@@ -23,9 +24,27 @@ namespace PrisaDex.MLInfrastructure
 
         public static bool AreEqual(double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
 
-        public static bool AreEqual(double a, double b, int digits) => Math.Round(a, digits).Equals(Math.Round(b, digits));
+        /// <summary>Equal to the given number of significant digits (a value is zero only when it is exactly zero).</summary>
+        public static bool AreEqual(double a, double b, int digits)
+        {
+            if (a.Equals(b))
+            {
+                return true;
+            }
+
+            double scale = Math.Max(Math.Abs(a), Math.Abs(b));
+            if (double.IsNaN(scale) || double.IsInfinity(scale))
+            {
+                return false;
+            }
+
+            double halfUnit = Math.Pow(10, Math.Floor(Math.Log10(scale)) - digits + 1) / 2;
+            return Math.Abs(a - b) < halfUnit;
+        }
 
         public static bool AreEqual(double? a, double? b) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value));
+
+        public static bool AreEqual(double? a, double? b, int digits) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value, digits));
 
         public static bool LessThanOrEqual(double a, double b) => a < b || AreEqual(a, b);
 
@@ -46,5 +65,29 @@ namespace PrisaDex.MLInfrastructure
         {
             return Enum.GetValues(enumType).Cast<Enum>().Select(e => new KeyValuePair<string, Enum>(e.GetDescription(), e)).ToList();
         }
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.Extensions
+{
+    public static class DoubleExtensions
+    {
+        /// <summary>Equal within the host's tolerance (see <see cref="MathHelper.AreEqual(double, double)"/>).</summary>
+        public static bool AreEqual(this double value, double other) => MathHelper.AreEqual(value, other);
+
+        /// <summary>Both without a value, or equal within the host's tolerance.</summary>
+        public static bool AreEqual(this double? value, double? other) => MathHelper.AreEqual(value, other);
+    }
+}
+
+namespace PrisaDex.MLInfrastructure.Interfaces
+{
+    using System;
+
+    /// <summary>Runs work on the UI thread.</summary>
+    public interface IDispatcherService
+    {
+        /// <summary>Queues the action on the UI thread; its failure is the dispatcher's to report.</summary>
+        void BeginInvoke(Action action);
     }
 }

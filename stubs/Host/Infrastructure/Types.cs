@@ -17,6 +17,15 @@ namespace PrisaDex.MLInfrastructure.Types
         Resistance,
         Frequency,
         Phase,
+        MeasurementResults,
+        ResultsTab,
+        Table,
+        Chart,
+        XAxis,
+        YAxis,
+        CalculatedValues,
+        MeasureMode,
+        MeasureFunction,
     }
 
     public static class DataTypeExtensions

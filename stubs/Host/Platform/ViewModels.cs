@@ -5,6 +5,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
     using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MLInfrastructure.PrismExtensions;
     using Prism.Mvvm;
+    using Prism.Regions;
 
     /// <summary>The editor of one step.</summary>
     public abstract class ProfileNodeViewModelBase<T> : BindableBase
@@ -31,9 +32,17 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
 
         protected IHelpService HelpService { get; }
 
+        /// <summary>The host's region manager; a scoped one for an editor that asks for its own scope (ICreateRegionManagerScope).</summary>
+        public IRegionManager RegionManager { get; set; }
+
         public virtual void SetModel(Node node)
         {
             this.Model = (T)node;
+        }
+
+        /// <summary>The host calls this when the editor lets go of its step: the editor drops its handlers on it.</summary>
+        protected virtual void UnMapNodeEvents()
+        {
         }
 
         protected virtual void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)

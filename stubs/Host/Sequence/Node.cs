@@ -48,6 +48,11 @@ namespace MCSPlatformCommon.Models
             copy.AddRange(this.Select(d => d.Copy()));
             return copy;
         }
+
+        /// <summary>The same devices in the same order (by name and driver).</summary>
+        public override bool Equals(object obj) => obj is DeviceMetadataCollection other && other.Count == this.Count && this.Zip(other, (a, b) => a.Matches(b)).All(m => m);
+
+        public override int GetHashCode() => this.Count;
     }
 }
 
@@ -58,15 +63,23 @@ namespace PrisaDex.MCSPlatform.Models
     using System.Linq;
     using System.Runtime.Serialization;
     using MCSPlatformCommon.Models;
+    using MCSPlatformCommon.Interfaces;
     using PrisaDex.MLInfrastructure.Models;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
+    using PrisaDex.MCSPlatform.Sequence.Models;
+    using Prism.Ioc;
     using Prism.Mvvm;
 
     /// <summary>A step of a sequence: it validates itself and writes its part of the script.</summary>
     [DataContract(Namespace = "")]
     public abstract class Node : ModelBase
     {
+        private static readonly IUserPreferences DefaultUserPreferences = new PrisaDex.MCSPlatform.Host.UserPreferences();
+
         private string name;
+        private bool pinned;
+        private string statusData;
+        private NodeList children;
 
         protected Node()
         {
@@ -100,10 +113,67 @@ namespace PrisaDex.MCSPlatform.Models
 
         public virtual bool CanDelete => true;
 
+        [DataMember]
+        public bool Pinned
+        {
+            get => this.pinned;
+            set => this.SetProperty(ref this.pinned, value);
+        }
+
+        /// <summary>The steps inside a branch step (a loop), in order.</summary>
+        [DataMember]
+        public NodeList Children
+        {
+            get => this.children ?? (this.children = new NodeList());
+            private set => this.children = value;
+        }
+
+        /// <summary>What the running step reports (e.g. a loop's current value); shown in its title.</summary>
+        public string StatusData
+        {
+            get => this.statusData;
+            set
+            {
+                if (this.SetProperty(ref this.statusData, value))
+                {
+                    this.UpdateTitle();
+                }
+            }
+        }
+
+        /// <summary>The sequence (script group) the step belongs to; its results metadata is rebuilt per group.</summary>
+        public Guid ScriptGroupId { get; set; }
+
+        /// <summary>Set when a change alters how long the step runs; the host then estimates the time again.</summary>
+        public bool TimeEstimateDirty { get; set; }
+
+        /// <summary>Set by the host when the step is placed in a sequence.</summary>
+        public virtual IMeasurementResultsMetadataService MeasurementResultsMetadataService { get; set; }
+
+        /// <summary>The user's display preferences: the host's, else the defaults.</summary>
+        public IUserPreferences UserPreferences => (ContainerLocator.Container != null && ContainerLocator.Container.IsRegistered<IUserPreferences>() ? ContainerLocator.Container.Resolve<IUserPreferences>() : null) ?? DefaultUserPreferences;
+
         public abstract Node CopyNode();
 
         public virtual bool Equals(Node model) => model != null && model.GetType() == this.GetType() && model.Name == this.Name;
 
         public abstract void BuildScript(IScriptBuilder scriptBuilder);
+
+        /// <summary>Adds the results tables (and the loop, for a loop step) that the step's script fills; a step without results adds none.</summary>
+        public virtual void BuildMeasurementResultsMetadata(IMeasurementResultsMetadataBuilder metadataBuilder)
+        {
+        }
+
+        public void UpdateTitle() => this.RaisePropertyChanged(nameof(this.Title));
+
+        /// <summary>Copies this step's children into the copy.</summary>
+        protected void CopyChildren(Node copy)
+        {
+            copy.Children.Clear();
+            foreach (Node child in this.Children)
+            {
+                copy.Children.Add(child.CopyNode());
+            }
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the host program's services: timer, data feed, preferences, execution state, help, monitor panes
-// and utilities, the driver and palette registries. Plain objects: the host's windows are not rebuilt.
+// and utilities, the driver and palette registries, the UI dispatcher. Plain objects: the host's windows are not rebuilt.
 namespace PrisaDex.MCSPlatform.Host
 {
     using System;
@@ -66,6 +66,33 @@ namespace PrisaDex.MCSPlatform.Host
             finally
             {
                 Monitor.Exit(this.tickLock);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The UI dispatcher: the stand-in has no UI thread, so the action runs at once; where it fails (e.g. a WPF
+    /// object where WPF can't load) the failure is kept and traced and the caller goes on.
+    /// </summary>
+    public sealed class DispatcherService : IDispatcherService
+    {
+        public List<string> Failures { get; } = new List<string>();
+
+        public void BeginInvoke(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception exception)
+            {
+                string failure = exception.GetBaseException().Message;
+                lock (this.Failures)
+                {
+                    this.Failures.Add(failure);
+                }
+
+                Trace.TraceWarning($"Dispatched action failed: {failure}");
             }
         }
     }

@@ -48,6 +48,8 @@ namespace PrisaDex.MCSPlatform.Host
             unity.RegisterType<IHelpService, HelpService>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IDriverRegistry, DriverRegistry>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IGeneratedSequenceNodeRegistry, GeneratedSequenceNodeRegistry>(new ContainerControlledLifetimeManager());
+            unity.RegisterType<IDispatcherService, DispatcherService>(new ContainerControlledLifetimeManager());
+            unity.RegisterType<IAppPackModuleRegistry, AppPackModuleRegistry>(new ContainerControlledLifetimeManager());
         }
 
         public UnityContainerExtension Container { get; }

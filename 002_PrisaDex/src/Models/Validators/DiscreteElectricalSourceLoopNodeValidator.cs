@@ -102,7 +102,7 @@ namespace PrisaDex.Models.Validators
                 }
 
                 ValidateFrequencyLimit(node.FrequencyEndingValueInHertz, nameof(node.FrequencyEndingValueInHertz), @"Frequency ending value", context);
-            }).When(n => (n.UseFrequencyStartingValue || n.LoopParameter == SourceSweepParameter.Frequency) && n.InstrumentSourceShape != SourceShape.DC);
+            }).When(n => (n.UseFrequencyStartingValue || n.LoopParameter == SourceSweepParameter.Frequency) && n.InstrumentSourceShape != SourceShape.Dc);
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace PrisaDex.Models.Validators
 
                 // Each AC shape is checked against the same AC capability flag, and every failure
                 // is reported on InstrumentSourceShape.
-                if (node.InstrumentSourceShape == SourceShape.SineAlternating && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);
@@ -180,7 +180,7 @@ namespace PrisaDex.Models.Validators
                     return;
                 }
 
-                if (node.InstrumentSourceShape == SourceShape.SineAlternating && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);
@@ -195,7 +195,7 @@ namespace PrisaDex.Models.Validators
                     return;
                 }
 
-                if (node.InstrumentSourceShape == SourceShape.AcRms && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);
@@ -210,7 +210,7 @@ namespace PrisaDex.Models.Validators
                     return;
                 }
 
-                if (node.InstrumentSourceShape == SourceShape.AcPeakToPeak && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);
@@ -222,10 +222,10 @@ namespace PrisaDex.Models.Validators
         {
             // DC output cannot sweep frequency or offset, so only amplitude may be the loop
             // parameter for DC.
-            RuleFor(node => node.LoopParameter).NotEqual(SourceSweepParameter.Frequency).When(node => node.InstrumentSourceShape == SourceShape.DC).WithMessage(
+            RuleFor(node => node.LoopParameter).NotEqual(SourceSweepParameter.Frequency).When(node => node.InstrumentSourceShape == SourceShape.Dc).WithMessage(
                 DiscreteElectricalSourceLoopNodeValidatorResources.LoopParameter_FrequencyNotSupportedForDc);
 
-            RuleFor(node => node.LoopParameter).NotEqual(SourceSweepParameter.Offset).When(node => node.InstrumentSourceShape == SourceShape.DC).WithMessage(
+            RuleFor(node => node.LoopParameter).NotEqual(SourceSweepParameter.Offset).When(node => node.InstrumentSourceShape == SourceShape.Dc).WithMessage(
                 DiscreteElectricalSourceLoopNodeValidatorResources.LoopParameter_OffsetNotSupportedForDc);
 
             // The start and end values of the swept parameter are required. Values of parameters
