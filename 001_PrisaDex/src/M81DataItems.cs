@@ -156,13 +156,14 @@ namespace PrisaDex
         }
 
         /// <summary>
-        /// Floating-point items are treated as continuous and flags as discrete. Any other type
-        /// throws, matching LookupSize.
+        /// Each item type gives the data type of its results column. Any other type throws,
+        /// matching LookupSize.
         /// </summary>
         public static DataType LookupDataType(Type itemType)
         {
-            if (itemType == typeof(double) || itemType == typeof(float)) return DataType.Continuous;
-            if (itemType == typeof(bool)) return DataType.Discrete;
+            if (itemType == typeof(double)) return DataType.Double;
+            if (itemType == typeof(float)) return DataType.Float;
+            if (itemType == typeof(bool)) return DataType.Boolean;
             throw new NotImplementedException("This type is not implemented");
         }
 

@@ -10,6 +10,8 @@ using MCSPlatformCommon.Settings;
 using PrisaDex.MeasurementSteps;
 using PrisaDex.MeasurementSteps.Enums;
 using PrisaDex.MLInfrastructure;
+using PrisaDex.ViewModels;
+using PrisaDex.Views;
 
 namespace PrisaDex
 {
@@ -23,6 +25,25 @@ namespace PrisaDex
 	{
 		public const string M81GroupName = "M81 Synchronous Source Measure System";
 		private IContainerProvider container;
+
+		/// <summary>
+		/// The system driver's constructor needs only host services, so this registers just the
+		/// settings views that are navigated to by name.
+		/// </summary>
+		public void RegisterTypes(IContainerRegistry containerRegistry)
+		{
+			RegisterViews(containerRegistry);
+		}
+
+		/// <summary>
+		/// Kept apart because the views are WPF: registering them loads WPF, which only Windows has.
+		/// </summary>
+		private static void RegisterViews(IContainerRegistry containerRegistry)
+		{
+			containerRegistry.RegisterForNavigation<M81SourceMeasureSystemGeneralSettingsView, M81SourceMeasureSystemGeneralSettingsViewModel>("M81SourceMeasureSystemGeneralSettingsView");
+			containerRegistry.RegisterForNavigation<M81HostedSettingsView, M81HostedSettingsViewModel>("M81HostedSettingsView");
+			containerRegistry.RegisterForNavigation<M81SourceMeasureUnitHostedSettingsView, M81SourceMeasureUnitHostedSettingsViewModel>("M81SourceMeasureUnitHostedSettingsView");
+		}
 
 		public void OnInitialized(IContainerProvider containerProvider)
 		{

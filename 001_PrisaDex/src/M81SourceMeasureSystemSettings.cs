@@ -65,8 +65,8 @@ namespace PrisaDex
 			SupportedInterfaces.Add(serial);
 			SupportedInterfaces.Add(tcpipSocket);
 			SupportedInterfaces.Add(gpib);
-			// The first added interface, native serial, is the default, so the order of the Add
-			// calls decides the initial interface.
+			// The first interface in the list is the default: the host's simulator interface, which
+			// DeviceSettings puts first, so a new device starts simulated.
 			CurrentInterface = SupportedInterfaces.First().Name;
 		}
 

@@ -9,6 +9,7 @@ using PrisaDex.Sources;
 using MCSPlatformCommon.Drivers;
 using Prism.Ioc;
 using RingByteBuffer;
+using ITimer = PrisaDex.MLInfrastructure.Interfaces.ITimer;
 
 namespace PrisaDex;
 
@@ -207,12 +208,12 @@ public class M81SourceMeasureSystemSimulator
 
         this.cancellationTokenSource = new CancellationTokenSource();
         this.SweepInitiateRequested = true;
-        // A sweep is only started for a current sweep with amplitude sweeping on, or for a voltage
-        // sweep that is not at a fixed frequency.
+        // A sweep is only started for an amplitude sweep that is not at a fixed level, or for a
+        // frequency sweep that is not at a fixed frequency.
         foreach (IM81SourceSweepApi api in this.HostedDriverCollection.Where(h => h is IM81SourceSweepApi).Cast<IM81SourceSweepApi>())
         {
-            if (api.SweepType == SweepType.Current && api.AmplitudeSweepMode != AmplitudeSweepMode.Off
-                || api.SweepType == SweepType.Voltage && api.FrequencySweepMode != FrequencySweepMode.Fixed)
+            if (api.SweepType == SweepType.Amplitude && api.AmplitudeSweepMode != AmplitudeSweepMode.Level
+                || api.SweepType == SweepType.Frequency && api.FrequencySweepMode != FrequencySweepMode.Fixed)
             {
                 api.StartSimulatedSweep(this.api, this.cancellationTokenSource.Token);
             }

@@ -64,7 +64,7 @@ namespace PrisaDex.Sources
 
             // AC mode is supported in this model
             this.IsAcSupported = true;
-            this.SourceMode = SourceMode.CurrentSource;
+            this.SourceMode = SourceMode.Current;
             this.cancellationTokenSource = null;
         }
         #pragma warning restore CS8618 // Non-nullable field must contain a value when exiting constructor
@@ -708,7 +708,7 @@ namespace PrisaDex.Sources
 
         protected override bool InstrumentSupportsSourceMode(SourceMode mode)
         {
-            return mode == SourceMode.CurrentSource;
+            return mode == SourceMode.Current;
         }
 
         protected override UserControl GetMonitorView(IMonitorPaneTemplate template)

@@ -1,8 +1,6 @@
 using FluentValidation;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.ML_Infrastructure.General;
 using PrisaDex.Sources.Validators;
-using MCSPlatform.Sequence;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Settings;
 using System;
@@ -30,7 +28,7 @@ namespace PrisaDex.Sources
             InstrumentSignature = "M81 BCS Current Source";
             SourceMode = SourceMode.Current;
             InitializeCommunicationInterfaces();
-            Shape = SourceShape.Level;
+            Shape = SourceShape.Dc;
             OutputLimitHigh = 0.1;
             OutputLimitLow = -0.1;
             ProtectionLimitHigh = 10d;

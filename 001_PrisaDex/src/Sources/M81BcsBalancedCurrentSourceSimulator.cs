@@ -1,6 +1,4 @@
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.ML_Infrastructure.General;
-using PrisaDex.Sources.Simulation;
 using PrisaDex.Sources.Validators;
 using MCSPlatformCommon.Drivers;
 using System.Linq;

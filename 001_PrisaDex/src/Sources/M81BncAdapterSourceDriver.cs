@@ -1,6 +1,5 @@
 using FluentValidation.Results;
 using PrisaDex.MCSPlatform.Scripting.Scripting;
-using MCSPlatformCommon.DataChannels;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
@@ -615,7 +614,7 @@ namespace PrisaDex.Sources
         {
             // Only DC is reported as supported; AC and other modes are rejected even though the AC
             // range property exists.
-            return (mode == SourceMode.DC);
+            return (mode == SourceMode.Voltage);
         }
 
         /// <summary>
@@ -705,7 +704,7 @@ namespace PrisaDex.Sources
         /// <summary>
         /// The validator is created on first use and reused for later validations.
         /// </summary>
-        protected override ValidationResult Validate()
+        protected override FluentValidation.Results.ValidationResult Validate()
         {
             if (this.validator == null)
             {

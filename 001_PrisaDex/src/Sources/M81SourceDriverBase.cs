@@ -218,7 +218,7 @@ namespace PrisaDex.Sources
                 ThrowIfNotConnected();
 
                 // Only the sine shape needs AC support; square can always be set.
-                if (value == SourceShape.Sin)
+                if (value == SourceShape.Sine)
                 {
                     ThrowIfAcNotSupported();
                 }
@@ -231,7 +231,7 @@ namespace PrisaDex.Sources
                 {
                     // A sine is written as "SIN". A read may return "SINUSOID", which
                     // ParseShapeResponse maps back.
-                    var b = value == SourceShape.Sin ? "SIN" : ScpiUtilities.ToScpi(value);
+                    var b = value == SourceShape.Sine ? "SIN" : ScpiUtilities.ToScpi(value);
                     Write(ShapeScpi + " " + b);
                 }
 
@@ -245,8 +245,8 @@ namespace PrisaDex.Sources
         /// </summary>
         public List<SourceShape> AvailableSourceShapes => new List<SourceShape>
         {
-            SourceShape.Sqr,
-            SourceShape.Sin
+            SourceShape.Square,
+            SourceShape.Sine
         };
 
         public SourceShape LastShape
@@ -910,10 +910,10 @@ namespace PrisaDex.Sources
                 () => { LastSyncSource = SyncSource; });
 
             // Set these dirty to force an update
-            LastSyncSource = LastSyncSource == SourceChannel.Chan1 ? SourceChannel.Chan4 : SourceChannel.Chan1;
+            LastSyncSource = LastSyncSource == SourceChannel.S1 ? SourceChannel.Rin : SourceChannel.S1;
             // These assignments push each cached value away from anything the first poll could
             // return, so the first real response differs and raises a change notification; the
-            // sync source flips between Chan1 and Chan4, and the sync flag is inverted.
+            // sync source flips between S1 and Rin, and the sync flag is inverted.
             LastSyncEnabled = !lastSyncEnabled;
             // A DC offset of -100 forces the first polled offset to register as a change, which
             // also runs DcOffsetPeriodicUpdate once.
@@ -938,7 +938,7 @@ namespace PrisaDex.Sources
         public override void RegisterDynamicPeriodicQueries(IScpiQueryBuilder dynamicQueryBuilder)
         {
             // AC value mode
-            if (LastShape == SourceShape.Sin)
+            if (LastShape == SourceShape.Sine)
             {
                 dynamicQueryBuilder.RegisterQuery(AcValueModeScpi,
                     s => { LastAcValueMode = ParseAcValueMode(s); },
@@ -1038,7 +1038,7 @@ namespace PrisaDex.Sources
             // RMS is chosen only for a sine shape whose last known AC value mode is Rms; every
             // other combination uses PEAK. A stale LastAcValueMode therefore selects the wrong
             // command.
-            if (shape != SourceShape.Sin || LastAcValueMode != AcValueMode.Rms)
+            if (shape != SourceShape.Sine || LastAcValueMode != AcValueMode.Rms)
             {
                 return "PEAK";
             }
@@ -1065,7 +1065,7 @@ namespace PrisaDex.Sources
         /// </summary>
         private SourceShape ParseShapeResponse(string response) =>
             response.Equals("SINUSOID", StringComparison.InvariantCultureIgnoreCase)
-                ? SourceShape.Sin
+                ? SourceShape.Sine
                 : ScpiUtilities.FromScpi<SourceShape>(response);
 
         private AcValueMode ParseAcValueMode(string response)

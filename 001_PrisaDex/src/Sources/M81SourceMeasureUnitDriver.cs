@@ -1,4 +1,3 @@
-using PrisaDex.MCSPlatform.Scripting.Utilities;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -10,7 +9,6 @@ using System.Runtime.CompilerServices;
 using PrisaDex.MLInfrastructure.Types;
 using MCSPlatformCommon.DataFeed;
 using System.Threading;
-using PrisaDex.Signals;
 using PrisaDex.Sources.Views;
 using System.Windows.Controls;
 using System.Collections.Generic;
@@ -19,15 +17,13 @@ using Prism.Ioc;
 using PrisaDex.Sources.ViewModels;
 using MCSPlatformCommon;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Drivers;
 using PrisaDex.MLInfrastructure.Enums;
-using PrisaDex.Notifications;
 using PrisaDex.MLInfrastructure.Interfaces;
 
 namespace PrisaDex.Sources
 {
     [Scriptable]
-    public sealed class M81SourceMeasureUnitDriver : M81SourceDriverBase, IM81Source
+    public sealed class M81SourceMeasureUnitDriver : M81SourceDriverBase, IM81Source, IM81MeasureDriverBase
     {
         public const string VoltageSourceRangeDataChannelName = "VoltageSourceRange";
         public const string VoltageAmplitudeDataChannelName = "VoltageAmplitude";

@@ -58,7 +58,7 @@ namespace PrisaDex.Sources
             // M81SourceMeasureUnitHostedSettings in MeasureChannelEnabled.
             this.CurrentInterface = this.SupportedInterfaces.First().Name;
             
-            SourceMode = SourceMode.DC;
+            SourceMode = SourceMode.Voltage;
             Shape = SourceShape.Sine;
             // Overwritten below with 10 and -10; the later assignments are the ones that take
             // effect.

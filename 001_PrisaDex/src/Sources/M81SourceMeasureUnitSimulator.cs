@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using PrisaDex.Measures;
 using PrisaDex.MCSPlatform.Scripting.Scripting;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Extensions;
 using PrisaDex.MLInfrastructure.Interfaces;
 using MCSPlatformCommon.Drivers;
 

@@ -32,7 +32,7 @@ namespace PrisaDex.Sources
             {
                 SyncSource = ValidSyncSources.First();
             }
-            Shape = SourceShape.DC;
+            Shape = SourceShape.Dc;
             AcValueMode = AcValueMode.Rms;
             AutoRangeEnabled = true;
             Frequency = 1000;

@@ -54,7 +54,7 @@ namespace PrisaDex.Sources
 
                 // A DC output may keep a negative level; every other shape has its amplitude
                 // raised to at least 0.
-                if (shape == SourceShape.DC)
+                if (shape == SourceShape.Dc)
                     return;
 
                 if (Amplitude < 0)
@@ -74,11 +74,11 @@ namespace PrisaDex.Sources
         {
             // For DC the offset reads as 0, and writes are dropped, so a value set while DC is
             // lost.
-            get { return Shape == SourceShape.DC ? 0 : dcOffset; }
+            get { return Shape == SourceShape.Dc ? 0 : dcOffset; }
 
             set
             {
-                if (Shape == SourceShape.DC)
+                if (Shape == SourceShape.Dc)
                     return;
 
                 dcOffset = value;
@@ -139,7 +139,7 @@ namespace PrisaDex.Sources
         public void SweepReset()
         {
             // Returns every sweep value to a fixed default. SweepActive is not changed here.
-            SweepType = SweepType.Simple;
+            SweepType = SweepType.Amplitude;
 
             AmplitudeSweepMode = AmplitudeSweepMode.Quadratic;
             FrequencySweepMode = FrequencySweepMode.Logarithmic;

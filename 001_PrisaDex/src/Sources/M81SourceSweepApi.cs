@@ -6,10 +6,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using PrisaDex.MCSPlatform.Scripting.Scripting;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Extensions;
 using PrisaDex.MLInfrastructure.Interfaces;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Enums;
 
 #endregion
 
@@ -631,7 +629,7 @@ namespace PrisaDex.Sources
                 // first point to the last.
                 var start = SweepDown ? SweepEnd : SweepStart;
                 var end = SweepDown ? SweepStart : SweepEnd;
-                var travel = SweepRoundTrip ? LoopTravel.RoundTrip : LoopTravel.Single;
+                var travel = SweepRoundTrip ? LoopTravel.RoundTrip : LoopTravel.OneWay;
                 // Only Linear uses even point spacing. Every other spacing uses logarithmic
                 // spacing.
                 return (SweepSpacing == SourceSweepSpacing.Linear ? api.LoopByPoints(start, end, SweepPoints, travel) : api.LoopLogSpacing(start, end, SweepPoints, travel))

@@ -17,7 +17,6 @@ using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Settings;
-using MCSPlatformCommon.Utility;
 using Prism.Ioc;
 using Prism.Regions;
 
@@ -609,10 +608,10 @@ namespace PrisaDex.Sources
 
             // Published as 32-bit float; the 1000 passed here is forwarded to the channel
             // constructor as it stands.
-            this.AcVoltageRangeDataChannel = new DataChannel(this.Name, AcVoltageRangeDataChannelName, "Source: AC voltage range", PrisaDex.MLInfrastructure.Types.DataType.F32, 1000);
+            this.AcVoltageRangeDataChannel = new DataChannel(this.Name, AcVoltageRangeDataChannelName, "Source: AC voltage range", PrisaDex.MLInfrastructure.Types.DataType.Float, 1000);
             this.DataChannels.Add(this.AcVoltageRangeDataChannel.ChannelName, this.AcVoltageRangeDataChannel);
 
-            this.DcVoltageRangeDataChannel = new DataChannel(this.Name, DcVoltageRangeDataChannelName, "Source: DC voltage range", PrisaDex.MLInfrastructure.Types.DataType.F32, 1000);
+            this.DcVoltageRangeDataChannel = new DataChannel(this.Name, DcVoltageRangeDataChannelName, "Source: DC voltage range", PrisaDex.MLInfrastructure.Types.DataType.Float, 1000);
             this.DataChannels.Add(this.DcVoltageRangeDataChannel.ChannelName, this.DcVoltageRangeDataChannel);
 
             // Every channel is handed to the feed engine, base channels included, so calling this

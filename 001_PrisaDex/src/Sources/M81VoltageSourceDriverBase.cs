@@ -156,7 +156,7 @@ namespace PrisaDex.Sources
             // a partly applied setting, and it is switched back on only after the amplitude is
             // written.
             OutputEnabled = false;
-            Shape = SourceShape.DC;
+            Shape = SourceShape.Dc;
             VoltageAmplitude = voltageInVolts;
             OutputEnabled = true;
         }
@@ -174,7 +174,7 @@ namespace PrisaDex.Sources
 
             // Only a DC shape is replaced with Sine, so a non-DC shape that is already selected is
             // kept and only its parameters are updated.
-            if (Shape == SourceShape.DC)
+            if (Shape == SourceShape.Dc)
             {
                 Shape = SourceShape.Sine;
             }

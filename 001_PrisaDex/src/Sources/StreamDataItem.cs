@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Utility;
 using PrisaDex.MLInfrastructure.Types;
 
 namespace PrisaDex.Sources

@@ -30,6 +30,12 @@ namespace MCSPlatformCommon.Drivers
         bool Connected { get; set; }
 
         bool IsSimulated { get; }
+
+        int FirmwareVersion { get; }
+
+        void AddToMonitorPane(IMonitorPaneTemplateService templateService);
+
+        void CancelLongRunningProcesses();
     }
 
     /// <summary>What the drivers share: settings, identity, connection state, data channels and SCPI helpers.</summary>
@@ -37,6 +43,7 @@ namespace MCSPlatformCommon.Drivers
     {
         private readonly List<(Action Callback, int TimeoutInMs)> disconnectCallbacks = new List<(Action Callback, int TimeoutInMs)>();
         private bool connected;
+        private bool isMonitorPaneSuspended;
 
         public event EventHandler ConnectionComplete;
 
@@ -59,9 +66,16 @@ namespace MCSPlatformCommon.Drivers
         /// <summary>The firmware version the identification reports; a simulator models the newest firmware.</summary>
         public virtual int FirmwareVersion => this.GetXipFirmwareVersion();
 
-        public Dictionary<string, IDataChannel> DataChannels { get; } = new Dictionary<string, IDataChannel>();
+        public Dictionary<string, DataChannel> DataChannels { get; } = new Dictionary<string, DataChannel>();
 
         public IMonitorPaneTemplate MonitorPaneTemplate { get; protected set; }
+
+        /// <summary>Set while the host holds the monitor pane's polling, e.g. during a sequence.</summary>
+        public virtual bool IsMonitorPaneSuspended
+        {
+            get => this.isMonitorPaneSuspended;
+            set => this.SetProperty(ref this.isMonitorPaneSuspended, value);
+        }
 
         public virtual bool Connected
         {
@@ -81,11 +95,7 @@ namespace MCSPlatformCommon.Drivers
                 else
                 {
                     this.connected = false;
-                    foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
-                    {
-                        System.Threading.Tasks.Task.Run(callback).Wait(timeoutInMs);
-                    }
-
+                    this.ExecuteDisconnectCallbacks();
                     this.CloseConnection();
                 }
 
@@ -111,6 +121,15 @@ namespace MCSPlatformCommon.Drivers
 
         public void RegisterDisconnectCallback(Action callback, int timeoutInMs) => this.disconnectCallbacks.Add((callback, timeoutInMs));
 
+        /// <summary>Marks every data channel inactive and clears its value (on disconnect).</summary>
+        public virtual void SetDataChannelsInactive()
+        {
+            foreach (var channel in this.DataChannels.Values)
+            {
+                channel.SetInactiveAndClearValue();
+            }
+        }
+
         public string Query(string command) => this.ScpiCommunicator.Query(command);
 
         public string Query(string command, int timeoutOverrideInMilliseconds) => this.ScpiCommunicator.Query(command, timeoutOverrideInMilliseconds);
@@ -130,6 +149,34 @@ namespace MCSPlatformCommon.Drivers
         protected abstract void CloseConnection();
 
         protected void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>Runs the registered disconnect callbacks, each within its time.</summary>
+        protected void ExecuteDisconnectCallbacks()
+        {
+            foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
+            {
+                System.Threading.Tasks.Task.Run(callback).Wait(timeoutInMs);
+            }
+        }
+
+        /// <summary>Clears the values the data channels show (e.g. when they no longer apply).</summary>
+        protected void ClearDataChannelValues()
+        {
+            foreach (var channel in this.DataChannels.Values)
+            {
+                channel.UpdateCurrentValue(double.NaN);
+            }
+        }
+
+        /// <summary>Fails when the instrument's firmware is older than the given build.</summary>
+        protected void ThrowIfVersionLess(int firmwareVersion, string operation = null)
+        {
+            if (this.FirmwareVersion < firmwareVersion)
+            {
+                throw new InvalidOperationException(
+                    $"{operation ?? "This operation"} on \"{this.Name}\" requires firmware build {firmwareVersion}. You have {this.FirmwareVersion} installed.");
+            }
+        }
 
         protected void ThrowIfNotConnected()
         {
@@ -274,9 +321,16 @@ namespace MCSPlatformCommon.Drivers
 
         public HostDriverBase Host { get; internal set; }
 
+        /// <summary>The host instrument's driver, once the host has linked this module.</summary>
+        public HostDriverBase HostDriver => this.Host;
+
         public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
 
-        protected IHostCommunicator Communicator => this.communicator;
+        protected IHostCommunicator Communicator
+        {
+            get => this.communicator;
+            set => this.communicator = value;
+        }
 
         protected override IScpiCommunicator ScpiCommunicator => this.communicator;
 
@@ -344,6 +398,11 @@ namespace MCSPlatformCommon.Drivers
 
         string Status { get; set; }
 
+        string StatusTooltip { get; set; }
+
+        /// <summary>The user's display preferences (digits shown), as the pane formats its values.</summary>
+        MCSPlatformCommon.Interfaces.IUserPreferences UserPreferences { get; }
+
         bool ValueVisible { get; set; }
 
         bool StatusVisible { get; set; }
@@ -361,6 +420,12 @@ namespace MCSPlatformCommon.Drivers
         void ReportMonitorPaneOperationException(Exception exception, string message);
 
         void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string message);
+
+        /// <summary>Shows a failure to talk to the instrument in the pane.</summary>
+        void ReportCommunicationsError(Exception exception);
+
+        /// <summary>Shows a message box over the host's window (WPF).</summary>
+        void ShowErrorDialog(string title, string message, System.Windows.MessageBoxImage image, string helpTarget, string helpContext);
     }
 }
 

@@ -3,16 +3,16 @@ namespace MCSPlatformCommon.Drivers
 {
     using System;
 
-    public static class ScpiUtilities
+    public static partial class ScpiUtilities
     {
         /// <summary>Reads an instrument's boolean reply: 1 or ON is true.</summary>
-        public static bool FromScpi(string reply)
+        public static bool FromScpi(this string reply)
         {
             string text = (reply ?? string.Empty).Trim().ToUpperInvariant();
             return text == "1" || text == "ON" || text == "TRUE";
         }
 
-        public static string ToScpi(bool value) => value ? "1" : "0";
+        public static string ToScpi(this bool value) => value ? "1" : "0";
 
         /// <summary>An instrument's reply as a value: numbers in the invariant culture, booleans as 1/ON, enums by name.</summary>
         public static T ScpiConvert<T>(this string reply)

@@ -80,7 +80,7 @@ namespace PrisaDex.MLInfrastructure
         }
     }
 
-    public static class Utilities
+    public static partial class Utilities
     {
         public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
         {
@@ -92,7 +92,7 @@ namespace PrisaDex.MLInfrastructure
     }
 
     /// <summary>A value written with an SI prefix, e.g. 1.234 k.</summary>
-    public readonly struct EngineeringNotationWithUnitPrefix
+    public readonly partial struct EngineeringNotationWithUnitPrefix
     {
         private static readonly string[] Prefixes = { "f", "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
 

@@ -13,13 +13,13 @@ namespace PrisaDex.MLInfrastructure
     {
     }
 
-    public static class MathHelper
+    public static partial class MathHelper
     {
         private const double Tolerance = 1e-9;
 
         public static double ToRms(double peak) => peak / Math.Sqrt(2);
 
-        public static double FromRms(double rms) => rms * Math.Sqrt(2);
+        public static double FromRms(this double rms) => rms * Math.Sqrt(2);
 
         public static bool AreEqual(double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
 

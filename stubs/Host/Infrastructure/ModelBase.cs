@@ -1,7 +1,10 @@
 // Stand-in for the host's validated model base (PrisaDex.MLInfrastructure.Models).
 namespace PrisaDex.MLInfrastructure.Models
 {
+    using System;
+    using System.Collections;
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Linq;
     using System.Runtime.Serialization;
     using FluentValidation.Results;
@@ -9,9 +12,11 @@ namespace PrisaDex.MLInfrastructure.Models
 
     /// <summary>A model that validates itself and keeps the failures of its last validation.</summary>
     [DataContract(Namespace = "")]
-    public abstract class ModelBase : BindableBase
+    public abstract class ModelBase : BindableBase, INotifyDataErrorInfo
     {
         private List<ValidationFailure> errors;
+
+        public event EventHandler<DataErrorsChangedEventArgs> ErrorsChanged;
 
         public IReadOnlyList<ValidationFailure> Errors => this.errors ?? (this.errors = new List<ValidationFailure>());
 
@@ -22,6 +27,16 @@ namespace PrisaDex.MLInfrastructure.Models
             this.errors = this.Validate()?.Errors.ToList() ?? new List<ValidationFailure>();
             this.RaisePropertyChanged(nameof(this.HasErrors));
             this.RaisePropertyChanged(nameof(this.Errors));
+            this.ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(null));
+        }
+
+        /// <summary>The messages of the last validation for a property (all of them for null or empty).</summary>
+        public IEnumerable GetErrors(string propertyName)
+        {
+            return this.Errors
+                .Where(e => string.IsNullOrEmpty(propertyName) || e.PropertyName == propertyName)
+                .Select(e => e.ErrorMessage)
+                .ToList();
         }
 
         protected abstract ValidationResult Validate();

@@ -68,10 +68,13 @@ namespace MCSPlatformCommon.DataFeed
         void SetInactiveAndClearValue();
     }
 
-    /// <summary>A named value published by a driver, refreshed while it is active.</summary>
+    /// <summary>
+    /// A named value published by a driver, refreshed while it is active. The value is a number for numeric channels
+    /// and may be text or an enum member (e.g. a source's shape); through IDataChannel it reads as a number.
+    /// </summary>
     public class DataChannel : Prism.Mvvm.BindableBase, IDataChannel
     {
-        private double value = double.NaN;
+        private object value = double.NaN;
         private bool isActive;
 
         public DataChannel(string ownerName, string channelName, string description, DataType dataType, int refreshIntervalInMs)
@@ -101,15 +104,19 @@ namespace MCSPlatformCommon.DataFeed
             private set => this.SetProperty(ref this.isActive, value);
         }
 
-        public double Value
+        public object Value
         {
             get => this.value;
             private set => this.SetProperty(ref this.value, value);
         }
 
+        double IDataChannel.Value => this.value is double number ? number : double.NaN;
+
         public DateTime LastUpdate { get; private set; }
 
-        public void UpdateCurrentValue(double newValue)
+        public void UpdateCurrentValue(double newValue) => this.UpdateCurrentValue((object)newValue);
+
+        public void UpdateCurrentValue(object newValue)
         {
             this.LastUpdate = DateTime.Now;
             this.Value = newValue;

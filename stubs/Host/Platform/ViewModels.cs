@@ -45,6 +45,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
 
 namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 {
+    using System;
+    using System.ComponentModel;
+    using System.Linq;
     using MCSPlatformCommon.Interfaces;
     using MCSPlatformCommon.Settings;
     using Prism.Events;
@@ -100,8 +103,32 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
         {
         }
 
+        /// <summary>The settings hold validation errors.</summary>
+        public bool HasErrors => this.model?.HasErrors == true;
+
+        /// <summary>The settings' validation messages, one a line.</summary>
+        public string DisplayErrors => this.model == null ? string.Empty : string.Join(Environment.NewLine, this.model.Errors.Select(e => e.ErrorMessage));
+
+        /// <summary>Set when the tab shows errors (the host marks the tab's header).</summary>
+        public bool TabHasErrors { get; private set; }
+
+        /// <summary>Tells every binding to read again.</summary>
+        public void RaiseAllPropertiesChanged() => this.RaisePropertyChanged(null);
+
         protected virtual void HandleSetModel()
         {
+        }
+
+        /// <summary>A change of the settings; a tab subscribes it to its model as it needs.</summary>
+        protected virtual void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+        }
+
+        /// <summary>Marks the tab with the settings' error state.</summary>
+        protected void SetTabErrorState()
+        {
+            this.TabHasErrors = this.HasErrors;
+            this.RaisePropertyChanged(nameof(this.TabHasErrors));
         }
     }
 }

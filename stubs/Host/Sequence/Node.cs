@@ -9,7 +9,7 @@ namespace MCSPlatformCommon.Models
 
     /// <summary>A device a step names: its name, and the driver while that device is present.</summary>
     [DataContract(Namespace = "")]
-    public class DeviceInfo
+    public partial class DeviceInfo
     {
         public DeviceInfo()
         {

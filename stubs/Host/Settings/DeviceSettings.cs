@@ -3,9 +3,11 @@
 namespace MCSPlatformCommon.Settings
 {
     using System.Collections.Generic;
+    using System.ComponentModel;
     using System.Linq;
     using System.Runtime.Serialization;
     using FluentValidation;
+    using FluentValidation.Results;
     using MCSPlatformCommon.Drivers;
     using PrisaDex.MLInfrastructure;
     using PrisaDex.MLInfrastructure.Models;
@@ -22,6 +24,8 @@ namespace MCSPlatformCommon.Settings
         public const string SimulatorInterfaceName = SimulatorSettings.InterfaceName;
 
         private string name;
+        private string currentInterface;
+        private InterfaceSettings listenedInterface;
 
         /// <summary>Every device can be simulated: the simulator interface comes first.</summary>
         protected DeviceSettings()
@@ -46,11 +50,22 @@ namespace MCSPlatformCommon.Settings
         public List<InterfaceSettings> SupportedInterfaces { get; private set; }
 
         [DataMember]
-        public string CurrentInterface { get; set; }
+        public string CurrentInterface
+        {
+            get => this.currentInterface;
+            set
+            {
+                this.currentInterface = value;
+                this.ListenToCurrentInterface();
+            }
+        }
 
         public InterfaceSettings CurrentInterfaceSettings => this.SupportedInterfaces?.FirstOrDefault(i => i.Name == this.CurrentInterface);
 
         public bool IsSimulated => this.CurrentInterface == SimulatorInterfaceName;
+
+        /// <summary>The host device a hosted module's settings name; null for a device of its own.</summary>
+        public string HostName => (this.CurrentInterfaceSettings as HostedSettings)?.HostDeviceName;
 
         public abstract DriverCategory DriverCategory { get; }
 
@@ -84,6 +99,37 @@ namespace MCSPlatformCommon.Settings
         public abstract void ShowProperties(IRegionManager regionManager, DeviceSettings deviceSettings);
 
         protected abstract DeviceSettings CreateNewSettings();
+
+        /// <summary>The rules every device's settings share; a driver's settings add their own.</summary>
+        protected override ValidationResult Validate() => new DeviceSettingsValidator().Validate(this);
+
+        /// <summary>Called when a property of the current interface's settings changes.</summary>
+        protected virtual void InterfaceSettings_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+        }
+
+        private void ListenToCurrentInterface()
+        {
+            InterfaceSettings current = this.SupportedInterfaces?.FirstOrDefault(i => i.Name == this.currentInterface);
+            if (ReferenceEquals(current, this.listenedInterface))
+            {
+                return;
+            }
+
+            if (this.listenedInterface != null)
+            {
+                this.listenedInterface.PropertyChanged -= this.InterfaceSettings_PropertyChanged;
+            }
+
+            this.listenedInterface = current;
+            if (current != null)
+            {
+                current.PropertyChanged += this.InterfaceSettings_PropertyChanged;
+            }
+        }
+
+        [OnDeserialized]
+        private void ListenToCurrentInterfaceAfterLoading(StreamingContext context) => this.ListenToCurrentInterface();
     }
 
     /// <summary>The rules every device's settings share.</summary>

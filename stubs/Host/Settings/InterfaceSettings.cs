@@ -211,6 +211,9 @@ namespace MCSPlatformCommon.Settings
 
         public virtual string FullHostName => this.HostDeviceName;
 
+        /// <summary>A host device is named.</summary>
+        public bool IsResolved => !string.IsNullOrEmpty(this.HostDeviceName);
+
         public IList<HostedSettings> Siblings { get; set; }
 
         public bool HasDuplicates
@@ -228,6 +231,14 @@ namespace MCSPlatformCommon.Settings
         public override bool Equals(object obj) => obj is HostedSettings other && other.GetType() == this.GetType() && other.Name == this.Name;
 
         public override int GetHashCode() => base.GetHashCode();
+
+        /// <summary>Names the host device (null names none), as the hosted-settings editor picks it.</summary>
+        public void SetHostDevice(MCSPlatformCommon.Models.DeviceInfo hostDevice)
+        {
+            this.HostDeviceName = hostDevice?.DeviceSettings?.Name ?? hostDevice?.Name;
+            this.HostDeviceHashCode = hostDevice?.GetHashCode() ?? 0;
+            this.RaisePropertyChanged(nameof(this.IsResolved));
+        }
 
         /// <summary>Checks every sibling, this one included, for conflicts with the others.</summary>
         public void CheckAllSiblingsForConflicts()

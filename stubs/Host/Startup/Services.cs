@@ -150,6 +150,10 @@ namespace PrisaDex.MCSPlatform.Host
 
         public string Status { get; set; }
 
+        public string StatusTooltip { get; set; }
+
+        public IUserPreferences UserPreferences { get; set; } = new UserPreferences();
+
         public bool ValueVisible { get; set; }
 
         public bool StatusVisible { get; set; }
@@ -168,17 +172,28 @@ namespace PrisaDex.MCSPlatform.Host
 
         public void ReportMonitorPaneOperationExceptionAndDisconnect(Exception exception, string message) => this.ReportMonitorPaneOperationException(exception, message);
 
+        public void ReportCommunicationsError(Exception exception) => this.Fault = "Communication error: " + exception.Message;
+
+        /// <summary>Keeps the message: the host's window is not rebuilt.</summary>
+        public void ShowErrorDialog(string title, string message, System.Windows.MessageBoxImage image, string helpTarget, string helpContext) => this.Fault = title + ": " + message;
+
         public void Close() => this.TemplateClosing?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class MonitorPaneTemplateService : IMonitorPaneTemplateService
     {
         private readonly Dictionary<string, MonitorPaneTemplate> templates = new Dictionary<string, MonitorPaneTemplate>();
+        private readonly IUserPreferences userPreferences;
+
+        public MonitorPaneTemplateService(IUserPreferences userPreferences)
+        {
+            this.userPreferences = userPreferences;
+        }
 
         public string AddTemplate(DriverBase driver)
         {
             string id = $"{driver.Name}#{this.templates.Count + 1}";
-            this.templates.Add(id, new MonitorPaneTemplate());
+            this.templates.Add(id, new MonitorPaneTemplate { UserPreferences = this.userPreferences });
             return id;
         }
 

@@ -29,12 +29,12 @@ namespace PrisaDex.Sources.Validators
 		{
 			// FromRms is applied only when the value is given as an amplitude and the shape is
 			// sine. Every other shape uses the entered value as it stands.
-			var isAcMode = settings.AcValueMode == AcValueMode.Amplitude && settings.Shape == SourceShape.Sine;
+			var isAcMode = settings.AcValueMode == AcValueMode.Rms && settings.Shape == SourceShape.Sine;
 			// An amplitude that is not applied counts as 0, so the offset alone is then checked.
 			var amplitude = (settings.ApplyAmplitude ? (isAcMode ? settings.CurrentSourceAmplitude.FromRms() : settings.CurrentSourceAmplitude) : 0);
 			// With a DC current shape the offset is left out entirely, and the signed amplitude is
 			// returned as it is.
-			if (settings.ApplyShape && settings.Shape == SourceShape.DcCurrent)
+			if (settings.ApplyShape && settings.Shape == SourceShape.Dc)
 				return amplitude;
 
 			var dcOffset = settings.ApplyDcOffset ? settings.CurrentSourceDcOffset : 0;
@@ -49,9 +49,9 @@ namespace PrisaDex.Sources.Validators
 		/// </summary>
 		private static double TotalCurrentAmplitudeAtFinish(M81SourceMeasureUnitSettings settings)
 		{
-			var isAcMode = settings.AcValueMode == AcValueMode.Amplitude && settings.Shape == SourceShape.Sine;
+			var isAcMode = settings.AcValueMode == AcValueMode.Rms && settings.Shape == SourceShape.Sine;
 			var amplitude = (settings.ApplyAmplitudeAtFinish ? (isAcMode ? settings.CurrentAmplitudeAtFinish.FromRms() : settings.CurrentAmplitudeAtFinish) : 0);
-			if (settings.ApplyShape && settings.Shape == SourceShape.DcCurrent)
+			if (settings.ApplyShape && settings.Shape == SourceShape.Dc)
 				return amplitude;
 
 			var dcOffset = settings.ApplyDcOffset ? settings.CurrentSourceDcOffset : 0;

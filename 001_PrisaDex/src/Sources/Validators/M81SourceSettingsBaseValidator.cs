@@ -27,7 +27,7 @@ namespace PrisaDex.Sources.Validators
             var ampAc = settings.ApplyAmplitude ? settings.AcValueMode == AcValueMode.Rms && (settings.Shape == SourceShape.Sine || settings.Shape == SourceShape.Sine) ? MathHelper.FromRms(settings.Amplitude) : settings.Amplitude : 0;
             // When Shape is applied as DC the offset is never added, so only the amplitude value
             // counts.
-            if (settings.ApplyShape && settings.Shape == SourceShape.DC)
+            if (settings.ApplyShape && settings.Shape == SourceShape.Dc)
                 return ampAc;
             var ampDc = settings.ApplyDcOffset ? settings.DcOffset : 0;
             var totalAmp = ampAc + ampDc;
@@ -44,7 +44,7 @@ namespace PrisaDex.Sources.Validators
         public static double TotalAmplitudeAtFinish(M81SourceSettingsBase settings)
         {
             var ampAc = settings.ApplyAmplitudeAtFinish ? settings.AcValueMode == AcValueMode.Rms && (settings.Shape == SourceShape.Sine || settings.Shape == SourceShape.Sine) ? MathHelper.FromRms(settings.AmplitudeAtFinish) : settings.AmplitudeAtFinish : 0;
-            if (settings.ApplyShape && settings.Shape == SourceShape.DC)
+            if (settings.ApplyShape && settings.Shape == SourceShape.Dc)
                 return ampAc;
             var ampDc = settings.ApplyDcOffset ? settings.DcOffset : 0;
             var totalAmp = ampAc + ampDc;

@@ -6,7 +6,6 @@ namespace PrisaDex.Sources.Validators
 
     using MLInfrastructure;
 
-    using PrisaDex.M81SourceMeasureSystemDriver.Settings;
 
     /// <summary>
     /// Validates voltage source settings before they are applied. Every check is gated on its Apply

@@ -1,11 +1,6 @@
-using PrisaDex.MCSPlatform.Helpers;
 using PrisaDex.MCSPlatform.Interfaces;
-using PrisaDex.MCSPlatform.Sequence.Common.DataTypes;
-using PrisaDex.MCSPlatform.Sequence.Common.DataTypes.ModuleParameters;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.Sequence.NewPoint.GenericControls.SystemHelpers;
-using PrisaDex.Sequence.NewPoint.GenericControls.ViewModels;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Events;

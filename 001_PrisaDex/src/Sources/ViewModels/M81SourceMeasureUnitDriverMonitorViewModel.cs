@@ -187,7 +187,7 @@ namespace PrisaDex.Sources.ViewModels
                         }
                     case "LastSourceAutoRangeEnabled":
                         {
-                            if (SourceMode == SourceMode.VoltageSource)
+                            if (SourceMode == SourceMode.Voltage)
                             {
                                 // The auto range flag is only taken over while in voltage source
                                 // mode.
@@ -327,7 +327,7 @@ namespace PrisaDex.Sources.ViewModels
         private void VoltageAmplitudeDataChannel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             //Only for the Voltage sources
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.VoltageSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Voltage)
             {
                 return;
             }
@@ -349,7 +349,7 @@ namespace PrisaDex.Sources.ViewModels
         private void VoltageSourceRangeDataChannel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             //Only for the Voltage sources
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.VoltageSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Voltage)
             {
                 return;
             }
@@ -378,7 +378,7 @@ namespace PrisaDex.Sources.ViewModels
         private void VoltageSourceDcOffsetDataChannel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             //Only for the Voltage sources
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.VoltageSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Voltage)
             {
                 return;
             }
@@ -412,7 +412,7 @@ namespace PrisaDex.Sources.ViewModels
         {
             // Only "Value" changes matter, and only while sourcing current, so voltage data never
             // overwrites this pane.
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.CurrentSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Current)
             {
                 return;
             }
@@ -432,7 +432,7 @@ namespace PrisaDex.Sources.ViewModels
 
         private void CurrentDcOffsetDataChannel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.CurrentSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Current)
             {
                 return;
             }
@@ -460,7 +460,7 @@ namespace PrisaDex.Sources.ViewModels
 
         private void CurrentRangeDataChannel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != "Value" || SourceMode != SourceMode.CurrentSource)
+            if (e.PropertyName != "Value" || SourceMode != SourceMode.Current)
             {
                 return;
             }

@@ -2,7 +2,6 @@ namespace PrisaDex.Sources.ViewModels
 {
     using System.Collections.Generic;
     using System.ComponentModel;
-    using Drivers.Sources.General.M81;
     using PrisaDex.Measures.ViewModels;
     using PrisaDex.MCSPlatform.Interfaces;
     using PrisaDex.MLInfrastructure;
@@ -78,7 +77,7 @@ namespace PrisaDex.Sources.ViewModels
         /// every other mode.
         /// </summary>
         public override int PreferredUnitDigits =>
-            this.SourceMode == SourceMode.FunctionVoltage
+            this.SourceMode == SourceMode.Voltage
                 ? this.UserPreferences.PreferredVoltageDigits
                 : this.UserPreferences.PreferredCurrentDigits;
 
@@ -109,7 +108,7 @@ namespace PrisaDex.Sources.ViewModels
                 // the state for the new mode.
                 this.M81SourceMeasureUnitSettings.ValidateModel();
                 this.RaisePropertyChanged();
-                if (value == SourceMode.FunctionVoltage)
+                if (value == SourceMode.Voltage)
                 {
                     // Switching to voltage mode refreshes every binding on this view model.
                     this.RaiseAllPropertiesChanged();

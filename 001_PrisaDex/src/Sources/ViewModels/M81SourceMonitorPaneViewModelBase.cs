@@ -7,7 +7,6 @@ namespace PrisaDex.Sources.ViewModels
     using MLInfrastructure;
     using MCSPlatformCommon.Interfaces;
     using Prism.Mvvm;
-    using Drivers.Sources.General.M81;
 
     /// <summary>
     /// Base monitor pane for M81 sources. It mirrors driver state and data channels into display
@@ -351,7 +350,7 @@ namespace PrisaDex.Sources.ViewModels
                 }
 
                 this.Shape = currentShape.GetDescription();
-                this.AcShape = currentShape != SourceShape.DC;
+                this.AcShape = currentShape != SourceShape.Dc;
                 this.IsSine = currentShape == SourceShape.Sine;
                 this.RaisePropertyChanged(nameof(this.Shape));
                 this.RaisePropertyChanged(nameof(this.AcShape));

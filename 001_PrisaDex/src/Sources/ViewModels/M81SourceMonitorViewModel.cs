@@ -3,7 +3,6 @@ namespace PrisaDex.Sources.ViewModels
     using System;
     using System.ComponentModel;
     using System.Windows;
-    using Drivers.Sources.General.M81;
     using PrisaDex.MLInfrastructure;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Interfaces;

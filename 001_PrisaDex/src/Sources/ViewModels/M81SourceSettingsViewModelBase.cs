@@ -7,8 +7,6 @@ using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.Sources.Enums;
-using PrisaDex.Sources.Models;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Events;
