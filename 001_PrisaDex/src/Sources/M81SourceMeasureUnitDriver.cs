@@ -70,10 +70,12 @@ namespace PrisaDex.Sources
             cancellationTokenSource = null;
             IsAcSupported = true;
 
-            // MeasureDriver is created only if the measure channel is enabled when the driver is
-            // built. If it stays null, every member that forwards to it without
-            // ThrowIfMeasureDisabled will throw a NullReferenceException.
-            if (M81SourceMeasureUnitSettings.MeasureChannelEnabled)
+            // MeasureDriver is created unless the settings present at construction disable the
+            // measure channel. The module's factory assigns Settings only after construction (and
+            // the registry's template driver has none), so it is usually created; every use is
+            // gated by MeasureChannelEnabled. If it stays null, every member that forwards to it
+            // without ThrowIfMeasureDisabled will throw a NullReferenceException.
+            if (M81SourceMeasureUnitSettings?.MeasureChannelEnabled != false)
             {
                 // The lambdas read the settings and Simulator when they are called, not here. This
                 // matters because Simulator is replaced on every simulated connect and cleared on

@@ -35,7 +35,7 @@ namespace PrisaDex.Sources.ViewModels
             this.userPreferences = userPreferences;
             Title = "Settings";
             AvailableOutputShapes = typeof(SourceShape).ToKeyValueList();
-            AvailableOutputShapes.RemoveAt(1);
+            AvailableOutputShapes.RemoveAll(shape => SourceShape.Triangle.Equals(shape.Value));
             AvailableAcValueModes = typeof(AcValueMode).ToKeyValueList();
             AvailableSyncStates = typeof(SyncState).ToKeyValueList();
             AvailableVoltageSenseModes = typeof(VoltageSenseMode).ToKeyValueList();
