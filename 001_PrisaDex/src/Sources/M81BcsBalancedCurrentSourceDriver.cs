@@ -20,7 +20,7 @@ namespace PrisaDex.Sources
     /// Provides access to the settings of the Model 81 BCS Balanced Current Source.
     /// </summary>
     [Scriptable]
-    public sealed class M81BcsBalancedCurrentSourceDriver : M81SourceDriverBase, IM81BcsBalancedCurrentSourceDriver
+    public sealed class M81BcsBalancedCurrentSourceDriver : M81SourceDriverBase, IM81Source, IM81BcsBalancedCurrentSourceDriver
     {
         #region Fields
 
