@@ -20,7 +20,7 @@ namespace PrisaDex.Sources
     /// Provides access to the settings of the Model 81 BCS Balanced Current Source.
     /// </summary>
     [Scriptable]
-    public sealed class M81BcsBalancedCurrentSourceDriver : M81SourceDriverBase, IM81BcsBalancedCurrentSourceDriver
+    public sealed class M81BcsBalancedCurrentSourceDriver : M81SourceDriverBase, IM81Source, IM81BcsBalancedCurrentSourceDriver
     {
         #region Fields
 
@@ -64,7 +64,7 @@ namespace PrisaDex.Sources
 
             // AC mode is supported in this model
             this.IsAcSupported = true;
-            this.SourceMode = SourceMode.CurrentSource;
+            this.SourceMode = SourceMode.Current;
             this.cancellationTokenSource = null;
         }
         #pragma warning restore CS8618 // Non-nullable field must contain a value when exiting constructor
@@ -708,7 +708,7 @@ namespace PrisaDex.Sources
 
         protected override bool InstrumentSupportsSourceMode(SourceMode mode)
         {
-            return mode == SourceMode.CurrentSource;
+            return mode == SourceMode.Current;
         }
 
         protected override UserControl GetMonitorView(IMonitorPaneTemplate template)

@@ -314,9 +314,18 @@ namespace PrisaDex.MCSPlatform.Models
 
         public IReadOnlyList<MeasurementResultsColumn> Columns => this.columns;
 
-        public IReadOnlyList<object[]> Rows => this.rows;
+        public IReadOnlyList<object[]> Rows
+        {
+            get
+            {
+                lock (this.rows)
+                {
+                    return this.rows.ToList();
+                }
+            }
+        }
 
-        public void AddColumn(string name, DataType dataType, string header)
+        public void AddColumn(string name, DataType dataType, string header = null)
         {
             if (this.rows.Count > 0)
             {
@@ -334,7 +343,10 @@ namespace PrisaDex.MCSPlatform.Models
                 throw new ArgumentException($"The table {this.Name} has {this.columns.Count} columns; the row has {values.Length} values.");
             }
 
-            this.rows.Add(values);
+            lock (this.rows)
+            {
+                this.rows.Add(values);
+            }
         }
     }
 

@@ -27,6 +27,38 @@ namespace PrisaDex.MCSPlatform.Sequence
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
     using PrisaDex.MLInfrastructure;
 
+    /// <summary>The values the script engine's loops run through.</summary>
+    public static class LoopValues
+    {
+        /// <summary>Points evenly spaced from start to end.</summary>
+        public static IEnumerable<double> ByPoints(double start, double end, int numberOfPoints, LoopTravel travel)
+            => Travel(Points(numberOfPoints, fraction => start + ((end - start) * fraction)), travel);
+
+        /// <summary>Points evenly spaced in the logarithm from start to end (both nonzero, of one sign).</summary>
+        public static IEnumerable<double> LogSpacing(double start, double end, int numberOfPoints, LoopTravel travel)
+            => Travel(Points(numberOfPoints, fraction => start * Math.Pow(end / start, fraction)), travel);
+
+        /// <summary>Points evenly spaced in the inverse from start to end (both nonzero).</summary>
+        public static IEnumerable<double> InverseParameterSpacing(double start, double end, int numberOfPoints, LoopTravel travel)
+            => Travel(Points(numberOfPoints, fraction => 1 / ((1 / start) + (((1 / end) - (1 / start)) * fraction))), travel);
+
+        private static List<double> Points(int numberOfPoints, Func<double, double> pointAt)
+        {
+            if (numberOfPoints < 1)
+            {
+                throw new ArgumentOutOfRangeException(nameof(numberOfPoints), numberOfPoints.ToString(CultureInfo.InvariantCulture));
+            }
+
+            return numberOfPoints == 1
+                ? new List<double> { pointAt(0) }
+                : Enumerable.Range(0, numberOfPoints).Select(i => pointAt((double)i / (numberOfPoints - 1))).ToList();
+        }
+
+        /// <summary>A round trip goes back from the end to the start, without the end twice.</summary>
+        private static IEnumerable<double> Travel(List<double> points, LoopTravel travel)
+            => travel == LoopTravel.RoundTrip ? points.Concat(Enumerable.Reverse(points).Skip(1)).ToList() : points;
+    }
+
     /// <summary>The host's sequence constants; the steps use none of them by name.</summary>
     public static class Constants
     {
@@ -93,37 +125,15 @@ namespace PrisaDex.MCSPlatform.Sequence
             return true;
         }
 
-        /// <summary>Points evenly spaced from start to end.</summary>
-        public IEnumerable<double> LoopByPoints(double start, double end, int numberOfPoints, LoopTravel travel)
-            => Travel(Points(numberOfPoints, fraction => start + ((end - start) * fraction)), travel);
+        public IEnumerable<double> LoopByPoints(double start, double end, int numberOfPoints, LoopTravel travel) => LoopValues.ByPoints(start, end, numberOfPoints, travel);
 
-        /// <summary>Points evenly spaced in the logarithm from start to end (both nonzero, of one sign).</summary>
-        public IEnumerable<double> LoopLogSpacing(double start, double end, int numberOfPoints, LoopTravel travel)
-            => Travel(Points(numberOfPoints, fraction => start * Math.Pow(end / start, fraction)), travel);
+        public IEnumerable<double> LoopLogSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopValues.LogSpacing(start, end, numberOfPoints, travel);
 
-        /// <summary>Points evenly spaced in the inverse from start to end (both nonzero).</summary>
-        public IEnumerable<double> LoopInverseParameterSpacing(double start, double end, int numberOfPoints, LoopTravel travel)
-            => Travel(Points(numberOfPoints, fraction => 1 / ((1 / start) + (((1 / end) - (1 / start)) * fraction))), travel);
+        public IEnumerable<double> LoopInverseParameterSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopValues.InverseParameterSpacing(start, end, numberOfPoints, travel);
 
         /// <summary>A value with an SI prefix and its units, e.g. 12.5 mA.</summary>
         public string FormatEngineeringWithUnits(double value, int significantDigits, string units)
             => value.ToEngineeringNotationWithUnitPrefix(significantDigits).ToString() + units;
-
-        private static List<double> Points(int numberOfPoints, Func<double, double> pointAt)
-        {
-            if (numberOfPoints < 1)
-            {
-                throw new ArgumentOutOfRangeException(nameof(numberOfPoints), numberOfPoints.ToString(CultureInfo.InvariantCulture));
-            }
-
-            return numberOfPoints == 1
-                ? new List<double> { pointAt(0) }
-                : Enumerable.Range(0, numberOfPoints).Select(i => pointAt((double)i / (numberOfPoints - 1))).ToList();
-        }
-
-        /// <summary>A round trip goes back from the end to the start, without the end twice.</summary>
-        private static IEnumerable<double> Travel(List<double> points, LoopTravel travel)
-            => travel == LoopTravel.RoundTrip ? points.Concat(Enumerable.Reverse(points).Skip(1)).ToList() : points;
     }
 }
 

@@ -7,8 +7,6 @@ using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Utilities.ViewModels;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Models;
-using PrisaDex.Sources.Enums;
-using PrisaDex.Sources.Models;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using Prism.Events;
@@ -37,7 +35,7 @@ namespace PrisaDex.Sources.ViewModels
             this.userPreferences = userPreferences;
             Title = "Settings";
             AvailableOutputShapes = typeof(SourceShape).ToKeyValueList();
-            AvailableOutputShapes.RemoveAt(1);
+            AvailableOutputShapes.RemoveAll(shape => SourceShape.Triangle.Equals(shape.Value));
             AvailableAcValueModes = typeof(AcValueMode).ToKeyValueList();
             AvailableSyncStates = typeof(SyncState).ToKeyValueList();
             AvailableVoltageSenseModes = typeof(VoltageSenseMode).ToKeyValueList();
