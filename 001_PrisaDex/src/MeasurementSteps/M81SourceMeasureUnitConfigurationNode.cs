@@ -373,14 +373,14 @@ namespace PrisaDex.MeasurementSteps
 
             if (MeasureSettings.ApplyAveragingTime)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.AveragingTime)} = {MeasureSettings.AveragingTime}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(IM81MeasureDriverBase.AveragingTime)} = {MeasureSettings.AveragingTime}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyMode)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.MeasureMode)} = {nameof(MeasureMode)}.{MeasureSettings.Mode}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.MeasureMode)} = {nameof(MeasureMode)}.{MeasureSettings.Mode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -394,21 +394,21 @@ namespace PrisaDex.MeasurementSteps
                 // with TotalRMS preferred sends RMS.
                 switch (MeasureSettings.Mode)
                 {
-                    case MeasureMode.DC:
+                    case MeasureMode.Dc:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.DC ?
-                            M81MeasureDisplayMode.DC : M81MeasureDisplayMode.RMS;
+                            M81MeasureDisplayMode.DC : M81MeasureDisplayMode.RelativeDC;
 
                         break;
 
-                    case MeasureMode.RMS:
+                    case MeasureMode.Ac:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.TotalRMS ?
-                            M81MeasureDisplayMode.TotalRMS : M81MeasureDisplayMode.TotalRMSWithOffset;
+                            M81MeasureDisplayMode.TotalRMS : M81MeasureDisplayMode.RelativeRMS;
 
                         break;
 
-                    case MeasureMode.Harmonics:
+                    case MeasureMode.Lia:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.Rectangular ?
-                            M81MeasureDisplayMode.Rectangular : M81MeasureDisplayMode.RectangularMagnitude;
+                            M81MeasureDisplayMode.Rectangular : M81MeasureDisplayMode.Polar;
 
                         break;
 
@@ -418,63 +418,63 @@ namespace PrisaDex.MeasurementSteps
                         throw new ArgumentOutOfRangeException($"Unrecognized M81 measure module measurement mode: {MeasureSettings.Mode.GetDescription()}.");
                 }
 
-                line = $"{InstrumentName}.{nameof(MeasureDriver.DisplayMode)} = {nameof(M81MeasureDisplayMode)}.{displayMode}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.DisplayMode)} = {nameof(M81MeasureDisplayMode)}.{displayMode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyResistanceSource)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ResistanceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ResistanceSource}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.ResistanceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ResistanceSource}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReadTimeoutInSeconds)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.FilterEnabled)} = {MeasureSettings.FilterEnabled}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.FilterEnabled)} = {MeasureSettings.FilterEnabled}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLowpassCornerFrequency)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LowpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.LowpassCornerFrequency}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.LowpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.LowpassCornerFrequency}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyHighpassCornerFrequency)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.HighpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.HighpassCornerFrequency}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.HighpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.HighpassCornerFrequency}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLowpassRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LowpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.LowpassRolloff}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.LowpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.LowpassRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyHighpassRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.HighpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.HighpassRolloff}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.HighpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.HighpassRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyFilterOptimization)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.FilterOptimization)} = {nameof(FilterOptimization)}.{MeasureSettings.FilterOptimization}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.FilterOptimization)} = {nameof(FilterOptimization)}.{MeasureSettings.FilterOptimization}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -505,7 +505,7 @@ namespace PrisaDex.MeasurementSteps
 
             if (MeasureSettings.ApplyReferenceSource)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ReferenceSource}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.ReferenceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ReferenceSource}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -513,14 +513,14 @@ namespace PrisaDex.MeasurementSteps
             // A sense mode is written only for voltage measurement.
             if (Settings.MeasureFunction == MeasureFunction.Voltage && Settings.ApplyVoltageMeasureSenseMode)
             {
-               line = $"{InstrumentName}.{nameof(Settings.VoltageMeasureSenseMode)} = {nameof(M81MeasureDriver.VoltageSenseMode)}.{Settings.VoltageMeasureSenseMode}";
+               line = $"{InstrumentName}.{nameof(Settings.VoltageMeasureSenseMode)} = {nameof(VoltageSenseMode)}.{Settings.VoltageMeasureSenseMode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReferenceHarmonic)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceHarmonic)} = {MeasureSettings.ReferenceHarmonic}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.ReferenceHarmonic)} = {MeasureSettings.ReferenceHarmonic}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -530,43 +530,43 @@ namespace PrisaDex.MeasurementSteps
                 // With auto-phase chosen, a call to AutoPhase() is sent instead of a fixed phase
                 // shift, and the stored shift value is not written.
                 line = MeasureSettings.UseAutoPhase ?
-                    $"{InstrumentName}.{nameof(MeasureDriver.AutoPhase)}()"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.ReferencePhaseShift)} = {MeasureSettings.ReferencePhaseShift}");
+                    $"{InstrumentName}.{nameof(IM81MeasureDriverBase.AutoPhase)}()"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(IM81MeasureDriverBase.ReferencePhaseShift)} = {MeasureSettings.ReferencePhaseShift}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInTimeConstant)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.LockInTimeConstant)} = {MeasureSettings.LockInTimeConstant}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(IM81MeasureDriverBase.LockInTimeConstant)} = {MeasureSettings.LockInTimeConstant}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInRolloff)} = {nameof(LockInFilterRolloff)}.{MeasureSettings.LockInRolloff}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.LockInRolloff)} = {nameof(LockInFilterRolloff)}.{MeasureSettings.LockInRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInHighpassDigitalFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInHighpassDigitalFilterEnabled)} = {MeasureSettings.LockInHighpassDigitalFilterEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.LockInHighpassDigitalFilterEnabled)} = {MeasureSettings.LockInHighpassDigitalFilterEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInAveragingFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInAveragingFilterEnabled)} = {MeasureSettings.LockInAveragingFilterEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.LockInAveragingFilterEnabled)} = {MeasureSettings.LockInAveragingFilterEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReferenceCycles)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceCycles)} = {MeasureSettings.ReferenceCycles}";
+                line = $"{InstrumentName}.{nameof(IM81MeasureDriverBase.ReferenceCycles)} = {MeasureSettings.ReferenceCycles}";
 
                 sb.Append(line.Indent(currentIndent));
             }

@@ -47,6 +47,13 @@ namespace PrisaDex.Measures
         void RegisterDynamicPeriodicQueries(IScpiQueryBuilder dynamicQueryBuilder);
 
         /// <summary>
+        /// Builds the measure data channels; the readings show in the SMU source driver's pane.
+        /// </summary>
+        void AddToMonitorPane(IMonitorPaneTemplateService templateService);
+
+        void CancelLongRunningProcesses();
+
+        /// <summary>
         /// Completion is signalled by DisconnectionComplete.
         /// </summary>
         void Disconnect();

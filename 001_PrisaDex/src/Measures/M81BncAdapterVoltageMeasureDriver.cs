@@ -153,7 +153,7 @@ namespace PrisaDex.Measures
     /// This class represents the M81 SMU unit.
     /// </summary>
     /// <seealso cref="M81MeasureDriverBase" />
-    public sealed class M81SmuMeasureDriver : M81MeasureDriverBase, IM81SmuMeasureDriver
+    public sealed class M81SmuMeasureDriver : M81MeasureDriverBase, IM81SmuMeasureDriver, IM81CurrentMeasureDriver, IMeter
     {
         private readonly Func<M81SourceMeasureUnitSettings> settingsFactory;
         private readonly Func<M81SourceMeasureUnitSettings, M81SourceMeasureUnitSimulator> simulatorFactory;
@@ -640,7 +640,7 @@ namespace PrisaDex.Measures
         public M81SmuMeasureDriver(Func<M81SourceMeasureUnitSettings> settingsFactory,
             Func<M81SourceMeasureUnitSettings, M81SourceMeasureUnitSimulator> simulatorFactory,
             IDataFeedEngine dataFeedEngine, ILoggerFacade platformLogger)
-            : base(() => settingsFactory().GeneralMeasureSettings, null, DataType.DoubleMeasurement, dataFeedEngine,
+            : base(() => settingsFactory().GeneralMeasureSettings, null, DataType.Double, dataFeedEngine,
                 platformLogger)
         {
             this.settingsFactory = settingsFactory;
@@ -737,6 +737,12 @@ namespace PrisaDex.Measures
         }
 
         /// <summary>
+        /// The SMU's measure readings are shown in the SMU source driver's monitor pane, so this
+        /// driver has no view of its own.
+        /// </summary>
+        protected override UserControl GetMonitorView(IMonitorPaneTemplate template) => null;
+
+        /// <summary>
         /// Applies the settings.
         /// </summary>
         protected override void ApplySettings()
@@ -806,25 +812,23 @@ namespace PrisaDex.Measures
                 {
                     // If the preferred mode is exactly the one for this measure mode it is kept;
                     // any other preference becomes the combined flags for that measure mode.
-                    case MeasureMode.DC:
+                    case MeasureMode.Dc:
                         displayMode = M81SourceMeasureUnitSettings.GeneralMeasureSettings.PreferredDisplayMode ==
                                       M81MeasureDisplayMode.DC
                             ? M81MeasureDisplayMode.DC
-                            : M81MeasureDisplayMode.DC_U | M81MeasureDisplayMode.DC_I | M81MeasureDisplayMode.DC_P;
+                            : M81MeasureDisplayMode.DC;
                         break;
-                    case MeasureMode.AC:
+                    case MeasureMode.Ac:
                         displayMode = M81SourceMeasureUnitSettings.GeneralMeasureSettings.PreferredDisplayMode ==
                                       M81MeasureDisplayMode.TotalRMS
                             ? M81MeasureDisplayMode.TotalRMS
-                            : M81MeasureDisplayMode.TotalRMS_U | M81MeasureDisplayMode.TotalRMS_I |
-                              M81MeasureDisplayMode.TotalRMS_P;
+                            : M81MeasureDisplayMode.TotalRMS;
                         break;
-                    case MeasureMode.Impedance:
+                    case MeasureMode.Lia:
                         displayMode = M81SourceMeasureUnitSettings.GeneralMeasureSettings.PreferredDisplayMode ==
                                       M81MeasureDisplayMode.Rectangular
                             ? M81MeasureDisplayMode.Rectangular
-                            : M81MeasureDisplayMode.Rectangular_R | M81MeasureDisplayMode.Rectangular_X |
-                              M81MeasureDisplayMode.Rectangular_Z;
+                            : M81MeasureDisplayMode.Rectangular;
                         break;
                     default:
                         // Modes outside DC, AC and Impedance stop ApplySettings here, and none of

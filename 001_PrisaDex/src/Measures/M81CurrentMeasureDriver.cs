@@ -1,7 +1,6 @@
 using FluentValidation;
 using FluentValidation.Results;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Commands;
 using PrisaDex.MLInfrastructure.Interfaces;
 using PrisaDex.Measures.Validators;
 using PrisaDex.Measures.ViewModels;
@@ -11,10 +10,7 @@ using MCSPlatformCommon.Communicators;
 using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
-using MCSPlatformCommon.Sequence.ViewModels;
 using MCSPlatformCommon.Settings;
-using MCSPlatformCommon.Units;
-using MCSPlatformCommon.Utilities;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
@@ -31,7 +27,7 @@ namespace PrisaDex.Measures
     /// </summary>
     [Scriptable]        // Marking the driver scriptable allows all Public members of the driver to be directly accessed as scripting.
                         // See the various helper attributes in ScriptingAttributes.cs to control the scripting experience.
-    public sealed class M81CurrentMeasureDriver : M81MeasureDriverBase, IM81CurrentMeasureDriver
+    public sealed class M81CurrentMeasureDriver : M81MeasureDriverBase, IM81CurrentMeasureDriver, ISource, IMeter
     {
         /// <summary>
         /// Name of the <see cref="RangeDataChannel"/> data channel.
@@ -90,14 +86,14 @@ namespace PrisaDex.Measures
             Func<M81MeasureSettingsBase, M81CurrentMeasureSimulator> simulatorFactory,
             IDataFeedEngine dataFeedEngine,
             ILoggerFacade platformLogger)
-            : base(settingsFactory, simulatorFactory, MLInfrastructure.Types.DataType.Resistance, dataFeedEngine, platformLogger)
+            : base(settingsFactory, simulatorFactory, MLInfrastructure.Types.DataType.Current, dataFeedEngine, platformLogger)
         {
             logger = platformLogger;
             // This name must match M81CurrentMeasureSettings.DriverName, which is also "M81Cm".
             this.driverName = "M81Cm";
             this.Description = "PrisaDex M81 CM-10 Current Measure module";
 
-            this.MeasureFunction = MeasureFunction.CurrentMeasure;
+            this.MeasureFunction = MeasureFunction.Current;
         }
 
         public override string DriverName => driverName;
@@ -232,7 +228,7 @@ namespace PrisaDex.Measures
         AcValueMode ISource.AcValueMode { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
 
         [Scriptable]
-        SourceMode ISource.SourceMode { get => SourceMode.FixedLevel; set => throw GetSetNotSupportedException(); }
+        SourceMode ISource.SourceMode { get => SourceMode.Voltage; set => throw GetSetNotSupportedException(); }
 
         [Scriptable]
         public bool OutputEnabled
@@ -523,7 +519,7 @@ namespace PrisaDex.Measures
             // Both channels are created before being added to the shared feed engine.
             // DataChannels.Add throws if a name is already present, so the channel names must stay
             // unique among the base class's channels.
-            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", this.DataType, 1000);
+            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", MLInfrastructure.Types.DataType.Current, 1000);
             DataChannels.Add(RangeDataChannel.ChannelName, RangeDataChannel);
 
             VoltageAmplitudeDataChannel = new DataChannel(Name, VoltageAmplitudeDataChannelName, "Measure: Bias voltage amplitude", MLInfrastructure.Types.DataType.Voltage, 1000);
@@ -672,7 +668,7 @@ namespace PrisaDex.Measures
         /// Validates this settings instance and returns the list of error messages.
         /// </summary>
         /// <returns>The list of error messages.</returns>
-        protected override ValidationResult Validate()
+        protected override FluentValidation.Results.ValidationResult Validate()
         {
             // The validator is created lazily on the first validation and then reused for this
             // instance.

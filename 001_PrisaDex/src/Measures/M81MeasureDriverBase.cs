@@ -1146,7 +1146,7 @@ namespace PrisaDex.Measures
 
                 // In lock-in mode, newer firmware can return a DC value through a dedicated fetch.
                 // Otherwise the normal DC read is used, which fails outside DC or AC mode.
-                if (LastMeasureMode == MeasureMode.LockIn && FirmwareVersion >= LockInDcVersion)
+                if (LastMeasureMode == MeasureMode.Lia && FirmwareVersion >= LockInDcVersion)
                 {
                     return this.QueryOpc<double>(LockInDcScpi);
                 }
@@ -1167,7 +1167,7 @@ namespace PrisaDex.Measures
 
                 // Before LockInDcVersion there is no lock-in DC query, so lock-in mode is rejected
                 // here before any command is sent. The check uses the cached mode.
-                if (FirmwareVersion < LockInDcVersion && LastMeasureMode == MeasureMode.LockIn)
+                if (FirmwareVersion < LockInDcVersion && LastMeasureMode == MeasureMode.Lia)
                 {
                     throw new InvalidOperationException("The module must be in DC or AC mode.");
                 }
@@ -1181,7 +1181,7 @@ namespace PrisaDex.Measures
 
                 // The query is chosen by the cached mode: the lock-in DC fetch in lock-in mode,
                 // the plain DC fetch otherwise.
-                var dcQuery = LastMeasureMode == MeasureMode.LockIn ? LockInDcImmediateScpi : DcImmediateScpi;
+                var dcQuery = LastMeasureMode == MeasureMode.Lia ? LockInDcImmediateScpi : DcImmediateScpi;
                 double synchronousValue = this.QueryOpc<double>(dcQuery);
                 DcDataChannel.UpdateCurrentValue(synchronousValue);
                 return synchronousValue;
@@ -2697,7 +2697,7 @@ namespace PrisaDex.Measures
             int referenceCycles = 1,
             bool lockInLowPassFilterEnabled = true)
         {
-            MeasureMode = MeasureMode.LockIn;
+            MeasureMode = MeasureMode.Lia;
             ReferenceSource = referenceSource;
             LockInTimeConstant = lockInTimeConstant;
             LockInRolloff = lockInRolloff;
@@ -2808,7 +2808,7 @@ namespace PrisaDex.Measures
             // instrument's current mode.
             var measureMode = MeasureMode;
 
-            if (measureMode == MeasureMode.LockIn)
+            if (measureMode == MeasureMode.Lia)
             {
                 throw new NotSupportedException("Read() is not supported in the LIA MeasureMode");
             }
@@ -2919,7 +2919,7 @@ namespace PrisaDex.Measures
             // It is only as current as the last read, set or periodic update.
             var measureMode = LastMeasureMode;
 
-            if (measureMode == MeasureMode.LockIn)
+            if (measureMode == MeasureMode.Lia)
             {
                 throw new NotSupportedException("ReadResult() is not supported in the LIA MeasureMode");
             }
@@ -3070,7 +3070,7 @@ namespace PrisaDex.Measures
 
                     break;
 
-                case MeasureMode.LockIn:
+                case MeasureMode.Lia:
 
                     UpdateResistanceChannel();
 
@@ -3303,7 +3303,7 @@ namespace PrisaDex.Measures
                         displayMode = M81Settings.PreferredDisplayMode == M81MeasureDisplayMode.TotalRMS ? M81MeasureDisplayMode.Default : M81MeasureDisplayMode.RelativeRMS;
                         break;
 
-                    case MeasureMode.LockIn:
+                    case MeasureMode.Lia:
                         displayMode = M81Settings.PreferredDisplayMode == M81MeasureDisplayMode.Rectangular ? M81MeasureDisplayMode.Default : M81MeasureDisplayMode.Polar;
                         break;
 
@@ -3447,10 +3447,10 @@ namespace PrisaDex.Measures
             LockInFrequencyDataChannel = new DataChannel(Name, LockInFrequencyDataChannelName, "Measure: Lock-in frequency", DataType.Time, DataChannelRefreshInterval);
             DataChannels.Add(LockInFrequencyDataChannel.ChannelName, LockInFrequencyDataChannel);
 
-            ResistanceDataChannel = new DataChannel(Name, ResistanceDataChannelName, "Measure: Resistance", DataType.ResistanceThermometry, DataChannelRefreshInterval);
+            ResistanceDataChannel = new DataChannel(Name, ResistanceDataChannelName, "Measure: Resistance", DataType.Resistance, DataChannelRefreshInterval);
             DataChannels.Add(ResistanceDataChannel.ChannelName, ResistanceDataChannel);
 
-            ResistanceRangeDataChannel = new DataChannel(Name, ResistanceRangeDataChannelName, "Measure: Resistance range", DataType.ResistanceThermometry, DataChannelRefreshInterval);
+            ResistanceRangeDataChannel = new DataChannel(Name, ResistanceRangeDataChannelName, "Measure: Resistance range", DataType.Resistance, DataChannelRefreshInterval);
             DataChannels.Add(ResistanceRangeDataChannel.ChannelName, ResistanceRangeDataChannel);
 
             ResistanceQuadratureDataChannel = new DataChannel(Name, ResistanceQuadratureDataChannelName, "Measure: Resistance quadrature", DataType.Time, DataChannelRefreshInterval);
@@ -3530,7 +3530,7 @@ namespace PrisaDex.Measures
                     }
                     break;
 
-                case MeasureMode.LockIn:
+                case MeasureMode.Lia:
                     switch (lastDisplayMode)
                     {
                         case M81MeasureDisplayMode.Resistance:

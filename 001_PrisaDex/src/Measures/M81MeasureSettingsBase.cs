@@ -512,7 +512,7 @@ namespace PrisaDex.Measures
         {
             // The logger is resolved from the Prism container on each call, so the container must
             // already be initialised.
-            var logger = ContainerLocator.Container.Resolve<Interfaces.ILoggerFacade>();
+            var logger = ContainerLocator.Container.Resolve<MLInfrastructure.Interfaces.ILoggerFacade>();
             logger.Log($"Show settings for {InstrumentSignature} driver");
 
             var parameters = new NavigationParameters

@@ -57,7 +57,7 @@ namespace PrisaDex.Measures
                         SetRandomDcMeasurementValues();
                         break;
                     case MeasureMode.Lia:
-                    case MeasureMode.Rms:
+                    case MeasureMode.Ac:
                         SetRandomRmsMeasurementValues();
                         break;
                     default:
@@ -285,7 +285,7 @@ namespace PrisaDex.Measures
             {
                 case MeasureMode.Dc:
                     return Dc;
-                case MeasureMode.Rms:
+                case MeasureMode.Ac:
                 case MeasureMode.Lia:
                     return Rms;
                 default:

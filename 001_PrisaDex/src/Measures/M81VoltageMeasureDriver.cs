@@ -17,7 +17,7 @@ using System.Windows.Controls;
 namespace PrisaDex.Measures
 {
     [Scriptable]
-    public class M81VoltageMeasureDriver : M81MeasureDriverBase, IM81VoltageMeasureDriver
+    public class M81VoltageMeasureDriver : M81MeasureDriverBase, IM81VoltageMeasureDriver, IMeter
     {
         private readonly ILoggerFacade logger;
 
@@ -37,7 +37,7 @@ namespace PrisaDex.Measures
             logger = platformLogger;
             DriverName = M81VoltageMeasureSettings.DriverName;
             Description = "PrisaDex M81 VM-10 Voltage Measure module";
-            MeasureFunction = MeasureFunction.DcVoltage;
+            MeasureFunction = MeasureFunction.Voltage;
         }
 
         public override string DriverName { get; }
@@ -292,7 +292,7 @@ namespace PrisaDex.Measures
 
             // Ensure following commands are set on next poll
             LastInputConfiguration = LastInputConfiguration == MeasurementInputConfiguration.A ?
-                    MeasurementInputConfiguration.B :
+                    MeasurementInputConfiguration.Ab :
                     MeasurementInputConfiguration.A;
             LastCoupling = LastCoupling == CouplingType.Ac ?
                     CouplingType.Dc :
@@ -350,7 +350,7 @@ namespace PrisaDex.Measures
             base.InstantiateDataChannels();
 
             // The last argument works out to 1000, that is 1.0 / 0.001.
-            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", DataType.Voltage, 1.0 / 0.001);
+            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", DataType.Voltage, 1000);
             DataChannels.Add(RangeDataChannel.ChannelName, RangeDataChannel);
             // The default channel is chosen after the Range channel is added, so the choice sees
             // every channel.

@@ -40,6 +40,7 @@ namespace MCSPlatformCommon.Drivers
         Source,
         Measurement,
         SourceMeasure,
+        M81MeasureModule,
     }
 
     [Scriptable]

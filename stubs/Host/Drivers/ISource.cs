@@ -50,5 +50,19 @@ namespace MCSPlatformCommon.Drivers
         double ComplianceLimit { get; set; }
 
         bool DisableOnCompliance { get; set; }
+
+        // The output methods have default implementations: a source that can't output a form need not implement it.
+
+        /// <summary>Outputs a DC current.</summary>
+        void Current(double currentInAmps) => throw new System.NotSupportedException($"{this.Name} can't output a DC current.");
+
+        /// <summary>Outputs an AC current.</summary>
+        void Current(double currentInAmps, double frequencyInHz, double dcOffsetInAmps, double phaseInDegrees) => throw new System.NotSupportedException($"{this.Name} can't output an AC current.");
+
+        /// <summary>Outputs a DC voltage.</summary>
+        void Voltage(double voltageInVolts) => throw new System.NotSupportedException($"{this.Name} can't output a DC voltage.");
+
+        /// <summary>Outputs an AC voltage.</summary>
+        void Voltage(double voltageInVolts, double frequencyInHz, double dcOffsetInVolts, double phaseInDegrees) => throw new System.NotSupportedException($"{this.Name} can't output an AC voltage.");
     }
 }

@@ -37,6 +37,7 @@ namespace MCSPlatformCommon.Drivers
     {
         private readonly List<(Action Callback, int TimeoutInMs)> disconnectCallbacks = new List<(Action Callback, int TimeoutInMs)>();
         private bool connected;
+        private bool isMonitorPaneSuspended;
 
         public event EventHandler ConnectionComplete;
 
@@ -59,7 +60,14 @@ namespace MCSPlatformCommon.Drivers
         /// <summary>The firmware version the identification reports; a simulator models the newest firmware.</summary>
         public virtual int FirmwareVersion => this.GetXipFirmwareVersion();
 
-        public Dictionary<string, IDataChannel> DataChannels { get; } = new Dictionary<string, IDataChannel>();
+        public Dictionary<string, DataChannel> DataChannels { get; } = new Dictionary<string, DataChannel>();
+
+        /// <summary>Set while the user has switched the monitor pane off: the panes stop refreshing.</summary>
+        public virtual bool IsMonitorPaneSuspended
+        {
+            get => this.isMonitorPaneSuspended;
+            set => this.SetProperty(ref this.isMonitorPaneSuspended, value);
+        }
 
         public IMonitorPaneTemplate MonitorPaneTemplate { get; protected set; }
 
@@ -81,11 +89,7 @@ namespace MCSPlatformCommon.Drivers
                 else
                 {
                     this.connected = false;
-                    foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
-                    {
-                        System.Threading.Tasks.Task.Run(callback).Wait(timeoutInMs);
-                    }
-
+                    this.ExecuteDisconnectCallbacks();
                     this.CloseConnection();
                 }
 
@@ -105,11 +109,21 @@ namespace MCSPlatformCommon.Drivers
 
         public abstract DeviceSettings GetDefaultSettings();
 
-        public abstract InstrumentFinishOperation GetFinishOperation();
+        /// <summary>What the driver does when a sequence ends; null when it has nothing to do.</summary>
+        public virtual InstrumentFinishOperation GetFinishOperation() => null;
 
         public virtual void Disconnect() => this.Connected = false;
 
         public void RegisterDisconnectCallback(Action callback, int timeoutInMs) => this.disconnectCallbacks.Add((callback, timeoutInMs));
+
+        /// <summary>Marks every data channel inactive and clears its value.</summary>
+        public virtual void SetDataChannelsInactive()
+        {
+            foreach (var dataChannel in this.DataChannels.Values)
+            {
+                dataChannel.SetInactiveAndClearValue();
+            }
+        }
 
         public string Query(string command) => this.ScpiCommunicator.Query(command);
 
@@ -129,7 +143,42 @@ namespace MCSPlatformCommon.Drivers
 
         protected abstract void CloseConnection();
 
-        protected void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
+        protected virtual void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>Runs the disconnect callbacks, each for at most its timeout.</summary>
+        protected void ExecuteDisconnectCallbacks()
+        {
+            foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
+            {
+                System.Threading.Tasks.Task.Run(callback).Wait(timeoutInMs);
+            }
+        }
+
+        /// <summary>Clears the value of every data channel; the channels stay active.</summary>
+        protected void ClearDataChannelValues()
+        {
+            foreach (var dataChannel in this.DataChannels.Values)
+            {
+                dataChannel.UpdateCurrentValue(double.NaN);
+            }
+        }
+
+        /// <summary>Sends a query followed by *OPC? and converts the part of the reply before the *OPC? answer.</summary>
+        protected T QueryOpc<T>(string query, int timeoutOverrideInMilliseconds = 0)
+        {
+            string command = query + ";*OPC?";
+            string reply = timeoutOverrideInMilliseconds > 0 ? this.Query(command, timeoutOverrideInMilliseconds) : this.Query(command);
+            return reply.Split(';')[0].ScpiConvert<T>();
+        }
+
+        /// <summary>Throws when the instrument's firmware is older than the version a member needs.</summary>
+        protected void ThrowIfVersionLess(int minimumFirmwareVersion, [System.Runtime.CompilerServices.CallerMemberName] string memberName = null)
+        {
+            if (this.FirmwareVersion < minimumFirmwareVersion)
+            {
+                throw new NotSupportedException($"{memberName} needs firmware version {minimumFirmwareVersion} or later; {this.Name} has {this.FirmwareVersion}.");
+            }
+        }
 
         protected void ThrowIfNotConnected()
         {
@@ -230,7 +279,7 @@ namespace MCSPlatformCommon.Drivers
                 {
                     hosted.SetHostCommunicator(new HostCommunicator(this.Communicator));
                     hosted.SetLastIdQueryResponse(this.LastIdQueryResponse);
-                    hosted.Host = this;
+                    hosted.HostDriver = this;
                 }
 
                 hosted.Connected = connectedState;
@@ -272,9 +321,9 @@ namespace MCSPlatformCommon.Drivers
     {
         private IHostCommunicator communicator;
 
-        public HostDriverBase Host { get; internal set; }
+        public HostDriverBase HostDriver { get; internal set; }
 
-        public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
+        public override bool IsSimulated => this.HostDriver?.IsSimulated ?? base.IsSimulated;
 
         protected IHostCommunicator Communicator => this.communicator;
 
@@ -349,6 +398,10 @@ namespace MCSPlatformCommon.Drivers
         bool StatusVisible { get; set; }
 
         bool ConnectionSwitchEnabled { get; set; }
+
+        string StatusTooltip { get; set; }
+
+        bool StatusIsFault { get; }
 
         PrisaDex.MLInfrastructure.Interfaces.ITimer RefreshTimer { get; }
 

@@ -89,6 +89,14 @@ namespace PrisaDex.MLInfrastructure
                 source.PropertyChanged += handler;
             }
         }
+
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null)
+            {
+                source.PropertyChanged -= handler;
+            }
+        }
     }
 
     /// <summary>A value written with an SI prefix, e.g. 1.234 k.</summary>
@@ -105,6 +113,8 @@ namespace PrisaDex.MLInfrastructure
         public double Value { get; }
 
         public int SignificantDigits { get; }
+
+        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(double value, int significantDigits) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
 
         public override string ToString()
         {

@@ -71,7 +71,7 @@ namespace MCSPlatformCommon.DataFeed
     /// <summary>A named value published by a driver, refreshed while it is active.</summary>
     public class DataChannel : Prism.Mvvm.BindableBase, IDataChannel
     {
-        private double value = double.NaN;
+        private object value = double.NaN;
         private bool isActive;
 
         public DataChannel(string ownerName, string channelName, string description, DataType dataType, int refreshIntervalInMs)
@@ -101,11 +101,14 @@ namespace MCSPlatformCommon.DataFeed
             private set => this.SetProperty(ref this.isActive, value);
         }
 
-        public double Value
+        /// <summary>The last value, as the monitor panes read it (a double; NaN when cleared).</summary>
+        public object Value
         {
             get => this.value;
             private set => this.SetProperty(ref this.value, value);
         }
+
+        double IDataChannel.Value => this.value is double number ? number : double.NaN;
 
         public DateTime LastUpdate { get; private set; }
 

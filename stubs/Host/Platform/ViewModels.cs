@@ -45,6 +45,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
 
 namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 {
+    using System;
+    using System.ComponentModel;
+    using System.Linq;
     using MCSPlatformCommon.Interfaces;
     using MCSPlatformCommon.Settings;
     using Prism.Events;
@@ -86,6 +89,14 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         protected IGlobalExecutionService GlobalExecutionService { get; }
 
+        public bool HasErrors => this.Model?.HasErrors == true;
+
+        /// <summary>The settings' validation messages, one a line.</summary>
+        public string DisplayErrors => this.Model == null ? string.Empty : string.Join(Environment.NewLine, this.Model.Errors.Select(e => e.ErrorMessage));
+
+        /// <summary>Whether the tab shows itself in error.</summary>
+        public bool TabHasErrors { get; private set; }
+
         public virtual void OnNavigatedTo(NavigationContext navigationContext)
         {
             if (navigationContext.Parameters["DeviceSettings"] is DeviceSettings settings)
@@ -96,12 +107,29 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
 
+        /// <summary>Tells the view that every property may have changed.</summary>
+        public void RaiseAllPropertiesChanged() => this.RaisePropertyChanged(string.Empty);
+
         public virtual void OnNavigatedFrom(NavigationContext navigationContext)
         {
         }
 
         protected virtual void HandleSetModel()
         {
+        }
+
+        protected void SetTabErrorState()
+        {
+            this.TabHasErrors = this.HasErrors;
+            this.RaisePropertyChanged(nameof(this.TabHasErrors));
+        }
+
+        /// <summary>The settings changed: their validation may have too.</summary>
+        protected virtual void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            this.RaisePropertyChanged(nameof(this.HasErrors));
+            this.RaisePropertyChanged(nameof(this.DisplayErrors));
+            this.SetTabErrorState();
         }
     }
 }

@@ -81,7 +81,10 @@ namespace MCSPlatformCommon.Settings
 
         public override int GetHashCode() => (this.GetType().Name + this.Name).GetHashCode();
 
-        public abstract void ShowProperties(IRegionManager regionManager, DeviceSettings deviceSettings);
+        /// <summary>Shows the settings' editor; settings that have none (e.g. part of another device's settings) show nothing.</summary>
+        public virtual void ShowProperties(IRegionManager regionManager, DeviceSettings deviceSettings)
+        {
+        }
 
         protected abstract DeviceSettings CreateNewSettings();
     }

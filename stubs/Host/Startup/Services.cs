@@ -156,6 +156,10 @@ namespace PrisaDex.MCSPlatform.Host
 
         public bool ConnectionSwitchEnabled { get; set; }
 
+        public string StatusTooltip { get; set; }
+
+        public bool StatusIsFault => this.Fault != null;
+
         public PrisaDex.MLInfrastructure.Interfaces.ITimer RefreshTimer { get; } = new PeriodicTimer();
 
         public string Fault { get; private set; }

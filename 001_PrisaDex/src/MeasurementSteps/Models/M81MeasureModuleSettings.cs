@@ -19,7 +19,7 @@ namespace PrisaDex.MeasurementSteps.Models
 
         public const MeasureFunction DefaultMeasureFunction = MeasureFunction.Current;
 
-        public const MeasureMode DefaultMeasureMode = MeasureMode.TwoWire;
+        public const MeasureMode DefaultMeasureMode = MeasureMode.Dc;
 
         public const bool DefaultVoltageAutoRangeEnabled = true;
 

@@ -206,7 +206,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
         AvailableChannels = [];
         AvailableChannels.AddRange(Enum.GetNames(typeof(SourceChannel)));
         AvailableChannels.AddRange(Enum.GetNames(typeof(MeasureChannel)));
-        AvailableChannels.Remove(nameof(MeasureChannel.Rin));
+        AvailableChannels.Remove(nameof(SourceChannel.Rin));
     }
 
     private bool CanRemoveParameter() => HasPresentlySelectedRow;

@@ -1,6 +1,5 @@
 using PrisaDex.MLInfrastructure;
 using MCSPlatformCommon.Drivers;  // for IMonitorPaneTemplate
-using MCSPlatformCommon.Drivers.BaseClasses;  // for MonitorPaneViewModelBase
 using MCSPlatformCommon.Interfaces;
 using System;
 using System.ComponentModel;

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
+using MCSPlatformCommon.DataFeed;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Interfaces;
 using PrisaDex.MLInfrastructure;
@@ -96,7 +97,7 @@ namespace PrisaDex.Measures.ViewModels
                 string ModeString() => mode.ToString().ToUpper();
                 switch (mode)
                 {
-                    case MeasureMode.Voltage:
+                    case MeasureMode.Ac:
                         // Default is shown as RMS, the same as TotalRMS. Unknown display modes
                         // give an empty option, which leaves a trailing space after the mode name.
                         var voltageOption = model.LastDisplayMode switch
@@ -108,7 +109,7 @@ namespace PrisaDex.Measures.ViewModels
                             _ => string.Empty
                         };
                         return $"{ModeString()} {voltageOption}";
-                    case MeasureMode.DC:
+                    case MeasureMode.Dc:
                         var dcOption = model.LastDisplayMode switch
                         {
                             M81MeasureDisplayMode.Resistance => "(Resistance)",
@@ -118,7 +119,7 @@ namespace PrisaDex.Measures.ViewModels
                             _ => string.Empty
                         };
                         return $"{ModeString()} {dcOption}";
-                    case MeasureMode.LockIn:
+                    case MeasureMode.Lia:
                         return ModeString();
                     default:
                         // Any MeasureMode added later must be handled here, or binding to Mode
@@ -132,8 +133,8 @@ namespace PrisaDex.Measures.ViewModels
         public string                 InputConfiguration { get; protected set; }
         public bool                   AutoRange { get; protected set; }
         public string                 Range { get; protected set; }
-        public bool                   InLockInMode => mode == MeasureMode.LockIn;
-        public bool                   InResistanceMode => mode == MeasureMode.DC && model.LastDisplayMode == M81MeasureDisplayMode.Resistance;
+        public bool                   InLockInMode => mode == MeasureMode.Lia;
+        public bool                   InResistanceMode => mode == MeasureMode.Dc && model.LastDisplayMode == M81MeasureDisplayMode.Resistance;
         public string                 LockInFrequency { get; private set; }
         public string                 TimeConstant { get; private set; }
         public bool                   HasBiasSource => model is ISource;
@@ -259,13 +260,13 @@ namespace PrisaDex.Measures.ViewModels
                     mode = model.LastMeasureMode;
                     switch (mode)
                     {
-                        case MeasureMode.Voltage:
+                        case MeasureMode.Ac:
                             AveragingTimeCaption = "Observation time";
                             break;
-                        case MeasureMode.DC:
+                        case MeasureMode.Dc:
                             AveragingTimeCaption = "Averaging time";
                             break;
-                        case MeasureMode.LockIn:
+                        case MeasureMode.Lia:
                             // Per the existing note, Value must be cleared before the caption
                             // notifications, because the template couples Value and Status through
                             // StatusIsFault.
@@ -340,7 +341,7 @@ namespace PrisaDex.Measures.ViewModels
                 // In plain DC mode the DC reading is the main value. In Resistance display or
                 // other modes it goes to the secondary Dc field, so the main value is left to the
                 // resistance or RMS channel.
-                if (model.LastMeasureMode == MeasureMode.DC && model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
+                if (model.LastMeasureMode == MeasureMode.Dc && model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
                 {
                     MonitorPaneTemplate.Value = formattedValue;
                 }
@@ -532,7 +533,7 @@ namespace PrisaDex.Measures.ViewModels
             {
                 // Resistance readings are shown only in DC mode with the Resistance display; in
                 // any other mode they are ignored.
-                if (model.LastMeasureMode == MeasureMode.DC && model.LastDisplayMode == M81MeasureDisplayMode.Resistance)
+                if (model.LastMeasureMode == MeasureMode.Dc && model.LastDisplayMode == M81MeasureDisplayMode.Resistance)
                 {
                     if (model.ResistanceDataChannel.Value is not double doubleValue)
                     {

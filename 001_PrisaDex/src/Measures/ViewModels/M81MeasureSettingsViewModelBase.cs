@@ -1,16 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PrisaDex.MCSPlatform.Logging;
-using PrisaDex.MCSPlatform.Utilities.Interfaces;
-using PrisaDex.Measures.EventArguments;
-using PrisaDex.Measures.Models;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Interfaces;
-using PrisaDex.Sequence.Client.Utilities.Interfaces;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Instruments;
-using MCSPlatformCommon.Sequence;
 using Prism.Events;
 
 namespace PrisaDex.Measures.ViewModels
@@ -887,7 +880,7 @@ namespace PrisaDex.Measures.ViewModels
             this.AvailableDisplayModes = new List<KeyValuePair<string, Enum>>();
             switch (Mode)
             {
-                case MeasureMode.DC:
+                case MeasureMode.Dc:
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.DC), M81MeasureDisplayMode.DC));
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.Resistance), M81MeasureDisplayMode.Resistance));
                     // FirstOrDefault on a list of KeyValuePair structs returns
@@ -901,7 +894,7 @@ namespace PrisaDex.Measures.ViewModels
                     }
                     break;
 
-                case MeasureMode.ACRMS:
+                case MeasureMode.Ac:
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.PeakToPeak), M81MeasureDisplayMode.PeakToPeak));
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.TotalRMS), M81MeasureDisplayMode.TotalRMS));
                     if (this.AvailableDisplayModes.FirstOrDefault(dm => (M81MeasureDisplayMode)dm.Value == PreferredDisplayMode).Value == null)
@@ -909,7 +902,7 @@ namespace PrisaDex.Measures.ViewModels
                         PreferredDisplayMode = M81MeasureDisplayMode.TotalRMS;
                     }
                     break;
-                case MeasureMode.ACRC:
+                case MeasureMode.Lia:
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.Rectangular), M81MeasureDisplayMode.Rectangular));
                     AvailableDisplayModes.Add(new KeyValuePair<string, Enum>(EnumExtensions.GetDescription(M81MeasureDisplayMode.Polar), M81MeasureDisplayMode.Polar));
 

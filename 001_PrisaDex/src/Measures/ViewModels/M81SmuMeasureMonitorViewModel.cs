@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 
-using PrisaDex.MLDataServices;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.Sources;
 
@@ -162,9 +161,9 @@ namespace PrisaDex.Measures.ViewModels
 
                 switch (mode)
                 {
-                    case MeasureMode.LockIn:
+                    case MeasureMode.Lia:
                         return ModeString();
-                    case MeasureMode.AC:
+                    case MeasureMode.Ac:
                         string acModifier;
                         switch (model.LastDisplayMode)
                         {
@@ -185,7 +184,7 @@ namespace PrisaDex.Measures.ViewModels
                         // The modifier can be empty, which leaves a trailing space, for example
                         // "AC " in place of "AC (RMS)".
                         return ModeString() + " " + acModifier;
-                    case MeasureMode.DC:
+                    case MeasureMode.Dc:
                         string dcModifier;
                         switch (model.LastDisplayMode)
                         {
@@ -213,8 +212,8 @@ namespace PrisaDex.Measures.ViewModels
         }
         public bool AutoRange { get; protected set; }
         public string Range { get; protected set; }
-        public bool InLockInMode => mode == MeasureMode.LockIn;
-        public bool InResistanceMode => mode == MeasureMode.DC && model.LastDisplayMode == M81MeasureDisplayMode.Resistance;
+        public bool InLockInMode => mode == MeasureMode.Lia;
+        public bool InResistanceMode => mode == MeasureMode.Dc && model.LastDisplayMode == M81MeasureDisplayMode.Resistance;
 
         public string LockInFrequency { get; private set; }
         public string TimeConstant { get; private set; }
@@ -264,13 +263,13 @@ namespace PrisaDex.Measures.ViewModels
                     mode = model.LastMeasureMode;
                     switch (mode)
                     {
-                        case MeasureMode.AC:
+                        case MeasureMode.Ac:
                             AveragingTimeCaption = "Observation time";
                             break;
-                        case MeasureMode.DC:
+                        case MeasureMode.Dc:
                             AveragingTimeCaption = "Averaging time";
                             break;
-                        case MeasureMode.LockIn:
+                        case MeasureMode.Lia:
                             // Lock-in mode does not use Amplitude, so it is cleared, and the
                             // captions are refreshed to match the display mode.
                             Amplitude = string.Empty;
@@ -398,7 +397,7 @@ namespace PrisaDex.Measures.ViewModels
                 string formattedValue = FormatValue(value, ModuleUnitSignificantDigits, ModuleUnits);
                 // In plain DC the DC value is the main reading. In resistance or other modes it
                 // goes to Dc instead, and Amplitude comes from the resistance or RMS channels.
-                if (model.LastMeasureMode == MeasureMode.DC && model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
+                if (model.LastMeasureMode == MeasureMode.Dc && model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
                     Amplitude = formattedValue;
                 else
                 {
@@ -581,7 +580,7 @@ namespace PrisaDex.Measures.ViewModels
             {
                 // Only DC with the resistance display owns Amplitude for this channel. Otherwise
                 // the DC channel handler sets it.
-                if (model.LastMeasureMode != MeasureMode.DC || model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
+                if (model.LastMeasureMode != MeasureMode.Dc || model.LastDisplayMode != M81MeasureDisplayMode.Resistance)
                     return;
                 double value;
                 if (model.ResistanceDataChannel.Value is double v)
