@@ -3,7 +3,7 @@ namespace MCSPlatformCommon.Drivers
 {
     using System;
 
-    public static class ScpiUtilities
+    public static partial class ScpiUtilities
     {
         /// <summary>Reads an instrument's boolean reply: 1 or ON is true.</summary>
         public static bool FromScpi(this string reply)
@@ -13,30 +13,6 @@ namespace MCSPlatformCommon.Drivers
         }
 
         public static string ToScpi(this bool value) => value ? "1" : "0";
-
-        /// <summary>An enum member as the instrument takes it: its name in capitals.</summary>
-        public static string ToScpi(this Enum value) => value.ToString().ToUpperInvariant();
-
-        /// <summary>Reads an enum reply: the member's name, or the short form the instrument answers with (e.g. LIA).</summary>
-        public static T FromScpi<T>(this string reply)
-            where T : struct, Enum
-        {
-            string text = (reply ?? string.Empty).Trim().Trim('"');
-            if (Enum.TryParse(text, true, out T value))
-            {
-                return value;
-            }
-
-            foreach (T member in Enum.GetValues(typeof(T)))
-            {
-                if (text.Length > 0 && member.ToString().StartsWith(text, StringComparison.OrdinalIgnoreCase))
-                {
-                    return member;
-                }
-            }
-
-            throw new FormatException($"'{text}' is not a {typeof(T).Name}.");
-        }
 
         /// <summary>An instrument's reply as a value: numbers in the invariant culture, booleans as 1/ON, enums by name.</summary>
         public static T ScpiConvert<T>(this string reply)

@@ -80,7 +80,7 @@ namespace PrisaDex.MLInfrastructure
         }
     }
 
-    public static class Utilities
+    public static partial class Utilities
     {
         public static void AddWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
         {
@@ -89,18 +89,10 @@ namespace PrisaDex.MLInfrastructure
                 source.PropertyChanged += handler;
             }
         }
-
-        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
-        {
-            if (source != null)
-            {
-                source.PropertyChanged -= handler;
-            }
-        }
     }
 
     /// <summary>A value written with an SI prefix, e.g. 1.234 k.</summary>
-    public readonly struct EngineeringNotationWithUnitPrefix
+    public readonly partial struct EngineeringNotationWithUnitPrefix
     {
         private static readonly string[] Prefixes = { "f", "p", "n", "µ", "m", string.Empty, "k", "M", "G", "T" };
 
@@ -113,8 +105,6 @@ namespace PrisaDex.MLInfrastructure
         public double Value { get; }
 
         public int SignificantDigits { get; }
-
-        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(double value, int significantDigits) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
 
         public override string ToString()
         {

@@ -68,7 +68,10 @@ namespace MCSPlatformCommon.DataFeed
         void SetInactiveAndClearValue();
     }
 
-    /// <summary>A named value published by a driver, refreshed while it is active.</summary>
+    /// <summary>
+    /// A named value published by a driver, refreshed while it is active. The value is a number for numeric channels
+    /// and may be text or an enum member (e.g. a source's shape); through IDataChannel it reads as a number.
+    /// </summary>
     public class DataChannel : Prism.Mvvm.BindableBase, IDataChannel
     {
         private object value = double.NaN;
@@ -101,7 +104,6 @@ namespace MCSPlatformCommon.DataFeed
             private set => this.SetProperty(ref this.isActive, value);
         }
 
-        /// <summary>The last value, as the monitor panes read it (a double; NaN when cleared).</summary>
         public object Value
         {
             get => this.value;
@@ -112,7 +114,9 @@ namespace MCSPlatformCommon.DataFeed
 
         public DateTime LastUpdate { get; private set; }
 
-        public void UpdateCurrentValue(double newValue)
+        public void UpdateCurrentValue(double newValue) => this.UpdateCurrentValue((object)newValue);
+
+        public void UpdateCurrentValue(object newValue)
         {
             this.LastUpdate = DateTime.Now;
             this.Value = newValue;
