@@ -62,14 +62,14 @@ namespace MCSPlatformCommon.Drivers
 
         public Dictionary<string, DataChannel> DataChannels { get; } = new Dictionary<string, DataChannel>();
 
-        /// <summary>Set while the user has switched the monitor pane off: the panes stop refreshing.</summary>
+        public IMonitorPaneTemplate MonitorPaneTemplate { get; protected set; }
+
+        /// <summary>Set while the host holds the monitor pane's polling, e.g. during a sequence.</summary>
         public virtual bool IsMonitorPaneSuspended
         {
             get => this.isMonitorPaneSuspended;
             set => this.SetProperty(ref this.isMonitorPaneSuspended, value);
         }
-
-        public IMonitorPaneTemplate MonitorPaneTemplate { get; protected set; }
 
         public virtual bool Connected
         {
@@ -116,12 +116,12 @@ namespace MCSPlatformCommon.Drivers
 
         public void RegisterDisconnectCallback(Action callback, int timeoutInMs) => this.disconnectCallbacks.Add((callback, timeoutInMs));
 
-        /// <summary>Marks every data channel inactive and clears its value.</summary>
+        /// <summary>Marks every data channel inactive and clears its value (on disconnect).</summary>
         public virtual void SetDataChannelsInactive()
         {
-            foreach (var dataChannel in this.DataChannels.Values)
+            foreach (var channel in this.DataChannels.Values)
             {
-                dataChannel.SetInactiveAndClearValue();
+                channel.SetInactiveAndClearValue();
             }
         }
 
@@ -135,6 +135,14 @@ namespace MCSPlatformCommon.Drivers
             return this.Query(command).ScpiConvert<T>();
         }
 
+        /// <summary>Sends a query followed by *OPC? and converts the part of the reply before the *OPC? answer.</summary>
+        protected T QueryOpc<T>(string query, int timeoutOverrideInMilliseconds = 0)
+        {
+            string command = query + ";*OPC?";
+            string reply = timeoutOverrideInMilliseconds > 0 ? this.Query(command, timeoutOverrideInMilliseconds) : this.Query(command);
+            return reply.Split(';')[0].ScpiConvert<T>();
+        }
+
         public void Write(string command) => this.ScpiCommunicator.Write(command);
 
         public string Read() => this.ScpiCommunicator.Read();
@@ -145,7 +153,7 @@ namespace MCSPlatformCommon.Drivers
 
         protected virtual void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
 
-        /// <summary>Runs the disconnect callbacks, each for at most its timeout.</summary>
+        /// <summary>Runs the registered disconnect callbacks, each within its time.</summary>
         protected void ExecuteDisconnectCallbacks()
         {
             foreach (var (callback, timeoutInMs) in this.disconnectCallbacks.ToArray())
@@ -154,29 +162,22 @@ namespace MCSPlatformCommon.Drivers
             }
         }
 
-        /// <summary>Clears the value of every data channel; the channels stay active.</summary>
+        /// <summary>Clears the values the data channels show (e.g. when they no longer apply).</summary>
         protected void ClearDataChannelValues()
         {
-            foreach (var dataChannel in this.DataChannels.Values)
+            foreach (var channel in this.DataChannels.Values)
             {
-                dataChannel.UpdateCurrentValue(double.NaN);
+                channel.UpdateCurrentValue(double.NaN);
             }
         }
 
-        /// <summary>Sends a query followed by *OPC? and converts the part of the reply before the *OPC? answer.</summary>
-        protected T QueryOpc<T>(string query, int timeoutOverrideInMilliseconds = 0)
+        /// <summary>Fails when the instrument's firmware is older than the given build.</summary>
+        protected void ThrowIfVersionLess(int firmwareVersion, string operation = null)
         {
-            string command = query + ";*OPC?";
-            string reply = timeoutOverrideInMilliseconds > 0 ? this.Query(command, timeoutOverrideInMilliseconds) : this.Query(command);
-            return reply.Split(';')[0].ScpiConvert<T>();
-        }
-
-        /// <summary>Throws when the instrument's firmware is older than the version a member needs.</summary>
-        protected void ThrowIfVersionLess(int minimumFirmwareVersion, [System.Runtime.CompilerServices.CallerMemberName] string memberName = null)
-        {
-            if (this.FirmwareVersion < minimumFirmwareVersion)
+            if (this.FirmwareVersion < firmwareVersion)
             {
-                throw new NotSupportedException($"{memberName} needs firmware version {minimumFirmwareVersion} or later; {this.Name} has {this.FirmwareVersion}.");
+                throw new InvalidOperationException(
+                    $"{operation ?? "This operation"} on \"{this.Name}\" requires firmware build {firmwareVersion}. You have {this.FirmwareVersion} installed.");
             }
         }
 
@@ -279,7 +280,7 @@ namespace MCSPlatformCommon.Drivers
                 {
                     hosted.SetHostCommunicator(new HostCommunicator(this.Communicator));
                     hosted.SetLastIdQueryResponse(this.LastIdQueryResponse);
-                    hosted.HostDriver = this;
+                    hosted.Host = this;
                 }
 
                 hosted.Connected = connectedState;
@@ -321,11 +322,18 @@ namespace MCSPlatformCommon.Drivers
     {
         private IHostCommunicator communicator;
 
-        public HostDriverBase HostDriver { get; internal set; }
+        public HostDriverBase Host { get; internal set; }
 
-        public override bool IsSimulated => this.HostDriver?.IsSimulated ?? base.IsSimulated;
+        /// <summary>The host instrument's driver, once the host has linked this module.</summary>
+        public HostDriverBase HostDriver => this.Host;
 
-        protected IHostCommunicator Communicator => this.communicator;
+        public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
+
+        protected IHostCommunicator Communicator
+        {
+            get => this.communicator;
+            set => this.communicator = value;
+        }
 
         protected override IScpiCommunicator ScpiCommunicator => this.communicator;
 
@@ -393,13 +401,13 @@ namespace MCSPlatformCommon.Drivers
 
         string Status { get; set; }
 
+        string StatusTooltip { get; set; }
+
         bool ValueVisible { get; set; }
 
         bool StatusVisible { get; set; }
 
         bool ConnectionSwitchEnabled { get; set; }
-
-        string StatusTooltip { get; set; }
 
         bool StatusIsFault { get; }
 

@@ -89,14 +89,6 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         protected IGlobalExecutionService GlobalExecutionService { get; }
 
-        public bool HasErrors => this.Model?.HasErrors == true;
-
-        /// <summary>The settings' validation messages, one a line.</summary>
-        public string DisplayErrors => this.Model == null ? string.Empty : string.Join(Environment.NewLine, this.Model.Errors.Select(e => e.ErrorMessage));
-
-        /// <summary>Whether the tab shows itself in error.</summary>
-        public bool TabHasErrors { get; private set; }
-
         public virtual void OnNavigatedTo(NavigationContext navigationContext)
         {
             if (navigationContext.Parameters["DeviceSettings"] is DeviceSettings settings)
@@ -107,29 +99,36 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
 
         public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
 
-        /// <summary>Tells the view that every property may have changed.</summary>
-        public void RaiseAllPropertiesChanged() => this.RaisePropertyChanged(string.Empty);
-
         public virtual void OnNavigatedFrom(NavigationContext navigationContext)
         {
         }
+
+        /// <summary>The settings hold validation errors.</summary>
+        public bool HasErrors => this.model?.HasErrors == true;
+
+        /// <summary>The settings' validation messages, one a line.</summary>
+        public string DisplayErrors => this.model == null ? string.Empty : string.Join(Environment.NewLine, this.model.Errors.Select(e => e.ErrorMessage));
+
+        /// <summary>Set when the tab shows errors (the host marks the tab's header).</summary>
+        public bool TabHasErrors { get; private set; }
+
+        /// <summary>Tells every binding to read again.</summary>
+        public void RaiseAllPropertiesChanged() => this.RaisePropertyChanged(null);
 
         protected virtual void HandleSetModel()
         {
         }
 
+        /// <summary>A change of the settings; a tab subscribes it to its model as it needs.</summary>
+        protected virtual void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+        }
+
+        /// <summary>Marks the tab with the settings' error state.</summary>
         protected void SetTabErrorState()
         {
             this.TabHasErrors = this.HasErrors;
             this.RaisePropertyChanged(nameof(this.TabHasErrors));
-        }
-
-        /// <summary>The settings changed: their validation may have too.</summary>
-        protected virtual void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            this.RaisePropertyChanged(nameof(this.HasErrors));
-            this.RaisePropertyChanged(nameof(this.DisplayErrors));
-            this.SetTabErrorState();
         }
     }
 }

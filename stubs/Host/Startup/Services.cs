@@ -150,13 +150,13 @@ namespace PrisaDex.MCSPlatform.Host
 
         public string Status { get; set; }
 
+        public string StatusTooltip { get; set; }
+
         public bool ValueVisible { get; set; }
 
         public bool StatusVisible { get; set; }
 
         public bool ConnectionSwitchEnabled { get; set; }
-
-        public string StatusTooltip { get; set; }
 
         public bool StatusIsFault => this.Fault != null;
 
