@@ -115,7 +115,8 @@ namespace MCSPlatformCommon.Drivers
 
         public abstract DeviceSettings GetDefaultSettings();
 
-        public abstract InstrumentFinishOperation GetFinishOperation();
+        /// <summary>What the driver does when a sequence ends; null when it has nothing to do.</summary>
+        public virtual InstrumentFinishOperation GetFinishOperation() => null;
 
         public virtual void Disconnect() => this.Connected = false;
 
@@ -140,6 +141,14 @@ namespace MCSPlatformCommon.Drivers
             return this.Query(command).ScpiConvert<T>();
         }
 
+        /// <summary>Sends a query followed by *OPC? and converts the part of the reply before the *OPC? answer.</summary>
+        protected T QueryOpc<T>(string query, int timeoutOverrideInMilliseconds = 0)
+        {
+            string command = query + ";*OPC?";
+            string reply = timeoutOverrideInMilliseconds > 0 ? this.Query(command, timeoutOverrideInMilliseconds) : this.Query(command);
+            return reply.Split(';')[0].ScpiConvert<T>();
+        }
+
         public void Write(string command) => this.ScpiCommunicator.Write(command);
 
         public string Read() => this.ScpiCommunicator.Read();
@@ -148,7 +157,7 @@ namespace MCSPlatformCommon.Drivers
 
         protected abstract void CloseConnection();
 
-        protected void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
+        protected virtual void OnConnectedComplete() => this.ConnectionComplete?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Runs the registered disconnect callbacks, each within its time.</summary>
         protected void ExecuteDisconnectCallbacks()
@@ -408,6 +417,8 @@ namespace MCSPlatformCommon.Drivers
         bool StatusVisible { get; set; }
 
         bool ConnectionSwitchEnabled { get; set; }
+
+        bool StatusIsFault { get; }
 
         PrisaDex.MLInfrastructure.Interfaces.ITimer RefreshTimer { get; }
 

@@ -8,13 +8,13 @@ namespace MCSPlatformCommon.Drivers
     public static partial class ScpiUtilities
     {
         /// <summary>Writes an enum member as its name in capitals, e.g. S1, DC, INTERNAL.</summary>
-        public static string ToScpi(Enum value) => value.ToString().ToUpperInvariant();
+        public static string ToScpi(this Enum value) => value.ToString().ToUpperInvariant();
 
         /// <summary>
         /// Reads an enum member from a reply: its name, or the short form the instrument answers with (the start of the
         /// name, e.g. INT for Internal, SIN for Sine).
         /// </summary>
-        public static T FromScpi<T>(string reply)
+        public static T FromScpi<T>(this string reply)
             where T : struct, Enum
         {
             string text = (reply ?? string.Empty).Trim().Trim('"');

@@ -187,6 +187,8 @@ namespace PrisaDex.MCSPlatform.Host
 
         public bool ConnectionSwitchEnabled { get; set; }
 
+        public bool StatusIsFault => this.Fault != null;
+
         public PrisaDex.MLInfrastructure.Interfaces.ITimer RefreshTimer { get; } = new PeriodicTimer();
 
         public string Fault { get; private set; }
