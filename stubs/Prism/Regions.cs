@@ -58,9 +58,51 @@ namespace Prism.Regions
         void OnNavigatedFrom(NavigationContext navigationContext);
     }
 
+    public interface IRegion
+    {
+        string Name { get; }
+    }
+
+    public interface IRegionCollection : IEnumerable<IRegion>
+    {
+        IRegion this[string regionName] { get; }
+    }
+
     public interface IRegionManager
     {
+        IRegionCollection Regions { get; }
+
         void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
+    }
+
+    /// <summary>The regions of a region manager. The views that declare regions are WPF; here a region is made when first named.</summary>
+    public class RegionCollection : IRegionCollection
+    {
+        private readonly Dictionary<string, IRegion> regions = new Dictionary<string, IRegion>();
+
+        public IRegion this[string regionName]
+        {
+            get
+            {
+                if (!this.regions.TryGetValue(regionName, out var region))
+                {
+                    this.regions[regionName] = region = new Region(regionName);
+                }
+
+                return region;
+            }
+        }
+
+        public IEnumerator<IRegion> GetEnumerator() => this.regions.Values.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
+
+        private sealed class Region : IRegion
+        {
+            public Region(string name) => this.Name = name;
+
+            public string Name { get; }
+        }
     }
 
     /// <summary>Keeps the view names registered for navigation and the requests made.</summary>
@@ -69,6 +111,8 @@ namespace Prism.Regions
         public static ISet<string> NavigationTargets { get; } = new HashSet<string>();
 
         public List<(string Region, string Source)> Requests { get; } = new List<(string Region, string Source)>();
+
+        public IRegionCollection Regions { get; } = new RegionCollection();
 
         public void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters)
         {

@@ -374,40 +374,40 @@ namespace PrisaDex.MeasurementSteps
             // given the one from this subroutine.
             rawMetadata = null;
 
-            var scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceExcitationType)} = {nameof(ResistanceExcitationType)}.{ResistanceExcitationType.Ac}";
+            var scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceExcitationType)} = {nameof(ResistanceExcitationType)}.{ResistanceExcitationType.Ac}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
             // Throws if no source module is selected, and the cast assumes hosted M81 interface
             // settings; the stored channel must be 1 to 3 or IntToSourceChannel throws.
             var selectedSourceChannel = IntToSourceChannel(((M81HostedSettings)SelectedSourceModule.DeviceSettings.CurrentInterfaceSettings).Channel);
-            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceSource)} = {nameof(SourceChannel)}.{selectedSourceChannel}";
+            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceSource)} = {nameof(SourceChannel)}.{selectedSourceChannel}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
-            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ReferenceSource)} = {nameof(SourceChannel)}.{SelectedReferenceSource}";
+            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ReferenceSource)} = {nameof(SourceChannel)}.{SelectedReferenceSource}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
-            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceMode)} = {nameof(ResistanceMode)}.{ResistanceMode}";
+            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceMode)} = {nameof(ResistanceMode)}.{ResistanceMode}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
 
             // Optimization maps to one script line: Once issues a single optimize call, Enabled
             // sets continuous optimization to true, and any other value sets it to false.
             scriptLine = Optimization == AcResistanceOptimization.Once ?
-                $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.OptimizeResistanceOnce)}()" :
-                $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.OptimizeResistance)} = {((Optimization == AcResistanceOptimization.Enabled).ToVb())}";
+                $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.OptimizeResistanceOnce)}()" :
+                $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.OptimizeResistance)} = {((Optimization == AcResistanceOptimization.Enabled).ToVb())}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
 
-            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceObservationTimeState)} = {ObservationEnable.ToVb()}";
+            scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceObservationTimeState)} = {ObservationEnable.ToVb()}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
             // The requested observation time is only written when observation is enabled;
             // otherwise the instrument keeps whatever time it had.
             if (ObservationEnable)
             {
-                scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.RequestedResistanceObservationTime)} = {ObservationTime}";
+                scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.RequestedResistanceObservationTime)} = {ObservationTime}";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
             }
 
             // NaN is the "auto" marker for the range: it turns on auto-ranging instead of writing
             // a fixed range, which is also why the default range is NaN.
             scriptLine = double.IsNaN(MeasureRange) 
-                ? $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceAutoRangeEnabled)} = {true.ToVb()}" 
-                : $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriver.ResistanceRange)} = {MeasureRange}";
+                ? $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceAutoRangeEnabled)} = {true.ToVb()}" 
+                : $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceRange)} = {MeasureRange}";
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();
@@ -441,10 +441,10 @@ namespace PrisaDex.MeasurementSteps
 
                 // The value order must match the column order in BuildMeasurementResultsMetadata:
                 // time, magnitude, in-phase, phase, quadrature, capacitance, compensated.
-                subText.Append(ScriptHelpers.Indent($"DateTime.Now, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceMagnitude)}, " +
-                    $"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceInPhase)}, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistancePhase)}, _", scriptBuilder.CurrentIndent));
-                subText.Append(ScriptHelpers.Indent($"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceQuadrature)}, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceCapacitance)}, " +
-                    $"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.CompensatedResistance)})", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"DateTime.Now, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceMagnitude)}, " +
+                    $"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceInPhase)}, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistancePhase)}, _", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceQuadrature)}, {SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceCapacitance)}, " +
+                    $"{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.CompensatedResistance)})", scriptBuilder.CurrentIndent));
 
                 scriptBuilder.UnIndent();
             }
@@ -452,16 +452,16 @@ namespace PrisaDex.MeasurementSteps
             void BuildJoinScript()
             {
                 subText.Append(ScriptHelpers.Indent($"{addRowCall}DateTime.Now)", scriptBuilder.CurrentIndent));
-                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceMagnitude)})", scriptBuilder.CurrentIndent));
-                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceInPhase)})", scriptBuilder.CurrentIndent));
-                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistancePhase)})", scriptBuilder.CurrentIndent));
-                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceQuadrature)})", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceMagnitude)})", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceInPhase)})", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistancePhase)})", scriptBuilder.CurrentIndent));
+                subText.Append(ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceQuadrature)})", scriptBuilder.CurrentIndent));
                 subText.Append(
                     ScriptHelpers.Indent(
-                        $"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.ResistanceCapacitance)})",
+                        $"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.ResistanceCapacitance)})",
                         scriptBuilder.CurrentIndent));
                 subText.Append(
-                    ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriver.CompensatedResistance)})", scriptBuilder.CurrentIndent));
+                    ScriptHelpers.Indent($"{addRowCall}{SelectedMeasureModule.Name}.{nameof(IM81MeasureDriverBase.CompensatedResistance)})", scriptBuilder.CurrentIndent));
             }
 
             // Inside a join each column is added by its own call sharing one row, so the seven

@@ -127,7 +127,7 @@ namespace PrisaDex.MeasurementSteps
 
 			if (this.Settings.ApplyDisableOnCompliance)
 			{
-				settingsScript = $"{this.InstrumentName}.{nameof(IM81Sourcing.DisableOnCompliance)} = {this.Settings.DisableOnCompliance}";
+				settingsScript = $"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.DisableOnCompliance)} = {this.Settings.DisableOnCompliance}";
 				valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 			}
 
@@ -143,7 +143,7 @@ namespace PrisaDex.MeasurementSteps
 				{
 					// Invariant formatting keeps the decimal separator a point whatever the UI
 					// culture is.
-					settingsScript = FormattableString.Invariant($"{this.InstrumentName}.{nameof(IM81CurrentSourcing.CurrentRange)} = {this.Settings.CurrentRange}");
+					settingsScript = FormattableString.Invariant($"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {this.Settings.CurrentRange}");
 				}
 				valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 			}
@@ -156,31 +156,31 @@ namespace PrisaDex.MeasurementSteps
 				// A fixed coupling type is written only when auto coupling is off.
 				if (!this.Settings.CouplingAuto)
 				{
-					settingsScript = $"{this.InstrumentName}.{nameof(IM81Sourcing.Coupling)} = {nameof(CouplingType)}.{this.Settings.Coupling}";
+					settingsScript = $"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.Coupling)} = {nameof(CouplingType)}.{this.Settings.Coupling}";
 					valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 				}
 			}
 
 			if (this.Settings.ApplyGuardsEnabled)
 			{
-				settingsScript = $"{this.InstrumentName}.{nameof(IM81Sourcing.GuardsEnabled)} = {this.Settings.GuardsEnabled}";
+				settingsScript = $"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.GuardsEnabled)} = {this.Settings.GuardsEnabled}";
 				valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 			}
 
 			if (this.Settings.ApplyCmfSource)
 			{
-				settingsScript = $"{this.InstrumentName}.{nameof(IM81CurrentSourcing.CmfEnabled)} = {this.Settings.CmfState}";
+				settingsScript = $"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.CmfEnabled)} = {this.Settings.CmfState}";
 				valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 
 				// The common-mode source is chosen only when the common-mode feature is enabled.
 				if (this.Settings.CmfState)
 				{
-					settingsScript = $"{this.InstrumentName}.{nameof(IM81CurrentSourcing.CmfSource)} = {nameof(CmfSources)}.{this.Settings.CmfSource}";
+					settingsScript = $"{this.InstrumentName}.{nameof(M81BcsBalancedCurrentSourceDriver.CmfSource)} = {nameof(CmfSources)}.{this.Settings.CmfSource}";
 					valueBuilder.Append(ScriptHelpers.Indent(settingsScript, currentIndent));
 				}
 			}
 
-			this.BuildScriptEnableSource(valueBuilder, currentIndent, nameof(IM81CurrentSourcing.CurrentDcOffset), nameof(IM81CurrentSourcing.CurrentAmplitude));
+			this.BuildScriptEnableSource(valueBuilder, currentIndent, nameof(M81BcsBalancedCurrentSourceDriver.CurrentDcOffset), nameof(M81BcsBalancedCurrentSourceDriver.CurrentAmplitude));
 		}
 
 		#endregion

@@ -116,7 +116,7 @@ namespace PrisaDex.MeasurementSteps
 		{
 			base.BuildScriptApplySettings(subRoutines, currentIndent);
 
-			this.BuildScriptEnableSource(subRoutines, currentIndent, nameof(IM81VoltageSourcing.VoltageDcOffset), nameof(IM81VoltageSourcing.VoltageAmplitude));
+			this.BuildScriptEnableSource(subRoutines, currentIndent, nameof(M81BncAdapterVoltageSourceDriver.VoltageDcOffset), nameof(M81BncAdapterVoltageSourceDriver.VoltageAmplitude));
 		}
 
 		#endregion

@@ -41,23 +41,23 @@ namespace PrisaDex.MeasurementSteps
                 M81MeasureDisplayMode measureDisplayMode;
                 // The preferred display mode is forced to one of two modes valid for the current
                 // measure mode, and any other preference falls back to the second, e.g. Dc with
-                // TotalRMS preferred writes MagnitudeAndPhase.
+                // TotalRMS preferred writes RelativeDC.
                 switch (MeasureSettings.Mode)
                 {
                     case MeasureMode.Dc:
                         measureDisplayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.DC
                             ? measureDisplayMode = M81MeasureDisplayMode.DC
-                            : measureDisplayMode = M81MeasureDisplayMode.MagnitudeAndPhase;
+                            : measureDisplayMode = M81MeasureDisplayMode.RelativeDC;
                         break;
-                    case MeasureMode.Rms:
+                    case MeasureMode.Ac:
                         measureDisplayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.TotalRMS
                             ? measureDisplayMode = M81MeasureDisplayMode.TotalRMS
-                            : measureDisplayMode = M81MeasureDisplayMode.CalibratedRMS;
+                            : measureDisplayMode = M81MeasureDisplayMode.RelativeRMS;
                         break;
-                    case MeasureMode.Demodulated:
+                    case MeasureMode.Lia:
                         measureDisplayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.Rectangular
                             ? measureDisplayMode = M81MeasureDisplayMode.Rectangular
-                            : measureDisplayMode = M81MeasureDisplayMode.Calibrated;
+                            : measureDisplayMode = M81MeasureDisplayMode.Polar;
                         break;
                     default:
                         // An unknown measure mode stops script generation instead of writing a

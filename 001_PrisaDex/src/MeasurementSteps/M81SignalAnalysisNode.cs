@@ -1561,17 +1561,17 @@ namespace PrisaDex.MeasurementSteps
                 BuildMeasurementResultsMetadata(scriptBuilder);
 
                 var metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetStreamMeasurementResultsVariableName());
-                DeclareMeasurementResult(scriptBuilder, globalStreamResultsVar.Name, metadata.Name, metadata.Columns);
+                this.DeclareMeasurementResult(scriptBuilder, globalStreamResultsVar.Name, metadata.Name, metadata.Columns);
 
                 scriptBuilder.Subroutines.AppendLine();
 
                 metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetHistogramMeasurementResultsVariableName());
-                DeclareMeasurementResult(scriptBuilder, globalHistogramResultsVar.Name, metadata.Name, metadata.Columns);
+                this.DeclareMeasurementResult(scriptBuilder, globalHistogramResultsVar.Name, metadata.Name, metadata.Columns);
 
                 scriptBuilder.Subroutines.AppendLine();
 
                 metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetFourierTransformMeasurementResultsVariableName());
-                DeclareMeasurementResult(scriptBuilder, globalFourierTransformResultsVar.Name, metadata.Name, metadata.Columns);
+                this.DeclareMeasurementResult(scriptBuilder, globalFourierTransformResultsVar.Name, metadata.Name, metadata.Columns);
             }
 
 
@@ -2854,7 +2854,7 @@ namespace PrisaDex.MeasurementSteps
                 SignalProcessingSettingTypeDefault = SettingType.Default;
                 SmoothDataDefault = true;
                 MovingAverageDefault = 10;
-                FourierTransformWindowDefault = FourierTransformWindow.Hanning;
+                FourierTransformWindowDefault = FourierTransformWindow.Hann;
                 FourierTransformScalingDefault = FourierTransformScaling.Density;
                 FourierTransformXAxisScaleDefault = XAxisScale.Linear;
                 FourierTransformYAxisScaleDefault = YAxisScale.Log10;

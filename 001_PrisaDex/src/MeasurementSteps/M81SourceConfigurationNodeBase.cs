@@ -1,6 +1,5 @@
 namespace PrisaDex.MeasurementSteps
 {
-    using PrisaDex.IO.Devices;
     using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
     using PrisaDex.Sources;
     using MCSPlatformCommon.Drivers;
@@ -57,14 +56,14 @@ namespace PrisaDex.MeasurementSteps
             {
                 // Enum values go out as "EnumType.Member" text, so the enum member names must
                 // match the names the script side recognises.
-                line = $"{InstrumentName}.{nameof(SourceDriver.Shape)} = {nameof(SourceShape)}.{SourceSettings.Shape}";
+                line = $"{InstrumentName}.{nameof(M81SourceDriverBase.Shape)} = {nameof(SourceShape)}.{SourceSettings.Shape}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (SourceSettings.ApplyAcValueMode)
             {
-                line = $"{InstrumentName}.{nameof(SourceDriver.AcValueMode)} = {nameof(AcValueMode)}.{SourceSettings.AcValueMode}";
+                line = $"{InstrumentName}.{nameof(M81SourceDriverBase.AcValueMode)} = {nameof(AcValueMode)}.{SourceSettings.AcValueMode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -73,7 +72,7 @@ namespace PrisaDex.MeasurementSteps
             {
                 // Numbers are formatted with the invariant culture so the script always gets a '.'
                 // decimal separator, whatever the machine's locale.
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(SourceDriver.Frequency)} = {SourceSettings.Frequency}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceDriverBase.Frequency)} = {SourceSettings.Frequency}");
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -82,28 +81,28 @@ namespace PrisaDex.MeasurementSteps
             {
                 // Booleans go through ToVb so the script receives its own boolean literal rather
                 // than the C# "True"/"False" text.
-                line = $"{InstrumentName}.{nameof(SourceDriver.SyncEnabled)} = {SourceSettings.SyncEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(M81SourceDriverBase.SyncEnabled)} = {SourceSettings.SyncEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (SourceSettings.ApplySyncSource)
             {
-                line = $"{InstrumentName}.{nameof(SourceDriver.SyncSource)} = {nameof(SourceChannel)}.{SourceSettings.SyncSource}";
+                line = $"{InstrumentName}.{nameof(M81SourceDriverBase.SyncSource)} = {nameof(SourceChannel)}.{SourceSettings.SyncSource}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (SourceSettings.ApplySyncPhaseShift)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(SourceDriver.SyncPhaseShift)} = {SourceSettings.SyncPhaseShift}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceDriverBase.SyncPhaseShift)} = {SourceSettings.SyncPhaseShift}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (SourceSettings.ApplyDuty)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(SourceDriver.Duty)} = {SourceSettings.Duty}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceDriverBase.Duty)} = {SourceSettings.Duty}");
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -142,7 +141,7 @@ namespace PrisaDex.MeasurementSteps
             // the new levels already written.
             if (SourceSettings.ApplyOutputEnabled)
             {
-                line = $"{InstrumentName}.{nameof(SourceDriver.OutputEnabled)} = {SourceSettings.OutputEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(M81SourceDriverBase.OutputEnabled)} = {SourceSettings.OutputEnabled.ToVb()}";
 
                 subRoutines.Append(line.Indent(currentIndent));
             }

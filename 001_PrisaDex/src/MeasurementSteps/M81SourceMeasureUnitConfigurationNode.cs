@@ -1,6 +1,5 @@
 namespace PrisaDex.MeasurementSteps
 {
-    using PrisaDex.IO.Devices;
     using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
     using PrisaDex.Measures;
@@ -183,21 +182,21 @@ namespace PrisaDex.MeasurementSteps
                 {
                     // The current protection property names receive the shared ProtectionLimit
                     // values: in voltage mode the protection limits act on current.
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.CurrentProtectionLimitHigh)} = {Settings.ProtectionLimitHigh}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentProtectionLimitHigh)} = {Settings.ProtectionLimitHigh}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
 
                 if (Settings.ApplyProtectionLimitLow)
                 {
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.CurrentProtectionLimitLow)} = {Settings.ProtectionLimitLow}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentProtectionLimitLow)} = {Settings.ProtectionLimitLow}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
 
                 if (SourceSettings.ApplyDcOffset)
                 {
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.VoltageDcOffset)} = {SourceSettings.DcOffset}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.VoltageDcOffset)} = {SourceSettings.DcOffset}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
@@ -225,7 +224,7 @@ namespace PrisaDex.MeasurementSteps
                 {
                     // The amplitude is written after the range lines, so it is applied once the
                     // range has been chosen.
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.VoltageAmplitude)} = {SourceSettings.Amplitude}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.VoltageAmplitude)} = {SourceSettings.Amplitude}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
@@ -234,7 +233,7 @@ namespace PrisaDex.MeasurementSteps
                 {
                     line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.VoltageSense)} = ");
 
-                    line += FormattableString.Invariant($"{nameof(Settings.VoltageSenseMode)}.{Settings.VoltageSense}");
+                    line += FormattableString.Invariant($"{nameof(VoltageSenseMode)}.{Settings.VoltageSense}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
@@ -255,7 +254,7 @@ namespace PrisaDex.MeasurementSteps
 
                 if (Settings.ApplyDcOffset)
                 {
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.CurrentDcOffset)} = {Settings.CurrentSourceDcOffset}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentDcOffset)} = {Settings.CurrentSourceDcOffset}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
@@ -299,7 +298,7 @@ namespace PrisaDex.MeasurementSteps
                 // and guards have been set.
                 if (Settings.ApplyAmplitude)
                 {
-                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.CurrentAmplitude)} = {Settings.CurrentSourceAmplitude}");
+                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentAmplitude)} = {Settings.CurrentSourceAmplitude}");
 
                     sb.Append(line.Indent(currentIndent));
                 }
@@ -329,7 +328,7 @@ namespace PrisaDex.MeasurementSteps
 
             if (Settings.ApplyReadbackAveragingTime)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(SourceDriver.ReadbackAveragingTime)} = {Settings.ReadbackAveragingTime}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReadbackAveragingTime)} = {Settings.ReadbackAveragingTime}");
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -345,7 +344,7 @@ namespace PrisaDex.MeasurementSteps
             {
                 // This is the last line of the step, so the output turns on only after all source
                 // and measure settings have been applied.
-                line = $"{InstrumentName}.{nameof(SourceDriver.OutputEnabled)} = {Settings.OutputEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.OutputEnabled)} = {Settings.OutputEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -373,14 +372,14 @@ namespace PrisaDex.MeasurementSteps
 
             if (MeasureSettings.ApplyAveragingTime)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.AveragingTime)} = {MeasureSettings.AveragingTime}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.AveragingTime)} = {MeasureSettings.AveragingTime}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyMode)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.MeasureMode)} = {nameof(MeasureMode)}.{MeasureSettings.Mode}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.MeasureMode)} = {nameof(MeasureMode)}.{MeasureSettings.Mode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -391,24 +390,24 @@ namespace PrisaDex.MeasurementSteps
 
                 // Each mode accepts only two display modes; a preferred value that does not belong
                 // to the current mode falls back to the second one listed. For example, DC mode
-                // with TotalRMS preferred sends RMS.
+                // with TotalRMS preferred sends RelativeDC.
                 switch (MeasureSettings.Mode)
                 {
-                    case MeasureMode.DC:
+                    case MeasureMode.Dc:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.DC ?
-                            M81MeasureDisplayMode.DC : M81MeasureDisplayMode.RMS;
+                            M81MeasureDisplayMode.DC : M81MeasureDisplayMode.RelativeDC;
 
                         break;
 
-                    case MeasureMode.RMS:
+                    case MeasureMode.Ac:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.TotalRMS ?
-                            M81MeasureDisplayMode.TotalRMS : M81MeasureDisplayMode.TotalRMSWithOffset;
+                            M81MeasureDisplayMode.TotalRMS : M81MeasureDisplayMode.RelativeRMS;
 
                         break;
 
-                    case MeasureMode.Harmonics:
+                    case MeasureMode.Lia:
                         displayMode = MeasureSettings.PreferredDisplayMode == M81MeasureDisplayMode.Rectangular ?
-                            M81MeasureDisplayMode.Rectangular : M81MeasureDisplayMode.RectangularMagnitude;
+                            M81MeasureDisplayMode.Rectangular : M81MeasureDisplayMode.Polar;
 
                         break;
 
@@ -418,63 +417,63 @@ namespace PrisaDex.MeasurementSteps
                         throw new ArgumentOutOfRangeException($"Unrecognized M81 measure module measurement mode: {MeasureSettings.Mode.GetDescription()}.");
                 }
 
-                line = $"{InstrumentName}.{nameof(MeasureDriver.DisplayMode)} = {nameof(M81MeasureDisplayMode)}.{displayMode}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.DisplayMode)} = {nameof(M81MeasureDisplayMode)}.{displayMode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyResistanceSource)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ResistanceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ResistanceSource}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ResistanceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ResistanceSource}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReadTimeoutInSeconds)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.FilterEnabled)} = {MeasureSettings.FilterEnabled}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.FilterEnabled)} = {MeasureSettings.FilterEnabled}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLowpassCornerFrequency)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LowpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.LowpassCornerFrequency}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LowpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.LowpassCornerFrequency}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyHighpassCornerFrequency)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.HighpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.HighpassCornerFrequency}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.HighpassCornerFrequency)} = {nameof(FilterCornerFrequency)}.{MeasureSettings.HighpassCornerFrequency}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLowpassRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LowpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.LowpassRolloff}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LowpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.LowpassRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyHighpassRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.HighpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.HighpassRolloff}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.HighpassRolloff)} = {nameof(FilterRolloff)}.{MeasureSettings.HighpassRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyFilterOptimization)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.FilterOptimization)} = {nameof(FilterOptimization)}.{MeasureSettings.FilterOptimization}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.FilterOptimization)} = {nameof(FilterOptimization)}.{MeasureSettings.FilterOptimization}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -487,7 +486,7 @@ namespace PrisaDex.MeasurementSteps
                 // value is left out.
                 line = Settings.VoltageMeasureAutoRangeEnabled ?
 
-                    $"{InstrumentName}.{nameof(Settings.MeasureAutoRangeEnabled)} = {Settings.VoltageMeasureAutoRangeEnabled}"
+                    $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.MeasureAutoRangeEnabled)} = {Settings.VoltageMeasureAutoRangeEnabled}"
                     : FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.VoltageMeasureRange)} = {Settings.VoltageMeasureRange}");
 
                 sb.Append(line.Indent(currentIndent));
@@ -497,7 +496,7 @@ namespace PrisaDex.MeasurementSteps
             {
                 line = Settings.CurrentMeasureAutoRangeEnabled ?
 
-                    $"{InstrumentName}.{nameof(Settings.MeasureAutoRangeEnabled)} = {Settings.CurrentMeasureAutoRangeEnabled}"
+                    $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.MeasureAutoRangeEnabled)} = {Settings.CurrentMeasureAutoRangeEnabled}"
                     : FormattableString.Invariant($"{InstrumentName}.{nameof(Settings.CurrentMeasureRange)} = {Settings.CurrentMeasureRange}");
 
                 sb.Append(line.Indent(currentIndent));
@@ -505,7 +504,7 @@ namespace PrisaDex.MeasurementSteps
 
             if (MeasureSettings.ApplyReferenceSource)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ReferenceSource}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReferenceSource)} = {nameof(SourceChannel)}.{MeasureSettings.ReferenceSource}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -513,14 +512,14 @@ namespace PrisaDex.MeasurementSteps
             // A sense mode is written only for voltage measurement.
             if (Settings.MeasureFunction == MeasureFunction.Voltage && Settings.ApplyVoltageMeasureSenseMode)
             {
-               line = $"{InstrumentName}.{nameof(Settings.VoltageMeasureSenseMode)} = {nameof(M81MeasureDriver.VoltageSenseMode)}.{Settings.VoltageMeasureSenseMode}";
+               line = $"{InstrumentName}.{nameof(Settings.VoltageMeasureSenseMode)} = {nameof(VoltageSenseMode)}.{Settings.VoltageMeasureSenseMode}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReferenceHarmonic)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceHarmonic)} = {MeasureSettings.ReferenceHarmonic}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReferenceHarmonic)} = {MeasureSettings.ReferenceHarmonic}";
 
                 sb.Append(line.Indent(currentIndent));
             }
@@ -530,43 +529,43 @@ namespace PrisaDex.MeasurementSteps
                 // With auto-phase chosen, a call to AutoPhase() is sent instead of a fixed phase
                 // shift, and the stored shift value is not written.
                 line = MeasureSettings.UseAutoPhase ?
-                    $"{InstrumentName}.{nameof(MeasureDriver.AutoPhase)}()"
-                    : FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.ReferencePhaseShift)} = {MeasureSettings.ReferencePhaseShift}");
+                    $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.AutoPhase)}()"
+                    : FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReferencePhaseShift)} = {MeasureSettings.ReferencePhaseShift}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInTimeConstant)
             {
-                line = FormattableString.Invariant($"{InstrumentName}.{nameof(MeasureDriver.LockInTimeConstant)} = {MeasureSettings.LockInTimeConstant}");
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LockInTimeConstant)} = {MeasureSettings.LockInTimeConstant}");
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInRolloff)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInRolloff)} = {nameof(LockInFilterRolloff)}.{MeasureSettings.LockInRolloff}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LockInRolloff)} = {nameof(LockInFilterRolloff)}.{MeasureSettings.LockInRolloff}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInHighpassDigitalFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInHighpassDigitalFilterEnabled)} = {MeasureSettings.LockInHighpassDigitalFilterEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LockInHighpassDigitalFilterEnabled)} = {MeasureSettings.LockInHighpassDigitalFilterEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyLockInAveragingFilterEnabled)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.LockInAveragingFilterEnabled)} = {MeasureSettings.LockInAveragingFilterEnabled.ToVb()}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.LockInAveragingFilterEnabled)} = {MeasureSettings.LockInAveragingFilterEnabled.ToVb()}";
 
                 sb.Append(line.Indent(currentIndent));
             }
 
             if (MeasureSettings.ApplyReferenceCycles)
             {
-                line = $"{InstrumentName}.{nameof(MeasureDriver.ReferenceCycles)} = {MeasureSettings.ReferenceCycles}";
+                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReferenceCycles)} = {MeasureSettings.ReferenceCycles}";
 
                 sb.Append(line.Indent(currentIndent));
             }

@@ -214,6 +214,15 @@ namespace PrisaDex.MeasurementSteps
         }
 
         /// <summary>
+        ///     Initializes a new instance of the <see cref="M81StreamMeasurementNode" /> class in the given mode, as each
+        ///     of the step's palette entries creates it.
+        /// </summary>
+        public M81StreamMeasurementNode(SweepStreamStepMode sweepStreamStepMode) : this()
+        {
+            SweepStreamStepMode = sweepStreamStepMode;
+        }
+
+        /// <summary>
         /// Whether the node is a single row measurement node and triggered slightly differently than stream nodes.
         /// </summary>
         public override bool IsSingleRowMeasurement => false;
@@ -1098,7 +1107,7 @@ namespace PrisaDex.MeasurementSteps
                     // get the last added metadata subroutine:
                     MeasurementResultsMetadata metadata = scriptBuilder.MeasurementResultsMetadata.Last();
 
-                    DeclareMeasurementResult(scriptBuilder, globalMeasurementResults.Name, metadata.Name, metadata.Columns);
+                    this.DeclareMeasurementResult(scriptBuilder, globalMeasurementResults.Name, metadata.Name, metadata.Columns);
 
                     if (ShouldCreateTable)
                     {
@@ -1125,7 +1134,7 @@ namespace PrisaDex.MeasurementSteps
             string? performM81SweepMeasStreamSubName = AssembleSubroutine(scriptBuilder, globalMeasurementResults, streamDataItems);
 
             string? scriptSubCall =
-                scriptBuilder.Loops.AssembleSubCall(performM81SweepMeasStreamSubName);
+                this.AssembleSubCall(scriptBuilder, performM81SweepMeasStreamSubName);
 
             this.AssembleNodeCode(scriptBuilder, scriptSubCall);
         }
@@ -2007,7 +2016,7 @@ namespace PrisaDex.MeasurementSteps
             line = $"{name}.{nameof(M81SourceModuleSettings.SourceMode)} = {nameof(SourceMode)}.{sourceModule.SourceMode}";
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-            line = $"{name}.{nameof(M81SourceModuleSettings.Shape)} = {nameof(SourceShape)}.{SourceShape.Linear}";
+            line = $"{name}.{nameof(M81SourceDriverBase.Shape)} = {nameof(SourceShape)}.{SourceShape.Dc}";
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
         }
 
@@ -2252,7 +2261,7 @@ namespace PrisaDex.MeasurementSteps
             string name = sm.SelectedSweepDeviceName;
             string line;
 
-            line = $"{name}.{nameof(M81SourceModuleSettings.AmplitudeSweepMode)} = {nameof(AmplitudeSweepMode)}.{AmplitudeSweepMode.Linear}";
+            line = $"{name}.{nameof(IM81SourceSweepApi.AmplitudeSweepMode)} = {nameof(AmplitudeSweepMode)}.{AmplitudeSweepMode.Linear}";
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
 
@@ -2261,10 +2270,10 @@ namespace PrisaDex.MeasurementSteps
             double curLoopStart = sm.SourceMode == SourceMode.Voltage ? sm.VoltageSweepStart! : sm.CurrentSweepStart!;
             double curLoopEnd = sm.SourceMode == SourceMode.Voltage ? sm.VoltageSweepEnd! : sm.CurrentSweepEnd!;
 
-            line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.SweepStart)} = {curLoopStart}");
+            line = FormattableString.Invariant($"{name}.{nameof(IM81SourceSweepApi.SweepStart)} = {curLoopStart}");
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-            line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.SweepEnd)} = {curLoopEnd}");
+            line = FormattableString.Invariant($"{name}.{nameof(IM81SourceSweepApi.SweepEnd)} = {curLoopEnd}");
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
             line = $"{name}.{nameof(M81SourceModuleSettings.SweepPoints)} = {sm.SweepPoints!}";
@@ -2281,7 +2290,7 @@ namespace PrisaDex.MeasurementSteps
                 ? sm.CoordinatedTimingSweepInitialDelayInSeconds
                 : sm.SweepInitialDelayInSeconds;
 
-            line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.InitialDelay)} = {initialDelay}");
+            line = FormattableString.Invariant($"{name}.{nameof(IM81SourceSweepApi.InitialDelay)} = {initialDelay}");
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
             // The user blanking delay is written only for swept measurement streams.
@@ -2290,7 +2299,7 @@ namespace PrisaDex.MeasurementSteps
                 var blankingDelay = sm.CoordinatedTimingSweepUserBlankingDelayInSeconds;
 
                 line =
-                    FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.UserBlankingDelay)} = {blankingDelay}");
+                    FormattableString.Invariant($"{name}.{nameof(IM81SourceSweepApi.UserBlankingDelay)} = {blankingDelay}");
                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
             }
 
@@ -2300,7 +2309,7 @@ namespace PrisaDex.MeasurementSteps
                 = SweptMeasurementSelected
                     ? sm.CoordinatedTimingSweepDwellTimeInSeconds
                     : sm.SweepSourceDwellTimeInSeconds;
-            line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.SweepDwell)} = {dwellTime}");
+            line = FormattableString.Invariant($"{name}.{nameof(IM81SourceSweepApi.SweepDwell)} = {dwellTime}");
             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
         }
 
@@ -2313,7 +2322,7 @@ namespace PrisaDex.MeasurementSteps
             // For DC Incremental sources, AmplitudeSweepMode must be configured appropriately in the Fixed mode:
             if (sm.SelectedSweepDevice.Device is IM81SourceSweepApi)
             {
-                line = $"{name}.{nameof(M81SourceModuleSettings.AmplitudeSweepMode)} = {nameof(AmplitudeSweepMode)}." +
+                line = $"{name}.{nameof(IM81SourceSweepApi.AmplitudeSweepMode)} = {nameof(AmplitudeSweepMode)}." +
                        $"{AmplitudeSweepMode.Level}";
                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
             }

@@ -4,19 +4,15 @@ using System.Data;
 using System.Linq;
 using System.Runtime.Serialization;
 using FluentValidation.Results;
-using PrisaDex.MCSPlatform.Extensions;
 using PrisaDex.MCSPlatform.Interfaces;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Extensions;
 using PrisaDex.MCSPlatform.Sequence.Interfaces;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
-using PrisaDex.MCSPlatform.Sequence.Validators;
 using PrisaDex.MeasurementSteps.Enums;
 using PrisaDex.MeasurementSteps.Models;
-using PrisaDex.MeasurementSteps.ViewModels.ConfigurationNodes;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.Sources;
-using PrisaDex.Utilities;
 using MCSPlatformCommon.Models;
 using Newtonsoft.Json;
 using Prism.Ioc;
@@ -207,7 +203,7 @@ namespace PrisaDex.MeasurementSteps
             scriptBuilder.Subroutines.AppendLine();
 
             //Clear the stream items to be sure that we are not leaving some behind due to a previous error
-            scriptLine = $"{InstrumentName}.{nameof(PrisaDexMultipleSourceMeasure.ClearStreamItems)}";
+            scriptLine = $"{InstrumentName}.{nameof(M81SourceMeasureSystemDriver.ClearStreamItems)}";
             scriptBuilder.Subroutines.Append(scriptLine.Indent(scriptBuilder.CurrentIndent));
 
             //Add the stream items to the instrument first
@@ -247,10 +243,10 @@ namespace PrisaDex.MeasurementSteps
             switch (MeasurementType)
             {
                 case MeasurementType.MultipleFetch:
-                    method = nameof(PrisaDexMultipleSourceMeasure.MultipleFetch);
+                    method = nameof(M81SourceMeasureSystemDriver.MultipleFetch);
                     break;
                 case MeasurementType.MultipleRead:
-                    method = nameof(PrisaDexMultipleSourceMeasure.MultipleRead);
+                    method = nameof(M81SourceMeasureSystemDriver.MultipleRead);
                     break;
                 default:
                     // Only the two synchronized methods are supported. Any other type fails during

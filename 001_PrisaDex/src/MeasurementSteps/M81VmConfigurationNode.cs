@@ -111,13 +111,13 @@ namespace PrisaDex.MeasurementSteps
             string element;
             if (Settings.ApplyCoupling)
             {
-                element = $"{InstrumentName}.{nameof(M81VoltageMeasure.Coupling)} = {nameof(CouplingType)}.{Settings.Coupling}";
+                element = $"{InstrumentName}.{nameof(M81VoltageMeasureDriver.Coupling)} = {nameof(CouplingType)}.{Settings.Coupling}";
                 subRoutines.Append(element.Indent(currentIndent));
             }
 
             if (Settings.ApplyInputConfiguration)
             {
-                element = $"{InstrumentName}.{nameof(M81VoltageMeasure.InputConfiguration)} = {nameof(MeasurementInputConfiguration)}.{Settings.InputConfiguration}";
+                element = $"{InstrumentName}.{nameof(M81VoltageMeasureDriver.InputConfiguration)} = {nameof(MeasurementInputConfiguration)}.{Settings.InputConfiguration}";
                 subRoutines.Append(element.Indent(currentIndent));
             }
         }

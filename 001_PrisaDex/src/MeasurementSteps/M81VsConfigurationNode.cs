@@ -153,7 +153,7 @@ namespace PrisaDex.MeasurementSteps
                 }
             }
 
-            BuildScriptEnableSource(strBldr, currentIndent, nameof(M81VoltageSourceSettings.VoltageDcOffset), nameof(M81VoltageSourceSettings.VoltageAmplitude));
+            BuildScriptEnableSource(strBldr, currentIndent, nameof(M81VoltageSourceDriver.VoltageDcOffset), nameof(M81VoltageSourceDriver.VoltageAmplitude));
         }
     }
 }

@@ -274,6 +274,9 @@ namespace MCSPlatformCommon.Drivers
 
         public HostDriverBase Host { get; internal set; }
 
+        /// <summary>The host instrument the module is linked to.</summary>
+        public HostDriverBase HostDriver => this.Host;
+
         public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
 
         protected IHostCommunicator Communicator => this.communicator;

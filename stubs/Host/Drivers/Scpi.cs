@@ -14,6 +14,9 @@ namespace MCSPlatformCommon.Drivers
 
         public static string ToScpi(bool value) => value ? "1" : "0";
 
+        /// <summary>A boolean as the script writes it.</summary>
+        public static string ToVb(bool value) => value ? "True" : "False";
+
         /// <summary>An instrument's reply as a value: numbers in the invariant culture, booleans as 1/ON, enums by name.</summary>
         public static T ScpiConvert<T>(this string reply)
         {

@@ -23,6 +23,10 @@ namespace PrisaDex.MLInfrastructure
         /// <summary>A node's icon: a bitmap on Windows, null where WPF can't load.</summary>
         public static object LoadBitmapFromAssembly(string assemblyName, string fileName) => OperatingSystem.IsWindows() ? CreateBitmap(PackUri(assemblyName, fileName)) : null;
 
+        /// <summary>A node's icon from the calling assembly's images: a bitmap on Windows, null where WPF can't load.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static object LoadCallingAssemblyBitmap(string fileName) => LoadBitmapFromAssembly(Assembly.GetCallingAssembly().GetName().Name, fileName);
+
         private static Uri PackUri(string assemblyName, string fileName) => new Uri($"pack://application:,,,/{assemblyName};component/Images/{fileName}");
 
         private static Image CreateImage(Uri uri) => new Image { Source = (BitmapImage)CreateBitmap(uri) };
@@ -87,6 +91,30 @@ namespace PrisaDex.MLInfrastructure
             if (source != null)
             {
                 source.PropertyChanged += handler;
+            }
+        }
+
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null)
+            {
+                source.PropertyChanged -= handler;
+            }
+        }
+
+        public static void AddWeakDataErrorInfoChangedHandler(this INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler)
+        {
+            if (source != null)
+            {
+                source.ErrorsChanged += handler;
+            }
+        }
+
+        public static void RemoveWeakDataErrorInfoChangedHandler(this INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler)
+        {
+            if (source != null)
+            {
+                source.ErrorsChanged -= handler;
             }
         }
     }

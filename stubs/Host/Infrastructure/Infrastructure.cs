@@ -21,13 +21,13 @@ namespace PrisaDex.MLInfrastructure
 
         public static double FromRms(double rms) => rms * Math.Sqrt(2);
 
-        public static bool AreEqual(double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
+        public static bool AreEqual(this double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
 
         public static bool AreEqual(double a, double b, int digits) => Math.Round(a, digits).Equals(Math.Round(b, digits));
 
-        public static bool AreEqual(double? a, double? b) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value));
+        public static bool AreEqual(this double? a, double? b) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value));
 
-        public static bool LessThanOrEqual(double a, double b) => a < b || AreEqual(a, b);
+        public static bool LessThanOrEqual(this double a, double b) => a < b || AreEqual(a, b);
 
         public static bool IsWithinRange(double value, double minimum, double maximum) => LessThanOrEqual(minimum, value) && LessThanOrEqual(value, maximum);
     }

@@ -17,6 +17,15 @@ namespace PrisaDex.MLInfrastructure.Types
         Resistance,
         Frequency,
         Phase,
+        MeasureMode,
+        MeasureFunction,
+        MeasurementResults,
+        CalculatedValues,
+        ResultsTab,
+        Table,
+        Chart,
+        XAxis,
+        YAxis,
     }
 
     public static class DataTypeExtensions

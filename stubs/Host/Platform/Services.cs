@@ -34,5 +34,11 @@ namespace PrisaDex.MCSPlatform.Resources
         public static string Instrument_NotSelected => "No instrument is selected.";
 
         public static string Instrument_NotPresent => "The selected instrument is not present.";
+
+        public static string MeasureFunction_Null => "A measure function must be selected.";
+
+        public static string CurrentRange_Null => "A current range must be selected.";
+
+        public static string VoltageRange_Null => "A voltage range must be selected.";
     }
 }

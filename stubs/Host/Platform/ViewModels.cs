@@ -5,6 +5,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
     using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MLInfrastructure.PrismExtensions;
     using Prism.Mvvm;
+    using Prism.Regions;
 
     /// <summary>The editor of one step.</summary>
     public abstract class ProfileNodeViewModelBase<T> : BindableBase
@@ -31,6 +32,9 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
 
         protected IHelpService HelpService { get; }
 
+        /// <summary>The region manager of the editor's view (a scope of its own when the view model asks for one).</summary>
+        public IRegionManager RegionManager { get; set; }
+
         public virtual void SetModel(Node node)
         {
             this.Model = (T)node;
@@ -39,6 +43,11 @@ namespace PrisaDex.MCSPlatform.Sequence.ViewModels
         protected virtual void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
         {
             navigationReturn.ReturnValue = this.Model;
+        }
+
+        /// <summary>Called when the editor is left: the view model lets go of the step's events.</summary>
+        protected virtual void UnMapNodeEvents()
+        {
         }
     }
 }

@@ -16,9 +16,9 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
 
         ushort CurrentIndent { get; }
 
-        void Indent();
+        ushort Indent();
 
-        void UnIndent();
+        ushort UnIndent();
     }
 }
 
@@ -41,14 +41,17 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         public ushort CurrentIndent { get; private set; }
 
-        public void Indent() => this.CurrentIndent++;
+        /// <summary>Indents what follows one step more; returns the new indent.</summary>
+        public ushort Indent() => ++this.CurrentIndent;
 
-        public void UnIndent()
+        public ushort UnIndent()
         {
             if (this.CurrentIndent > 0)
             {
                 this.CurrentIndent--;
             }
+
+            return this.CurrentIndent;
         }
 
         /// <summary>Builds the script of the given steps, numbered 1, 2, ... in order.</summary>
@@ -88,5 +91,8 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         }
 
         public static string ToVb(this bool value) => value ? "True" : "False";
+
+        /// <summary>The text as it stands inside a script string: each quote doubled.</summary>
+        public static string ToVb(this string text) => text.Replace("\"", "\"\"");
     }
 }

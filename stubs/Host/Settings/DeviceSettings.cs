@@ -52,6 +52,14 @@ namespace MCSPlatformCommon.Settings
 
         public bool IsSimulated => this.CurrentInterface == SimulatorInterfaceName;
 
+        /// <summary>The device is a module inside a host instrument: its current interface is a hosted one.</summary>
+        public bool IsHosted => this.CurrentInterfaceSettings is HostedSettings;
+
+        /// <summary>The host instrument's name for a hosted device, else null.</summary>
+        public string HostName => (this.CurrentInterfaceSettings as HostedSettings)?.HostDeviceName;
+
+        public InterfaceSettings GetInterfaceSettings(string interfaceName) => this.SupportedInterfaces?.FirstOrDefault(i => i.Name == interfaceName);
+
         public abstract DriverCategory DriverCategory { get; }
 
         public virtual string HelpTarget => string.Empty;

@@ -10,6 +10,7 @@ namespace PrisaDex.MCSPlatform.Host
     using MCSPlatformCommon.Communicators;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Interfaces;
+    using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Settings;
     using PrisaDex.MCSPlatform.Interfaces;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
@@ -48,6 +49,7 @@ namespace PrisaDex.MCSPlatform.Host
             unity.RegisterType<IHelpService, HelpService>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IDriverRegistry, DriverRegistry>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IGeneratedSequenceNodeRegistry, GeneratedSequenceNodeRegistry>(new ContainerControlledLifetimeManager());
+            unity.RegisterType<ISystemConfigurationDataService, SystemConfigurationDataService>(new ContainerControlledLifetimeManager());
         }
 
         public UnityContainerExtension Container { get; }
@@ -75,6 +77,7 @@ namespace PrisaDex.MCSPlatform.Host
             var driver = this.Drivers.CreateWithDefaultSettings(driverName, deviceName);
             configure?.Invoke(driver.Settings);
             this.Devices.Add(driver);
+            this.Container.Resolve<ISystemConfigurationDataService>().ActiveConfiguration.Devices.Add(new DeviceInfo(driver));
             this.LinkHostedDevices();
             return (T)driver;
         }
@@ -89,6 +92,7 @@ namespace PrisaDex.MCSPlatform.Host
                     .ToList();
                 host.HostedDevices.Clear();
                 host.HostedDevices.AddRange(hosted);
+                hosted.ForEach(d => d.Host = host);
                 var siblings = hosted.Select(d => (HostedSettings)d.Settings.CurrentInterfaceSettings).ToList();
                 foreach (var settings in siblings)
                 {

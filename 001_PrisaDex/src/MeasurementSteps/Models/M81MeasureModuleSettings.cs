@@ -19,7 +19,7 @@ namespace PrisaDex.MeasurementSteps.Models
 
         public const MeasureFunction DefaultMeasureFunction = MeasureFunction.Current;
 
-        public const MeasureMode DefaultMeasureMode = MeasureMode.TwoWire;
+        public const MeasureMode DefaultMeasureMode = MeasureMode.Dc;
 
         public const bool DefaultVoltageAutoRangeEnabled = true;
 
@@ -322,13 +322,13 @@ namespace PrisaDex.MeasurementSteps.Models
         /// SweptMeasurementStream and FixedInterval show FixedIntervalCurrentRange and hide
         /// CurrentRange.
         /// </summary>
-        public bool ShowCurrentRange => !(this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval) && this.MeasureFunction == MeasureFunction.Current;
+        public bool ShowCurrentRange => !(this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData) && this.MeasureFunction == MeasureFunction.Current;
 
-        public bool ShowFixedIntervalCurrentRange => this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval && this.MeasureFunction == MeasureFunction.Current;
+        public bool ShowFixedIntervalCurrentRange => this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData && this.MeasureFunction == MeasureFunction.Current;
 
-        public bool ShowVoltageRange => !(this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval) && this.MeasureFunction == MeasureFunction.Voltage;
+        public bool ShowVoltageRange => !(this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData) && this.MeasureFunction == MeasureFunction.Voltage;
 
-        public bool ShowFixedIntervalVoltageRange => this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval && this.MeasureFunction == MeasureFunction.Voltage;
+        public bool ShowFixedIntervalVoltageRange => this.SweptMeasurementSelected && this.CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData && this.MeasureFunction == MeasureFunction.Voltage;
         #endregion
 
         #region Public Methods

@@ -211,7 +211,7 @@ namespace PrisaDex.MeasurementSteps.Models
         /// <summary>
         ///     Indicates that the user selected sweep operation mode
         /// </summary>
-        public bool SweepModeSelected => SweepStreamStepMode != SweepStreamStepMode.Standard;
+        public bool SweepModeSelected => SweepStreamStepMode != SweepStreamStepMode.MeasurementStream;
 
         /// <summary>
         ///     Indicates that the user selected Swept Measurement operation mode
@@ -739,22 +739,22 @@ namespace PrisaDex.MeasurementSteps.Models
         /// <summary>
         /// <see langword="true"/> indicates if a module should display current range as a measurement parameter
         /// </summary>
-        public bool ShowCurrentRange => (!SweptMeasurementSelected || (CoordinatedTimingSampleIntervalMode != SampleIntervalMode.FixedInterval)) && SourceMode == SourceMode.Current;
+        public bool ShowCurrentRange => (!SweptMeasurementSelected || (CoordinatedTimingSampleIntervalMode != SampleIntervalMode.FixedIntervalData)) && SourceMode == SourceMode.Current;
 
         /// <summary>
         /// <see langword="true"/> indicates if a module should display fixed interval current range as a measurement parameter
         /// </summary>
-        public bool ShowFixedIntervalCurrentRange => SweptMeasurementSelected && (CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval) && SourceMode == SourceMode.Current;
+        public bool ShowFixedIntervalCurrentRange => SweptMeasurementSelected && (CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData) && SourceMode == SourceMode.Current;
 
         /// <summary>
         /// <see langword="true"/> indicates if a module should display voltage range as a measurement parameter
         /// </summary>
-        public bool ShowVoltageRange => (!SweptMeasurementSelected || (CoordinatedTimingSampleIntervalMode != SampleIntervalMode.FixedInterval)) && SourceMode == SourceMode.Voltage;
+        public bool ShowVoltageRange => (!SweptMeasurementSelected || (CoordinatedTimingSampleIntervalMode != SampleIntervalMode.FixedIntervalData)) && SourceMode == SourceMode.Voltage;
 
         /// <summary>
         /// <see langword="true"/> indicates if a module should display fixed interval voltage range as a measurement parameter
         /// </summary>
-        public bool ShowFixedIntervalVoltageRange => SweptMeasurementSelected && (CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedInterval) && SourceMode == SourceMode.Voltage;
+        public bool ShowFixedIntervalVoltageRange => SweptMeasurementSelected && (CoordinatedTimingSampleIntervalMode == SampleIntervalMode.FixedIntervalData) && SourceMode == SourceMode.Voltage;
 
         /// <summary>
         ///     Indicates if all settings are default.
@@ -1007,7 +1007,7 @@ namespace PrisaDex.MeasurementSteps.Models
                     case SourceSweepSpacing.Logarithmic:
                         sweepPointsCalculated = LoopCalculator.LoopLogSpacing(sweepStart, sweepEnd, SweepPoints, loopTravel);
                         break;
-                    case SourceSweepSpacing.Reciprocal:
+                    case SourceSweepSpacing.InverseParameter:
                         sweepPointsCalculated = LoopCalculator.LoopInverseParameterSpacing(sweepStart, sweepEnd, SweepPoints, loopTravel);
                         break;
                     default:

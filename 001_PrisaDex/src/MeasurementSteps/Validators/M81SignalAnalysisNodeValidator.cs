@@ -133,8 +133,8 @@ namespace PrisaDex.MeasurementSteps.Validators
                 {
                     // With filters Off and Custom signal collection, only DC-only collection is
                     // accepted; other modes fail on DataCollectionMode.
-                    if(n.Filters == AutoModes.Off &&
-                        (n.DataCollectionMode != DataCollectionMode.DcOnly) &&
+                    if(n.Filters == Filters.Off &&
+                        (n.DataCollectionMode != DataCollectionMode.DC) &&
                         n.SignalCollectionSettingType == SettingType.Custom )
                     {
                         context.AddFailure(nameof(n.DataCollectionMode), MeasurementStepResources.AutoFilters_DcOnly);

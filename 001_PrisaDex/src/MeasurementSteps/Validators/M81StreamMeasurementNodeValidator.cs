@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
-using PrisaDex.Facades;
 using PrisaDex.MCSPlatform.Resources;
 using PrisaDex.MeasurementSteps.Models;
 using PrisaDex.MeasurementSteps.ViewModels;

@@ -6,19 +6,12 @@ using System.Collections.Specialized;
 
 using PrisaDex.Measures;
 using PrisaDex.MCSPlatform.Models;
-using PrisaDex.Measures.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Dialogs.Models;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using PrisaDex.MLInfrastructure.PrismExtensions.Services.Dialogs;
-using PrisaDex.ResultsDisplay.Services;
-using PrisaDex.MLInfrastructure.ViewModels.Dialogs;
-using PrisaDex.MLInfrastructure.ViewModels.Dialogs.ListPicker;
 using PrisaDex.MeasurementSteps.Enums;
 using PrisaDex.MCSPlatform.Interfaces;
 using MCSPlatformCommon.Drivers;
-using PrisaDex.ResultsDisplay.Tabs;
 using Telerik.Windows.Controls;
 
 namespace PrisaDex.MeasurementSteps.ViewModels

@@ -1,7 +1,6 @@
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.ViewModels;
 using PrisaDex.Sources;
-using PrisaDex.Sources.Settings;
 using PrisaDex.Sources.ViewModels;
 using PrisaDex.MLInfrastructure.PrismExtensions;
 using Prism.Events;

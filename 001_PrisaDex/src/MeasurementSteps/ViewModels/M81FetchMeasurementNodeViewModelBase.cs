@@ -87,7 +87,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
         }
     }
 
-    public override string HelpTarget => nameof(M81SourceMeasureSystemDriverModule);
+    public override string HelpTarget => "M81SourceMeasureSystemDriverModule";
 
     #endregion
 
@@ -206,7 +206,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
         AvailableChannels = [];
         AvailableChannels.AddRange(Enum.GetNames(typeof(SourceChannel)));
         AvailableChannels.AddRange(Enum.GetNames(typeof(MeasureChannel)));
-        AvailableChannels.Remove(nameof(MeasureChannel.Rin));
+        AvailableChannels.Remove(nameof(SourceChannel.Rin));
     }
 
     private bool CanRemoveParameter() => HasPresentlySelectedRow;

@@ -11,7 +11,6 @@ using PrisaDex.MCSPlatform.Sequence;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.ViewModels;
 using MCSPlatformCommon.Drivers;
-using MCSPlatformCommon.Resources;
 
 namespace PrisaDex.MeasurementSteps.ViewModels
 {
@@ -263,8 +262,8 @@ namespace PrisaDex.MeasurementSteps.ViewModels
             // method runs from the constructor.
             switch (Model.SweepStreamStepMode)
             {
-                case SweepStreamStepMode.NormalSweepMode:
-                case SweepStreamStepMode.StreamingSweepMode:
+                case SweepStreamStepMode.MeasurementStream:
+                case SweepStreamStepMode.SourceSweep:
                     AvailableMeasureModes = new List<KeyValuePair<string, Enum>>()
                     {
                         new KeyValuePair<string, Enum>("DC", MeasureMode.Dc),

@@ -12,13 +12,11 @@ using PrisaDex.MLInfrastructure;
 using PrisaDex.MLInfrastructure.Enums;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.MLInfrastructure.PrismExtensions;
-using PrisaDex.ResultsDisplay.Tabs;
 using PrisaDex.Sources;
 using MCSPlatformCommon.Drivers;
 using SciChart.Charting.Common.Extensions;
 using Prism.Regions;
 using PrisaDex.MCSPlatform.Interfaces;
-using PrisaDex.Resources;
 
 namespace PrisaDex.MeasurementSteps.ViewModels
 {
@@ -339,7 +337,7 @@ namespace PrisaDex.MeasurementSteps.ViewModels
                 FourierTransformXAxisScaleChoices = new Dictionary<string, XAxisScale>
                 {
                     [XAxisScale.Linear.GetDescription()] = XAxisScale.Linear,
-                    [XAxisScale.Log.GetDescription()] = XAxisScale.Log
+                    [XAxisScale.Log10.GetDescription()] = XAxisScale.Log10
                 };
             }
             
@@ -348,7 +346,7 @@ namespace PrisaDex.MeasurementSteps.ViewModels
                 FourierTransformYAxisScaleChoices = new Dictionary<string, YAxisScale>
                 {
                     [YAxisScale.Linear.GetDescription()] = YAxisScale.Linear,
-                    [YAxisScale.Decibel.GetDescription()] = YAxisScale.Decibel
+                    [YAxisScale.Log10.GetDescription()] = YAxisScale.Log10
                 };
             }
 

@@ -24,7 +24,7 @@ public sealed class M81SourceMeasureUnitConfigurationNodeViewModel : ProfileNode
     public M81SourceMeasureUnitConfigurationNode Node { get; private set; }
     public M81SourceMeasureUnitSettingsViewModel SettingsViewModel { get; }
     public Type DeviceFilterType => typeof(M81SourceMeasureUnitDriver);
-    public override string HelpTarget => nameof(M81SourceMeasureSystemDriverModule);
+    public override string HelpTarget => "M81SourceMeasureSystemDriverModule";
     public override string HelpContext => "M81SourceMeasureUnitSettings.html";
 
     public M81SourceMeasureUnitConfigurationNodeViewModel(IUserPreferences userPreferences, IHelpService helpService,

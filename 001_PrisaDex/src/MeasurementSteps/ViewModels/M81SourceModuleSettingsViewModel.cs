@@ -7,7 +7,6 @@ using PrisaDex.MeasurementSteps.Enums;
 using PrisaDex.MeasurementSteps.Models;
 using PrisaDex.Measures;
 using PrisaDex.MLInfrastructure;
-using PrisaDex.MLInfrastructure.Utilities;
 using PrisaDex.MLInfrastructure.ViewModels;
 using PrisaDex.Sources;
 using MCSPlatformCommon.Drivers;
