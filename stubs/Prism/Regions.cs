@@ -58,46 +58,51 @@ namespace Prism.Regions
         void OnNavigatedFrom(NavigationContext navigationContext);
     }
 
-    public interface IRegionManager
-    {
-        /// <summary>The regions the views have named; asking for a region no view named fails.</summary>
-        IRegionCollection Regions { get; }
-
-        void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
-    }
-
     public interface IRegion
     {
         string Name { get; }
     }
 
-    public interface IRegionCollection
+    public interface IRegionCollection : IEnumerable<IRegion>
     {
         IRegion this[string regionName] { get; }
-
-        bool ContainsRegionWithName(string regionName);
-
-        void Add(IRegion region);
     }
 
-    public class Region : IRegion
+    public interface IRegionManager
     {
-        public Region(string name) => this.Name = name;
+        IRegionCollection Regions { get; }
 
-        public string Name { get; }
+        void RequestNavigate(string regionName, string source, Action<NavigationResult> navigationCallback, NavigationParameters navigationParameters);
     }
 
+    /// <summary>The regions of a region manager. The views that declare regions are WPF; here a region is made when first named.</summary>
     public class RegionCollection : IRegionCollection
     {
         private readonly Dictionary<string, IRegion> regions = new Dictionary<string, IRegion>();
 
-        public IRegion this[string regionName] => this.regions.TryGetValue(regionName, out var region)
-            ? region
-            : throw new KeyNotFoundException($"The region manager does not contain the {regionName} region.");
+        public IRegion this[string regionName]
+        {
+            get
+            {
+                if (!this.regions.TryGetValue(regionName, out var region))
+                {
+                    this.regions[regionName] = region = new Region(regionName);
+                }
 
-        public bool ContainsRegionWithName(string regionName) => this.regions.ContainsKey(regionName);
+                return region;
+            }
+        }
 
-        public void Add(IRegion region) => this.regions.Add(region.Name, region);
+        public IEnumerator<IRegion> GetEnumerator() => this.regions.Values.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
+
+        private sealed class Region : IRegion
+        {
+            public Region(string name) => this.Name = name;
+
+            public string Name { get; }
+        }
     }
 
     /// <summary>Keeps the view names registered for navigation and the requests made.</summary>

@@ -41,7 +41,7 @@ namespace PrisaDex.MeasurementSteps
                 M81MeasureDisplayMode measureDisplayMode;
                 // The preferred display mode is forced to one of two modes valid for the current
                 // measure mode, and any other preference falls back to the second, e.g. Dc with
-                // TotalRMS preferred writes MagnitudeAndPhase.
+                // TotalRMS preferred writes RelativeDC.
                 switch (MeasureSettings.Mode)
                 {
                     case MeasureMode.Dc:

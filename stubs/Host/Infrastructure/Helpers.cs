@@ -24,6 +24,10 @@ namespace PrisaDex.MLInfrastructure
         /// <summary>A node's icon: a bitmap on Windows, null where WPF can't load.</summary>
         public static object LoadBitmapFromAssembly(string assemblyName, string fileName) => OperatingSystem.IsWindows() ? CreateBitmap(PackUri(assemblyName, fileName)) : null;
 
+        /// <summary>A node's icon from the calling assembly's images: a bitmap on Windows, null where WPF can't load.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static object LoadCallingAssemblyBitmap(string fileName) => LoadBitmapFromAssembly(Assembly.GetCallingAssembly().GetName().Name, fileName);
+
         private static Uri PackUri(string assemblyName, string fileName) => new Uri($"pack://application:,,,/{assemblyName};component/Images/{fileName}");
 
         private static Image CreateImage(Uri uri) => new Image { Source = (BitmapImage)CreateBitmap(uri) };
@@ -90,6 +94,30 @@ namespace PrisaDex.MLInfrastructure
                 source.PropertyChanged += handler;
             }
         }
+
+        public static void RemoveWeakPropertyChangedHandler(this INotifyPropertyChanged source, PropertyChangedEventHandler handler)
+        {
+            if (source != null)
+            {
+                source.PropertyChanged -= handler;
+            }
+        }
+
+        public static void AddWeakDataErrorInfoChangedHandler(this INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler)
+        {
+            if (source != null)
+            {
+                source.ErrorsChanged += handler;
+            }
+        }
+
+        public static void RemoveWeakDataErrorInfoChangedHandler(this INotifyDataErrorInfo source, EventHandler<DataErrorsChangedEventArgs> handler)
+        {
+            if (source != null)
+            {
+                source.ErrorsChanged -= handler;
+            }
+        }
     }
 
     /// <summary>A value written with an SI prefix, e.g. 1.234 k.</summary>
@@ -121,7 +149,7 @@ namespace PrisaDex.MLInfrastructure
 
         public int SignificantDigits { get; }
 
-        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(double value, int significantDigits, OptionFlags options = OptionFlags.None) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
+        public static EngineeringNotationWithUnitPrefix ToEngineeringNotationWithUnitPrefix(double value, int significantDigits, OptionFlags options = OptionFlags.None, string supportedPrefixes = null) => new EngineeringNotationWithUnitPrefix(value, significantDigits);
 
         public override string ToString()
         {

@@ -22,7 +22,7 @@ namespace PrisaDex.MLInfrastructure
 
         public static double FromRms(this double rms) => rms * Math.Sqrt(2);
 
-        public static bool AreEqual(double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
+        public static bool AreEqual(this double a, double b) => a.Equals(b) || Math.Abs(a - b) <= Tolerance * Math.Max(1.0, Math.Max(Math.Abs(a), Math.Abs(b)));
 
         /// <summary>Equal to the given number of significant digits (a value is zero only when it is exactly zero).</summary>
         public static bool AreEqual(double a, double b, int digits)
@@ -42,11 +42,11 @@ namespace PrisaDex.MLInfrastructure
             return Math.Abs(a - b) < halfUnit;
         }
 
-        public static bool AreEqual(double? a, double? b) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value));
+        public static bool AreEqual(this double? a, double? b) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value));
 
         public static bool AreEqual(double? a, double? b, int digits) => a.HasValue == b.HasValue && (!a.HasValue || AreEqual(a.Value, b.Value, digits));
 
-        public static bool LessThanOrEqual(double a, double b) => a < b || AreEqual(a, b);
+        public static bool LessThanOrEqual(this double a, double b) => a < b || AreEqual(a, b);
 
         public static bool IsWithinRange(double value, double minimum, double maximum) => LessThanOrEqual(minimum, value) && LessThanOrEqual(value, maximum);
     }
@@ -65,18 +65,6 @@ namespace PrisaDex.MLInfrastructure
         {
             return Enum.GetValues(enumType).Cast<Enum>().Select(e => new KeyValuePair<string, Enum>(e.GetDescription(), e)).ToList();
         }
-    }
-}
-
-namespace PrisaDex.MLInfrastructure.Extensions
-{
-    public static class DoubleExtensions
-    {
-        /// <summary>Equal within the host's tolerance (see <see cref="MathHelper.AreEqual(double, double)"/>).</summary>
-        public static bool AreEqual(this double value, double other) => MathHelper.AreEqual(value, other);
-
-        /// <summary>Both without a value, or equal within the host's tolerance.</summary>
-        public static bool AreEqual(this double? value, double? other) => MathHelper.AreEqual(value, other);
     }
 }
 

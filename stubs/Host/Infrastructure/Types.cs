@@ -17,15 +17,15 @@ namespace PrisaDex.MLInfrastructure.Types
         Resistance,
         Frequency,
         Phase,
+        MeasureMode,
+        MeasureFunction,
         MeasurementResults,
+        CalculatedValues,
         ResultsTab,
         Table,
         Chart,
         XAxis,
         YAxis,
-        CalculatedValues,
-        MeasureMode,
-        MeasureFunction,
     }
 
     public static class DataTypeExtensions

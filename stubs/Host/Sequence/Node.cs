@@ -6,6 +6,7 @@ namespace MCSPlatformCommon.Models
     using System.Linq;
     using System.Runtime.Serialization;
     using MCSPlatformCommon.Drivers;
+    using MCSPlatformCommon.Settings;
 
     /// <summary>A device a step names: its name, and the driver while that device is present.</summary>
     [DataContract(Namespace = "")]
@@ -62,6 +63,7 @@ namespace PrisaDex.MCSPlatform.Models
     using System.Collections.Generic;
     using System.Linq;
     using System.Runtime.Serialization;
+    using FluentValidation.Results;
     using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Interfaces;
     using PrisaDex.MLInfrastructure.Models;
@@ -80,6 +82,8 @@ namespace PrisaDex.MCSPlatform.Models
         private bool pinned;
         private string statusData;
         private NodeList children;
+        private int indexOfSelectedTab;
+        private List<ModelBase> childModels;
 
         protected Node()
         {
@@ -99,6 +103,24 @@ namespace PrisaDex.MCSPlatform.Models
 
         [DataMember]
         public DeviceMetadataCollection DeviceMetadata { get; private set; }
+
+        /// <summary>The palette entry's arguments for this step, set when the step is created.</summary>
+        public virtual object[] NodeParameters { get; set; }
+
+        /// <summary>The step may only stand at the top level of a sequence.</summary>
+        public bool IsTopLevelOnly { get; set; }
+
+        /// <summary>How many setup tabs the step's editor shows, and which one is selected.</summary>
+        public int SetupTabsCount { get; set; }
+
+        public int IndexOfSelectedTab
+        {
+            get => this.indexOfSelectedTab;
+            set => this.SetProperty(ref this.indexOfSelectedTab, value);
+        }
+
+        /// <summary>The models inside the step whose errors are the step's errors too.</summary>
+        public IList<ModelBase> ChildModels => this.childModels ?? (this.childModels = new List<ModelBase>());
 
         public virtual string Title => this.Name;
 
@@ -154,6 +176,27 @@ namespace PrisaDex.MCSPlatform.Models
         public IUserPreferences UserPreferences => (ContainerLocator.Container != null && ContainerLocator.Container.IsRegistered<IUserPreferences>() ? ContainerLocator.Container.Resolve<IUserPreferences>() : null) ?? DefaultUserPreferences;
 
         public abstract Node CopyNode();
+
+        public override IEnumerable<ValidationFailure> GetAllErrors() => base.GetAllErrors().Concat(this.ChildModels.SelectMany(c => c.GetAllErrors()));
+
+        /// <summary>The step's devices, and any other device the step uses.</summary>
+        protected virtual DeviceMetadataCollection GetAggregatedDeviceMetadata()
+        {
+            var devices = new DeviceMetadataCollection();
+            devices.AddRange(this.DeviceMetadata);
+            return devices;
+        }
+
+        /// <summary>Copies the base state (id, name, pin, branch flag, group, children) into a copy.</summary>
+        protected virtual void CopyHelper(Node copy)
+        {
+            copy.Id = this.Id;
+            copy.Name = this.Name;
+            copy.Pinned = this.Pinned;
+            copy.IsBranchNode = this.IsBranchNode;
+            copy.ScriptGroupId = this.ScriptGroupId;
+            this.CopyChildren(copy);
+        }
 
         public virtual bool Equals(Node model) => model != null && model.GetType() == this.GetType() && model.Name == this.Name;
 

@@ -76,7 +76,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         public bool IsInternalVariable { get; }
 
         /// <summary>Dim for a local variable, Public for a global one; with its initial value when it has one.</summary>
-        public string BuildCode(int indent, bool isGlobal)
+        public string BuildCode(int indent, bool isGlobal = false)
         {
             string declaration = (isGlobal ? "Public " : "Dim ") + this.Name + " As " + this.Type;
             if (this.InitialValue != null)
@@ -278,22 +278,17 @@ namespace PrisaDex.MCSPlatform.Models
         {
         }
 
+        /// <summary>The step's editor shows its results rather than its setup.</summary>
+        public bool ResultsMode { get; set; }
+
         public virtual void ClearResults()
         {
             this.MeasurementResultsCollection.Clear();
             this.InjectedMeasurementResultsCollection.Clear();
         }
 
-        /// <summary>Copies the base state (id, name, pin, branch flag, group, children) into a copy.</summary>
-        protected virtual void CopyHelper(Node copy)
-        {
-            copy.Id = this.Id;
-            copy.Name = this.Name;
-            copy.Pinned = this.Pinned;
-            copy.IsBranchNode = this.IsBranchNode;
-            copy.ScriptGroupId = this.ScriptGroupId;
-            this.CopyChildren(copy);
-        }
+        /// <summary>Starts the step's results afresh, before a run.</summary>
+        protected void InitializeDataAcquisitionResult() => this.MeasurementResultsCollection.Clear();
 
         protected void DeclareMeasurementResult(IScriptBuilder scriptBuilder, string variableName, string description, IEnumerable<ColumnInfo> columns)
             => ScriptHelpers.DeclareMeasurementResult(scriptBuilder, variableName, description, columns);

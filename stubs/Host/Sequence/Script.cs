@@ -27,9 +27,9 @@ namespace PrisaDex.MCSPlatform.Sequence.Interfaces
 
         ushort CurrentIndent { get; }
 
-        void Indent();
+        ushort Indent();
 
-        void UnIndent();
+        ushort UnIndent();
     }
 }
 
@@ -72,14 +72,17 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         public void PushLoop(LoopInfo loop) => this.CurrentLoop = loop;
 
-        public void Indent() => this.CurrentIndent++;
+        /// <summary>Indents what follows one step more; returns the new indent.</summary>
+        public ushort Indent() => ++this.CurrentIndent;
 
-        public void UnIndent()
+        public ushort UnIndent()
         {
             if (this.CurrentIndent > 0)
             {
                 this.CurrentIndent--;
             }
+
+            return this.CurrentIndent;
         }
 
         /// <summary>Builds the script of the given steps, numbered 1, 2, ... in order (children 1.1, 1.2, ...).</summary>
@@ -185,5 +188,8 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
             return name.ToString();
         }
+
+        /// <summary>The text as it stands inside a script string: each quote doubled.</summary>
+        public static string ToVb(this string text) => text.Replace("\"", "\"\"");
     }
 }

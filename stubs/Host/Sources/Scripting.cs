@@ -4,13 +4,13 @@ namespace PrisaDex.MCSPlatform.Scripting.Scripting
 {
     using System.Collections.Generic;
     using MCSPlatformCommon.Enums;
-    using PrisaDex.MCSPlatform.Sequence;
+    using PrisaDex.MLInfrastructure;
 
     /// <summary>The loop value generators of the host's script engine.</summary>
     public class DataAcquisitionApi
     {
-        public IEnumerable<double> LoopByPoints(double start, double end, int numberOfPoints, LoopTravel travel) => LoopValues.ByPoints(start, end, numberOfPoints, travel);
+        public IEnumerable<double> LoopByPoints(double start, double end, int numberOfPoints, LoopTravel travel) => LoopCalculator.LoopByPoints(start, end, numberOfPoints, travel);
 
-        public IEnumerable<double> LoopLogSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopValues.LogSpacing(start, end, numberOfPoints, travel);
+        public IEnumerable<double> LoopLogSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopCalculator.LoopLogSpacing(start, end, numberOfPoints, travel);
     }
 }

@@ -10,6 +10,7 @@ namespace PrisaDex.MCSPlatform.Host
     using MCSPlatformCommon.Communicators;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Interfaces;
+    using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Settings;
     using PrisaDex.MCSPlatform.Interfaces;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
@@ -50,6 +51,7 @@ namespace PrisaDex.MCSPlatform.Host
             unity.RegisterType<IGeneratedSequenceNodeRegistry, GeneratedSequenceNodeRegistry>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IDispatcherService, DispatcherService>(new ContainerControlledLifetimeManager());
             unity.RegisterType<IAppPackModuleRegistry, AppPackModuleRegistry>(new ContainerControlledLifetimeManager());
+            unity.RegisterType<ISystemConfigurationDataService, SystemConfigurationDataService>(new ContainerControlledLifetimeManager());
         }
 
         public UnityContainerExtension Container { get; }
@@ -77,6 +79,7 @@ namespace PrisaDex.MCSPlatform.Host
             var driver = this.Drivers.CreateWithDefaultSettings(driverName, deviceName);
             configure?.Invoke(driver.Settings);
             this.Devices.Add(driver);
+            this.Container.Resolve<ISystemConfigurationDataService>().ActiveConfiguration.Devices.Add(new DeviceInfo(driver));
             this.LinkHostedDevices();
             return (T)driver;
         }
@@ -91,6 +94,7 @@ namespace PrisaDex.MCSPlatform.Host
                     .ToList();
                 host.HostedDevices.Clear();
                 host.HostedDevices.AddRange(hosted);
+                hosted.ForEach(d => d.Host = host);
                 var siblings = hosted.Select(d => (HostedSettings)d.Settings.CurrentInterfaceSettings).ToList();
                 foreach (var settings in siblings)
                 {

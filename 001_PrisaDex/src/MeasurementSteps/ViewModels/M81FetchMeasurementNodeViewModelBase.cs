@@ -87,7 +87,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
         }
     }
 
-    public override string HelpTarget => nameof(M81SourceMeasureSystemDriverModule);
+    public override string HelpTarget => "M81SourceMeasureSystemDriverModule";
 
     #endregion
 
