@@ -10,7 +10,7 @@ using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementSteps;
 
 var host = new StandInHost(Console.Out);
-host.LoadModules(typeof(Ls155Module));
+host.LoadModules(typeof(PrisaDex.Sources.M81SourceModule), typeof(PrisaDex.Measures.M81MeasureModule), typeof(M81SourceMeasureSystemModule), typeof(ElectricalMeasurementsModule), typeof(Ls155Module));
 
 Console.WriteLine("Drivers registered: " + string.Join(", ", host.Drivers.Drivers.Select(d => d.DriverName)));
 Console.WriteLine("Steps registered: " + string.Join(", ", host.Nodes.Nodes.Select(n => n.Name)));

@@ -26,7 +26,8 @@ namespace PrisaDex.Tests
         [Fact]
         public void ModuleStartRegistersDriverSimulatorFactoryAndKnownTypes()
         {
-            var host = TestHost.Start();
+            var host = new StandInHost();
+            host.LoadModules(typeof(Ls155Module));
 
             Assert.Equal(new[] { "Ls155" }, host.Drivers.Drivers.Select(d => d.DriverName));
             var simulatorFactory = host.Container.Resolve<Func<Ls155Settings, Ls155Simulator>>();

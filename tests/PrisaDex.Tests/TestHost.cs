@@ -13,7 +13,7 @@ namespace PrisaDex.Tests
         public static StandInHost Start()
         {
             var host = new StandInHost();
-            host.LoadModules(typeof(Ls155Module));
+            host.LoadModules(typeof(Sources.M81SourceModule), typeof(Measures.M81MeasureModule), typeof(M81SourceMeasureSystemModule), typeof(ElectricalMeasurementsModule), typeof(Ls155Module));
             return host;
         }
 
