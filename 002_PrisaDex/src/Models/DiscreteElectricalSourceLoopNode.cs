@@ -1169,13 +1169,13 @@ namespace PrisaDex.Models
                     // the column data type is the inverse of the instrument source mode 
                     if (InstrumentSourceMode == SourceMode.Voltage)
                     {
-                        measColumnName = "Measured loop current";
+                        measColumnName = "electricalSourceLoopLastCurrentReading_" + ScriptFriendlyAddress;
                         metadataColumnHeader = "Measured Loop Current (A)";
                         dataType = SourceMode.Current.ToDataType();
                     }
                     else
                     {
-                        measColumnName = "Measured loop voltage";
+                        measColumnName = "electricalSourceLoopLastVoltageReading_" + ScriptFriendlyAddress;
                         metadataColumnHeader = "Measured Loop Voltage (V)";
                         dataType = SourceMode.Voltage.ToDataType();
                     }
@@ -1234,12 +1234,9 @@ namespace PrisaDex.Models
             }
         }
 
-        /// <summary>
-        /// This overload compares only base state, not the loop settings that Equals(Node) checks.
-        /// </summary>
         public bool Equals(DiscreteElectricalSourceLoopNode other)
         {
-            return base.Equals(other);
+            return Equals((Node)other);
         }
 
         public DiscreteElectricalSourceLoopNode Copy()
@@ -1511,8 +1508,9 @@ namespace PrisaDex.Models
         }
 
         /// <summary>
-        /// DataContract deserialization skips the constructor, so the validator, the name and any
-        /// numeric settings that are missing are restored here to the constructor defaults.
+        /// DataContract deserialization skips the constructor, so the validator, the name, a missing
+        /// loop name and any numeric settings that are missing are restored here to the constructor
+        /// defaults.
         /// </summary>
         [OnDeserialized]
         void OnDeserialized(StreamingContext c)
@@ -1524,6 +1522,7 @@ namespace PrisaDex.Models
 
             // Name is always reset to the fixed title; only LoopName persists a user label.
             Name = TitleText;
+            loopName ??= string.Empty;
 
             if (!this.AmplitudeStartingValueInSourceModeUnits.HasValue)
             {

@@ -23,7 +23,7 @@ namespace PrisaDex.Models
     {
         private const string TitleText = "Go To Electrical Source Value";
 
-        private readonly GoToElectricalSourceValueNodeValidator validator;
+        private GoToElectricalSourceValueNodeValidator validator;
 
         private bool? outputState;
         private SourceMode? instrumentSourceMode;
@@ -549,6 +549,15 @@ namespace PrisaDex.Models
         /// no errors.
         /// </summary>
         protected override ValidationResult Validate() => validator?.Validate(this) ?? new ValidationResult();
+
+        /// <summary>
+        /// DataContract deserialization skips the constructor, so the validator is created here.
+        /// </summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext c)
+        {
+            validator = new GoToElectricalSourceValueNodeValidator();
+        }
 
         #endregion Validation
 

@@ -39,7 +39,7 @@ namespace PrisaDex.Models
         private const int DefaultNumberOfSamples = 5;
         private const double DefaultMeasurementTimeDelay = 0.0;
         private const SourceSweepSpacing DefaultLoopSpacing = SourceSweepSpacing.Linear;
-        private readonly ResistanceMeasurementNodeValidator validator = new ResistanceMeasurementNodeValidator();
+        private ResistanceMeasurementNodeValidator validator = new ResistanceMeasurementNodeValidator();
 
         private SourceMode sourceMode;
         private double settleTimeout;
@@ -1034,7 +1034,7 @@ namespace PrisaDex.Models
             // itself is set once on the meter in AssembleSubroutine.
             if (SettleTimeout > 0.0)
             {
-                scriptBuilder.Subroutines.Append("While(" + meterName + ".IsSettling)"
+                scriptBuilder.Subroutines.Append(("While(" + meterName + ".IsSettling)")
                     .Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.Subroutines.Append("End While"
                     .Indent(scriptBuilder.CurrentIndent));
@@ -1097,6 +1097,7 @@ namespace PrisaDex.Models
             if (NumberOfSamples < 2)
                 averageSamples = false;
 
+            validator ??= new ResistanceMeasurementNodeValidator();
             UpdateMetadata();
         }
         #endregion

@@ -37,6 +37,11 @@ namespace MCSPlatformCommon.Models
 
         public bool Matches(DeviceInfo other) => other != null && other.Name == this.Name && other.DriverName == this.DriverName;
 
+        /// <summary>The same device (by name and driver), as the steps' Equals compare the devices they name, e.g. after a load.</summary>
+        public override bool Equals(object obj) => obj is DeviceInfo other && this.Matches(other);
+
+        public override int GetHashCode() => (this.Name, this.DriverName).GetHashCode();
+
         public DeviceInfo Copy() => (DeviceInfo)this.MemberwiseClone();
     }
 

@@ -180,7 +180,7 @@ namespace PrisaDex.Models.Validators
                     return;
                 }
 
-                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Square && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);
@@ -195,22 +195,7 @@ namespace PrisaDex.Models.Validators
                     return;
                 }
 
-                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
-                {
-                    var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
-                    context.AddFailure(failure);
-                }
-            });
-
-            RuleFor(node => node).Custom((node, context) =>
-            {
-                var instrument = node.DeviceMetadata.FirstOrDefault()?.Device as ISource;
-                if (instrument == null)
-                {
-                    return;
-                }
-
-                if (node.InstrumentSourceShape == SourceShape.Sine && instrument.IsAcSupported == false)
+                if (node.InstrumentSourceShape == SourceShape.Triangle && instrument.IsAcSupported == false)
                 {
                     var failure = new ValidationFailure(nameof(node.InstrumentSourceShape), DiscreteElectricalSourceLoopNodeValidatorResources.SourceShape_AcNotSupported);
                     context.AddFailure(failure);

@@ -300,7 +300,7 @@ namespace PrisaDex.Models.Validators
                         // strictly positive, for example 0.5 to 2.
                         if (MathHelper.LessThanOrEqual(node.AmplitudeStartingValueInSourceModeUnits.Value, 0))
                         {
-                            ValidationFailure startValueFailed = new ValidationFailure("AmplitudeStartingValueInSourceModeUnits", string.Format(DiscreteElectricalSourceLoopNodeValidatorResources.LoopSpacing_NegativeOrZeroWithInverseParameterSpacing));
+                            ValidationFailure startValueFailed = new ValidationFailure("AmplitudeStartingValueInSourceModeUnits", string.Format(DiscreteElectricalSourceLoopNodeValidatorResources.AmplitudeStartingValueInSourceModeUnits_NegativeOrZeroWithInverseParameterSpacing));
                             context.AddFailure(startValueFailed);
                         }
                     }
@@ -310,7 +310,7 @@ namespace PrisaDex.Models.Validators
                     {
                         if (MathHelper.LessThanOrEqual(node.AmplitudeEndingValueInSourceModeUnits.Value, 0))
                         {
-                            ValidationFailure endValueFailed = new ValidationFailure("AmplitudeEndingValueInSourceModeUnits", string.Format(DiscreteElectricalSourceLoopNodeValidatorResources.LoopSpacing_NegativeOrZeroWithInverseParameterSpacing));
+                            ValidationFailure endValueFailed = new ValidationFailure("AmplitudeEndingValueInSourceModeUnits", string.Format(DiscreteElectricalSourceLoopNodeValidatorResources.AmplitudeEndingValueInSourceModeUnits_NegativeOrZeroWithInverseParameterSpacing));
                             context.AddFailure(endValueFailed);
                         }
                     }
