@@ -35,3 +35,16 @@ configuration.Settings.ApplySourceEnable = true;
 configuration.Settings.SourceEnable = true;
 Console.WriteLine("Script:");
 Console.WriteLine(new ScriptBuilder().Build(configuration));
+
+// Electrical measurements: a source loop over the LS155 with a DC resistance measurement inside it, read by an M81 voltage measure.
+host.AddDevice<DriverBase>("M81", "M81");
+var vm = host.AddDevice<DriverBase>("M81Vm", "VM1", s =>
+{
+    var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
+    hosted.HostDeviceName = "M81";
+    hosted.SelectedChannelName = "Measure 1";
+});
+var sourceLoop = new PrisaDex.Models.DiscreteElectricalSourceLoopNode { SelectedInstrument = new DeviceInfo(ls155), LoopNumberOfPoints = 3, TurnOffSourceAfterLoop = true };
+sourceLoop.Children.Add(new PrisaDex.Models.ResistanceMeasurementNode { SelectedSource = new DeviceInfo(ls155), SelectedMeter = new DeviceInfo(vm), SourceReversal = true, AverageSamples = false });
+Console.WriteLine("Electrical script:");
+Console.WriteLine(new ScriptBuilder().Build(sourceLoop));
