@@ -13,8 +13,8 @@ public sealed class M81SourceMeasureUnitHostedSettings : M81HostedSettings
     /// <summary>
     /// Copied entry by entry in the copy constructor so copies never share the dictionary.
     /// </summary>
-    private readonly Dictionary<string, int> measureChannels;
-    private readonly M81SourceMeasureUnitHostedSettingsValidator validator;
+    private Dictionary<string, int> measureChannels;
+    private M81SourceMeasureUnitHostedSettingsValidator validator;
     private bool measureChannelEnabled;
     private bool hasMeasureChannelDuplicates;
 
@@ -170,6 +170,16 @@ public sealed class M81SourceMeasureUnitHostedSettings : M81HostedSettings
         }
 
         return (sourceConflict, measureConflict);
+    }
+
+    /// <summary>
+    /// Loading runs no constructor, so the validator and the channel list are made here.
+    /// </summary>
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context)
+    {
+        validator = new M81SourceMeasureUnitHostedSettingsValidator();
+        measureChannels = new Dictionary<string, int>();
     }
 
     private bool Equals(M81SourceMeasureUnitHostedSettings other)

@@ -56,7 +56,7 @@ namespace PrisaDex
     [DataContract(Namespace = "")]
     public class M81HostedSettings : HostedSettings
     {
-        private readonly M81HostedSettingsValidator validator;
+        private M81HostedSettingsValidator validator;
         private string selectedChannelName;
         private bool isReferencedByModuleName;
         private string moduleName;
@@ -161,7 +161,7 @@ namespace PrisaDex
 
         public override string ConnectionString => string.Empty;
 
-        protected Dictionary<string, int> Channels { get; }
+        protected Dictionary<string, int> Channels { get; private set; }
 
         public override void ConfigureSession(IMessageBasedSession session)
         {
@@ -260,6 +260,17 @@ namespace PrisaDex
             // Example: choosing Measure selects "Measure 1" and re-runs the sibling check through
             // the setter.
             SelectedChannelName = Channels.First().Key;
+        }
+
+        /// <summary>
+        /// Loading runs no constructor, so the validator and the channel list are made here before
+        /// the saved ModuleType fills the list.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            validator = new M81HostedSettingsValidator();
+            Channels = new Dictionary<string, int>();
         }
 
         private void Initialize(M81HostedSettings source)

@@ -277,6 +277,8 @@ namespace PrisaDex.Measures
                         Simulator = simulatorFactory(M81SourceMeasureUnitSettings);
                         SimulatorBase = Simulator.VoltageMeasureSimulator;
                     }
+                    // The monitor pane makes the data channels; a device connected without one gets them here.
+                    if (DataChannels.Count == 0) InstantiateDataChannels();
 		            ApplySettings();
                     OnConnectedComplete();
 		        }

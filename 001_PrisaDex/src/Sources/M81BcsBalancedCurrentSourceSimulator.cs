@@ -46,11 +46,10 @@ namespace PrisaDex.Sources
                 if (SourceAutoRangeEnabled)
                 {
                     double range = validCurrentRanges.Last();
-                    if (Amplitude < range)
+                    if (System.Math.Abs(Amplitude) < range)
                     {
-                        // Amplitude is not passed through Math.Abs, so any value of 1e-8 or below,
-                        // including zero and negatives, selects the first range, 1e-8.
-                        range = validCurrentRanges.FirstOrDefault(r => r >= Amplitude);
+                        // The amplitude's size counts, so -3e-6 also gives 1e-5.
+                        range = validCurrentRanges.FirstOrDefault(r => r >= System.Math.Abs(Amplitude));
                     }
                     currentRange = range;
                 }

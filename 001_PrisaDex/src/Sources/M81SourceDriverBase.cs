@@ -92,6 +92,8 @@ namespace PrisaDex.Sources
                     {
                         Simulator = simulatorFactory(M81Settings);
                     }
+                    // The monitor pane makes the data channels; a device connected without one gets them here.
+                    if (DataChannels.Count == 0) InstantiateDataChannels();
                     ApplySettings();
                     OnConnectedComplete();
                 }
@@ -256,7 +258,7 @@ namespace PrisaDex.Sources
             {
                 SetProperty(ref lastShape, value);
                 // ShapeDataChannel exists only after InstantiateDataChannels, which
-                // AddToMonitorPane calls; setting LastShape before that fails.
+                // AddToMonitorPane calls, or connecting when no monitor pane made the channels.
                 ShapeDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -723,10 +725,9 @@ namespace PrisaDex.Sources
                 if (IsSimulated)
                 {
                     Simulator.Amplitude = value;
+                    return;
                 }
 
-                // In simulation the value is still written through GetAmplitudeScpi and Write,
-                // because this branch has no return or else, unlike the other setters.
                 var scpiCommand = GetAmplitudeScpi(Shape);
                 Write($"{scpiCommand} {value}");
             }

@@ -205,6 +205,8 @@ namespace PrisaDex.Sources
                     connected = true;
                     RaisePropertyChanged();
                     Log("Connected", Category.Info);
+                    // The monitor pane makes the data channels; a device connected without one gets them here.
+                    if (DataChannels.Count == 0) InstantiateDataChannels();
                     // ApplySettings writes SourceMode first. Later steps depend on LastSourceMode,
                     // which decides the SCPI parameter and which range and limit properties are
                     // used.
@@ -347,6 +349,7 @@ namespace PrisaDex.Sources
                 {
                     Simulator.VoltageAmplitude = value;
                     VoltageAmplitudeDataChannel.UpdateCurrentValue(value);
+                    return;
                 }
 
                 var suffix = GetRmsOrPeakScpi(Shape);
@@ -588,6 +591,7 @@ namespace PrisaDex.Sources
                 {
                     Simulator.CurrentAmplitude = value;
                     CurrentAmplitudeDataChannel.UpdateCurrentValue(value);
+                    return;
                 }
 
                 var suffix = GetRmsOrPeakScpi(Shape);
@@ -1100,12 +1104,10 @@ namespace PrisaDex.Sources
             {
                 ThrowIfNotConnected();
 
-                // In simulation, execution falls through on purpose so the SCPI write below still
-                // runs, as the note says.
                 if (IsSimulated)
                 {
                     Simulator.VoltageSense = value;
-                    // NOTE cascade down to set the scpi command below
+                    return;
                 }
 
                 var scpi = value == VoltageSenseMode.Remote

@@ -104,9 +104,8 @@ namespace PrisaDex.Sources
             set
             {
                 base.Name = value;
-                // Throws NullReferenceException if GeneralMeasureSettings is null, e.g. if a base
-                // constructor or deserialization sets Name before it exists.
-                this.GeneralMeasureSettings.Name = value;
+                // Loading sets Name before GeneralMeasureSettings, which then brings its own name.
+                this.GeneralMeasureSettings?.Name = value;
             }
         }
 

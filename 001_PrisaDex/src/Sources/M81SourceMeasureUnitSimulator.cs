@@ -296,11 +296,11 @@ namespace PrisaDex.Sources
                     // Default is the top range, 10. It is used when Amplitude is at or above it,
                     // so larger amplitudes clamp to 10.
                     var calculatedRange = validVoltageSourceRanges.Last();
-                    if (Amplitude < calculatedRange)
+                    if (Math.Abs(Amplitude) < calculatedRange)
                     {
-                        // Smallest range that holds the amplitude. For example, 0.5 gives 1.0 and
-                        // 0.01 gives 0.01. A negative amplitude gives the lowest range.
-                        calculatedRange = validVoltageSourceRanges.FirstOrDefault(r => r >= Amplitude);
+                        // Smallest range that holds the amplitude. For example, 0.5 or -0.5 gives
+                        // 1.0 and 0.01 gives 0.01.
+                        calculatedRange = validVoltageSourceRanges.FirstOrDefault(r => r >= Math.Abs(Amplitude));
                     }
 
                     // Amplitude here follows SourceMode. In current mode the voltage range is
@@ -339,11 +339,11 @@ namespace PrisaDex.Sources
                 if (SourceAutoRangeEnabled)
                 {
                     var calculatedRange = validCurrentSourceRanges.Last();
-                    if (Amplitude < calculatedRange)
+                    if (Math.Abs(Amplitude) < calculatedRange)
                     {
                         // Smallest current range at or above the amplitude. For example, 3E-6
                         // gives 1E-5, and anything from 0.1 up gives 1E-1.
-                        calculatedRange = validCurrentSourceRanges.FirstOrDefault(r => r >= Amplitude);
+                        calculatedRange = validCurrentSourceRanges.FirstOrDefault(r => r >= Math.Abs(Amplitude));
                     }
 
                     currentSourceRange = calculatedRange;

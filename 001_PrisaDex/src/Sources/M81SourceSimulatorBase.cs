@@ -35,8 +35,8 @@ namespace PrisaDex.Sources
                 // Converts the stored amplitude to keep the same signal under the new mode: 1.0
                 // RMS becomes about 1.414 peak, and back again.
                 var adjustment = acValueMode == AcValueMode.Peak
-                    ? 1.0 / System.Math.Sqrt(2)
-                    : System.Math.Sqrt(2);
+                    ? System.Math.Sqrt(2)
+                    : 1.0 / System.Math.Sqrt(2);
                 Amplitude = Amplitude * adjustment;
             }
         }

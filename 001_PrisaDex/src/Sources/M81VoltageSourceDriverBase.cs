@@ -191,6 +191,8 @@ namespace PrisaDex.Sources
 
         public override void RegisterDynamicPeriodicQueries(IScpiQueryBuilder dynamicQueryBuilder)
         {
+            base.RegisterDynamicPeriodicQueries(dynamicQueryBuilder);
+
             // Voltage amplitude.
             dynamicQueryBuilder.RegisterQuery(GetAmplitudeScpi(LastShape), s =>
             {

@@ -74,12 +74,12 @@ namespace PrisaDex.Sources
             {
                 if (this.SourceAutoRangeEnabled)
                 {
-                    // In auto-range the range follows Amplitude; for example an amplitude of 0.5
-                    // gives 1.0 and 12 gives 10.0. A negative amplitude gives 0.01.
+                    // In auto-range the range follows the amplitude's size; for example an
+                    // amplitude of 0.5 or -0.5 gives 1.0 and 12 gives 10.0.
                     var range = this.validVoltageRanges.Last();
 
-                    if (this.Amplitude < range)
-                        range = this.validVoltageRanges.FirstOrDefault(r => r >= this.Amplitude);
+                    if (System.Math.Abs(this.Amplitude) < range)
+                        range = this.validVoltageRanges.FirstOrDefault(r => r >= System.Math.Abs(this.Amplitude));
                     // The getter stores the derived range, so the last auto value remains in place
                     // after auto-range is turned off.
                     this.acVoltageRange = range;
@@ -116,8 +116,8 @@ namespace PrisaDex.Sources
                     // Same derivation as AC, so in auto-range both ranges always agree.
                     var range = this.validVoltageRanges.Last();
 
-                    if (this.Amplitude < range)
-                        range = this.validVoltageRanges.FirstOrDefault(r => r >= this.Amplitude);
+                    if (System.Math.Abs(this.Amplitude) < range)
+                        range = this.validVoltageRanges.FirstOrDefault(r => r >= System.Math.Abs(this.Amplitude));
                     this.dcVoltageRange = range;
                 }
 

@@ -284,7 +284,7 @@ namespace MCSPlatformCommon.Drivers
             {
                 if (connectedState)
                 {
-                    hosted.SetHostCommunicator(new HostCommunicator(this.Communicator));
+                    hosted.SetHostCommunicator(new HostCommunicator(this.Communicator, this));
                     hosted.SetLastIdQueryResponse(this.LastIdQueryResponse);
                     hosted.Host = this;
                 }
@@ -297,11 +297,17 @@ namespace MCSPlatformCommon.Drivers
         {
         }
 
-        private sealed class HostCommunicator : IHostCommunicator
+        internal sealed class HostCommunicator : IHostCommunicator
         {
             private readonly IScpiCommunicator communicator;
 
-            public HostCommunicator(IScpiCommunicator communicator) => this.communicator = communicator;
+            public HostCommunicator(IScpiCommunicator communicator, HostDriverBase host)
+            {
+                this.communicator = communicator;
+                this.Host = host;
+            }
+
+            public HostDriverBase Host { get; }
 
             public bool IsConnected => this.communicator.IsConnected;
 
@@ -333,7 +339,8 @@ namespace MCSPlatformCommon.Drivers
         /// <summary>The host instrument's driver, once the host has linked this module.</summary>
         public HostDriverBase HostDriver => this.Host;
 
-        public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
+        /// <summary>Simulated when its host is; a module handed the host's communicator by another module (the SMU's measure side) is too.</summary>
+        public override bool IsSimulated => (this.Host ?? (this.communicator as HostDriverBase.HostCommunicator)?.Host)?.IsSimulated ?? base.IsSimulated;
 
         protected IHostCommunicator Communicator
         {

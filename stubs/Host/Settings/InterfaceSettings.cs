@@ -203,6 +203,14 @@ namespace MCSPlatformCommon.Settings
 
         public Type HostDeviceType { get; set; }
 
+        /// <summary>The host device's driver type as saved (the serializer doesn't write a Type).</summary>
+        [DataMember(Name = nameof(HostDeviceType))]
+        private string HostDeviceTypeName
+        {
+            get => this.HostDeviceType?.AssemblyQualifiedName;
+            set => this.HostDeviceType = value == null ? null : Type.GetType(value);
+        }
+
         [DataMember]
         public string HostDeviceName { get; set; }
 
