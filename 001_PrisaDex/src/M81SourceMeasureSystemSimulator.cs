@@ -159,8 +159,8 @@ public class M81SourceMeasureSystemSimulator
             throw new InvalidOperationException("Stream is already in progress");
         }
 
-        // Zero means collect without limit until the stream is stopped or reset.
-        this.rowLimit = rowsToCollect == 0 ? int.MaxValue : rowsToCollect;
+        // Zero or less means collect without limit until the stream is stopped or reset.
+        this.rowLimit = rowsToCollect <= 0 ? int.MaxValue : rowsToCollect;
 
         if (this.SweepInitiateOnStream)
         {
@@ -303,7 +303,7 @@ public class M81SourceMeasureSystemSimulator
         if (item.DataItemType == typeof(bool))
         {
             bool result = DateTime.Now.Ticks % 2 == 0;
-            return result.ToString();
+            return result ? "1" : "0";
         }
 
         double result2 = this.random.NextDouble();

@@ -209,7 +209,7 @@ namespace PrisaDex.Measures
                 // The magnitude and angle come from one pair of x and y values, so all four fields
                 // in the result agree. The angle is in degrees.
                 double magnitude = Math.Sqrt(x * x + y * y);
-                double angle = (Math.Atan2(x, y) * 180 / Math.PI);
+                double angle = (Math.Atan2(y, x) * 180 / Math.PI);
 
                 return new LockInResult(x, y, magnitude, angle);
             }

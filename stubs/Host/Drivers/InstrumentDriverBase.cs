@@ -284,7 +284,7 @@ namespace MCSPlatformCommon.Drivers
             {
                 if (connectedState)
                 {
-                    hosted.SetHostCommunicator(new HostCommunicator(this.Communicator));
+                    hosted.SetHostCommunicator(new HostCommunicator(this));
                     hosted.SetLastIdQueryResponse(this.LastIdQueryResponse);
                     hosted.Host = this;
                 }
@@ -297,11 +297,18 @@ namespace MCSPlatformCommon.Drivers
         {
         }
 
-        private sealed class HostCommunicator : IHostCommunicator
+        /// <summary>The host's connection as a module sees it; a module inside another module (the SMU's measure part) gets it handed on.</summary>
+        internal sealed class HostCommunicator : IHostCommunicator
         {
             private readonly IScpiCommunicator communicator;
 
-            public HostCommunicator(IScpiCommunicator communicator) => this.communicator = communicator;
+            public HostCommunicator(HostDriverBase host)
+            {
+                this.Host = host;
+                this.communicator = host.Communicator;
+            }
+
+            public HostDriverBase Host { get; }
 
             public bool IsConnected => this.communicator.IsConnected;
 
@@ -333,7 +340,7 @@ namespace MCSPlatformCommon.Drivers
         /// <summary>The host instrument's driver, once the host has linked this module.</summary>
         public HostDriverBase HostDriver => this.Host;
 
-        public override bool IsSimulated => this.Host?.IsSimulated ?? base.IsSimulated;
+        public override bool IsSimulated => (this.Host ?? (this.communicator as HostDriverBase.HostCommunicator)?.Host)?.IsSimulated ?? base.IsSimulated;
 
         protected IHostCommunicator Communicator
         {
