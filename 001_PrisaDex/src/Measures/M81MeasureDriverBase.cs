@@ -286,6 +286,9 @@ namespace PrisaDex.Measures
                         SimulatorBase = simulatorFactory(M81Settings);
                     }
 
+                    // The monitor pane makes the data channels; a device connected without one gets them here.
+                    if (DataChannels.Count == 0) InstantiateDataChannels();
+
                     // Saved settings are applied before OnConnectedComplete, so the rest of the
                     // platform sees the configured state.
                     ApplySettings();
@@ -3000,8 +3003,7 @@ namespace PrisaDex.Measures
             string templateId = templateService.AddTemplate(this);
             IMonitorPaneTemplate template = templateService.GetTemplate(templateId);
 
-            // Data channels are created here, so channel properties are null until the driver is
-            // added to the monitor pane.
+            // Data channels are created here, or on connect when the driver has no monitor pane.
             InstantiateDataChannels();
 
             M81MeasureSettingsBase settings = (M81MeasureSettingsBase)Settings;

@@ -297,6 +297,7 @@ namespace MCSPlatformCommon.Drivers
         {
         }
 
+        /// <summary>The host's connection as a module sees it; a module inside another module (the SMU's measure part) gets it handed on.</summary>
         internal sealed class HostCommunicator : IHostCommunicator
         {
             private readonly IScpiCommunicator communicator;
