@@ -27,6 +27,43 @@ ls155.Current(0.001, 1000, 0.0002, 0);
 Console.WriteLine($"AC current: {ls155.SourceMode} {ls155.Shape} {ls155.CurrentAmplitude:G4} A RMS at {ls155.Frequency} Hz, offset {ls155.CurrentDcOffset} A, range {ls155.CurrentRange} A");
 ls155.Connected = false;
 
+// An M81 with a voltage source, a source/measure unit and a voltage measure module, each on a channel of the M81.
+var m81 = host.AddDevice<M81SourceMeasureSystemDriver>("M81", "M81");
+T AddModule<T>(string driverName, string name, string channel) where T : DriverBase => host.AddDevice<T>(driverName, name, s =>
+{
+    var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
+    hosted.HostDeviceName = m81.Name;
+    hosted.SelectedChannelName = channel;
+});
+var vs = AddModule<PrisaDex.Sources.M81VoltageSourceDriver>("M81Vs", "VS1", "Source 1");
+var smu = AddModule<PrisaDex.Sources.M81SourceMeasureUnitDriver>("M81Smu", "SMU2", "Source 2");
+var vm = AddModule<PrisaDex.Measures.M81VoltageMeasureDriver>("M81Vm", "VM1", "Measure 1");
+m81.Connected = true;
+Console.WriteLine($"{m81.Name} on the {m81.Settings.CurrentInterface} interface: " + string.Join(", ", m81.HostedDevices.Select(d => $"{d.Name} on {((M81ModuleBase)d).ModuleScpiAddress} {(d.Connected ? "connected" : "not connected")}")));
+vs.Voltage(2.5);
+Console.WriteLine($"M81 VS DC: {vs.Shape} {vs.VoltageAmplitude} V, range {vs.DcVoltageRange} V, output {(vs.OutputEnabled ? "on" : "off")}");
+vs.AcValueMode = AcValueMode.Rms;
+vs.Voltage(1, 1000, 0.5, 0);
+vs.AcValueMode = AcValueMode.Peak;
+Console.WriteLine($"M81 VS AC: {vs.Shape} {vs.VoltageAmplitude:G4} V peak at {vs.Frequency} Hz, offset {vs.VoltageDcOffset} V, range {vs.AcVoltageRange} V");
+smu.SourceMode = SourceMode.Current;
+smu.Current(-0.003);
+Console.WriteLine($"M81 SMU: {smu.SourceMode} {smu.Shape} {smu.CurrentAmplitude} A, range {smu.CurrentSourceRange} A, output {(smu.OutputEnabled ? "on" : "off")}");
+vm.MeasureMode = MeasureMode.Dc;
+Console.WriteLine($"M81 VM DC: {vm.Dc:G4} V");
+vm.MeasureMode = MeasureMode.Lia;
+var lockIn = vm.LockInMeasurement;
+Console.WriteLine($"M81 VM lock-in: X {lockIn.X:G4} V, Y {lockIn.Y:G4} V, R {lockIn.Magnitude:G4} V, angle {lockIn.Angle:G4}°");
+vm.MeasureMode = MeasureMode.Dc;
+var stream = m81.StreamData(20, 3, "MDC,1,MOVerload,1");
+Console.WriteLine($"Stream of {stream.Rows.Count} rows ({string.Join(", ", stream.Columns.Select(c => c.Name))}):");
+foreach (var row in stream.Rows)
+{
+    Console.WriteLine("    " + string.Join(", ", row));
+}
+
+m81.Connected = false;
+
 var configuration = new Ls155ConfigurationNode { SelectedInstrument = new DeviceInfo(ls155) };
 configuration.Settings.ApplyMode = true;
 configuration.Settings.ApplyVoltage = true;
@@ -36,14 +73,7 @@ configuration.Settings.SourceEnable = true;
 Console.WriteLine("Script:");
 Console.WriteLine(new ScriptBuilder().Build(configuration));
 
-// Electrical measurements: a source loop over the LS155 with a DC resistance measurement inside it, read by an M81 voltage measure.
-host.AddDevice<DriverBase>("M81", "M81");
-var vm = host.AddDevice<DriverBase>("M81Vm", "VM1", s =>
-{
-    var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
-    hosted.HostDeviceName = "M81";
-    hosted.SelectedChannelName = "Measure 1";
-});
+// Electrical measurements: a source loop over the LS155 with a DC resistance measurement inside it, read by the M81 VM.
 var sourceLoop = new PrisaDex.Models.DiscreteElectricalSourceLoopNode { SelectedInstrument = new DeviceInfo(ls155), LoopNumberOfPoints = 3, TurnOffSourceAfterLoop = true };
 sourceLoop.Children.Add(new PrisaDex.Models.ResistanceMeasurementNode { SelectedSource = new DeviceInfo(ls155), SelectedMeter = new DeviceInfo(vm), SourceReversal = true, AverageSamples = false });
 Console.WriteLine("Electrical script:");

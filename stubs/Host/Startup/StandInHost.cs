@@ -13,6 +13,7 @@ namespace PrisaDex.MCSPlatform.Host
     using MCSPlatformCommon.Models;
     using MCSPlatformCommon.Settings;
     using PrisaDex.MCSPlatform.Interfaces;
+    using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
     using PrisaDex.MLInfrastructure.Interfaces;
     using PrisaDex.MLInfrastructure.Services;
@@ -69,15 +70,17 @@ namespace PrisaDex.MCSPlatform.Host
         public List<DriverBase> Devices { get; } = new List<DriverBase>();
 
         /// <summary>
-        /// Adds a device as the host does: the driver's factory with the driver's default settings, named as given. A
-        /// hosted device whose hosted settings name a host device is linked to it, and the hosted settings of one
-        /// host's modules become each other's siblings.
+        /// Adds a device as the host does: the driver's factory with the driver's default settings, named as given; a
+        /// driver that builds its own results tables gets the host's factory for them. A hosted device whose hosted
+        /// settings name a host device is linked to it, and the hosted settings of one host's modules become each
+        /// other's siblings.
         /// </summary>
         public T AddDevice<T>(string driverName, string deviceName, Action<DeviceSettings> configure = null)
             where T : DriverBase
         {
             var driver = this.Drivers.CreateWithDefaultSettings(driverName, deviceName);
             configure?.Invoke(driver.Settings);
+            (driver as IWantAMeasurementResultsFactory)?.SetMeasurementResultsFactory(new MeasurementResultsFactory());
             this.Devices.Add(driver);
             this.Container.Resolve<ISystemConfigurationDataService>().ActiveConfiguration.Devices.Add(new DeviceInfo(driver));
             this.LinkHostedDevices();
