@@ -161,7 +161,7 @@ namespace PrisaDex
 
         public override string ConnectionString => string.Empty;
 
-        protected Dictionary<string, int> Channels { get; }
+        protected Dictionary<string, int> Channels { get; private set; }
 
         public override void ConfigureSession(IMessageBasedSession session)
         {
@@ -261,6 +261,12 @@ namespace PrisaDex
             // the setter.
             SelectedChannelName = Channels.First().Key;
         }
+
+        /// <summary>
+        /// Loading runs no constructor but sets ModuleType, whose setter fills the channels.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context) => Channels = new Dictionary<string, int>();
 
         private void Initialize(M81HostedSettings source)
         {

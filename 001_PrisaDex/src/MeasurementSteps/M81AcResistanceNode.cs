@@ -260,10 +260,12 @@ namespace PrisaDex.MeasurementSteps
 
         public M81AcResistanceNode Copy()
         {
-            // Module names are private and are not copied; the copy takes the metadata entries but
-            // its selected module getters find nothing until names are set.
+            // The copy takes the metadata entries and the names its selected module getters look
+            // them up by.
             var copy = new M81AcResistanceNode
             {
+                SelectedMeasureModuleName = SelectedMeasureModuleName,
+                SelectedSourceModuleName = SelectedSourceModuleName,
                 SelectedReferenceSource = SelectedReferenceSource,
                 Optimization = Optimization,
                 ObservationEnable = ObservationEnable,

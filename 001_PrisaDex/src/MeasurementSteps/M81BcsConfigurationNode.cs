@@ -101,7 +101,7 @@ namespace PrisaDex.MeasurementSteps
 
 			// Validation runs after the settings and metadata are in place, so errors reflect the
 			// copied state.
-			copy.Validate();
+			copy.ValidateModel();
 
 			return copy;
 		}

@@ -81,7 +81,7 @@ namespace PrisaDex.MeasurementSteps
 
 			copy.DeviceMetadata.AddRange(this.DeviceMetadata.Copy());
 
-			copy.Validate();
+			copy.ValidateModel();
 
 			return copy;
 		}

@@ -111,7 +111,7 @@ namespace PrisaDex.MeasurementSteps
             // Metadata is copied directly, bypassing SelectedInstrument, so HostName is not set on
             // the copy.
             node.DeviceMetadata.AddRange(DeviceMetadata.Copy());
-            node.Validate();
+            node.ValidateModel();
 
             return node;
         }

@@ -13,9 +13,10 @@ namespace PrisaDex.MeasurementSteps
     /// Base for single-instrument configuration steps: holds the selected instrument and wraps the
     /// emitted settings in a named subroutine.
     /// </summary>
+    [System.Runtime.Serialization.DataContract(Namespace = "")]
     public abstract class M81ConfigurationNodeBase : Node
     {
-        private readonly M81ConfigurationNodeValidator validator;
+        private M81ConfigurationNodeValidator validator;
 
         protected M81ConfigurationNodeBase()
         {
@@ -98,9 +99,8 @@ namespace PrisaDex.MeasurementSteps
 
         protected override ValidationResult Validate()
         {
-            // Validate can run from a base constructor before the validator field is assigned; an
-            // empty result is returned in that case.
-            return validator?.Validate(this) ?? new ValidationResult();
+            // Loading runs no constructor, so the validator is created here on first use.
+            return (validator ??= new M81ConfigurationNodeValidator()).Validate(this);
         }
     }
 }

@@ -29,6 +29,8 @@ namespace PrisaDex.MeasurementSteps
 
         private IMeasurementResultsMetadataService measurementResultsMetadataService;
 
+        private ObservableCollectionWithItemChanged<M81SynchronousMeasurementParameter> fetchItems;
+
         #endregion Fields
 
         #region Constructors
@@ -38,7 +40,7 @@ namespace PrisaDex.MeasurementSteps
         /// </summary>
         protected M81FetchMeasurementNodeBase()
         {
-            FetchItems = new ObservableCollectionWithItemChanged<M81SynchronousMeasurementParameter>();
+            fetchItems = new ObservableCollectionWithItemChanged<M81SynchronousMeasurementParameter>();
             // Subscribe before anything is added so every item, including ones added by
             // CopyHelper, gets its change handlers.
             FetchItems.CollectionChanged += FetchItems_CollectionChanged;
@@ -60,7 +62,7 @@ namespace PrisaDex.MeasurementSteps
         [DataMember]
         public ObservableCollectionWithItemChanged<M81SynchronousMeasurementParameter> FetchItems
         {
-            get;
+            get => fetchItems;
         }
 
         /// <summary>
@@ -225,6 +227,17 @@ namespace PrisaDex.MeasurementSteps
                     item.RemoveWeakDataErrorInfoChangedHandler(StreamItems_ErrorsChanged);
                 }
             }
+        }
+
+        /// <summary>
+        /// Loading runs no constructor: the list is created here, so the loaded items are added to
+        /// it with their change handlers, and setters that validate before it is read find it.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            fetchItems = new ObservableCollectionWithItemChanged<M81SynchronousMeasurementParameter>();
+            FetchItems.CollectionChanged += FetchItems_CollectionChanged;
         }
 
         private void StreamItems_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -14,6 +14,7 @@ namespace PrisaDex.MeasurementSteps
     /// Emits one script assignment per measure setting whose Apply flag is set; settings without
     /// the flag leave the instrument unchanged.
     /// </summary>
+    [System.Runtime.Serialization.DataContract(Namespace = "")]
     public abstract class M81MeasureConfigurationNodeBase : M81ConfigurationNodeBase
     {
         protected abstract M81MeasureSettingsBase MeasureSettings { get; }

@@ -13,6 +13,7 @@ namespace PrisaDex.MeasurementSteps
     /// <remarks>
     /// Inherits from <see cref="M81ConfigurationNodeBase"/>.
     /// </remarks>
+    [System.Runtime.Serialization.DataContract(Namespace = "")]
     public abstract class M81SourceConfigurationNodeBase : M81ConfigurationNodeBase
     {
         /// <summary>

@@ -136,7 +136,7 @@ namespace PrisaDex.MeasurementSteps
 
             // The copy is validated before it is returned, so its validation state is rebuilt from
             // the copied values.
-            copy.Validate();
+            copy.ValidateModel();
 
             return copy;
         }

@@ -123,7 +123,7 @@ namespace PrisaDex.MeasurementSteps
         /// <summary>
         ///     The validator for this node. This should be passed in when the node is loaded.
         /// </summary>
-        private readonly M81StreamMeasurementNodeValidator validator;
+        private M81StreamMeasurementNodeValidator validator;
 
         /// <summary>
         /// Comes from serialization and is replaced by <see cref="RowCount"/>.
@@ -1218,8 +1218,8 @@ namespace PrisaDex.MeasurementSteps
             // clear old errors, will get handled by the validator
             Errors.Clear();
 
-            // The validator can be null after data-contract deserialization, because the
-            // constructor does not run then; in that case an empty result is returned.
+            // The validator is null while data-contract deserialization sets the members, because
+            // the constructor does not run then; OnDeserialized creates it.
             return validator?.Validate(this) ?? new ValidationResult();
         }
 
@@ -1948,6 +1948,9 @@ namespace PrisaDex.MeasurementSteps
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
+            // Its initializer does not run on a load, and the timing setters that run while loading
+            // derive their values from it.
+            PowerlineFrequency = 60;
         }
 
         [OnDeserialized]
@@ -1973,10 +1976,18 @@ namespace PrisaDex.MeasurementSteps
             // handlers, shared metadata and child models are hooked up again here.
             InitializeSourceModules();
             InitializeMeasureModules();
+            // The timing values were loaded before the modules, so they are handed on to them
+            // again, as Copy does.
+            CoordinatedTimingInitialDelayInSeconds = CoordinatedTimingInitialDelayInSeconds;
+            CoordinatedTimingUserBlankingDelayInSeconds = CoordinatedTimingUserBlankingDelayInSeconds;
+            CoordinatedTimingMeasureAveragingTimeInNplc = CoordinatedTimingMeasureAveragingTimeInNplc;
+            CoordinatedTimingSourceDwellTimeInSeconds = CoordinatedTimingSourceDwellTimeInSeconds;
+            CoordinatedTimingSampleIntervalMode = CoordinatedTimingSampleIntervalMode;
             // This runs after module initialization because legacy handling writes into
             // SourceModules[1] and the instrument setter rebuilds the metadata.
             HandleLegacyFiles();
 
+            validator = new M81StreamMeasurementNodeValidator();
             ValidateModel(); // manual validation
         }
 

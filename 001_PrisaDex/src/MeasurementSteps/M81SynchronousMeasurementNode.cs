@@ -27,7 +27,7 @@ namespace PrisaDex.MeasurementSteps
     public sealed class M81SynchronousMeasurementNode : M81FetchMeasurementNodeBase
     {
         public const string TitleText = "M81 Synchronous Measurement";
-        private readonly PrisaDex.MeasurementSteps.Validators.M81SynchronousMeasurementNodeValidator validator;
+        private PrisaDex.MeasurementSteps.Validators.M81SynchronousMeasurementNodeValidator validator;
         private ISystemConfigurationDataService systemConfigDataService;
         private MeasurementType queryType;
 
@@ -144,8 +144,6 @@ namespace PrisaDex.MeasurementSteps
 
             //The last item is the metadata that was just added in the above statement
             var measurementResultsMetadata = scriptBuilder.MeasurementResultsMetadata.Last();
-
-            scriptBuilder.AddMetadata(measurementResultsMetadata);
 
             this.DeclareMeasurementResult(scriptBuilder, globalMeasurementResults.Name, resultsDescription, measurementResultsMetadata.Columns);
 
@@ -370,9 +368,8 @@ namespace PrisaDex.MeasurementSteps
         protected override ValidationResult Validate()
         {
             Errors.Clear();
-            // Validate is reached through the base constructor before the field is assigned, so a
-            // null validator yields an empty result.
-            return validator?.Validate(this) ?? new ValidationResult();
+            // Loading runs no constructor, so the validator is created here on first use.
+            return (validator ??= new PrisaDex.MeasurementSteps.Validators.M81SynchronousMeasurementNodeValidator()).Validate(this);
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace PrisaDex.MeasurementSteps
 
             node.DeviceMetadata.AddRange(DeviceMetadata.Copy());
 
-            node.Validate();
+            node.ValidateModel();
 
             return node;
         }

@@ -112,7 +112,7 @@ namespace PrisaDex.MeasurementSteps
             definition.DeviceMetadata.AddRange(DeviceMetadata.Copy());
             // The copy is validated at once so its validation state matches its settings before it
             // is returned.
-            definition.Validate();
+            definition.ValidateModel();
 
             return definition;
         }

@@ -104,9 +104,9 @@ namespace PrisaDex.Sources
             set
             {
                 base.Name = value;
-                // Throws NullReferenceException if GeneralMeasureSettings is null, e.g. if a base
-                // constructor or deserialization sets Name before it exists.
-                this.GeneralMeasureSettings.Name = value;
+                // Skipped while GeneralMeasureSettings is null, e.g. when a load sets Name before
+                // it exists; the loaded measure settings bring their own name.
+                this.GeneralMeasureSettings?.Name = value;
             }
         }
 

@@ -7,6 +7,8 @@ namespace MCSPlatformCommon.Models
     using System.Runtime.Serialization;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Settings;
+    using PrisaDex.MCSPlatform.Interfaces;
+    using Prism.Ioc;
 
     /// <summary>A device a step names: its name, and the driver while that device is present.</summary>
     [DataContract(Namespace = "")]
@@ -37,7 +39,19 @@ namespace MCSPlatformCommon.Models
 
         public bool Matches(DeviceInfo other) => other != null && other.Name == this.Name && other.DriverName == this.DriverName;
 
+        /// <summary>Two device infos are equal when they name the same device (a loaded step's infos equal the saved ones).</summary>
+        public override bool Equals(object obj) => this.Matches(obj as DeviceInfo);
+
+        public override int GetHashCode() => (this.Name, this.DriverName).GetHashCode();
+
         public DeviceInfo Copy() => (DeviceInfo)this.MemberwiseClone();
+
+        /// <summary>A device named in a loaded sequence is the device of that name and driver in the active configuration, while there is one.</summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+            => this.Device = ContainerLocator.Container?.IsRegistered<ISystemConfigurationDataService>() == true
+                ? ContainerLocator.Container.Resolve<ISystemConfigurationDataService>().ActiveConfiguration.Devices.FirstOrDefault(this.Matches)?.Device
+                : null;
     }
 
     [CollectionDataContract(Namespace = "")]

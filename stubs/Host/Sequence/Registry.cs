@@ -18,11 +18,14 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Runtime.Serialization;
     using System.Xml;
+    using MCSPlatformCommon.Drivers;
     using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MCSPlatform.Sequence.Enums;
     using PrisaDex.MLInfrastructure;
+    using Prism.Ioc;
 
     /// <summary>A palette entry: the step type, the arguments its constructor takes, and where it is shown.</summary>
     public class StepNodeInfo
@@ -93,7 +96,20 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
         {
             var known = new List<Type>(SerializerKnownTypes.GetKnownTypes(typeof(ProfileSequence)));
             known.AddRange(SerializerKnownTypes.GetKnownTypes(typeof(NodeList)));
+            known.AddRange(DriverSettingsTypes());
             return new DataContractSerializer(typeof(ProfileSequence), known);
+        }
+
+        /// <summary>The registered drivers' settings and their interfaces' settings, which configuration steps hold.</summary>
+        private static IEnumerable<Type> DriverSettingsTypes()
+        {
+            if (ContainerLocator.Container?.IsRegistered<IDriverRegistry>() != true)
+            {
+                return new Type[0];
+            }
+
+            return ContainerLocator.Container.Resolve<IDriverRegistry>().Drivers.Select(driver => driver.GetDefaultSettings())
+                .SelectMany(settings => settings.SupportedInterfaces.Select(i => i.GetType()).Prepend(settings.GetType())).Distinct().ToList();
         }
     }
 }

@@ -206,6 +206,14 @@ namespace MCSPlatformCommon.Settings
         [DataMember]
         public string HostDeviceName { get; set; }
 
+        /// <summary>The host device's driver type as it is saved, so that a loaded module still names it.</summary>
+        [DataMember]
+        private string HostDeviceTypeName
+        {
+            get => this.HostDeviceType?.AssemblyQualifiedName;
+            set => this.HostDeviceType = value == null ? null : Type.GetType(value);
+        }
+
         [DataMember]
         public int HostDeviceHashCode { get; set; }
 

@@ -42,7 +42,7 @@ namespace PrisaDex.MeasurementSteps.Models
         /// <summary>
         ///   The 'validator' for M81Measure module settings.
         /// </summary>
-        private readonly M81MeasureModuleSettingsValidator validator;
+        private M81MeasureModuleSettingsValidator validator;
 
         private DeviceInfo selectedMeasureDevice;
         private MeasureFunction measureFunction;
@@ -452,10 +452,9 @@ namespace PrisaDex.MeasurementSteps.Models
         {
             this.Errors.Clear();
 
-            // The validator field is readonly and set in the constructor, but DataContract
-            // deserialization skips constructors, so it is null on deserialized instances; the
-            // null-conditional then yields an empty, valid result instead of throwing.
-            return this.validator?.Validate(this) ?? new ValidationResult();
+            // DataContract deserialization skips constructors, so on a loaded instance the
+            // validator is created here on first use.
+            return (this.validator ??= new M81MeasureModuleSettingsValidator()).Validate(this);
         }
 
         #endregion

@@ -131,7 +131,7 @@ namespace PrisaDex.MeasurementSteps.Models
         /// </summary>
         public const bool DefaultSweepRoundTrip = false;
 
-        private readonly M81SourceModuleSettingsValidator validator;
+        private M81SourceModuleSettingsValidator validator;
         private DeviceInfo selectedSweepDevice;
         private SourceMode sourceMode;
         private SweepMode sweepMode;
@@ -946,7 +946,8 @@ namespace PrisaDex.MeasurementSteps.Models
         /// <returns>ValidationResult object.</returns>
         protected override ValidationResult Validate()
         {
-            return validator.Validate(this);
+            // Created on first use too: loading runs no constructor.
+            return (validator ??= new M81SourceModuleSettingsValidator()).Validate(this);
         }
 
         /// <summary>
@@ -1067,8 +1068,8 @@ namespace PrisaDex.MeasurementSteps.Models
 
         /// <summary>
         /// Data contract deserialization bypasses the constructor and property setters, so
-        /// validation state is rebuilt here after the fields are restored. The validator field is
-        /// readonly and set in the constructor.
+        /// validation state is rebuilt here after the fields are restored. Validate creates the
+        /// validator the constructor did not.
         /// </summary>
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)

@@ -183,7 +183,7 @@ namespace PrisaDex.MeasurementSteps.Models
         /// <returns>ValidationResult object.</returns>
         protected override ValidationResult Validate()
         {
-            return validator.Validate(this);
+            return validator?.Validate(this) ?? new ValidationResult();
         }
     }
 }
