@@ -22,8 +22,8 @@ using Xunit;
 namespace PrisaDex.Tests
 {
     /// <summary>
-    /// The M81 palette's steps. The steps built on M81MeasurementNodeBase name WPF in their constructor, so they are
-    /// taken from a saved sequence (Data/M81Steps.xml) as the host loads it: without their constructor.
+    /// The M81 palette's steps. The steps built on M81MeasurementNodeBase and the signal analysis step name WPF in their
+    /// constructor, so they are taken from saved sequences (Data/) as the host loads them: without their constructor.
     /// </summary>
     public class M81StepTests
     {
@@ -68,12 +68,14 @@ namespace PrisaDex.Tests
             where T : Node
             => (T)new StepNodeInfo(typeof(T), NodeCategory.Configuration, typeof(T).Name, null).CreateNode();
 
-        /// <summary>The saved sequence of the steps whose constructor names WPF, as the host loads it.</summary>
-        private static ProfileSequence LoadSaved()
+        /// <summary>A saved sequence of the steps whose constructor names WPF, as the host loads it.</summary>
+        private static ProfileSequence LoadSaved(string fileName = "M81Steps.xml")
         {
-            using var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", "M81Steps.xml"));
+            using var file = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Data", fileName));
             return ProfileSequence.Load(file);
         }
+
+        private static M81SignalAnalysisNode LoadSignalAnalysis() => (M81SignalAnalysisNode)LoadSaved("M81SignalAnalysis.xml").Nodes.Single();
 
         private static ProfileSequence SaveAndLoad(ProfileSequence sequence)
         {
@@ -438,6 +440,38 @@ namespace PrisaDex.Tests
         }
 
         [Fact]
+        public void SignalAnalysisStep()
+        {
+            var d = Start();
+            var node = LoadSignalAnalysis();
+            node.SelectedInstrument = new DeviceInfo(d.Vm);
+            node.MeasureFunction = MeasureFunction.Voltage;
+            node.SignalUnits = "V";
+            node.SignalProcessingSettingType = SettingType.Custom;
+            node.SmoothData = false;
+            Assert.Empty(Messages(node));
+
+            var builder = new ScriptBuilder();
+            string script = builder.Build(node);
+            Assert.Equal(new[] { "Dim Nplc As Double = M81A.LineFrequency * 0.002", "VM1.ConfigureDcMeasurement(Nplc)", "End Sub" }, Sub(script, "InitSignalAnalysis_1").TakeLast(3));
+            string[] run = Sub(script, "DoSignalAnalysis_1");
+            Assert.Contains("M81A.AddMeasureItem(M81Measures.DC, 1)", run);
+            Assert.Contains("M81A.CreateStream(m81SignalAnalysisStream_1, 0.002)", run);
+            Assert.Contains("M81A.StartStream(2000)", run);
+            Assert.DoesNotContain(run, l => l.Contains("MovingWindowAverage"));
+            AssertScriptable(script, d.M81A, d.Vm);
+            Assert.Equal(
+                new[] { "Signal Analysis Stream 1: Relative Time, M1 DC", "Signal Analysis Histogram 1: Min, Median, Max, Count", "Signal Analysis FFT 1: Frequency, Magnitude, Density" },
+                builder.MeasurementResultsMetadata.Select(m => m.Name + ": " + string.Join(", ", m.Columns.Select(c => c.Name))));
+
+            node.AcquisitionType = AcquisitionType.TimeBased;
+            node.SamplingTimeInSeconds = 1;
+            Assert.Contains("Sampling time must be from 0.0002 to 0.5.", Messages(node));
+            node.SelectedInstrument = null;
+            Assert.Contains(McsPlatformResources.Instrument_NotSelected, Messages(node));
+        }
+
+        [Fact]
         public void AcResistanceStep()
         {
             var d = Start();
@@ -493,6 +527,7 @@ namespace PrisaDex.Tests
             ac.Optimization = AcResistanceOptimization.Enabled;
 
             var sequence = LoadSaved();
+            sequence.Nodes.Add(LoadSignalAnalysis());
             sequence.Nodes.AddRange(configured);
             string script = new ScriptBuilder().Build(sequence.Nodes.ToArray());
 
@@ -508,7 +543,7 @@ namespace PrisaDex.Tests
 
             TestHost.Start();
             var elsewhere = SaveAndLoad(loaded);
-            Assert.All(elsewhere.Nodes.Where(n => !(n is M81AcResistanceNode)), n => Assert.Contains(McsPlatformResources.Instrument_NotPresent, Messages(n)));
+            Assert.All(elsewhere.Nodes.Where(n => !(n is M81SignalAnalysisNode || n is M81AcResistanceNode)), n => Assert.Contains(McsPlatformResources.Instrument_NotPresent, Messages(n)));
         }
 
         /// <summary>Validates the first source module of a source sweep in the host's M81 after the change.</summary>
@@ -595,6 +630,31 @@ namespace PrisaDex.Tests
             sequence.Nodes.Add(node);
             var loaded = (M81StreamMeasurementNode)SaveAndLoad(sequence).Nodes[0];
             Assert.Equal((0.075, 1.5, 40.0, 24), (loaded.SourceModules[1].CoordinatedTimingSweepDwellTimeInSeconds, loaded.MeasureModules[1].CoordinatedTimingMeasureAveragingTimeInNplc, loaded.CoordinatedTimingStreamRateInHz, loaded.CoordinatedTimingStreamRowCount));
+        }
+
+        [Fact]
+        public void SignalAnalysisValidatorStatesItsLimits()
+        {
+            Start();
+            string[] Errors(Action<M81SignalAnalysisNode> change)
+            {
+                var node = LoadSignalAnalysis();
+                change(node);
+                return Messages(node);
+            }
+
+            Assert.Equal(new[] { "Maximum frequency must be between 1 and 2500." }, Errors(n => n.MaximumFrequencyInHz = 3000));
+            Assert.Equal(new[] { "Step frequency must be between 0.01 and 100." }, Errors(n => n.StepFrequencyInHz = 0.001));
+            Assert.Contains("Minimum frequency must be between 0.01 and 500.", Errors(n => n.MinimumFrequencyInHz = 600));
+            Assert.Equal(new[] { "Coerced into range 1 to 1000." }, Errors(n => n.FourierTransformAverages = 2000));
+            Assert.Equal(new[] { "Measurement time must be from 0.001 to 100000." }, Errors(n => { n.AcquisitionType = AcquisitionType.TimeBased; n.MeasurementTimeInSeconds = 200000; }));
+            Assert.Equal(new[] { "Bucket count must be between 1 and 1000." }, Errors(n => { n.SignalProcessingSettingType = SettingType.Custom; n.BucketCount = 2000; }));
+            Assert.Equal(new[] { "External pre-amp gain must be between 1E-06 and 1000000." }, Errors(n => { n.OtherSettingsSettingType = SettingType.Custom; n.ExternalPreAmpGain = 1e7; }));
+
+            var node = LoadSignalAnalysis();
+            node.MaximumFrequencyInHz = 300;
+            Assert.Equal(0.0016, node.EffectiveSamplingTimeInSeconds, 9);
+            Assert.Equal(312.5, node.EffectiveMaximumFrequencyInHz, 9);
         }
     }
 }

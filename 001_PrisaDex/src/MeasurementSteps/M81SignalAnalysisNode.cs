@@ -34,6 +34,7 @@ namespace PrisaDex.MeasurementSteps
     /// <summary>
     /// Defines the <see cref="M81SignalAnalysisNode" />.
     /// </summary>
+    [DataContract(Namespace = "")]
     public class M81SignalAnalysisNode : NodeWithResults, IClipboardAware
     {
         #region constants
@@ -170,7 +171,7 @@ namespace PrisaDex.MeasurementSteps
         /// <summary>
         /// Defines the systemConfigurationDataService
         /// </summary>
-        private readonly ISystemConfigurationDataService systemConfigurationDataService;
+        private ISystemConfigurationDataService systemConfigurationDataService;
 
         /// <summary>
         /// Defines the measurementResultsMetadataService
@@ -3207,6 +3208,10 @@ namespace PrisaDex.MeasurementSteps
         [OnDeserializing]
         private void OnDeserializing(StreamingContext context)
         {
+            // Loading runs no constructor: its defaults and service come first, then the loaded values.
+            SetDefaultValues();
+            systemConfigurationDataService = ContainerLocator.Container.Resolve<ISystemConfigurationDataService>();
+
             // Each range and function setter records that its value was read, so OnDeserialized
             // can tell which members were missing from the stored data.
             isDeserializing = true;

@@ -191,6 +191,10 @@ namespace PrisaDex.MCSPlatform.Models
 
         public abstract Node CopyNode();
 
+        /// <summary>A step being loaded has its (empty) device list from the start, as a new one has: its setters may read it.</summary>
+        [OnDeserializing]
+        private void OnNodeDeserializing(StreamingContext context) => this.DeviceMetadata = new DeviceMetadataCollection();
+
         public override IEnumerable<ValidationFailure> GetAllErrors() => base.GetAllErrors().Concat(this.ChildModels.SelectMany(c => c.GetAllErrors()));
 
         /// <summary>The step's devices, and any other device the step uses.</summary>
