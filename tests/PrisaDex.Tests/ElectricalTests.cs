@@ -362,8 +362,11 @@ namespace PrisaDex.Tests
             Assert.All(sequence.Nodes.Zip(loaded.Nodes), pair => Assert.True(pair.First.Equals(pair.Second), pair.First.Name));
             Assert.True(loop.Children[0].Equals(loaded.Nodes[0].Children[0]));
 
-            // The loaded steps name devices the host has not linked yet, and say so.
-            Assert.All(loaded.Nodes.Append(loaded.Nodes[0].Children[0]), step => Assert.Contains("The selected instrument is not present.", Errors(step)));
+            // The loaded steps are linked to the host's devices of the names they hold.
+            Assert.All(loaded.Nodes.Append(loaded.Nodes[0].Children[0]), step => Assert.DoesNotContain("The selected instrument is not present.", Errors(step)));
+
+            // In a host without those devices, a loaded step says its instrument is not present.
+            TestHost.Start();
             Assert.Contains("The selected instrument is not present.", Errors(LoadSavedSequence().Nodes[1]));
 
             var copy = loop.Copy();

@@ -7,6 +7,8 @@ namespace MCSPlatformCommon.Models
     using System.Runtime.Serialization;
     using MCSPlatformCommon.Drivers;
     using MCSPlatformCommon.Settings;
+    using PrisaDex.MCSPlatform.Interfaces;
+    using Prism.Ioc;
 
     /// <summary>A device a step names: its name, and the driver while that device is present.</summary>
     [DataContract(Namespace = "")]
@@ -43,6 +45,13 @@ namespace MCSPlatformCommon.Models
         public override int GetHashCode() => (this.Name, this.DriverName).GetHashCode();
 
         public DeviceInfo Copy() => (DeviceInfo)this.MemberwiseClone();
+
+        /// <summary>A device named in a loaded sequence is the device of that name and driver in the active configuration, while there is one.</summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+            => this.Device = ContainerLocator.Container?.IsRegistered<ISystemConfigurationDataService>() == true
+                ? ContainerLocator.Container.Resolve<ISystemConfigurationDataService>().ActiveConfiguration.Devices.FirstOrDefault(this.Matches)?.Device
+                : null;
     }
 
     [CollectionDataContract(Namespace = "")]
@@ -181,6 +190,10 @@ namespace PrisaDex.MCSPlatform.Models
         public IUserPreferences UserPreferences => (ContainerLocator.Container != null && ContainerLocator.Container.IsRegistered<IUserPreferences>() ? ContainerLocator.Container.Resolve<IUserPreferences>() : null) ?? DefaultUserPreferences;
 
         public abstract Node CopyNode();
+
+        /// <summary>A step being loaded has its (empty) device list from the start, as a new one has: its setters may read it.</summary>
+        [OnDeserializing]
+        private void OnNodeDeserializing(StreamingContext context) => this.DeviceMetadata = new DeviceMetadataCollection();
 
         public override IEnumerable<ValidationFailure> GetAllErrors() => base.GetAllErrors().Concat(this.ChildModels.SelectMany(c => c.GetAllErrors()));
 
