@@ -78,3 +78,22 @@ var sourceLoop = new PrisaDex.Models.DiscreteElectricalSourceLoopNode { Selected
 sourceLoop.Children.Add(new PrisaDex.Models.ResistanceMeasurementNode { SelectedSource = new DeviceInfo(ls155), SelectedMeter = new DeviceInfo(vm), SourceReversal = true, AverageSamples = false });
 Console.WriteLine("Electrical script:");
 Console.WriteLine(new ScriptBuilder().Build(sourceLoop));
+
+// A short M81 sequence: a VS configuration, a VM configuration and an AC resistance measurement.
+var vsStep = new M81VsConfigurationNode { SelectedInstrument = new DeviceInfo(vs) };
+vsStep.Settings.ApplyShape = true;
+vsStep.Settings.Shape = SourceShape.Sine;
+vsStep.Settings.ApplyFrequency = true;
+vsStep.Settings.Frequency = 13.7;
+vsStep.Settings.ApplyAmplitude = true;
+vsStep.Settings.Amplitude = 1;
+vsStep.Settings.ApplyOutputEnabled = true;
+vsStep.Settings.OutputEnabled = true;
+var vmStep = new M81VmConfigurationNode { SelectedInstrument = new DeviceInfo(vm) };
+vmStep.Settings.ApplyRange = true;
+vmStep.Settings.AutoRangeEnabled = false;
+vmStep.Settings.Range = 1;
+var acStep = new M81AcResistanceNode { SelectedMeasureModule = new DeviceInfo(vm), SelectedSourceModule = new DeviceInfo(vs) };
+acStep.Optimization = PrisaDex.MeasurementSteps.Enums.AcResistanceOptimization.Once;
+Console.WriteLine("M81 script:");
+Console.WriteLine(new ScriptBuilder().Build(vsStep, vmStep, acStep));
