@@ -36,12 +36,7 @@ namespace PrisaDex.Tests
             var host = TestHost.Start();
             var ls155 = host.AddDevice<Ls155Driver>("Ls155", "Source1");
             host.AddDevice<DriverBase>("M81", "M81");
-            DriverBase Module(string driverName, string name, string channel) => host.AddDevice<DriverBase>(driverName, name, s =>
-            {
-                var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
-                hosted.HostDeviceName = "M81";
-                hosted.SelectedChannelName = channel;
-            });
+            DriverBase Module(string driverName, string name, string channel) => host.AddDevice<DriverBase>(driverName, name, TestHost.OnChannel("M81", channel));
             return new Bench(ls155, Module("M81Vs", "VS1", "Source 1"), Module("M81Vm", "VM1", "Measure 1"), Module("M81Cm", "CM1", "Measure 2"));
         }
 

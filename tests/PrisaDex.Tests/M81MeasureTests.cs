@@ -33,14 +33,7 @@ namespace PrisaDex.Tests
             public T Add<T>(string driverName, string channel, Action<DeviceSettings> configure = null)
                 where T : DriverBase
             {
-                var module = this.Host.AddDevice<T>(driverName, driverName + channel.Last(), s =>
-                {
-                    var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
-                    hosted.HostDeviceName = this.Driver.Name;
-                    hosted.SelectedChannelName = channel;
-                    configure?.Invoke(s);
-                });
-                return module;
+                return this.Host.AddDevice<T>(driverName, driverName + channel.Last(), TestHost.OnChannel(this.Driver.Name, channel, configure));
             }
 
             public M81 Connect()

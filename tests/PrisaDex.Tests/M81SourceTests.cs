@@ -30,12 +30,7 @@ namespace PrisaDex.Tests
         private static T AddModule<T>(StandInHost host, string driverName, string channel, string m81 = "M81", Action<DeviceSettings> configure = null)
             where T : DriverBase
         {
-            return host.AddDevice<T>(driverName, driverName + " on " + channel, settings =>
-            {
-                Hosted(settings).HostDeviceName = m81;
-                Hosted(settings).SelectedChannelName = channel;
-                configure?.Invoke(settings);
-            });
+            return host.AddDevice<T>(driverName, driverName + " on " + channel, TestHost.OnChannel(m81, channel, configure));
         }
 
         private static M81HostedSettings Hosted(DeviceSettings settings) => (M81HostedSettings)settings.CurrentInterfaceSettings;

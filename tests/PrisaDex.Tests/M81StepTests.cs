@@ -43,23 +43,17 @@ namespace PrisaDex.Tests
         private static Devices Start()
         {
             var host = TestHost.Start();
-            Action<DeviceSettings> On(string hostName, string channel) => s =>
-            {
-                var hosted = (M81HostedSettings)s.CurrentInterfaceSettings;
-                hosted.HostDeviceName = hostName;
-                hosted.SelectedChannelName = channel;
-            };
             return new Devices
             {
                 M81A = host.AddDevice<M81SourceMeasureSystemDriver>("M81", "M81A"),
                 M81B = host.AddDevice<M81SourceMeasureSystemDriver>("M81", "M81B"),
-                Vs = host.AddDevice<M81VoltageSourceDriver>("M81Vs", "VS1", On("M81A", "Source 1")),
-                Bcs = host.AddDevice<M81BcsBalancedCurrentSourceDriver>("M81Bcs", "BCS1", On("M81A", "Source 2")),
-                BncSource = host.AddDevice<M81BncAdapterVoltageSourceDriver>("M81BncSource", "BNCS1", On("M81A", "Source 3")),
-                Vm = host.AddDevice<M81VoltageMeasureDriver>("M81Vm", "VM1", On("M81A", "Measure 1")),
-                Cm = host.AddDevice<M81CurrentMeasureDriver>("M81Cm", "CM1", On("M81A", "Measure 2")),
-                BncMeasure = host.AddDevice<M81BncAdapterVoltageMeasureDriver>("M81BncMeasure", "BNCM1", On("M81A", "Measure 3")),
-                Smu = host.AddDevice<M81SourceMeasureUnitDriver>("M81Smu", "SMU1", On("M81B", "Source 1")),
+                Vs = host.AddDevice<M81VoltageSourceDriver>("M81Vs", "VS1", TestHost.OnChannel("M81A", "Source 1")),
+                Bcs = host.AddDevice<M81BcsBalancedCurrentSourceDriver>("M81Bcs", "BCS1", TestHost.OnChannel("M81A", "Source 2")),
+                BncSource = host.AddDevice<M81BncAdapterVoltageSourceDriver>("M81BncSource", "BNCS1", TestHost.OnChannel("M81A", "Source 3")),
+                Vm = host.AddDevice<M81VoltageMeasureDriver>("M81Vm", "VM1", TestHost.OnChannel("M81A", "Measure 1")),
+                Cm = host.AddDevice<M81CurrentMeasureDriver>("M81Cm", "CM1", TestHost.OnChannel("M81A", "Measure 2")),
+                BncMeasure = host.AddDevice<M81BncAdapterVoltageMeasureDriver>("M81BncMeasure", "BNCM1", TestHost.OnChannel("M81A", "Measure 3")),
+                Smu = host.AddDevice<M81SourceMeasureUnitDriver>("M81Smu", "SMU1", TestHost.OnChannel("M81B", "Source 1")),
             };
         }
 

@@ -17,6 +17,15 @@ namespace PrisaDex.Tests
             return host;
         }
 
+        /// <summary>The settings of a module on a channel of the named M81, with any other settings the caller makes.</summary>
+        public static System.Action<MCSPlatformCommon.Settings.DeviceSettings> OnChannel(string hostName, string channel, System.Action<MCSPlatformCommon.Settings.DeviceSettings> configure = null) => settings =>
+        {
+            var hosted = (M81HostedSettings)settings.CurrentInterfaceSettings;
+            hosted.HostDeviceName = hostName;
+            hosted.SelectedChannelName = channel;
+            configure?.Invoke(settings);
+        };
+
         /// <summary>Saves and loads an object through the DataContract serializer.</summary>
         public static T RoundTrip<T>(T value, params System.Type[] knownTypes)
         {
