@@ -74,15 +74,6 @@ namespace PrisaDex.MLInfrastructure
                 return Known.TryGetValue(containerType, out var types) ? types.ToList() : new List<Type>();
             }
         }
-
-        /// <summary>Every type registered for any container.</summary>
-        public static IReadOnlyList<Type> GetAllKnownTypes()
-        {
-            lock (Known)
-            {
-                return Known.Values.SelectMany(t => t).Distinct().ToList();
-            }
-        }
     }
 
     public static partial class Utilities

@@ -12,10 +12,9 @@ namespace MCSPlatformCommon.Interfaces
         bool MonitorPaneEnabled { get; set; }
     }
 
-    /// <summary>Tells whether the host is running a sequence.</summary>
+    /// <summary>The host's sequence execution service; the drivers and editors take it but call none of its members.</summary>
     public interface IGlobalExecutionService
     {
-        bool IsExecuting { get; set; }
     }
 }
 
@@ -23,7 +22,6 @@ namespace PrisaDex.MCSPlatform.Interfaces
 {
     public interface IHelpService
     {
-        void ShowHelp(string helpTarget, string helpContext);
     }
 }
 

@@ -153,15 +153,11 @@ namespace PrisaDex.MCSPlatform.Host
 
     public sealed class GlobalExecutionService : IGlobalExecutionService
     {
-        public bool IsExecuting { get; set; }
     }
 
-    /// <summary>Keeps the help pages asked for; the host's help viewer is not rebuilt.</summary>
+    /// <summary>The host's help viewer is not rebuilt.</summary>
     public sealed class HelpService : IHelpService
     {
-        public List<(string Target, string Context)> Requests { get; } = new List<(string Target, string Context)>();
-
-        public void ShowHelp(string helpTarget, string helpContext) => this.Requests.Add((helpTarget, helpContext));
     }
 
     /// <summary>A monitor pane as plain values; the host's window shows it.</summary>
