@@ -96,7 +96,7 @@ namespace PrisaDex
 			var sweepStreamImage = ImageResourceLoader.LoadCallingAssemblyImage("M81SynchronousMeasurement.png");
 			var sweepStreamMeasurementStreamtTooltip = MeasurementStepResources.Tooltip_SweepStream_MeasurementStream;
 			// The same node type is registered three times, each with a different
-			// SweepStreamStepMode constructor argument, giving three palette entries that share
+			// SweepStreamStepMode node parameter, giving three palette entries that share
 			// one serializable type.
 			var streamMeasurementNode = new StepNodeInfo(typeof(M81StreamMeasurementNode), new object[] { SweepStreamStepMode.MeasurementStream }, NodeCategory.MeasuringAndSourcing, SweepStreamStepMode.MeasurementStream.GetDescription(), sweepStreamMeasurementStreamtTooltip, "Electrical", M81GroupName, sweepStreamImage);
 			nodeRegistry.Register(streamMeasurementNode);

@@ -268,10 +268,12 @@ namespace PrisaDex.Tests
                 n.Settings.ReferenceCycles = 5;
                 n.Settings.ApplyReadTimeoutInSeconds = true;
                 n.Settings.ReadTimeoutInSeconds = 2.5;
+                n.Settings.ApplyRange = true;
+                n.Settings.AutoRangeEnabled = true;
                 n.Settings.AveragingTime = 4;
             },
             "ConfigureM81BncMeasure_1",
-            new[] { "BNCM1.LockInTimeConstant = 0.3", "BNCM1.ReferenceCycles = 5", "BNCM1.ReadTimeoutInSeconds = 2.5" },
+            new[] { "BNCM1.AutoRangeEnabled = True", "BNCM1.LockInTimeConstant = 0.3", "BNCM1.ReferenceCycles = 5", "BNCM1.ReadTimeoutInSeconds = 2.5" },
             n =>
             {
                 n.Settings.LockInTimeConstant = 20000;
@@ -316,6 +318,22 @@ namespace PrisaDex.Tests
             },
             "'Voltage protection level low' must be in the range of -10 V to 10 V");
 
+        /// <summary>
+        /// The three stream entries as M81SourceMeasureSystemModule writes them. The step's constructor names WPF, so the
+        /// entry's node parameters are handed, as the palette hands them, to a step loaded in another mode.
+        /// </summary>
+        [Fact]
+        public void StreamPaletteEntriesSetTheStepMode()
+        {
+            var node = LoadStream(SweepStreamStepMode.SourceSweep);
+            foreach (var mode in new[] { SweepStreamStepMode.MeasurementStream, SweepStreamStepMode.SweptMeasurementStream, SweepStreamStepMode.SourceSweep })
+            {
+                var entry = new StepNodeInfo(typeof(M81StreamMeasurementNode), new object[] { mode }, NodeCategory.MeasuringAndSourcing, mode.GetDescription(), null, "Electrical", "M81");
+                node.NodeParameters = entry.NodeParameters;
+                Assert.Equal(mode, node.SweepStreamStepMode);
+            }
+        }
+
         [Fact]
         public void MeasurementStreamStep()
         {
@@ -324,6 +342,7 @@ namespace PrisaDex.Tests
             node.MeasureModules[2].SelectedMeasureDevice = new DeviceInfo(d.Cm);
             node.MeasureModules[2].MeasureFunction = MeasureFunction.Current;
             node.MeasureModules[2].CurrentRange = 0.001;
+            node.MeasureModules[2].MeasureMode = MeasureMode.Lia;
             node.FetchItems.Add(new M81SynchronousMeasurementParameter("MDC", "M2"));
             Assert.Empty(Messages(node));
 
@@ -334,7 +353,7 @@ namespace PrisaDex.Tests
                 {
                     "Sub DoM81SweepStream_1()", "Script.UpdateStatusBar($\" Performing M81 measurement stream.\")",
                     "VM1.MeasureFunction = MeasureFunction.Voltage", "VM1.MeasureMode = MeasureMode.Dc", "VM1.AutoRangeEnabled = False", "VM1.Range = 1", "VM1.AveragingTime = 2",
-                    "CM1.MeasureFunction = MeasureFunction.Current", "CM1.MeasureMode = MeasureMode.Dc", "CM1.AutoRangeEnabled = False", "CM1.Range = 0.001", "CM1.AveragingTime = 1",
+                    "CM1.MeasureFunction = MeasureFunction.Current", "CM1.MeasureMode = MeasureMode.Lia", "CM1.AutoRangeEnabled = False", "CM1.Range = 0.001", "CM1.AveragingTime = 1",
                     "M81A.ClearStreamItems", "M81A.AddMeasureItem(M81Measures.DC, 1)", "M81A.AddMeasureItem(M81Measures.DC, 2)",
                     "M81A.CreateStream(50, m81StreamResults_1)", "M81A.StartStream(100)", "While(M81A.ReadStream)", "End While", "End Sub",
                 },
@@ -427,7 +446,7 @@ namespace PrisaDex.Tests
             AssertScriptable(script, d.M81A, d.Vm);
             Assert.Equal(new[] { "S1 Amplitude", "Sample voltage" }, builder.MeasurementResultsMetadata.Single().Columns.Select(c => c.Header));
 
-            node.FetchItems.Add(new M81SynchronousMeasurementParameter("MDC", "S1"));
+            node.FetchItems[0].Mnemonic = "MDC";
             Assert.Contains("Source channel \"S1\" does not support the selected data source \"DC\"", Messages(node));
             node.SelectedInstrument = null;
             Assert.Contains(McsPlatformResources.Instrument_NotSelected, Messages(node));
@@ -453,6 +472,7 @@ namespace PrisaDex.Tests
             Assert.Contains("M81A.CreateStream(m81SignalAnalysisStream_1, 0.002)", run);
             Assert.Contains("M81A.StartStream(2000)", run);
             Assert.DoesNotContain(run, l => l.Contains("MovingWindowAverage"));
+            Assert.Equal(new[] { "Dim bucket As HistogramBucket", "For Each bucket In histogramBuckets" }, run.SkipWhile(l => !l.Contains(" bucket ")).Take(2));
             AssertScriptable(script, d.M81A, d.Vm);
             Assert.Equal(
                 new[] { "Signal Analysis Stream 1: Relative Time, M1 DC", "Signal Analysis Histogram 1: Min, Median, Max, Count", "Signal Analysis FFT 1: Frequency, Magnitude, Density" },

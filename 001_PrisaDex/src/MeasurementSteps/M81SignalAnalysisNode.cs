@@ -1562,17 +1562,17 @@ namespace PrisaDex.MeasurementSteps
                 BuildMeasurementResultsMetadata(scriptBuilder);
 
                 var metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetStreamMeasurementResultsVariableName());
-                this.DeclareMeasurementResult(scriptBuilder, globalStreamResultsVar.Name, metadata.Name, metadata.Columns);
+                DeclareMeasurementResult(scriptBuilder, globalStreamResultsVar.Name, metadata.Name, metadata.Columns);
 
                 scriptBuilder.Subroutines.AppendLine();
 
                 metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetHistogramMeasurementResultsVariableName());
-                this.DeclareMeasurementResult(scriptBuilder, globalHistogramResultsVar.Name, metadata.Name, metadata.Columns);
+                DeclareMeasurementResult(scriptBuilder, globalHistogramResultsVar.Name, metadata.Name, metadata.Columns);
 
                 scriptBuilder.Subroutines.AppendLine();
 
                 metadata = scriptBuilder.MeasurementResultsMetadata.First(mr => mr.VariableName == GetFourierTransformMeasurementResultsVariableName());
-                this.DeclareMeasurementResult(scriptBuilder, globalFourierTransformResultsVar.Name, metadata.Name, metadata.Columns);
+                DeclareMeasurementResult(scriptBuilder, globalFourierTransformResultsVar.Name, metadata.Name, metadata.Columns);
             }
 
 
@@ -2277,16 +2277,17 @@ namespace PrisaDex.MeasurementSteps
                 var bucketCountArg = EffectiveBucketGeneration == BucketGeneration.Auto ? string.Empty : $", {EffectiveBucketCount}";
                 line = $"histogramBuckets = Script.Calculator.CreateHistogram({GetStreamMeasurementResultsVariableName()}, \"{magnitudeColumnInfo.Name}\"{bucketCountArg})";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
-                line = "For Each bucket As HistogramBucket In histogramBuckets";
+                line = "Dim bucket As HistogramBucket";
+                scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
+                line = "For Each bucket In histogramBuckets";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
                 scriptBuilder.Indent();
                 line = $"{globalHistogramResultsVar.Name}.AddRow(bucket.Min, bucket.Median, bucket.Max, bucket.Count)";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Next", (int)scriptBuilder.CurrentIndent));
-                // bucket is the loop variable of the For Each above, used here after its Next. The
-                // title's width is that of whichever bucket the script has access to at that
-                // point.
+                // bucket is declared before the For Each above, so after its Next it holds the last
+                // bucket, whose width the title gives.
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent("Dim bucketWidth As Double = Abs(bucket.Max - bucket.Min)", (int)scriptBuilder.CurrentIndent));
                 line = $"{histogramChartVar.Name}.Title = $\"Histogram with {{histogramBuckets.Count}} buckets, each {{bucketWidth : G5}}{GetSignalUnitsString()} wide\"";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));

@@ -214,15 +214,6 @@ namespace PrisaDex.MeasurementSteps
         }
 
         /// <summary>
-        ///     Initializes a new instance of the <see cref="M81StreamMeasurementNode" /> class in the given mode, as each
-        ///     of the step's palette entries creates it.
-        /// </summary>
-        public M81StreamMeasurementNode(SweepStreamStepMode sweepStreamStepMode) : this()
-        {
-            SweepStreamStepMode = sweepStreamStepMode;
-        }
-
-        /// <summary>
         /// Whether the node is a single row measurement node and triggered slightly differently than stream nodes.
         /// </summary>
         public override bool IsSingleRowMeasurement => false;
@@ -1107,7 +1098,7 @@ namespace PrisaDex.MeasurementSteps
                     // get the last added metadata subroutine:
                     MeasurementResultsMetadata metadata = scriptBuilder.MeasurementResultsMetadata.Last();
 
-                    this.DeclareMeasurementResult(scriptBuilder, globalMeasurementResults.Name, metadata.Name, metadata.Columns);
+                    DeclareMeasurementResult(scriptBuilder, globalMeasurementResults.Name, metadata.Name, metadata.Columns);
 
                     if (ShouldCreateTable)
                     {
@@ -1134,7 +1125,7 @@ namespace PrisaDex.MeasurementSteps
             string? performM81SweepMeasStreamSubName = AssembleSubroutine(scriptBuilder, globalMeasurementResults, streamDataItems);
 
             string? scriptSubCall =
-                this.AssembleSubCall(scriptBuilder, performM81SweepMeasStreamSubName);
+                scriptBuilder.Loops.AssembleSubCall(performM81SweepMeasStreamSubName);
 
             this.AssembleNodeCode(scriptBuilder, scriptSubCall);
         }
@@ -1630,7 +1621,7 @@ namespace PrisaDex.MeasurementSteps
                     line = $"{name}.{nameof(M81MeasureModuleSettings.MeasureFunction)} = {nameof(MeasureFunction)}.{measureModule.MeasureFunction}";
                     scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                    line = $"{name}.{nameof(M81MeasureModuleSettings.MeasureMode)} = {nameof(MeasureMode)}.{MeasureMode.Dc}";
+                    line = $"{name}.{nameof(M81MeasureModuleSettings.MeasureMode)} = {nameof(MeasureMode)}.{measureModule.MeasureMode}";
                     scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
                     ConfigureMeasureMode(measureModule, scriptBuilder);

@@ -69,6 +69,16 @@ namespace PrisaDex.Measures
             set { }
         }
 
+        /// <summary>
+        /// The range is fixed, so auto-range is always off and writes are discarded.
+        /// </summary>
+        [Scriptable]
+        public bool AutoRangeEnabled
+        {
+            get => false;
+            set { }
+        }
+
         /// <inheritdoc />
         [Scriptable]
         public override bool SupportsVoltageMeasurements => true;

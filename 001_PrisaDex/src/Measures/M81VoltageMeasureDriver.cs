@@ -350,7 +350,7 @@ namespace PrisaDex.Measures
             base.InstantiateDataChannels();
 
             // The last argument works out to 1000, that is 1.0 / 0.001.
-            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", DataType.Voltage, 1000);
+            RangeDataChannel = new DataChannel(Name, RangeDataChannelName, "Measure: Range", DataType.Voltage, 1.0 / 0.001);
             DataChannels.Add(RangeDataChannel.ChannelName, RangeDataChannel);
             // The default channel is chosen after the Range channel is added, so the choice sees
             // every channel.

@@ -86,13 +86,12 @@ namespace MCSPlatformCommon.DataFeed
         private object value = double.NaN;
         private bool isActive;
 
-        public DataChannel(string ownerName, string channelName, string description, DataType dataType, int refreshIntervalInMs)
+        public DataChannel(string ownerName, string channelName, string description, DataType dataType, double refreshIntervalInMs)
         {
             this.OwnerName = ownerName;
             this.ChannelName = channelName;
             this.Description = description;
             this.DataType = dataType;
-            this.RefreshIntervalInMs = refreshIntervalInMs;
         }
 
         public string OwnerName { get; }
@@ -102,8 +101,6 @@ namespace MCSPlatformCommon.DataFeed
         public string Description { get; }
 
         public DataType DataType { get; }
-
-        public int RefreshIntervalInMs { get; }
 
         public bool IsDefault { get; set; }
 

@@ -31,14 +31,14 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
     public class StepNodeInfo
     {
         public StepNodeInfo(Type nodeType, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
-            : this(nodeType, new object[0], category, name, description, groupName, subGroupName, iconImage)
+            : this(nodeType, null, category, name, description, groupName, subGroupName, iconImage)
         {
         }
 
-        public StepNodeInfo(Type nodeType, object[] constructorArguments, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
+        public StepNodeInfo(Type nodeType, object[] nodeParameters, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
         {
             this.NodeType = nodeType;
-            this.ConstructorArguments = constructorArguments ?? new object[0];
+            this.NodeParameters = nodeParameters;
             this.Category = category;
             this.Name = name;
             this.Description = description;
@@ -49,7 +49,7 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
 
         public Type NodeType { get; }
 
-        public object[] ConstructorArguments { get; }
+        public object[] NodeParameters { get; }
 
         public NodeCategory Category { get; }
 
@@ -63,8 +63,13 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
 
         public object IconImage { get; }
 
-        /// <summary>Creates the step as the palette does.</summary>
-        public Node CreateNode() => (Node)Activator.CreateInstance(this.NodeType, this.ConstructorArguments);
+        /// <summary>Creates the step as the palette does: the step's parameterless constructor, then the entry's parameters.</summary>
+        public Node CreateNode()
+        {
+            var node = (Node)Activator.CreateInstance(this.NodeType);
+            node.NodeParameters = this.NodeParameters;
+            return node;
+        }
     }
 
     [CollectionDataContract(Namespace = "")]

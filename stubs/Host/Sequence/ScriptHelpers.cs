@@ -16,16 +16,7 @@ namespace MCSPlatformCommon.Enums
 
 namespace PrisaDex.MCSPlatform.Sequence
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Diagnostics;
-    using System.Globalization;
-    using System.Linq;
-    using System.Threading;
-    using MCSPlatformCommon.Enums;
-    using PrisaDex.MCSPlatform.Models;
     using PrisaDex.MCSPlatform.Sequence.Interfaces;
-    using PrisaDex.MLInfrastructure;
 
     /// <summary>The host's sequence constants; the steps use none of them by name.</summary>
     public static class Constants
@@ -33,75 +24,11 @@ namespace PrisaDex.MCSPlatform.Sequence
     }
 
     /// <summary>
-    /// The script's Script object: step status, tables, pauses and the loops' values. The host's script engine that
-    /// runs the steps' text against it is not rebuilt.
+    /// The script's Script object, which the host's script engine hands the script it runs; the steps only write the
+    /// names of its members into their text. The engine is not rebuilt.
     /// </summary>
-    public class Script : IScript
+    public interface Script : IScript
     {
-        private readonly Dictionary<string, string> stepStatus = new Dictionary<string, string>();
-        private readonly List<MeasurementResults> shownTables = new List<MeasurementResults>();
-
-        public string RunningStep { get; private set; }
-
-        public string StatusBar { get; private set; }
-
-        public IReadOnlyDictionary<string, string> StepStatus => this.stepStatus;
-
-        public IReadOnlyList<MeasurementResults> ShownTables => this.shownTables;
-
-        public void SetRunningStep(string address) => this.RunningStep = address;
-
-        public void ShowTable(MeasurementResults results)
-        {
-            if (!this.shownTables.Contains(results))
-            {
-                this.shownTables.Add(results);
-            }
-        }
-
-        /// <summary>Sets the text shown with a step; Nothing (null) clears it.</summary>
-        public void SetStepStatus(string address, string status)
-        {
-            if (status == null)
-            {
-                this.stepStatus.Remove(address);
-            }
-            else
-            {
-                this.stepStatus[address] = status;
-            }
-        }
-
-        public void UpdateStatusBar(string text) => this.StatusBar = text;
-
-        public void Pause(double milliseconds) => Thread.Sleep(TimeSpan.FromMilliseconds(Math.Max(0, milliseconds)));
-
-        /// <summary>Waits, calling the callback every interval; false as soon as the callback says false.</summary>
-        public bool PauseWithCallback(double milliseconds, double intervalInMilliseconds, Func<bool> callback)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed.TotalMilliseconds < milliseconds)
-            {
-                double remaining = milliseconds - watch.Elapsed.TotalMilliseconds;
-                Thread.Sleep(TimeSpan.FromMilliseconds(Math.Max(0, Math.Min(intervalInMilliseconds, remaining))));
-                if (!callback())
-                {
-                    return false;
-                }
-            }
-
-            return true;
-        }
-
-        public IEnumerable<double> LoopByPoints(double start, double end, int numberOfPoints, LoopTravel travel) => LoopCalculator.LoopByPoints(start, end, numberOfPoints, travel);
-
-        public IEnumerable<double> LoopLogSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopCalculator.LoopLogSpacing(start, end, numberOfPoints, travel);
-
-        public IEnumerable<double> LoopInverseParameterSpacing(double start, double end, int numberOfPoints, LoopTravel travel) => LoopCalculator.LoopInverseParameterSpacing(start, end, numberOfPoints, travel);
-
-        /// <summary>A value with an SI prefix and its units, e.g. 12.5 mA.</summary>
-        public string FormatEngineeringWithUnits(double value, int significantDigits, string units)
-            => value.ToEngineeringNotationWithUnitPrefix(significantDigits).ToString() + units;
     }
 }
 

@@ -14,7 +14,7 @@ namespace PrisaDex.MeasurementSteps.Models
     [DataContract(Namespace = "")]
     public class M81SynchronousMeasurementParameter : ModelBase
     {
-        private readonly M81SynchronousMeasurementParameterValidator validator;
+        private M81SynchronousMeasurementParameterValidator validator;
         private string channel;
         private string mnemonic;
         private string caption;
@@ -184,6 +184,16 @@ namespace PrisaDex.MeasurementSteps.Models
         protected override ValidationResult Validate()
         {
             return validator?.Validate(this) ?? new ValidationResult();
+        }
+
+        /// <summary>
+        /// Loading runs no constructor, so the validator is created once the loaded members are set; while they are
+        /// set the channel may still be missing, which the validator's rules do not allow for.
+        /// </summary>
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            validator = new M81SynchronousMeasurementParameterValidator();
         }
     }
 }
