@@ -87,12 +87,16 @@ namespace PrisaDex.Tests
             Assert.Equal(Math.Sqrt(lockIn.X * lockIn.X + lockIn.Y * lockIn.Y), lockIn.Magnitude, 9);
             Assert.Equal(Math.Atan2(lockIn.Y, lockIn.X) * 180 / Math.PI, lockIn.Angle, 9);
             Assert.InRange(vm.LockInX, -10, 10);
+            Assert.All(Enumerable.Range(0, 20), _ => Assert.InRange(vm.LockInMagnitude, 0, 10));
             Assert.True(vm.DataChannels[M81MeasureDriverBase.LockInMagnitudeDataChannelName].IsDefault);
 
             vm.Range = 0.5;
             Assert.Equal((1.0, false), (vm.Range, vm.AutoRangeEnabled));
             vm.AutoRangeEnabled = true;
             Assert.True(vm.AutoRangeEnabled);
+            // Auto range follows the reading's size, a negative reading's too.
+            Assert.True(WaitFor(() => { vm.MeasureMode = MeasureMode.Dc; return vm.Dc < -2; }));
+            Assert.Equal(10, vm.Range);
             vm.InputConfiguration = MeasurementInputConfiguration.Ground;
             vm.Coupling = CouplingType.Ac;
             vm.FilterEnabled = true;
@@ -316,6 +320,7 @@ namespace PrisaDex.Tests
         {
             using var m81 = new M81();
             var vs = m81.Add<M81VoltageSourceDriver>("M81Vs", "Source 1");
+            Assert.Throws<InvalidOperationException>(() => vs.SweepActive);
             var m = m81.Connect().Driver;
             vs.SweepType = SweepType.Amplitude;
             vs.AmplitudeSweepMode = AmplitudeSweepMode.Linear;
@@ -346,6 +351,14 @@ namespace PrisaDex.Tests
 
             m.SweepReset();
             Assert.Equal((0, false), (vs.SweepPoints, vs.SweepActive));
+
+            // A reconnect makes a new simulator, and the sweep drives that one.
+            m.Connected = false;
+            m.Connected = true;
+            (vs.AmplitudeSweepMode, vs.SweepStart, vs.SweepEnd, vs.SweepPoints, vs.SweepDwell) = (AmplitudeSweepMode.Linear, 1, 3, 3, 0.02);
+            m.SweepInitiate();
+            Assert.True(WaitFor(() => !vs.SweepActive));
+            Assert.Equal(3.0, vs.VoltageAmplitude);
         }
 
         [Fact]

@@ -90,6 +90,7 @@ namespace PrisaDex.Tests
             Assert.Equal(10, vs.DcVoltageRange);
 
             vs.AcValueMode = AcValueMode.Rms;
+            Assert.Equal(-2.5, vs.VoltageAmplitude);
             vs.Voltage(1, 1000, 0.5, 30);
             Assert.Equal((SourceShape.Sine, 1.0, 1000.0, 0.5, 30.0), (vs.Shape, vs.VoltageAmplitude, vs.Frequency, vs.VoltageDcOffset, vs.Phase));
             vs.AcValueMode = AcValueMode.Peak;
@@ -189,9 +190,16 @@ namespace PrisaDex.Tests
             Assert.Equal((SourceMode.Current, 0.003, 0.01, 5.0, -5.0), (smu.SourceMode, smu.CurrentAmplitude, smu.CurrentSourceRange, smu.VoltageProtectionLimitHigh, smu.VoltageProtectionLimitLow));
             Assert.Equal(-1.5, smu.VoltageAmplitude);
 
-            // The simulator models no source readback: the readings are its zeros.
+            // The readback follows what is sourced: a negative DC level, a sine with its offset in either AC value mode, nothing while off.
             smu.ReadbackAveragingTime = 10;
-            Assert.Equal((10.0, 0.0, 0.0), (smu.ReadbackAveragingTime, smu.ReadbackDcValue, smu.ReadbackRmsValue));
+            smu.Current(-6e-5);
+            Assert.Equal((10.0, -6e-5, 6e-5), (smu.ReadbackAveragingTime, smu.ReadbackDcValue, smu.ReadbackRmsValue));
+            smu.Current(3e-5, 1000, 1e-5, 0);
+            Assert.Equal((1e-5, Math.Sqrt(5.5e-10)), (smu.ReadbackDcValue, smu.ReadbackRmsValue));
+            smu.AcValueMode = AcValueMode.Rms;
+            Assert.Equal(Math.Sqrt(5.5e-10), smu.ReadbackRmsValue, 15);
+            smu.OutputEnabled = false;
+            Assert.Equal((0.0, 0.0), (smu.ReadbackDcValue, smu.ReadbackRmsValue));
             Assert.Empty(writes);
             m81.Connected = false;
         }

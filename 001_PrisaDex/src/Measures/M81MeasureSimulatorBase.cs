@@ -85,11 +85,11 @@ namespace PrisaDex.Measures
             get
             {
                 // In auto range, each read takes a fresh noisy measurement and picks the smallest
-                // range that covers it. With ranges {0.1, 1, 10}: 0.5 gives 1, 12 gives 10, and a
-                // negative value gives 0.1.
+                // range that covers its size. With ranges {0.1, 1, 10}: 0.5 or -0.5 gives 1, and 12
+                // gives 10.
                 if (AutoRangeEnabled)
                 {
-                    double measuredValue = GetMeasurement();
+                    double measuredValue = Math.Abs(GetMeasurement());
                     double nextRange = ValidRanges.Last();
 
                     if (measuredValue < nextRange)
@@ -196,7 +196,7 @@ namespace PrisaDex.Measures
         public double LockInX => GetRandomDouble();
 
         public double LockInY => GetRandomDouble();
-        public double LockInMagnitude => GetRandomDouble();
+        public double LockInMagnitude => Math.Abs(GetRandomDouble());
         public double LockInAngle => GetRandomDouble();
         public double LockInFrequency => GetRandomDouble();
 

@@ -38,7 +38,7 @@ namespace PrisaDex.Sources
 
         private readonly CancellationTokenSource cancellationTokenSource;
         private readonly Func<IM81SourceSweepApiProvider> sweepApiProviderFactory;
-        private IM81SourceSweepApi sweepApi;
+        private IM81SourceSweepApiProvider sweepApi;
 
         private bool lastAutoRangeEnabled;
 
@@ -588,10 +588,12 @@ namespace PrisaDex.Sources
                 if (this.sweepApi == null)
                 {
                     IM81SourceSweepApiProvider sweepApiProvider = this.sweepApiProviderFactory();
-                    sweepApiProvider.Initialize(this, this.Simulator);
                     this.sweepApi = sweepApiProvider;
                 }
 
+                // Each connect makes a new Simulator, so the provider is bound to the current one
+                // on every access.
+                this.sweepApi.Initialize(this, this.Simulator);
                 return this.sweepApi!;
             }
         }

@@ -44,11 +44,11 @@ namespace PrisaDex.Sources
         /// </summary>
         private readonly CancellationTokenSource cancellationTokenSource;
         /// <summary>
-        /// Held as a factory rather than an instance so the sweep provider is built on first use,
-        /// after the base constructor has set up the simulator it needs.
+        /// Held as a factory rather than an instance so the sweep provider is built on first use;
+        /// SweepApi binds it to the current simulator on every access.
         /// </summary>
         private readonly Func<IM81SourceSweepApiProvider> sweepApiProviderFactory;
-        private IM81SourceSweepApi sweepApi;
+        private IM81SourceSweepApiProvider sweepApi;
 
         /// <summary>
         /// The settings factory must yield M81BncAdapterSourceSettings, because
@@ -109,7 +109,7 @@ namespace PrisaDex.Sources
             get
             {
                 // Every sweep property forwards to SweepApi, so the first read or write of any of
-                // them creates and initializes the sweep provider.
+                // them creates the sweep provider, and each binds it to the current simulator.
                 return SweepApi.SweepType;
             }
             set
@@ -551,16 +551,14 @@ namespace PrisaDex.Sources
         {
             get
             {
-                // Lazy creation; Initialize is called before the provider is cached, so a failing
-                // Initialize leaves sweepApi null and the next access retries.
+                // Lazy creation; each connect makes a new Simulator, so the provider gets this
+                // driver and the current Simulator on every access.
                 if (sweepApi == null)
                 {
                     IM81SourceSweepApiProvider newProvider = sweepApiProviderFactory();
-                    // The provider gets this driver and the current Simulator, so it must not be
-                    // created before Simulator exists.
-                    newProvider.Initialize(this, Simulator);
                     sweepApi = newProvider;
                 }
+                sweepApi.Initialize(this, Simulator);
                 return sweepApi;
             }
         }

@@ -2614,8 +2614,8 @@ namespace PrisaDex.Sources
         private string ReadbackAveragingScpi => $"{ModuleScpiAddress}:READ:NPLC";
 
         /// <summary>
-        /// The sweep API is created once, on first use, and initialised with the Simulator held at
-        /// that moment. A later replacement of Simulator is not passed on to it.
+        /// The sweep API is created once, on first use, and initialised on every access with the
+        /// Simulator held at that moment, since each connect makes a new Simulator.
         /// </summary>
         private IM81SourceSweepApi SweepApi
         {
@@ -2624,10 +2624,10 @@ namespace PrisaDex.Sources
                 if (sweepApi == null)
                 {
                     var sweepApiProvider = sweepApiProviderFactory();
-                    sweepApiProvider.Initialize(this, Simulator);
                     this.sweepApi = sweepApiProvider;
                 }
 
+                sweepApi.Initialize(this, Simulator);
                 return sweepApi;
             }
         }

@@ -438,14 +438,30 @@ namespace PrisaDex.Sources
         public double ReadbackAveragingTime { get; set; }
 
         /// <summary>
-        /// Gets or sets ReadbackDcValue
+        /// Gets ReadbackDcValue: the level sourced for DC, the offset for the other shapes, and 0
+        /// while the output is off.
         /// </summary>
-        public double ReadbackDcValue { get; set; }
+        public double ReadbackDcValue => !OutputEnabled ? 0.0 : Shape == SourceShape.Dc ? Amplitude : DcOffset;
 
         /// <summary>
-        /// Gets or sets ReadbackRmsValue
+        /// Gets ReadbackRmsValue: the RMS of the sourced signal, offset included. A sine amplitude
+        /// is peak or RMS as the AC value mode says; square and triangle amplitudes are peak.
         /// </summary>
-        public double ReadbackRmsValue { get; set; }
+        public double ReadbackRmsValue
+        {
+            get
+            {
+                if (!OutputEnabled || Shape == SourceShape.Dc)
+                {
+                    return Math.Abs(ReadbackDcValue);
+                }
+
+                var acRms = Shape == SourceShape.Square ? Amplitude
+                    : Shape == SourceShape.Triangle ? Amplitude / Math.Sqrt(3)
+                    : AcValueMode == AcValueMode.Rms ? Amplitude : Amplitude / Math.Sqrt(2);
+                return Math.Sqrt(DcOffset * DcOffset + acRms * acRms);
+            }
+        }
 
         #endregion
     }

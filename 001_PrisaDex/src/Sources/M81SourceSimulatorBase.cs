@@ -32,6 +32,11 @@ namespace PrisaDex.Sources
                     return;
                 acValueMode = value;
 
+                // Only a sine amplitude is given in the AC value mode; a DC level or another shape
+                // keeps its value.
+                if (Shape != SourceShape.Sine)
+                    return;
+
                 // Converts the stored amplitude to keep the same signal under the new mode: 1.0
                 // RMS becomes about 1.414 peak, and back again.
                 var adjustment = acValueMode == AcValueMode.Peak

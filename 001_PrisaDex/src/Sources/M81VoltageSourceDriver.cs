@@ -52,7 +52,7 @@ namespace PrisaDex.Sources
 
         private readonly Func<IM81SourceSweepApiProvider> sweepApiProviderFactory;
 
-        private IM81SourceSweepApi sweepApi;
+        private IM81SourceSweepApiProvider sweepApi;
 
         private bool lastAutoRangeEnabled;
 
@@ -74,8 +74,8 @@ namespace PrisaDex.Sources
             ILoggerFacade platformLogger)
             : base(settingsFactory, simulatorFactory, dataFeedEngine, platformLogger)
         {
-            // The factory is stored rather than invoked so the sweep API is built lazily, once the
-            // simulator exists, through the SweepApi property.
+            // The factory is stored rather than invoked so the sweep API is built lazily, through
+            // the SweepApi property, which binds it to the Simulator of each access.
             this.sweepApiProviderFactory = sweepApiProviderFactory;
 
             this.DriverName = "M81Vs";
@@ -102,7 +102,7 @@ namespace PrisaDex.Sources
         #region IM81SourceSweepApi
         /// <summary>
         /// Every sweep member below forwards to SweepApi, so the first access of any of them
-        /// creates and initializes the sweep provider.
+        /// creates the sweep provider and each access binds it to the current simulator.
         /// </summary>
         [Scriptable]
         public SweepType SweepType { get => SweepApi.SweepType; set => SweepApi.SweepType = value; }
@@ -415,17 +415,14 @@ namespace PrisaDex.Sources
         private IM81SourceSweepApi SweepApi
         {
             get {
-                // Lazy creation without locking; the provider is initialized with the current
-                // Simulator, so a first access before the simulator exists binds it to whatever
-                // Simulator holds at that moment.
+                // Lazy creation without locking; each connect makes a new Simulator, so the
+                // provider is initialized again on every access with the Simulator of that moment.
                 if (this.sweepApi == null)
                 {
                     var provider = this.sweepApiProviderFactory.Invoke();
-                    // Initialize runs before the field is assigned, so an exception here leaves
-                    // sweepApi null and the next access tries again.
-                    provider.Initialize(this, this.Simulator);
                     this.sweepApi = provider;
                 }
+                this.sweepApi.Initialize(this, this.Simulator);
                 return this.sweepApi;
             }
         }
