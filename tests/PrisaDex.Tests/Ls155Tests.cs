@@ -262,6 +262,17 @@ namespace PrisaDex.Tests
             Assert.True(node.Equals(copy));
             copy.Settings.MaxVoltage = 60;
             Assert.False(node.Equals(copy));
+
+            // Saved and loaded, the step keeps its settings; loaded where the instrument is missing, it refuses it.
+            var sequence = new ProfileSequence();
+            sequence.Nodes.Add(node);
+            var loaded = TestHost.SaveAndLoad(sequence).Nodes.Single();
+            Assert.True(node.Equals(loaded));
+            Assert.Equal(new ScriptBuilder().Build(node), new ScriptBuilder().Build(loaded));
+            TestHost.Start();
+            loaded = TestHost.SaveAndLoad(sequence).Nodes.Single();
+            loaded.ValidateModel();
+            Assert.Contains(loaded.Errors, e => e.ErrorMessage == "The selected instrument is not present.");
         }
     }
 }

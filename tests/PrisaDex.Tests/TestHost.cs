@@ -35,5 +35,14 @@ namespace PrisaDex.Tests
             stream.Position = 0;
             return (T)serializer.ReadObject(stream);
         }
+
+        /// <summary>Saves and loads a sequence as the host does, with the known types the modules registered.</summary>
+        public static PrisaDex.MCSPlatform.Sequence.Models.ProfileSequence SaveAndLoad(PrisaDex.MCSPlatform.Sequence.Models.ProfileSequence sequence)
+        {
+            using var stream = new MemoryStream();
+            sequence.Save(stream);
+            stream.Position = 0;
+            return PrisaDex.MCSPlatform.Sequence.Models.ProfileSequence.Load(stream);
+        }
     }
 }

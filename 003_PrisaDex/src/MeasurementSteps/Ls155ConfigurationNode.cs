@@ -20,7 +20,7 @@ namespace PrisaDex.MeasurementSteps
     public class Ls155ConfigurationNode : Node
     {
         public const string TitleText = "PrisaDex Ls155 Configuration";
-        private readonly Ls155ConfigurationNodeValidator validator;
+        private Ls155ConfigurationNodeValidator validator;
         private Ls155Settings settings;
 
         public Ls155ConfigurationNode() : base()
@@ -42,6 +42,7 @@ namespace PrisaDex.MeasurementSteps
             }
         }
 
+        [DataMember]
         public Ls155Settings Settings
         {
             get { return settings; }
@@ -292,7 +293,8 @@ namespace PrisaDex.MeasurementSteps
 
         protected override ValidationResult Validate()
         {
-            return validator?.Validate(this) ?? new ValidationResult();
+            // Loading runs no constructor, so the validator is created here on first use.
+            return (validator ??= new Ls155ConfigurationNodeValidator()).Validate(this);
         }
 
         private void OnSettingsPropertyChanged(object sender, PropertyChangedEventArgs e)
