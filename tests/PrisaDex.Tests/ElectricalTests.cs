@@ -10,6 +10,7 @@ using PrisaDex.MCSPlatform.Host;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
+using PrisaDex.MeasurementSteps;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.Models;
 using Xunit;
@@ -123,6 +124,7 @@ namespace PrisaDex.Tests
             var bench = AddInstruments();
             var loop = new DiscreteElectricalSourceLoopNode { SelectedInstrument = new DeviceInfo(bench.Ls155), LoopRoundTrip = true, DelayInMilliseconds = 50 };
             loop.Children.Add(LoadDcStep(bench.Vm));
+            loop.Children.Add(new M81VmConfigurationNode { SelectedInstrument = new DeviceInfo(bench.Vm) });
             Assert.Empty(Errors(loop));
 
             var builder = new ScriptBuilder();
@@ -132,7 +134,7 @@ namespace PrisaDex.Tests
                 "For Each electricalSourceLoopIndex_1 As Double in Script.LoopByPoints(0.01, 0.08, 5, LoopTravel.RoundTrip)",
                 "Source1.OutputEnabled = True", "Source1.CurrentAmplitude = electricalSourceLoopIndex_1",
                 "If Not Source1.OutputEnabled Or Source1.InCompliance Then", "Exit For", "End If", "Script.Pause(50)",
-                "Call DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1)", "Next",
+                "Call DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1)", "Call ConfigureM81Vm_1_2()", "Next",
                 "Sub DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1 As System.Double)",
                 "dcElectricalMeasurement_1_1.AddRow(electricalSourceLoopIndex_1, VM1.Read(0))");
             Assert.Equal(new[] { "Current Amplitude Setpoint (A)", "Voltage (V)" }, builder.MeasurementResultsMetadata.Single().Columns.Select(c => c.Header));

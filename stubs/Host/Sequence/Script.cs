@@ -52,6 +52,7 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         private readonly List<LoopInfo> loops = new List<LoopInfo>();
         private readonly List<MeasurementResultsMetadata> metadata = new List<MeasurementResultsMetadata>();
 
+        /// <summary>The code of the step being built, where it stands: in the main routine, or moved into its enclosing loop.</summary>
         public StringBuilder NodeCode { get; } = new StringBuilder();
 
         public StringBuilder Subroutines { get; } = new StringBuilder();
@@ -130,7 +131,15 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         private void BuildNode(Node node)
         {
             this.CurrentLoop = null;
+            int nodeCodeStart = this.NodeCode.Length;
             node.BuildScript(this);
+            if (this.loops.Count > 0 && this.NodeCode.Length > nodeCodeStart)
+            {
+                string code = this.NodeCode.ToString(nodeCodeStart, this.NodeCode.Length - nodeCodeStart);
+                this.NodeCode.Length = nodeCodeStart;
+                this.AppendNodeCode(node, code);
+            }
+
             LoopInfo loop = this.CurrentLoop;
             this.CurrentLoop = null;
             if (loop == null || loop.Node != node)
