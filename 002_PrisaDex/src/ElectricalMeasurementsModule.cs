@@ -5,7 +5,6 @@ using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MLInfrastructure;
 using PrisaDex.Models;
 using PrisaDex.ViewModels;
-using PrisaDex.Views;
 using MCSPlatformCommon.Interfaces;
 using MCSPlatformCommon.Models;
 using System.Diagnostics;
@@ -27,14 +26,10 @@ namespace PrisaDex
     public sealed class ElectricalMeasurementsModule : IModule
     {
         /// <summary>
-        /// Registers the four step editors, which the host navigates to by view name.
+        /// IModule asks for this method; the module has nothing to register in the container.
         /// </summary>
         public void RegisterTypes(IContainerRegistry containerRegistry)
         {
-            containerRegistry.RegisterForNavigation<DCElectricalMeasurementNodeView, DCElectricalMeasurementNodeViewModel>(nameof(DCElectricalMeasurementNodeView));
-            containerRegistry.RegisterForNavigation<DiscreteElectricalSourceLoopNodeView, DiscreteElectricalSourceLoopNodeViewModel>(nameof(DiscreteElectricalSourceLoopNodeView));
-            containerRegistry.RegisterForNavigation<ResistanceMeasurementNodeView, ResistanceMeasurementNodeViewModel>(nameof(ResistanceMeasurementNodeView));
-            containerRegistry.RegisterForNavigation<GoToElectricalSourceValueNodeView, GoToElectricalSourceValueNodeViewModel>(nameof(GoToElectricalSourceValueNodeView));
         }
 
         public void OnInitialized(IContainerProvider containerProvider)
@@ -58,7 +53,11 @@ namespace PrisaDex
             ModuleRegistration(ref containerProvider);
 
             var nodeRegistry = containerProvider.Resolve<IGeneratedSequenceNodeRegistry>();
+            RegisterNodes(nodeRegistry);
+        }
 
+        private void RegisterNodes(IGeneratedSequenceNodeRegistry nodeRegistry)
+        {
             // The measurement image is loaded from the sequence assembly by name, so the resource
             // name must match there, not in this assembly.
             var measureImage = ImageResourceLoader.LoadImageFromAssembly($"MCSPlatform.Sequence", $"MeasurementNode.png");

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
-using System.Xml;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Models;
 using PrisaDex.Enums;
@@ -19,8 +17,6 @@ namespace PrisaDex.Tests
 {
     public class ElectricalTests
     {
-        private static readonly Type[] StepTypes = { typeof(DCElectricalMeasurementNode), typeof(DiscreteElectricalSourceLoopNode), typeof(ResistanceMeasurementNode), typeof(GoToElectricalSourceValueNode) };
-
         // A sequence as the host saved it: a DC measurement step (its constructor casts its icon to a WPF type, so here it
         // is loaded, not created) and a source loop from a file written before loops had a name.
         private const string SavedSequence = @"<ProfileSequence xmlns:i=""http://www.w3.org/2001/XMLSchema-instance""><Nodes>
@@ -42,7 +38,7 @@ namespace PrisaDex.Tests
         }
 
         private static ProfileSequence LoadSavedSequence()
-            => (ProfileSequence)new DataContractSerializer(typeof(ProfileSequence), StepTypes).ReadObject(XmlReader.Create(new StringReader(SavedSequence)));
+            => ProfileSequence.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(SavedSequence)));
 
         private static DCElectricalMeasurementNode LoadDcStep(DriverBase meter)
         {
@@ -80,7 +76,7 @@ namespace PrisaDex.Tests
 
             Assert.Contains("ElectricalMeasurementsModule.OnInitialized stopped: WPF can't load here", host.Started.Single(s => s.Module == nameof(ElectricalMeasurementsModule)).StoppedAt);
             Assert.Contains("ElectricalMeasurementsModule.OnInitialized stopped", output.ToString());
-            Assert.Empty(((AppPackModuleRegistry)host.Container.Resolve<MCSPlatformCommon.Interfaces.IAppPackModuleRegistry>()).Modules);
+            Assert.Equal("ElectricalMeasurementsModule", ((AppPackModuleRegistry)host.Container.Resolve<MCSPlatformCommon.Interfaces.IAppPackModuleRegistry>()).Modules.Single().Name);
             Assert.Equal(new[] { "Ls155" }, host.Drivers.Drivers.Select(d => d.DriverName));
         }
 
@@ -353,7 +349,7 @@ namespace PrisaDex.Tests
             var sequence = new ProfileSequence { Name = "Electrical" };
             sequence.Nodes.AddRange(new Node[] { loop, LoadDcStep(bench.Vm), goTo });
 
-            var loaded = TestHost.RoundTrip(sequence, StepTypes);
+            var loaded = TestHost.SaveAndLoad(sequence);
 
             Assert.Equal(sequence.Nodes.Count, loaded.Nodes.Count);
             Assert.All(sequence.Nodes.Zip(loaded.Nodes), pair => Assert.True(pair.First.Equals(pair.Second), pair.First.Name));
