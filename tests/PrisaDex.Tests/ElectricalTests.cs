@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
-using System.Xml;
 using MCSPlatformCommon.Drivers;
 using MCSPlatformCommon.Models;
 using PrisaDex.Enums;
@@ -10,6 +8,7 @@ using PrisaDex.MCSPlatform.Host;
 using PrisaDex.MCSPlatform.Models;
 using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
+using PrisaDex.MeasurementSteps;
 using PrisaDex.MLInfrastructure.Models;
 using PrisaDex.Models;
 using Xunit;
@@ -18,8 +17,6 @@ namespace PrisaDex.Tests
 {
     public class ElectricalTests
     {
-        private static readonly Type[] StepTypes = { typeof(DCElectricalMeasurementNode), typeof(DiscreteElectricalSourceLoopNode), typeof(ResistanceMeasurementNode), typeof(GoToElectricalSourceValueNode) };
-
         // A sequence as the host saved it: a DC measurement step (its constructor casts its icon to a WPF type, so here it
         // is loaded, not created) and a source loop from a file written before loops had a name.
         private const string SavedSequence = @"<ProfileSequence xmlns:i=""http://www.w3.org/2001/XMLSchema-instance""><Nodes>
@@ -41,7 +38,7 @@ namespace PrisaDex.Tests
         }
 
         private static ProfileSequence LoadSavedSequence()
-            => (ProfileSequence)new DataContractSerializer(typeof(ProfileSequence), StepTypes).ReadObject(XmlReader.Create(new StringReader(SavedSequence)));
+            => ProfileSequence.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(SavedSequence)));
 
         private static DCElectricalMeasurementNode LoadDcStep(DriverBase meter)
         {
@@ -79,7 +76,7 @@ namespace PrisaDex.Tests
 
             Assert.Contains("ElectricalMeasurementsModule.OnInitialized stopped: WPF can't load here", host.Started.Single(s => s.Module == nameof(ElectricalMeasurementsModule)).StoppedAt);
             Assert.Contains("ElectricalMeasurementsModule.OnInitialized stopped", output.ToString());
-            Assert.Empty(((AppPackModuleRegistry)host.Container.Resolve<MCSPlatformCommon.Interfaces.IAppPackModuleRegistry>()).Modules);
+            Assert.Equal("ElectricalMeasurementsModule", ((AppPackModuleRegistry)host.Container.Resolve<MCSPlatformCommon.Interfaces.IAppPackModuleRegistry>()).Modules.Single().Name);
             Assert.Equal(new[] { "Ls155" }, host.Drivers.Drivers.Select(d => d.DriverName));
         }
 
@@ -123,6 +120,7 @@ namespace PrisaDex.Tests
             var bench = AddInstruments();
             var loop = new DiscreteElectricalSourceLoopNode { SelectedInstrument = new DeviceInfo(bench.Ls155), LoopRoundTrip = true, DelayInMilliseconds = 50 };
             loop.Children.Add(LoadDcStep(bench.Vm));
+            loop.Children.Add(new M81VmConfigurationNode { SelectedInstrument = new DeviceInfo(bench.Vm) });
             Assert.Empty(Errors(loop));
 
             var builder = new ScriptBuilder();
@@ -132,7 +130,7 @@ namespace PrisaDex.Tests
                 "For Each electricalSourceLoopIndex_1 As Double in Script.LoopByPoints(0.01, 0.08, 5, LoopTravel.RoundTrip)",
                 "Source1.OutputEnabled = True", "Source1.CurrentAmplitude = electricalSourceLoopIndex_1",
                 "If Not Source1.OutputEnabled Or Source1.InCompliance Then", "Exit For", "End If", "Script.Pause(50)",
-                "Call DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1)", "Next",
+                "Call DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1)", "Call ConfigureM81Vm_1_2()", "Next",
                 "Sub DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1 As System.Double)",
                 "dcElectricalMeasurement_1_1.AddRow(electricalSourceLoopIndex_1, VM1.Read(0))");
             Assert.Equal(new[] { "Current Amplitude Setpoint (A)", "Voltage (V)" }, builder.MeasurementResultsMetadata.Single().Columns.Select(c => c.Header));
@@ -351,7 +349,7 @@ namespace PrisaDex.Tests
             var sequence = new ProfileSequence { Name = "Electrical" };
             sequence.Nodes.AddRange(new Node[] { loop, LoadDcStep(bench.Vm), goTo });
 
-            var loaded = TestHost.RoundTrip(sequence, StepTypes);
+            var loaded = TestHost.SaveAndLoad(sequence);
 
             Assert.Equal(sequence.Nodes.Count, loaded.Nodes.Count);
             Assert.All(sequence.Nodes.Zip(loaded.Nodes), pair => Assert.True(pair.First.Equals(pair.Second), pair.First.Name));
