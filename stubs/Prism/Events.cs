@@ -43,27 +43,5 @@ namespace Prism.Events
                 this.subscribers.Add(action);
             }
         }
-
-        public void Unsubscribe(Action<TPayload> action)
-        {
-            lock (this.subscribers)
-            {
-                this.subscribers.Remove(action);
-            }
-        }
-
-        public void Publish(TPayload payload)
-        {
-            Action<TPayload>[] current;
-            lock (this.subscribers)
-            {
-                current = this.subscribers.ToArray();
-            }
-
-            foreach (var action in current)
-            {
-                action(payload);
-            }
-        }
     }
 }

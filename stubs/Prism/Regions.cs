@@ -49,15 +49,6 @@ namespace Prism.Regions
         public bool? Result { get; }
     }
 
-    public interface INavigationAware
-    {
-        void OnNavigatedTo(NavigationContext navigationContext);
-
-        bool IsNavigationTarget(NavigationContext navigationContext);
-
-        void OnNavigatedFrom(NavigationContext navigationContext);
-    }
-
     public interface IRegion
     {
         string Name { get; }

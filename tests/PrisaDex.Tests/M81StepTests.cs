@@ -71,14 +71,6 @@ namespace PrisaDex.Tests
 
         private static M81SignalAnalysisNode LoadSignalAnalysis() => (M81SignalAnalysisNode)LoadSaved("M81SignalAnalysis.xml").Nodes.Single();
 
-        private static ProfileSequence SaveAndLoad(ProfileSequence sequence)
-        {
-            using var file = new MemoryStream();
-            sequence.Save(file);
-            file.Position = 0;
-            return ProfileSequence.Load(file);
-        }
-
         private static M81StreamMeasurementNode LoadStream(SweepStreamStepMode mode)
             => LoadSaved().Nodes.OfType<M81StreamMeasurementNode>().Single(n => n.SweepStreamStepMode == mode);
 
@@ -545,7 +537,7 @@ namespace PrisaDex.Tests
             sequence.Nodes.AddRange(configured);
             string script = new ScriptBuilder().Build(sequence.Nodes.ToArray());
 
-            var loaded = SaveAndLoad(sequence);
+            var loaded = TestHost.SaveAndLoad(sequence);
             Assert.Equal(sequence.Nodes.Count, loaded.Nodes.Count);
             Assert.All(sequence.Nodes.Zip(loaded.Nodes), pair => Assert.True(pair.First.Equals(pair.Second), pair.First.Name));
             Assert.Equal(script, new ScriptBuilder().Build(loaded.Nodes.ToArray()));
@@ -556,7 +548,7 @@ namespace PrisaDex.Tests
             Assert.All(configured.Take(7).Select(n => (Node)Activator.CreateInstance(n.GetType())), n => Assert.Equal(Messages(n), n.CopyNode().GetAllErrors().Select(e => e.ErrorMessage)));
 
             TestHost.Start();
-            var elsewhere = SaveAndLoad(loaded);
+            var elsewhere = TestHost.SaveAndLoad(loaded);
             Assert.All(elsewhere.Nodes.Where(n => !(n is M81SignalAnalysisNode || n is M81AcResistanceNode)), n => Assert.Contains(McsPlatformResources.Instrument_NotPresent, Messages(n)));
         }
 
@@ -642,7 +634,7 @@ namespace PrisaDex.Tests
             node.CoordinatedTimingIndependentParameter = CoordinatedTimingIndependentParameter.DwellTime;
             var sequence = new ProfileSequence();
             sequence.Nodes.Add(node);
-            var loaded = (M81StreamMeasurementNode)SaveAndLoad(sequence).Nodes[0];
+            var loaded = (M81StreamMeasurementNode)TestHost.SaveAndLoad(sequence).Nodes[0];
             Assert.Equal((0.075, 1.5, 40.0, 24), (loaded.SourceModules[1].CoordinatedTimingSweepDwellTimeInSeconds, loaded.MeasureModules[1].CoordinatedTimingMeasureAveragingTimeInNplc, loaded.CoordinatedTimingStreamRateInHz, loaded.CoordinatedTimingStreamRowCount));
         }
 

@@ -60,8 +60,6 @@ namespace MCSPlatformCommon.DataFeed
 
     public interface IDataChannel : INotifyPropertyChanged
     {
-        string OwnerName { get; }
-
         string ChannelName { get; }
 
         string Description { get; }
@@ -88,13 +86,10 @@ namespace MCSPlatformCommon.DataFeed
 
         public DataChannel(string ownerName, string channelName, string description, DataType dataType, double refreshIntervalInMs)
         {
-            this.OwnerName = ownerName;
             this.ChannelName = channelName;
             this.Description = description;
             this.DataType = dataType;
         }
-
-        public string OwnerName { get; }
 
         public string ChannelName { get; }
 
@@ -118,13 +113,10 @@ namespace MCSPlatformCommon.DataFeed
 
         double IDataChannel.Value => this.value is double number ? number : double.NaN;
 
-        public DateTime LastUpdate { get; private set; }
-
         public void UpdateCurrentValue(double newValue) => this.UpdateCurrentValue((object)newValue);
 
         public void UpdateCurrentValue(object newValue)
         {
-            this.LastUpdate = DateTime.Now;
             this.Value = newValue;
             this.IsActive = true;
         }

@@ -64,7 +64,7 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
     using Prism.Regions;
 
     /// <summary>A tab of the device settings editor; the settings arrive under the "DeviceSettings" navigation key.</summary>
-    public abstract class DeviceSettingsTabViewModelBase : BindableBase, INavigationAware
+    public abstract class DeviceSettingsTabViewModelBase : BindableBase
     {
         private DeviceSettings model;
         private string title;
@@ -104,12 +104,6 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
             {
                 this.Model = settings;
             }
-        }
-
-        public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
-
-        public virtual void OnNavigatedFrom(NavigationContext navigationContext)
-        {
         }
 
         /// <summary>The settings hold validation errors.</summary>

@@ -27,7 +27,7 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
     using PrisaDex.MLInfrastructure;
     using Prism.Ioc;
 
-    /// <summary>A palette entry: the step type, the arguments its constructor takes, and where it is shown.</summary>
+    /// <summary>A palette entry: the step type and the parameters the palette hands the step it makes.</summary>
     public class StepNodeInfo
     {
         public StepNodeInfo(Type nodeType, NodeCategory category, string name, string description, string groupName = null, string subGroupName = null, object iconImage = null)
@@ -39,29 +39,14 @@ namespace PrisaDex.MCSPlatform.Sequence.Models
         {
             this.NodeType = nodeType;
             this.NodeParameters = nodeParameters;
-            this.Category = category;
             this.Name = name;
-            this.Description = description;
-            this.GroupName = groupName;
-            this.SubGroupName = subGroupName;
-            this.IconImage = iconImage;
         }
 
         public Type NodeType { get; }
 
         public object[] NodeParameters { get; }
 
-        public NodeCategory Category { get; }
-
         public string Name { get; }
-
-        public string Description { get; }
-
-        public string GroupName { get; }
-
-        public string SubGroupName { get; }
-
-        public object IconImage { get; }
 
         /// <summary>Creates the step as the palette does: the step's parameterless constructor, then the entry's parameters.</summary>
         public Node CreateNode()

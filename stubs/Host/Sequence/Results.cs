@@ -46,9 +46,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
 
         string InitialValue { get; }
 
-        /// <summary>A variable the script needs that the user is not offered.</summary>
-        bool IsInternalVariable { get; }
-
         /// <summary>The declaration as one script line at the given indent.</summary>
         string BuildCode(int indent, bool isGlobal);
     }
@@ -61,8 +58,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
             this.Name = name;
             this.Type = type;
             this.InitialValue = initialValue;
-            this.Description = description;
-            this.IsInternalVariable = isInternalVariable;
         }
 
         public string Name { get; }
@@ -70,10 +65,6 @@ namespace PrisaDex.MCSPlatform.Sequence.ScriptGenerator
         public string Type { get; }
 
         public string InitialValue { get; }
-
-        public string Description { get; }
-
-        public bool IsInternalVariable { get; }
 
         /// <summary>Dim for a local variable, Public for a global one; with its initial value when it has one.</summary>
         public string BuildCode(int indent, bool isGlobal = false)

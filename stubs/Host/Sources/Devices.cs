@@ -62,7 +62,7 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
     using Prism.Regions;
 
     /// <summary>The editor of one settings object (e.g. a device's interface settings); WPF, shown only by the host.</summary>
-    public abstract class SettingViewModelBase<T> : BindableBase, INavigationAware
+    public abstract class SettingViewModelBase<T> : BindableBase
         where T : class
     {
         private T model;
@@ -81,12 +81,6 @@ namespace PrisaDex.MCSPlatform.Utilities.ViewModels
         protected IEventAggregator EventAggregator { get; }
 
         public virtual void OnNavigatedTo(NavigationContext navigationContext)
-        {
-        }
-
-        public virtual bool IsNavigationTarget(NavigationContext navigationContext) => true;
-
-        public virtual void OnNavigatedFrom(NavigationContext navigationContext)
         {
         }
     }

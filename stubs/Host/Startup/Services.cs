@@ -201,8 +201,6 @@ namespace PrisaDex.MCSPlatform.Host
 
         /// <summary>Keeps the message: the host's window is not rebuilt.</summary>
         public void ShowErrorDialog(string title, string message, System.Windows.MessageBoxImage image, string helpTarget, string helpContext) => this.Fault = title + ": " + message;
-
-        public void Close() => this.TemplateClosing?.Invoke(this, EventArgs.Empty);
     }
 
     public sealed class MonitorPaneTemplateService : IMonitorPaneTemplateService
