@@ -32,16 +32,11 @@ namespace Prism.Events
     {
     }
 
+    /// <summary>An event the modules subscribe to; the stand-in host publishes none, so a subscription is not kept.</summary>
     public class PubSubEvent<TPayload> : EventBase
     {
-        private readonly List<Action<TPayload>> subscribers = new List<Action<TPayload>>();
-
         public void Subscribe(Action<TPayload> action)
         {
-            lock (this.subscribers)
-            {
-                this.subscribers.Add(action);
-            }
         }
     }
 }
