@@ -94,9 +94,8 @@ namespace PrisaDex
             // Lazy loading 
             if (typeDictionary == null)
             {
-                // Two-letter keys such as MX, MY and MR only match when the whole code is two
-                // characters. GetLookupName keeps three characters, so "MX1" becomes "MX1" and is
-                // not found.
+                // Two-letter keys such as MX, MY and MR are matched once GetLookupName drops the
+                // trailing channel digit, so "MX1" becomes "MX".
                 typeDictionary = BuildTypeDictionary();
             }
 
@@ -194,9 +193,10 @@ namespace PrisaDex
         /// <returns>The name of the item. e.g. SAM</returns>
         private static string GetLookupName(string dataItem)
         {
-            // Codes of three characters or fewer are kept whole. "mx" becomes "MX", while "SAM5"
-            // becomes "SAM".
-            return (dataItem.Length > 3 ? dataItem.Substring(0, 3) : dataItem).ToUpper();
+            // At most three characters are kept and any trailing digits are dropped. "mx" and "MX1"
+            // become "MX", while "SAM5" becomes "SAM".
+            return (dataItem.Length > 3 ? dataItem.Substring(0, 3) : dataItem).ToUpper()
+                .TrimEnd("0123456789".ToCharArray());
         }
 
         /// <summary>
