@@ -59,8 +59,8 @@ public abstract class M81ModuleBase : HostedDriverBase, IM81ModuleBase
                 return;
             }
 
-            // The name is written unquoted.
-            Write($"{ModuleScpiAddress}:NAME {value}");
+            // The name is written as a quoted string.
+            Write($"{ModuleScpiAddress}:NAME \"{value}\"");
         }
     }
 
