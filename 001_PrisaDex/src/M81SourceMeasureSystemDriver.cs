@@ -272,6 +272,7 @@ namespace PrisaDex
                 if( IsSimulated )
                 {
                     Simulator.DigitalOutput = value;
+                    return;
                 }
 
                 Write($"DIG:OSET {value}");
@@ -362,6 +363,7 @@ namespace PrisaDex
                 if( IsSimulated )
                 {
                     Simulator.SweepInitiateOnStream = value;
+                    return;
                 }
 
                 Write("SWE:INIT:TRAC " + ScpiUtilities.ToScpi(value));
@@ -1441,6 +1443,12 @@ namespace PrisaDex
 
             void AbortAnySourceSweepsInProgress()
             {
+                // Older firmware has no sweep commands, so sweep abort is skipped there.
+                if( FirmwareVersion < 2023031000 )
+                {
+                    return;
+                }
+
                 SweepAbort();
             }
         }
