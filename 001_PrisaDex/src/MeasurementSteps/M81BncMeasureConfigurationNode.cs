@@ -75,9 +75,11 @@ namespace PrisaDex.MeasurementSteps
 				Id = this.Id,
 				Pinned = this.Pinned,
 				Name = this.Name,
-
-				Settings = (M81BncAdapterMeasureSettings)this.Settings.Copy()
 			};
+
+			copy.ChildModels.Remove(copy.Settings);
+			copy.Settings = (M81BncAdapterMeasureSettings)this.Settings.Copy();
+			copy.ChildModels.Add(copy.Settings);
 
 			copy.DeviceMetadata.AddRange(this.DeviceMetadata.Copy());
 
