@@ -127,8 +127,11 @@ namespace PrisaDex.MeasurementSteps
                 Id = Id,
                 Pinned = Pinned,
                 Name = Name,
-                Settings = (M81SourceMeasureUnitSettings)Settings.Copy(),
             };
+
+            copy.ChildModels.Remove(copy.Settings);
+            copy.Settings = (M81SourceMeasureUnitSettings)Settings.Copy();
+            copy.ChildModels.Add(copy.Settings);
 
             // The metadata items are copied and added to the new node's list, so the copy does not
             // share that list with this node.
