@@ -861,14 +861,14 @@ namespace PrisaDex.MeasurementSteps
 
                     case MCSPlatformCommon.Drivers.SweepDirection.Reverse:
                         // swap start and end
-                        double? swap = CurrentSweepEnd;
-                        double? oldStart = CurrentSweepStart;
-                        CurrentSweepStart = swap;
-                        CurrentSweepEnd = oldStart;
-                        swap = VoltageSweepEnd;
-                        oldStart = VoltageSweepStart;
-                        VoltageSweepStart = swap;
-                        VoltageSweepEnd = oldStart;
+                        var swap = SourceModules[1].CurrentSweepEnd; // assume was Module 1
+                        var oldStart = SourceModules[1].CurrentSweepStart;
+                        SourceModules[1].CurrentSweepStart = swap;
+                        SourceModules[1].CurrentSweepEnd = oldStart;
+                        swap = SourceModules[1].VoltageSweepEnd;
+                        oldStart = SourceModules[1].VoltageSweepStart;
+                        SourceModules[1].VoltageSweepStart = swap;
+                        SourceModules[1].VoltageSweepEnd = oldStart;
                         break;
 
                     default:
@@ -1170,6 +1170,13 @@ namespace PrisaDex.MeasurementSteps
             // StreamTimeInSeconds is set last and recomputes the row count as ceil(time × rate).
             copy.StreamTimeInSeconds = StreamTimeInSeconds;
 
+            // The default instances in the copy no longer take part in validation once replaced.
+            foreach (int key in new[] { 1, 2, 3 })
+            {
+                copy.ChildModels.Remove(copy.SourceModules[key]);
+                copy.ChildModels.Remove(copy.MeasureModules[key]);
+            }
+
             // Copy source module settings (populate or overwrite default instances in copy)
             copy.SourceModules[1] = SourceModules[1].Copy();
             copy.SourceModules[2] = SourceModules[2].Copy();
@@ -1179,6 +1186,9 @@ namespace PrisaDex.MeasurementSteps
             copy.MeasureModules[1] = MeasureModules[1].Copy();
             copy.MeasureModules[2] = MeasureModules[2].Copy();
             copy.MeasureModules[3] = MeasureModules[3].Copy();
+
+            copy.InitializeSourceModules();
+            copy.InitializeMeasureModules();
 
             // Real-time timing settings
             copy.CoordinatedTimingInitialDelayInSeconds = CoordinatedTimingInitialDelayInSeconds;
@@ -1630,7 +1640,7 @@ namespace PrisaDex.MeasurementSteps
                     // uses the module's own averaging time.
                     double averagingTimeInNPLC = SweptMeasurementSelected ? measureModule.CoordinatedTimingMeasureAveragingTimeInNplc : measureModule.AveragingTimeInNplc;
 
-                    line = $"{name}.AveragingTime = {averagingTimeInNPLC}";
+                    line = FormattableString.Invariant($"{name}.AveragingTime = {averagingTimeInNPLC}");
                     scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                 }
 
@@ -2332,11 +2342,11 @@ namespace PrisaDex.MeasurementSteps
             switch (sm.SourceMode)
             {
                 case SourceMode.Voltage:
-                    line = $"{name}.{nameof(M81SourceModuleSettings.VoltageAmplitude)} = {sm.VoltageAmplitude}";
+                    line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.VoltageAmplitude)} = {sm.VoltageAmplitude}");
                     break;
 
                 case SourceMode.Current:
-                    line = $"{name}.{nameof(M81SourceModuleSettings.CurrentAmplitude)} = {sm.CurrentAmplitude}";
+                    line = FormattableString.Invariant($"{name}.{nameof(M81SourceModuleSettings.CurrentAmplitude)} = {sm.CurrentAmplitude}");
                     break;
 
                 default:
