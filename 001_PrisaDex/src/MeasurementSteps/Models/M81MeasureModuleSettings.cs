@@ -369,7 +369,7 @@ namespace PrisaDex.MeasurementSteps.Models
             };
             // Each initializer setter already validated on its own; this final call runs the
             // validator over the fully populated copy.
-            measureModuleSettings.Validate();
+            measureModuleSettings.ValidateModel();
 
             return measureModuleSettings;
 
