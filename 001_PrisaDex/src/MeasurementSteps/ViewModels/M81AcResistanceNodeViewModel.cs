@@ -166,6 +166,8 @@ namespace PrisaDex.MeasurementSteps.ViewModels
 
             Node.ValidateModel();
 
+            PopulateMeasureRangeChoices();
+
             #region Results Configuration
             LoadResultsTabs();
             #endregion Results Configuration
