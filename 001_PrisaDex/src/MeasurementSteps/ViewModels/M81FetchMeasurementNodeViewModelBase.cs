@@ -176,6 +176,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
 
         WeakEventManager<INotifyDataErrorInfo, DataErrorsChangedEventArgs>.RemoveHandler(Model, nameof(INotifyDataErrorInfo.ErrorsChanged), Node_ErrorsChanged);
         WeakEventManager<INotifyCollectionChanged, NotifyCollectionChangedEventArgs>.RemoveHandler(Node.FetchItems, nameof(INotifyCollectionChanged.CollectionChanged), Node_FetchItems_CollectionChanged);
+        Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
     }
 
     protected override void SetNavigationReturnValue(NavigationReturnParameter navigationReturn)
@@ -239,6 +240,7 @@ public abstract class M81FetchMeasurementNodeViewModelBase<T> : ProfileNodeViewM
         Node.ResultsTabManager.LoadAndDisplay(Node.ResultsTabCollection, results, Node.ResultsTabIndex);
 
         // Monitor for changes to ResultsVisible
+        Node.ResultsTabCollection.CollectionChanged -= ResultsTabCollection_CollectionChanged;
         Node.ResultsTabCollection.CollectionChanged += ResultsTabCollection_CollectionChanged;
     }
 
