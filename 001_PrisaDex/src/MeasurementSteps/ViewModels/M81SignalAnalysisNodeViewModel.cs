@@ -463,7 +463,7 @@ namespace PrisaDex.MeasurementSteps.ViewModels
 
         /// <summary>
         /// Values are full-scale volts. The BNC adapter offers only the 10 V range. These choices
-        /// are built once in SetModel and are not rebuilt when the instrument changes.
+        /// are built in SetModel and rebuilt whenever the instrument changes.
         /// </summary>
         private void PopulateVoltageRangeChoices()
         {
@@ -495,9 +495,11 @@ namespace PrisaDex.MeasurementSteps.ViewModels
         {
             if (e.PropertyName == nameof(Model.SelectedInstrument))
             {
-                // Only the function list follows an instrument change; the range lists keep what
-                // they had in SetModel.
+                // The function and voltage-range lists follow an instrument change; the current-range
+                // list keeps what it had in SetModel.
                 PopulateMeasureFunctionChoices();
+                PopulateVoltageRangeChoices();
+                RaisePropertyChanged(nameof(VoltageRangeChoices));
             }
 
             if (e.PropertyName == nameof(Model.MeasureFunction))
