@@ -311,6 +311,11 @@ namespace PrisaDex.MeasurementSteps.ViewModels
                 RaisePropertyChanged(nameof(CoordinatedTimingStreamRowCount));
             else if (e.PropertyName == nameof(Node.CoordinatedTimingStreamTimeInSeconds))
                 RaisePropertyChanged(nameof(CoordinatedTimingStreamTime));
+            else if (e.PropertyName == nameof(Node.SweepStreamStepMode))
+            {
+                RefreshTabsVisibility();
+                RaisePropertyChanged(nameof(HelpContext));
+            }
         }
 
         private string GetHelpContext()
