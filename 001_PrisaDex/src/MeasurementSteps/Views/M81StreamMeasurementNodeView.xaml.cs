@@ -44,8 +44,8 @@ namespace PrisaDex.MeasurementSteps.Views
             }
 
             // Leaves 85 units of the group's height for the content around the grid; a group
-            // shorter than 85 gives a negative height, which WPF rejects.
-            MeasurementParametersDataGrid.Height = e.NewSize.Height - 85;
+            // shorter than 85 gives the grid a height of zero.
+            MeasurementParametersDataGrid.Height = Math.Max(0, e.NewSize.Height - 85);
         }
 
         /// <summary>
