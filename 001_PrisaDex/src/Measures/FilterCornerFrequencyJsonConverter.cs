@@ -20,8 +20,8 @@ namespace PrisaDex.Measures
         public override FilterCornerFrequency ReadJson(JsonReader reader, Type objectType, FilterCornerFrequency existingValue,
             bool hasExistingValue, JsonSerializer serializer)
         {
-            // Without an existing value the reader's token is never read, so the result is None.
-            if (!hasExistingValue)
+            // A null token with no existing value reads as None.
+            if (!hasExistingValue && reader.TokenType == JsonToken.Null)
             {
                 return FilterCornerFrequency.None;
             }
