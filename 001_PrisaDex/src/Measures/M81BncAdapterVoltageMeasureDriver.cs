@@ -421,7 +421,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"{VoltageMeasureRangeScpi} {value}");
+                    Write($"{VoltageMeasureRangeScpi} {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                     VoltageMeasureRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
@@ -584,7 +584,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"{CurrentMeasureRangeScpi} {value}");
+                    Write($"{CurrentMeasureRangeScpi} {value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                     CurrentMeasureRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
