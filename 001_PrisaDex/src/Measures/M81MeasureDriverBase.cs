@@ -3633,7 +3633,26 @@ namespace PrisaDex.Measures
                         // result is fetched right away, before the next sleep.
                         if (!ReadRunning)
                         {
-                            double result = ReadResult();
+                            double result;
+                            // ReadResult fetches the mode's own result (RMS in AC, else DC); any other
+                            // segment is fetched by name.
+                            if (querySegment == (LastMeasureMode == MeasureMode.Ac ? "RMS" : "DC"))
+                            {
+                                result = ReadResult();
+                            }
+                            else
+                            {
+                                string[] rawResult = Query(ReadResultScpi + querySegment + "?;*OPC?").Split(';');
+                                if (rawResult.Length < 2)
+                                {
+                                    result = double.NaN;
+                                    Communicator.Write("SYST:ERR:CLE");
+                                }
+                                else
+                                {
+                                    result = rawResult[0].ScpiConvert<double>();
+                                }
+                            }
                             // ReadResult returns NaN when the instrument's reply lacks the *OPC?
                             // part. Here that is treated as a mode mismatch and raised as
                             // InvalidOperationException.
