@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using PrisaDex.MCSPlatform.Scripting.Scripting;
@@ -197,10 +198,10 @@ namespace PrisaDex.Sources
                     simulator.SweepStart = value;
                 }
 
-                // The value is formatted with the current culture. Where the decimal separator is
-                // a comma, the command text carries a comma.
+                // The value is formatted with the invariant culture, so the command text always
+                // uses a period as the decimal separator.
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, StartScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, StartScpi, value);
                 Write(setScpi);
             }
         }
@@ -229,7 +230,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, EndScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, EndScpi, value);
                 Write(setScpi);
             }
         }
@@ -258,7 +259,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, StepScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, StepScpi, value);
                 Write(setScpi);
             }
         }
@@ -329,7 +330,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, DwellScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, DwellScpi, value);
                 Write(setScpi);
             }
         }
@@ -358,7 +359,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, TimeScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, TimeScpi, value);
                 Write(setScpi);
             }
         }
@@ -387,7 +388,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, PointsScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, PointsScpi, value);
                 Write(setScpi);
             }
         }
@@ -495,7 +496,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, UserBlankingDelayScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, UserBlankingDelayScpi, value);
                 Write(setScpi);
             }
         }
@@ -524,7 +525,7 @@ namespace PrisaDex.Sources
                 }
 
                 var fmt = "{0} {1}";
-                var setScpi = string.Format(fmt, InitialDelayScpi, value);
+                var setScpi = string.Format(CultureInfo.InvariantCulture, fmt, InitialDelayScpi, value);
                 Write(setScpi);
             }
         }
