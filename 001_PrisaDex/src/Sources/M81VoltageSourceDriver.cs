@@ -307,7 +307,7 @@ namespace PrisaDex.Sources
                 {
                     // The channel is updated before any read-back, so it shows the requested value
                     // until the periodic query reports the range the instrument actually chose.
-                    this.Write(string.Format("{0} {1}", this.AcVoltageRangeScpi, value));
+                    this.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1}", this.AcVoltageRangeScpi, value));
                     this.AcVoltageRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
