@@ -47,13 +47,13 @@ namespace PrisaDex.Sources
         /// <param name="value">The value being converted</param>
         public object ToType(string value)
         {
-            // Bools are compared against "0" because SCPI cleanup can render values differently;
-            // any text other than "0", "OFF" included, becomes true.
+            // Bools are compared against "0" and "OFF" because SCPI cleanup can render values differently;
+            // any other text becomes true.
             object returnValue;
             // Scpi clean up logic is strict.  0 values get swapped to "OFF"
             // This changes the conversion method for double to xxx value
             if (this.DataItemType == typeof(bool))
-                returnValue = value != "0";
+                returnValue = value != "0" && value != "OFF";
             else if (this.DataItemType == typeof(double))
                 returnValue = value.ScpiConvert<double>();
             else
