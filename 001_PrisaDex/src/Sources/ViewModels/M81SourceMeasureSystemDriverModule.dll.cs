@@ -237,7 +237,6 @@ namespace PrisaDex.Sources.ViewModels
 				bool flag = value == true;
 				ApplyAcVoltageRange = flag;
 				ApplyDcVoltageRange = flag;
-				AutoRangeEnabled = flag;
 				ApplyProtectionLimit = flag;
 				ApplyOutputLimitHigh = flag;
 				ApplyOutputLimitLow = flag;
