@@ -155,11 +155,11 @@ namespace PrisaDex.Sources.ViewModels
         {
             switch (propertyName)
             {
-                // Both the toggle and the driver read-back go through OutputEnabled, so its setter
-                // writes the read-back value back to the driver.
+                // The driver read-back sets the backing field directly, so it is not written back
+                // to the driver; only the toggle goes through the OutputEnabled setter.
                 case nameof(this.model.LastOutputEnabled):
                     {
-                        this.OutputEnabled = this.model.LastOutputEnabled;
+                        this.outputEnabled = this.model.LastOutputEnabled;
                         this.RaisePropertyChanged(nameof(this.OutputEnabled));
                         if (this.OutputEnabled)
                         {
