@@ -54,13 +54,13 @@ public class M81SourceMeasureSystemDriverMonitorViewModel : BindableBase
             // A null name refreshes every bound property.
             this.RaisePropertyChanged(null);
         }
-        catch (InvalidOperationException)
+        catch (InvalidOperationException e)
         {
             // Errors raised during disconnect are expected and ignored. While still connected they
-            // are rethrown.
+            // are reported and the device is disconnected.
             if (this.model.Connected)
             {
-                throw;
+                this.monitorPaneTemplate.ReportMonitorPaneOperationExceptionAndDisconnect(e, "M81 Refresh exception");
             }
         }
         catch (IndexOutOfRangeException)
