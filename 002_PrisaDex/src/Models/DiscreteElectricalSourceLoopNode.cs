@@ -932,7 +932,7 @@ namespace PrisaDex.Models
                 {
                     line = $"{cutoffReadingGlobal.Name} = Abs({InstrumentName}.Read(1000))";
                     loop.LoopCode.Append(line.Indent(scriptBuilder.CurrentIndent));
-                    line = $"If {cutoffReadingGlobal.Name} >= {AmplitudeMeasureCutoffLimit} Then";
+                    line = FormattableString.Invariant($"If {cutoffReadingGlobal.Name} >= {AmplitudeMeasureCutoffLimit} Then");
                     loop.LoopCode.Append(line.Indent(scriptBuilder.CurrentIndent));
                     BuildCutoffForLoopExitCode();
                     loop.LoopCode.AppendLine("End If".Indent(scriptBuilder.CurrentIndent));
@@ -964,7 +964,7 @@ namespace PrisaDex.Models
                 // The callback returns True while the reading is at or below the limit. The inline
                 // check exits on >= and the callback continues on <=, so a reading exactly equal
                 // to the limit behaves differently on the two paths.
-                line = $"Return {cutoffReadingGlobal.Name} <= {AmplitudeMeasureCutoffLimit}";
+                line = FormattableString.Invariant($"Return {cutoffReadingGlobal.Name} <= {AmplitudeMeasureCutoffLimit}");
                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                 scriptBuilder.UnIndent();
                 scriptBuilder.Subroutines.Append("End Function".Indent(scriptBuilder.CurrentIndent));
