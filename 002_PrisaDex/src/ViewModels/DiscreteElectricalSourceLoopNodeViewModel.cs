@@ -600,6 +600,7 @@ namespace PrisaDex.ViewModels
 
 				// Need to raise amplitude starting limit supported
 				RaisePropertyChanged(nameof(AmplitudeMeasureCutoffLimitSupported));
+				RaisePropertyChanged(nameof(EnableAcValueMode));
 				// The cutoff limit needs a device that is both a meter and a source. If the new
 				// instrument is not, the option is switched off rather than left on.
 				if (Model!.UseAmplitudeMeasureCutoffLimit && AmplitudeMeasureCutoffLimitSupported == false)
