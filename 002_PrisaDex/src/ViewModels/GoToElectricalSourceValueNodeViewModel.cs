@@ -127,6 +127,7 @@ namespace PrisaDex.ViewModels
             {
                 Node.InstrumentSourceMode = value;
                 RaisePropertyChanged(nameof(SelectedSourceMode));
+                RaisePropertyChanged(nameof(ElectricalDisplayDigits));
             }
         }
 
@@ -187,6 +188,10 @@ namespace PrisaDex.ViewModels
             Node = (GoToElectricalSourceValueNode)node;
             // Instrument changes on the node rebuild the option lists.
             WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.AddHandler(Model, "PropertyChanged", Node_PropertyChanged);
+            // The option lists are rebuilt for the node's current instrument.
+            BuildAvailableSourceShapes();
+            BuildAvailableSourceModes();
+            BuildAvailableAcValueModes();
             // Validation runs after Node is assigned and the handler is attached.
             Node.ValidateModel();
         }
