@@ -240,9 +240,18 @@ namespace PrisaDex
 
                     this.Log("Connected", Category.Info);
 
-                    // If ApplySettings throws, the base class is already marked as connected, but
-                    // the timer never starts and OnConnectedComplete is never called.
-                    this.ApplySettings();
+                    // If ApplySettings throws, the driver is disconnected again and the exception
+                    // is passed on, so the timer never starts and OnConnectedComplete is never called.
+                    try
+                    {
+                        this.ApplySettings();
+                    }
+                    catch
+                    {
+                        this.Connected = false;
+                        throw;
+                    }
+
                     this.refreshTimer.Start();
                     this.OnConnectedComplete();
                 }
