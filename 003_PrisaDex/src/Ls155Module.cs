@@ -105,6 +105,7 @@ namespace PrisaDex
                 "PrisaDex Ls155 Configuration",
                 description,
                 groupName: "Electrical",
+                subGroupName: Ls155Name,
                 iconImage: nodeImage);
 
             nodeRegistry.Register(configurationNodeInfo);
