@@ -178,21 +178,21 @@ namespace PrisaDex.MeasurementSteps
 
             if (Settings.ApplyMaxCurrent)
             {
-                // Only this value is formatted with the invariant culture; the other numbers use
-                // the current culture, which can emit a comma decimal separator.
+                // Numeric values are formatted with the invariant culture, so the script never
+                // receives a comma decimal separator.
                 AppendLine(FormattableString.Invariant($"{InstrumentName}.CurrentLimit = {Settings.MaxCurrent}"));
             }
             if (Settings.ApplyMaxVoltage)
             {
-                AppendLine($@"{InstrumentName}.VoltageLimit = {Settings.MaxVoltage}");
+                AppendLine(FormattableString.Invariant($@"{InstrumentName}.VoltageLimit = {Settings.MaxVoltage}"));
             }
             if (Settings.ApplyCurrentCompliance)
             {
-                AppendLine($@"{InstrumentName}.CurrentCompliance = {Settings.CurrentCompliance}");
+                AppendLine(FormattableString.Invariant($@"{InstrumentName}.CurrentCompliance = {Settings.CurrentCompliance}"));
             }
             if (Settings.ApplyVoltageCompliance)
             {
-                AppendLine($@"{InstrumentName}.VoltageCompliance = {Settings.VoltageCompliance}");
+                AppendLine(FormattableString.Invariant($@"{InstrumentName}.VoltageCompliance = {Settings.VoltageCompliance}"));
             }
             if (Settings.ApplyAcHighVoltageComplianceEnabled)
             {
@@ -212,7 +212,7 @@ namespace PrisaDex.MeasurementSteps
             }
             if (Settings.ApplyVoltageRange)
             {
-                AppendLine($@"{InstrumentName}.VoltageRange = {Settings.VoltageRange}");
+                AppendLine(FormattableString.Invariant($@"{InstrumentName}.VoltageRange = {Settings.VoltageRange}"));
             }
         }
         public void BuildScriptApplyOutputSettings(StringBuilder subRoutines, ushort currentIndent)
@@ -236,27 +236,27 @@ namespace PrisaDex.MeasurementSteps
             }
             if (Settings.ApplyCurrent)
             {
-                AppendVbLine($@"{InstrumentName}.CurrentAmplitude = {Settings.Current}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.CurrentAmplitude = {Settings.Current}"));
             }
             if (Settings.ApplyVoltage)
             {
-                AppendVbLine($@"{InstrumentName}.VoltageAmplitude = {Settings.Voltage}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.VoltageAmplitude = {Settings.Voltage}"));
             }
             if (Settings.ApplyFrequency)
             {
-                AppendVbLine($@"{InstrumentName}.Frequency = {Settings.Frequency}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.Frequency = {Settings.Frequency}"));
             }
             if (Settings.ApplyCurrentDCOffset)
             {
-                AppendVbLine($@"{InstrumentName}.CurrentDcOffset = {Settings.CurrentDCOffset}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.CurrentDcOffset = {Settings.CurrentDCOffset}"));
             }
             if (Settings.ApplyVoltageDCOffset)
             {
-                AppendVbLine($@"{InstrumentName}.VoltageDcOffset = {Settings.VoltageDCOffset}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.VoltageDcOffset = {Settings.VoltageDCOffset}"));
             }
             if (Settings.ApplyPhase)
             {
-                AppendVbLine($@"{InstrumentName}.Phase = {Settings.Phase}");
+                AppendVbLine(FormattableString.Invariant($@"{InstrumentName}.Phase = {Settings.Phase}"));
             }
             if (Settings.ApplyActiveTerminals)
             {
