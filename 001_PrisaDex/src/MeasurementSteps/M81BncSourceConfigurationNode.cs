@@ -93,9 +93,11 @@ namespace PrisaDex.MeasurementSteps
 				Id = this.Id,
 				Pinned = this.Pinned,
 				Name = this.Name,
-
-				Settings = (PrisaDex.Sources.M81BncAdapterSourceSettings)this.Settings.Copy()
 			};
+
+			copy.ChildModels.Remove(copy.Settings);
+			copy.Settings = (PrisaDex.Sources.M81BncAdapterSourceSettings)this.Settings.Copy();
+			copy.ChildModels.Add(copy.Settings);
 
 			copy.DeviceMetadata.AddRange(this.DeviceMetadata.Copy());
 

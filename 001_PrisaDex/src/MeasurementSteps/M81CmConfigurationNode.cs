@@ -106,8 +106,11 @@ namespace PrisaDex.MeasurementSteps
                 Id = Id,
                 Pinned = Pinned,
                 Name = Name,
-                Settings = (M81CurrentMeasureSettings)Settings.Copy(),
             };
+
+            node.ChildModels.Remove(node.Settings);
+            node.Settings = (M81CurrentMeasureSettings)Settings.Copy();
+            node.ChildModels.Add(node.Settings);
             // Metadata is copied directly, bypassing SelectedInstrument, so HostName is not set on
             // the copy.
             node.DeviceMetadata.AddRange(DeviceMetadata.Copy());

@@ -88,8 +88,11 @@ namespace PrisaDex.MeasurementSteps
                 Id = Id,
                 Pinned = Pinned,
                 Name = Name,
-                Settings = (M81VoltageMeasureSettings)Settings.Copy()
             };
+
+            node.ChildModels.Remove(node.Settings);
+            node.Settings = (M81VoltageMeasureSettings)Settings.Copy();
+            node.ChildModels.Add(node.Settings);
 
             node.DeviceMetadata.AddRange(DeviceMetadata.Copy());
 

@@ -105,8 +105,11 @@ namespace PrisaDex.MeasurementSteps
                 Id = Id,
                 Pinned = Pinned,
                 Name = Name,
-                Settings = (M81VoltageSourceSettings)Settings.Copy(),
             };
+
+            definition.ChildModels.Remove(definition.Settings);
+            definition.Settings = (M81VoltageSourceSettings)Settings.Copy();
+            definition.ChildModels.Add(definition.Settings);
             // Device metadata is added after construction because SelectedInstrument's setter is
             // bypassed, so HostName is not set on the copy.
             definition.DeviceMetadata.AddRange(DeviceMetadata.Copy());
