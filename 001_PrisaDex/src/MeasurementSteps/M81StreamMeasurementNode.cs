@@ -1204,7 +1204,7 @@ namespace PrisaDex.MeasurementSteps
             // from the modules' selected devices.
             copy.SelectedInstrument = SelectedInstrument;
 
-            copy.Validate();
+            copy.ValidateModel();
 
             return copy;
         }

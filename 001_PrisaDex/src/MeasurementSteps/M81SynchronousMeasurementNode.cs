@@ -358,7 +358,7 @@ namespace PrisaDex.MeasurementSteps
             m81Read.MeasurementType = MeasurementType;
 
             // Validation runs on the copy so that its Errors reflect the copied state.
-            m81Read.Validate();
+            m81Read.ValidateModel();
 
             return m81Read;
         }

@@ -99,8 +99,8 @@ namespace PrisaDex.MeasurementSteps
             };
             newNode.DeviceMetadata.AddRange(DeviceMetadata.Copy());
 
-            // Validate is called so that the copy has a current error state before it is returned.
-            newNode.Validate(); //Required to update the title name
+            // The copy is validated so that it has a current error state before it is returned.
+            newNode.ValidateModel(); //Required to update the title name
             return newNode;
         }
 

@@ -818,7 +818,7 @@ namespace PrisaDex.MeasurementSteps.Models
             };
             // The initializer setters validate individually; validating once more confirms the
             // final combined state of the copy.
-            settings.Validate();
+            settings.ValidateModel();
             return settings;
         }
 
