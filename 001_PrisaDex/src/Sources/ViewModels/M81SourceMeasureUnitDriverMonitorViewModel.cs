@@ -143,7 +143,7 @@ namespace PrisaDex.Sources.ViewModels
                 switch (propertyName)
                 {
                     case "LastOutputEnabled":
-                        OutputEnabled = model.LastOutputEnabled;
+                        outputEnabled = model.LastOutputEnabled;
                         RaisePropertyChanged(nameof(OutputEnabled));
                         // The status text depends on whether output is enabled, so it is
                         // recomputed here.

@@ -22,7 +22,7 @@ namespace PrisaDex.Sources.ViewModels
         private readonly M81SourceDriverBase model;
         private readonly IUserPreferences userPreferences;
         
-        private bool outputEnabled;
+        protected bool outputEnabled;
         private bool autoRange;
 
         protected M81SourceMonitorPaneViewModelBase(M81SourceDriverBase driver, IMonitorPaneTemplate monitorPaneTemplate, IUserPreferences userPreferences)
