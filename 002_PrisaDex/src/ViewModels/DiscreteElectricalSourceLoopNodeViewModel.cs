@@ -400,6 +400,11 @@ namespace PrisaDex.ViewModels
 			// When the model is set, we want to subscribe to the property change event
 			WeakEventManager<System.ComponentModel.INotifyPropertyChanged, System.ComponentModel.PropertyChangedEventArgs>.AddHandler(Model, nameof(Model.PropertyChanged), Node_PropertyChanged);
 
+			// The option lists are rebuilt for the model's current instrument.
+			BuildAvailableSourceShapes();
+			BuildAvailableLoopParameters();
+			BuildAvailableSourceModes();
+
             // Revalidate model so that errors request are raised
             Model.ValidateModel();
         }

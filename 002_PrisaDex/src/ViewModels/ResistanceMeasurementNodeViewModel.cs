@@ -124,6 +124,8 @@ namespace PrisaDex.ViewModels
             base.SetModel(node);
             Node = (ResistanceMeasurementNode)node;
             WeakEventManager<INotifyPropertyChanged, PropertyChangedEventArgs>.AddHandler(Node, "PropertyChanged", Node_PropertyChanged);
+            // The source mode options are rebuilt for the node's current source.
+            BuildAvailableSourceModes();
             // The region and manager are assigned before LoadResultsTabs, which displays the tabs
             // into that region.
             Node.ResultsTabManager.ResultRegion = RegionManager.Regions["NodeWorkspaceRegion"];
