@@ -197,7 +197,7 @@ namespace PrisaDex
                     return;
                 }
 
-                Write($"TRAC:RATE {value}");
+                Write(FormattableString.Invariant($"TRAC:RATE {value}"));
             }
         }
 

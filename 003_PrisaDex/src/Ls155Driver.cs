@@ -322,7 +322,7 @@ namespace PrisaDex
                     value = MathHelper.FromRms(value);
                 }
 
-                this.Write($"SOURce:VOLTage {value}");
+                this.Write(FormattableString.Invariant($"SOURce:VOLTage {value}"));
             }
         }
 
@@ -367,7 +367,7 @@ namespace PrisaDex
                     value = MathHelper.FromRms(value);
                 }
 
-                this.Write($"SOURce:CURRent {value}");
+                this.Write(FormattableString.Invariant($"SOURce:CURRent {value}"));
             }
         }
 
@@ -397,7 +397,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:FREQuency {value}");
+                this.Write(FormattableString.Invariant($"SOURce:FREQuency {value}"));
             }
         }
 
@@ -427,7 +427,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:PHASe {value}");
+                this.Write(FormattableString.Invariant($"SOURce:PHASe {value}"));
             }
         }
 
@@ -492,7 +492,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:CURRent:RANGe {value}");
+                this.Write(FormattableString.Invariant($"SOURce:CURRent:RANGe {value}"));
             }
         }
 
@@ -522,7 +522,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:VOLTage:RANGe {value}");
+                this.Write(FormattableString.Invariant($"SOURce:VOLTage:RANGe {value}"));
             }
         }
 
@@ -550,7 +550,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:CURRent:LIMit {value}");
+                this.Write(FormattableString.Invariant($"SOURce:CURRent:LIMit {value}"));
             }
         }
 
@@ -578,7 +578,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:VOLTage:LIMit {value}");
+                this.Write(FormattableString.Invariant($"SOURce:VOLTage:LIMit {value}"));
             }
         }
 
@@ -610,7 +610,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:VOLTage:PROTection {value}");
+                this.Write(FormattableString.Invariant($"SOURce:VOLTage:PROTection {value}"));
             }
         }
 
@@ -638,7 +638,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:CURRent:PROTection {value}");
+                this.Write(FormattableString.Invariant($"SOURce:CURRent:PROTection {value}"));
             }
         }
 
@@ -700,7 +700,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:CURRent:OFFSet {value}");
+                this.Write(FormattableString.Invariant($"SOURce:CURRent:OFFSet {value}"));
             }
         }
 
@@ -730,7 +730,7 @@ namespace PrisaDex
                     return;
                 }
 
-                this.Write($"SOURce:VOLTage:OFFSet {value}");
+                this.Write(FormattableString.Invariant($"SOURce:VOLTage:OFFSet {value}"));
             }
         }
 

@@ -133,7 +133,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"{RangeScpi} {value}");
+                    Write(FormattableString.Invariant($"{RangeScpi} {value}"));
                     RangeDataChannel.UpdateCurrentValue(value);
                 }
             }
@@ -313,7 +313,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"{VoltageAmplitudeScpi} {value}");
+                    Write(FormattableString.Invariant($"{VoltageAmplitudeScpi} {value}"));
                     VoltageAmplitudeDataChannel.UpdateCurrentValue(value);
                 }
             }

@@ -456,7 +456,7 @@ namespace PrisaDex.Measures
                     return;
                 }
 
-                Write(AveragingTimeScpi + " " + value);
+                Write(AveragingTimeScpi + " " + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
         }
 
@@ -871,7 +871,7 @@ namespace PrisaDex.Measures
                     return;
                 }
 
-                Write($"{ModuleScpiAddress}:LIA:DPH {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:LIA:DPH {value}"));
             }
         }
 
@@ -909,7 +909,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"{LiaTimeConstantScpi} {value}");
+                    Write(FormattableString.Invariant($"{LiaTimeConstantScpi} {value}"));
                     LockInTimeConstantDataChannel.UpdateCurrentValue(value);
                 }
             }
@@ -1961,7 +1961,7 @@ namespace PrisaDex.Measures
                     return;
                 }
 
-                Write($"CALC:{ModuleScpiAddress}:RES:DC:REL:BAS {value}");
+                Write(FormattableString.Invariant($"CALC:{ModuleScpiAddress}:RES:DC:REL:BAS {value}"));
             }
         }
 
@@ -2066,7 +2066,7 @@ namespace PrisaDex.Measures
                 }
                 else
                 {
-                    Write($"CALC:{ModuleScpiAddress}:RES:RANG {value}");
+                    Write(FormattableString.Invariant($"CALC:{ModuleScpiAddress}:RES:RANG {value}"));
                     ResistanceRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
@@ -2427,7 +2427,7 @@ namespace PrisaDex.Measures
                     return;
                 }
 
-                Write($"CALC:{ModuleScpiAddress}:RES:OTIM:REQ {value}");
+                Write(FormattableString.Invariant($"CALC:{ModuleScpiAddress}:RES:OTIM:REQ {value}"));
             }
         }
 

@@ -80,7 +80,7 @@ namespace PrisaDex.Measures
                     return;
                 }
 
-                Write($"{RangeScpi} {value}");
+                Write(System.FormattableString.Invariant($"{RangeScpi} {value}"));
                 RangeDataChannel.UpdateCurrentValue(value);
             }
         }

@@ -191,7 +191,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                this.Write($"{this.RangeScpi} {value}");
+                this.Write(FormattableString.Invariant($"{this.RangeScpi} {value}"));
                 this.CurrentRangeDataChannel.UpdateCurrentValue(value);
             }
         }

@@ -339,7 +339,7 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    Write($"{FrequencyScpi} {value}");
+                    Write(FormattableString.Invariant($"{FrequencyScpi} {value}"));
                 }
             }
         }
@@ -448,7 +448,7 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    Write($"{PhaseScpi} {value}");
+                    Write(FormattableString.Invariant($"{PhaseScpi} {value}"));
                 }
             }
         }
@@ -504,7 +504,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022021701, nameof(OutputLimitHigh));
 
-                Write($"{ModuleScpiAddress}:{SourceTypeScpiParameter}:LIM:HIGH {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:{SourceTypeScpiParameter}:LIM:HIGH {value}"));
             }
         }
 
@@ -546,7 +546,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022021701, nameof(OutputLimitLow));
 
-                Write($"{ModuleScpiAddress}:{SourceTypeScpiParameter}:LIM:LOW {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:{SourceTypeScpiParameter}:LIM:LOW {value}"));
             }
         }
 
@@ -590,7 +590,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2023013100, nameof(ProtectionLimitHigh));
 
-                Write($"{ModuleScpiAddress}:{OppositeSourceTypeScpiParameter}:PROT:HIGH {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:{OppositeSourceTypeScpiParameter}:PROT:HIGH {value}"));
             }
         }
 
@@ -632,7 +632,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2023013100, nameof(ProtectionLimitLow));
 
-                Write($"{ModuleScpiAddress}:{OppositeSourceTypeScpiParameter}:PROT:LOW {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:{OppositeSourceTypeScpiParameter}:PROT:LOW {value}"));
             }
         }
 
@@ -695,7 +695,7 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    Write($"{ModuleScpiAddress}:DCYC {value}");
+                    Write(FormattableString.Invariant($"{ModuleScpiAddress}:DCYC {value}"));
                 }
             }
         }
@@ -729,7 +729,7 @@ namespace PrisaDex.Sources
                 }
 
                 var scpiCommand = GetAmplitudeScpi(Shape);
-                Write($"{scpiCommand} {value}");
+                Write(FormattableString.Invariant($"{scpiCommand} {value}"));
             }
         }
 
@@ -756,7 +756,7 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    Write($"{DcOffsetScpi} {value}");
+                    Write(FormattableString.Invariant($"{DcOffsetScpi} {value}"));
                 }
             }
         }

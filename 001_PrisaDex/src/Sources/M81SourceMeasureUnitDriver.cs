@@ -277,7 +277,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                Write($"{ModuleScpiAddress}:CURR:PROT {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:CURR:PROT {value}"));
             }
         }
 
@@ -355,7 +355,7 @@ namespace PrisaDex.Sources
                 var suffix = GetRmsOrPeakScpi(Shape);
                 var scpi = $"{ModuleScpiAddress}:VOLT:LEV:AMPL:{ suffix }";
 
-                Write($"{scpi} {value}");
+                Write(FormattableString.Invariant($"{scpi} {value}"));
                 VoltageAmplitudeDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -392,7 +392,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                Write($"{VoltageDcOffsetScpi} {value}");
+                Write(FormattableString.Invariant($"{VoltageDcOffsetScpi} {value}"));
                 VoltageDcOffsetDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -431,7 +431,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022_02_17_01, nameof(VoltageProtectionLimitHigh));
 
-                Write($"{ModuleScpiAddress}:VOLT:PROT:HIGH {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:VOLT:PROT:HIGH {value}"));
             }
         }
 
@@ -467,7 +467,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022_02_17_01, nameof(VoltageProtectionLimitLow));
 
-                Write($"{ModuleScpiAddress}:VOLT:PROT:LOW {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:VOLT:PROT:LOW {value}"));
             }
         }
 
@@ -551,7 +551,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                Write($"{VoltageSourceRangeScpi} {value}");
+                Write(FormattableString.Invariant($"{VoltageSourceRangeScpi} {value}"));
                 VoltageSourceRangeDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -597,7 +597,7 @@ namespace PrisaDex.Sources
                 var suffix = GetRmsOrPeakScpi(Shape);
                 var scpi = $"{ModuleScpiAddress}:CURR:LEV:AMPL:{ suffix }";
 
-                Write($"{scpi} {value}");
+                Write(FormattableString.Invariant($"{scpi} {value}"));
                 CurrentAmplitudeDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -631,7 +631,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                Write($"{CurrentDcOffsetScpi} {value}");
+                Write(FormattableString.Invariant($"{CurrentDcOffsetScpi} {value}"));
                 CurrentDcOffsetDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -668,7 +668,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022_02_17_01, nameof(CurrentProtectionLimitHigh));
 
-                Write($"{ModuleScpiAddress}:CURR:PROT:HIGH {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:CURR:PROT:HIGH {value}"));
             }
         }
 
@@ -704,7 +704,7 @@ namespace PrisaDex.Sources
 
                 ThrowIfVersionLess(2022_02_17_01, nameof(CurrentProtectionLimitLow));
 
-                Write($"{ModuleScpiAddress}:CURR:PROT:LOW {value}");
+                Write(FormattableString.Invariant($"{ModuleScpiAddress}:CURR:PROT:LOW {value}"));
             }
         }
 
@@ -736,7 +736,7 @@ namespace PrisaDex.Sources
                     return;
                 }
 
-                Write($"{CurrentSourceRangeScpi} {value}");
+                Write(FormattableString.Invariant($"{CurrentSourceRangeScpi} {value}"));
                 CurrentRangeDataChannel.UpdateCurrentValue(value);
             }
         }
@@ -1154,7 +1154,7 @@ namespace PrisaDex.Sources
                 // WORKAROUND: This is to work around a bug in the firmware.
                 // It introduces a blocking behavior so the platform should
                 // be careful to use this driver in an async-manner.
-                var response = Query($":{ReadbackAveragingScpi} {value};*OPC?");
+                var response = Query(FormattableString.Invariant($":{ReadbackAveragingScpi} {value};*OPC?"));
             }
         }
 

@@ -196,9 +196,9 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    // The value is formatted with the current culture, so a culture that uses a
-                    // comma decimal separator would send a comma to the instrument.
-                    this.Write(string.Format(
+                    // The value is formatted with the invariant culture, so the command text always
+                    // uses a period as the decimal separator.
+                    this.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                                     "{0}:CURR:PROT {1}",
                                     this.ModuleScpiAddress,
                                     value));
@@ -341,7 +341,7 @@ namespace PrisaDex.Sources
                 }
                 else
                 {
-                    this.Write(string.Format("{0} {1}", this.DcVoltageRangeScpi, value));
+                    this.Write(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} {1}", this.DcVoltageRangeScpi, value));
                     this.DcVoltageRangeDataChannel.UpdateCurrentValue(value);
                 }
             }
