@@ -401,7 +401,7 @@ namespace PrisaDex.MeasurementSteps
             // otherwise the instrument keeps whatever time it had.
             if (ObservationEnable)
             {
-                scriptLine = $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.RequestedResistanceObservationTime)} = {ObservationTime}";
+                scriptLine = FormattableString.Invariant($"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.RequestedResistanceObservationTime)} = {ObservationTime}");
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
             }
 
@@ -409,7 +409,7 @@ namespace PrisaDex.MeasurementSteps
             // a fixed range, which is also why the default range is NaN.
             scriptLine = double.IsNaN(MeasureRange) 
                 ? $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceAutoRangeEnabled)} = {true.ToVb()}" 
-                : $"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceRange)} = {MeasureRange}";
+                : FormattableString.Invariant($"{MeasureModuleScriptName}.{nameof(IM81MeasureDriverBase.ResistanceRange)} = {MeasureRange}");
             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(scriptLine, scriptBuilder.CurrentIndent));
 
             scriptBuilder.Subroutines.AppendLine();

@@ -1587,7 +1587,7 @@ namespace PrisaDex.MeasurementSteps
                         // the line frequency multiplied by the snapped sampling time. For example,
                         // 60 Hz times 0.001 s gives 0.06 PLC, so each reading is averaged over
                         // exactly one sample period.
-                        var nplcVar = new VariableInfo("Nplc", nameof(DataType.Double), $"{HostInstrumentName}.{nameof(M81SourceMeasureSystemDriver.LineFrequency)} * {EffectiveSamplingTimeInSeconds}", isInternalVariable: true);
+                        var nplcVar = new VariableInfo("Nplc", nameof(DataType.Double), FormattableString.Invariant($"{HostInstrumentName}.{nameof(M81SourceMeasureSystemDriver.LineFrequency)} * {EffectiveSamplingTimeInSeconds}"), isInternalVariable: true);
                         scriptBuilder.Subroutines.Append(nplcVar.BuildCode((int)scriptBuilder.CurrentIndent));
                         var line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ConfigureDcMeasurement)}({nplcVar.Name})";
                         scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
@@ -2040,7 +2040,7 @@ namespace PrisaDex.MeasurementSteps
                 line = $"\"{magnitudeColumnInfo.Name}\", ";
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
 
-                line = $"{EffectiveSamplingTimeInSeconds}, ";
+                line = FormattableString.Invariant($"{EffectiveSamplingTimeInSeconds}, ");
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
 
                 line = $"{numberOfRows}, ";
@@ -2078,10 +2078,10 @@ namespace PrisaDex.MeasurementSteps
                             switch (MeasureFunction)
                             {
                                 case MCSPlatformCommon.Drivers.MeasureFunction.Voltage:
-                                    line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.VoltageMeasureRange)} = {VoltageRange}";
+                                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.VoltageMeasureRange)} = {VoltageRange}");
                                     break;
                                 case MCSPlatformCommon.Drivers.MeasureFunction.Current:
-                                    line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentMeasureRange)} = {CurrentRange}";
+                                    line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.CurrentMeasureRange)} = {CurrentRange}");
                                     break;
                                 default:
                                     throw new ArgumentOutOfRangeException();
@@ -2096,14 +2096,14 @@ namespace PrisaDex.MeasurementSteps
                             line = $"{InstrumentName}.AutoRangeEnabled = {false.ToVb()}";
                             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
 
-                            line = $"{InstrumentName}.Range = {CurrentRange}";
+                            line = FormattableString.Invariant($"{InstrumentName}.Range = {CurrentRange}");
                             scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
                             break;
                         case IM81VoltageMeasureDriver _:
                             line = $"{InstrumentName}.AutoRangeEnabled = {false.ToVb()}";
                             scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
 
-                            line = $"{InstrumentName}.Range = {VoltageRange}";
+                            line = FormattableString.Invariant($"{InstrumentName}.Range = {VoltageRange}");
                             scriptBuilder.Subroutines.AppendLine(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
                             break;
                     }
@@ -2517,7 +2517,7 @@ namespace PrisaDex.MeasurementSteps
                 // The callback divides each streamed value by the external preamplifier gain, so
                 // the stored values are referred back to the input. For example, a 100 gain turns
                 // 1 V into 0.01 V.
-                line = $"Return value / {EffectiveExternalPreAmpGain}";
+                line = FormattableString.Invariant($"Return value / {EffectiveExternalPreAmpGain}");
                 scriptBuilder.Subroutines.Append(ScriptHelpers.Indent(line, (int)scriptBuilder.CurrentIndent));
 
                 scriptBuilder.UnIndent();

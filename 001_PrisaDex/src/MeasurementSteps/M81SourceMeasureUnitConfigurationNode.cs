@@ -434,7 +434,7 @@ namespace PrisaDex.MeasurementSteps
 
             if (MeasureSettings.ApplyReadTimeoutInSeconds)
             {
-                line = $"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}";
+                line = FormattableString.Invariant($"{InstrumentName}.{nameof(M81SourceMeasureUnitDriver.ReadTimeoutInSeconds)} = {MeasureSettings.ReadTimeoutInSeconds}");
 
                 sb.Append(line.Indent(currentIndent));
             }

@@ -2055,7 +2055,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.FixedIntervalVoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.FixedIntervalVoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2063,7 +2063,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".SourceAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.VoltageSourceRange = {sm.FixedIntervalVoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.VoltageSourceRange = {sm.FixedIntervalVoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
 
@@ -2077,7 +2077,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.FixedIntervalCurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.FixedIntervalCurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2085,7 +2085,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".SourceAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.CurrentSourceRange = {sm.FixedIntervalCurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.CurrentSourceRange = {sm.FixedIntervalCurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
 
@@ -2124,7 +2124,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.VoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.VoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2132,7 +2132,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".SourceAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.VoltageSourceRange = {sm.VoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.VoltageSourceRange = {sm.VoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                     }
@@ -2160,7 +2160,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.CurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.CurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2168,7 +2168,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".SourceAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.CurrentSourceRange = {sm.CurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.CurrentSourceRange = {sm.CurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                     }
@@ -2211,7 +2211,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + $".AutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.VoltageRange}";
+                                line = FormattableString.Invariant($"{name}.{nameof(M81VoltageSourceDriver.DcVoltageRange)} = {sm.VoltageRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                             else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2219,7 +2219,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + ".SourceAutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.VoltageSourceRange = {sm.VoltageRange}";
+                                line = FormattableString.Invariant($"{name}.VoltageSourceRange = {sm.VoltageRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                         }
@@ -2247,7 +2247,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + $".AutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.CurrentRange}";
+                                line = FormattableString.Invariant($"{name}.{nameof(M81BcsBalancedCurrentSourceDriver.CurrentRange)} = {sm.CurrentRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                             else if (sm.SelectedSweepDevice.Device is M81SourceMeasureUnitDriver)
@@ -2255,7 +2255,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + ".SourceAutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.CurrentSourceRange = {sm.CurrentRange}";
+                                line = FormattableString.Invariant($"{name}.CurrentSourceRange = {sm.CurrentRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                         }
@@ -2380,7 +2380,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.FixedIntervalVoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.FixedIntervalVoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2388,7 +2388,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".MeasureAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.VoltageMeasureRange = {mm.FixedIntervalVoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.VoltageMeasureRange = {mm.FixedIntervalVoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
 
@@ -2402,7 +2402,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.FixedIntervalCurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.FixedIntervalCurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2410,7 +2410,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".MeasureAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.CurrentMeasureRange = {mm.FixedIntervalCurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.CurrentMeasureRange = {mm.FixedIntervalCurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
 
@@ -2449,7 +2449,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.VoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.VoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2457,7 +2457,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".MeasureAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.VoltageMeasureRange = {mm.VoltageRange}";
+                                            line = FormattableString.Invariant($"{name}.VoltageMeasureRange = {mm.VoltageRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                     }
@@ -2485,7 +2485,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + $".AutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.CurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.CurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                         else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2493,7 +2493,7 @@ namespace PrisaDex.MeasurementSteps
                                             line = name + ".MeasureAutoRangeEnabled = False";
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                            line = $"{name}.CurrentMeasureRange = {mm.CurrentRange}";
+                                            line = FormattableString.Invariant($"{name}.CurrentMeasureRange = {mm.CurrentRange}");
                                             scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                                         }
                                     }
@@ -2536,7 +2536,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + ".AutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.VoltageRange}";
+                                line = FormattableString.Invariant($"{name}.{nameof(M81VoltageMeasureDriver.Range)} = {mm.VoltageRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                             else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2544,7 +2544,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + $".MeasureAutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.VoltageMeasureRange = {mm.VoltageRange}";
+                                line = FormattableString.Invariant($"{name}.VoltageMeasureRange = {mm.VoltageRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                         }
@@ -2572,7 +2572,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + ".AutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.CurrentRange}";
+                                line = FormattableString.Invariant($"{name}.{nameof(M81CurrentMeasureDriver.Range)} = {mm.CurrentRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                             else if (mm.SelectedMeasureDevice.Device is M81SourceMeasureUnitDriver)
@@ -2580,7 +2580,7 @@ namespace PrisaDex.MeasurementSteps
                                 line = name + $".MeasureAutoRangeEnabled = False";
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
 
-                                line = $"{name}.CurrentMeasureRange = {mm.CurrentRange}";
+                                line = FormattableString.Invariant($"{name}.CurrentMeasureRange = {mm.CurrentRange}");
                                 scriptBuilder.Subroutines.Append(line.Indent(scriptBuilder.CurrentIndent));
                             }
                         }

@@ -208,7 +208,7 @@ namespace PrisaDex.MeasurementSteps
 
             if (Settings.ApplyCurrentRange)
             {
-                AppendLine($@"{InstrumentName}.CurrentRange = {Settings.CurrentRange}");
+                AppendLine(FormattableString.Invariant($@"{InstrumentName}.CurrentRange = {Settings.CurrentRange}"));
             }
             if (Settings.ApplyVoltageRange)
             {
@@ -283,11 +283,11 @@ namespace PrisaDex.MeasurementSteps
             }
             if (Settings.ApplyCurrentAtFinish)
             {
-                AppendLine($"{InstrumentName}.CurrentAmplitude = {Settings.CurrentAtFinish}");
+                AppendLine(FormattableString.Invariant($"{InstrumentName}.CurrentAmplitude = {Settings.CurrentAtFinish}"));
             }
             if (Settings.ApplyVoltageAtFinish)
             {
-                AppendLine($"{InstrumentName}.VoltageAmplitude = {Settings.VoltageAtFinish}");
+                AppendLine(FormattableString.Invariant($"{InstrumentName}.VoltageAmplitude = {Settings.VoltageAtFinish}"));
             }
         }
 
