@@ -161,6 +161,7 @@ namespace PrisaDex.Tests
                 "CM1.VoltageAmplitude = electricalSourceLoopIndex_1", "electricalSourceLoopLastCurrentReading_1 = Abs(CM1.Read(1000))",
                 "If electricalSourceLoopLastCurrentReading_1 >= 0.001 Then", "Exit For", "End If",
                 "Call DoDCElectricalMeasurement_1_1(electricalSourceLoopIndex_1, electricalSourceLoopLastCurrentReading_1)");
+            Assert.Contains("If electricalSourceLoopLastCurrentReading_1 >= 0.001 Then", Lines(TestHost.InCommaCulture(() => new ScriptBuilder().Build(loop))));
             Assert.Equal(new[] { "Voltage Amplitude Setpoint (V)", "Measured Loop Current (A)", "Voltage (V)" }, builder.MeasurementResultsMetadata.Single().Columns.Select(c => c.Header));
         }
 

@@ -60,6 +60,18 @@ namespace PrisaDex.Tests
             driver.Connected = false;
             Assert.Null(driver.Simulator);
             Assert.Throws<InstrumentCommunicationException>(() => driver.CurrentAmplitude);
+
+            // A setting that a unit without AC can't take fails the connect and leaves the driver disconnected, so it connects again.
+            var dcOnly = (Ls155Driver)host.Drivers.CreateWithDefaultSettings("Ls155", "Source2");
+            var settings = (Ls155Settings)dcOnly.Settings;
+            ((MCSPlatformCommon.Settings.SimulatorSettings)settings.SupportedInterfaces[0]).SimulatedCommands["*IDN?"] = "LSCI,155";
+            settings.ApplyOutputShape = true;
+            settings.OutputShape = SourceShape.Sine;
+            Assert.Throws<InvalidOperationException>(() => dcOnly.Connected = true);
+            Assert.False(dcOnly.Connected);
+            settings.ApplyOutputShape = false;
+            dcOnly.Connected = true;
+            Assert.Equal(SourceShape.Dc, dcOnly.Shape);
         }
 
         [Fact]
@@ -257,6 +269,7 @@ namespace PrisaDex.Tests
             Assert.Contains("Call ConfigureLs155_2_1()", builder.NodeCode.ToString());
             string[] lines = builder.Subroutines.ToString().Split(Environment.NewLine).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
             Assert.Equal(new[] { "Sub ConfigureLs155_2_1()", "Source1.Shape = SourceShape.Sine", "Source1.VoltageLimit = 50", "Source1.CurrentRange = 0.001", "End Sub" }, lines);
+            Assert.Equal(new ScriptBuilder().Build(node), TestHost.InCommaCulture(() => new ScriptBuilder().Build(node)));
 
             var copy = node.Copy();
             Assert.True(node.Equals(copy));

@@ -392,6 +392,15 @@ namespace PrisaDex.Tests
 
             m.HaltMeasurement();
             Assert.Equal((false, 0), (m.IsStreaming, m.StreamDataCount));
+
+            // Firmware from before the sweep commands has no sweep to abort, and a halt still stops its stream.
+            using var older = new M81();
+            older.Driver.Settings.SupportedInterfaces.OfType<SimulatorSettings>().Single().SimulatedCommands["*IDN?"] = "LSCI,M81-SSM,1,1.0.2022091600";
+            var o = older.Connect().Driver;
+            o.CreateStream(20, "MDC,1");
+            o.StartStream();
+            o.HaltMeasurement();
+            Assert.Equal((false, 0), (o.IsStreaming, o.StreamDataCount));
         }
 
         [Fact]
@@ -442,6 +451,7 @@ namespace PrisaDex.Tests
             }
 
             Assert.Equal((typeof(bool), 1, DataType.Boolean), (M81DataItems.LookupType("MOVerload"), new StreamDataItem("MOVerload", 1).NumberOfBytes, new StreamDataItem("MOV", 1).DataItemDataType));
+            Assert.Equal(new object[] { false, false, true }, new[] { "0", "OFF", "1" }.Select(text => new StreamDataItem("MOV", 1).ToType(text)));
             Assert.Equal((typeof(float), 4), (M81DataItems.LookupType("sra"), M81DataItems.LookupSize(typeof(float))));
             Assert.Equal((typeof(double), "M3 ϴ"), (M81DataItems.LookupType("MTHeta"), new StreamDataItem("MTHeta", 3).ColumnName));
             Assert.Throws<ArgumentException>(() => M81DataItems.LookupType("MZZ"));

@@ -47,7 +47,7 @@ namespace PrisaDex.Tests
         [Fact]
         public void ConnectingTheM81ConnectsItsModulesBuildsTheStatusQueryAndPollsThem()
         {
-            var (host, _) = Start();
+            var (host, writes) = Start();
             var m81 = AddM81(host);
             var vs = AddModule<M81VoltageSourceDriver>(host, "M81Vs", "Source 1");
             var bcs = AddModule<M81BcsBalancedCurrentSourceDriver>(host, "M81Bcs", "Source 2");
@@ -71,6 +71,12 @@ namespace PrisaDex.Tests
             m81.UpdateModuleStatus();
             Assert.True(vs.LastOutputEnabled);
             Assert.Equal(AcValueMode.Rms, vs.LastAcValueMode);
+
+            // The simulated M81's own settings go to its simulator and write nothing.
+            m81.DigitalOutput = 5;
+            m81.SweepInitiateOnStream = true;
+            Assert.Equal((5, true), (m81.DigitalOutput, m81.SweepInitiateOnStream));
+            Assert.Empty(writes);
 
             m81.Connected = false;
             m81B.Connected = false;

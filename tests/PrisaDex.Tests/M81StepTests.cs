@@ -117,6 +117,9 @@ namespace PrisaDex.Tests
 
             spoil(node);
             Assert.Contains(message, Messages(node));
+            Node copy = node.CopyNode();
+            copy.ChildModels.ToList().ForEach(c => c.ValidateModel());
+            Assert.Contains(message, Messages(copy));
         }
 
         [Fact]
@@ -536,6 +539,7 @@ namespace PrisaDex.Tests
             sequence.Nodes.Add(LoadSignalAnalysis());
             sequence.Nodes.AddRange(configured);
             string script = new ScriptBuilder().Build(sequence.Nodes.ToArray());
+            Assert.Equal(script, TestHost.InCommaCulture(() => new ScriptBuilder().Build(sequence.Nodes.ToArray())));
 
             var loaded = TestHost.SaveAndLoad(sequence);
             Assert.Equal(sequence.Nodes.Count, loaded.Nodes.Count);
@@ -608,6 +612,8 @@ namespace PrisaDex.Tests
             Assert.Empty(Errors(d.M81A, SweepStreamStepMode.MeasurementStream, 600));
             Assert.Equal(new[] { "VM1: Averaging time per sample must be between 0.01 and 600 NPLCs." }, Errors(d.M81A, SweepStreamStepMode.MeasurementStream, 0.005));
             Assert.Empty(Errors(d.M81A, SweepStreamStepMode.SweptMeasurementStream, 0.005));
+            var invalid = new M81MeasureModuleSettings { SelectedMeasureDevice = new DeviceInfo(d.Vm), SweepStreamStepMode = SweepStreamStepMode.MeasurementStream, AveragingTimeInNplc = 0.005 };
+            Assert.Contains("VM1: Averaging time per sample must be between 0.01 and 600 NPLCs.", invalid.Copy().Errors.Select(e => e.ErrorMessage));
             Assert.Equal(new[] { "The selected measure module: VM1, must be connected to the selected M81 device: M81B." }, Errors(d.M81B, SweepStreamStepMode.SweptMeasurementStream, 1));
         }
 

@@ -36,6 +36,21 @@ namespace PrisaDex.Tests
             return (T)serializer.ReadObject(stream);
         }
 
+        /// <summary>What the call gives under a culture whose decimal separator is a comma.</summary>
+        public static T InCommaCulture<T>(System.Func<T> call)
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         /// <summary>Saves and loads a sequence as the host does, with the known types the modules registered.</summary>
         public static PrisaDex.MCSPlatform.Sequence.Models.ProfileSequence SaveAndLoad(PrisaDex.MCSPlatform.Sequence.Models.ProfileSequence sequence)
         {
