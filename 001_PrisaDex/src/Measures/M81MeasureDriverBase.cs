@@ -291,7 +291,16 @@ namespace PrisaDex.Measures
 
                     // Saved settings are applied before OnConnectedComplete, so the rest of the
                     // platform sees the configured state.
-                    ApplySettings();
+                    try
+                    {
+                        ApplySettings();
+                    }
+                    catch
+                    {
+                        // A setting that fails leaves the module disconnected again.
+                        Connected = false;
+                        throw;
+                    }
                     OnConnectedComplete();
                 }
                 else

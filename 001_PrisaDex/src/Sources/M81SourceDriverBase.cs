@@ -94,7 +94,16 @@ namespace PrisaDex.Sources
                     }
                     // The monitor pane makes the data channels; a device connected without one gets them here.
                     if (DataChannels.Count == 0) InstantiateDataChannels();
-                    ApplySettings();
+                    try
+                    {
+                        ApplySettings();
+                    }
+                    catch
+                    {
+                        // A setting that fails leaves the module disconnected again.
+                        Connected = false;
+                        throw;
+                    }
                     OnConnectedComplete();
                 }
                 else

@@ -210,7 +210,16 @@ namespace PrisaDex.Sources
                     // ApplySettings writes SourceMode first. Later steps depend on LastSourceMode,
                     // which decides the SCPI parameter and which range and limit properties are
                     // used.
-                    ApplySettings();
+                    try
+                    {
+                        ApplySettings();
+                    }
+                    catch
+                    {
+                        // A setting that fails leaves the module disconnected again.
+                        Connected = false;
+                        throw;
+                    }
 
                     OnConnectedComplete();
                 }
