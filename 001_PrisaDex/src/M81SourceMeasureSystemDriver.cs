@@ -351,14 +351,14 @@ namespace PrisaDex
             get
             {
                 ThrowIfNotConnected();
-                ThrowIfVersionLess( 2023031000 );
+                ThrowIfVersionLess( M81SourceSweepApi.SweepBaseFirmwareVersion );
 
                 return IsSimulated ? Simulator.SweepInitiateOnStream : ScpiUtilities.FromScpi(Query("SWE:INIT:TRAC?"));
             }
             set
             {
                 ThrowIfNotConnected();
-                ThrowIfVersionLess( 2023031000 );
+                ThrowIfVersionLess( M81SourceSweepApi.SweepBaseFirmwareVersion );
 
                 if( IsSimulated )
                 {
@@ -1232,7 +1232,7 @@ namespace PrisaDex
         public void SweepInitiate()
         {
             ThrowIfNotConnected();
-            ThrowIfVersionLess( 2023031000 );
+            ThrowIfVersionLess( M81SourceSweepApi.SweepBaseFirmwareVersion );
 
             if( IsSimulated )
             {
@@ -1250,7 +1250,7 @@ namespace PrisaDex
         public void SweepAbort()
         {
             ThrowIfNotConnected();
-            ThrowIfVersionLess( 2023031000 );
+            ThrowIfVersionLess( M81SourceSweepApi.SweepBaseFirmwareVersion );
 
             if( IsSimulated )
             {
@@ -1444,7 +1444,7 @@ namespace PrisaDex
             void AbortAnySourceSweepsInProgress()
             {
                 // Older firmware has no sweep commands, so sweep abort is skipped there.
-                if( FirmwareVersion < 2023031000 )
+                if( FirmwareVersion < M81SourceSweepApi.SweepBaseFirmwareVersion )
                 {
                     return;
                 }
@@ -1461,7 +1461,7 @@ namespace PrisaDex
             }
 
             // Older firmware has no sweep commands, so sweep abort is skipped there.
-            if( FirmwareVersion < 2023031000 )
+            if( FirmwareVersion < M81SourceSweepApi.SweepBaseFirmwareVersion )
             {
                 return;
             }
@@ -1484,7 +1484,7 @@ namespace PrisaDex
                 if( ! string.IsNullOrEmpty(finishOperationDescription) )
                     finishOperationDescription += ", ";
 
-                finishOperationDescription += $"Abort source parameter sweep (requires M81 firmware version: {2023031000} or greater)";
+                finishOperationDescription += $"Abort source parameter sweep (requires M81 firmware version: {M81SourceSweepApi.SweepBaseFirmwareVersion} or greater)";
             }
 
             if( string.IsNullOrEmpty(finishOperationDescription) )

@@ -20,7 +20,7 @@ public sealed class M81SourceMeasureSystemGeneralSettingsViewModel : DeviceSetti
     /// <summary>
     /// Only describes the firmware requirement. Nothing here checks the firmware version.
     /// </summary>
-    public string AbortSweepDescription => string.Format("Abort source parameter sweep (requires M81 firmware version: {0} or greater)", 2023031000);
+    public string AbortSweepDescription => string.Format("Abort source parameter sweep (requires M81 firmware version: {0} or greater)", Sources.M81SourceSweepApi.SweepBaseFirmwareVersion);
 
     public bool? ToggleOutputApplyIsChecked
     {
