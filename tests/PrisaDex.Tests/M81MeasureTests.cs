@@ -128,6 +128,13 @@ namespace PrisaDex.Tests
             Assert.Equal((1e-5, false), (cm.Range, cm.AutoRangeEnabled));
             cm.Voltage(2.5);
             Assert.Equal((2.5, true), (cm.VoltageAmplitude, cm.OutputEnabled));
+            Assert.All(new[] { M81MeasureDriverBase.DcDataChannelName, M81CurrentMeasureDriver.RangeDataChannelName }, name => Assert.Equal(DataType.Current, cm.DataChannels[name].DataType));
+
+            // New simulators read at their own scale before any mode is set: the VM in volts, the CM in milliamps.
+            var fresh = Enumerable.Range(0, 3).Select(_ => (Vm: new M81VoltageMeasureSimulator().Dc, Cm: new M81CurrentMeasureSimulator().Dc)).ToList();
+            Assert.Contains(fresh, reading => Math.Abs(reading.Vm) > 0.01);
+            Assert.Contains(fresh, reading => Math.Abs(reading.Cm) > 1e-5);
+            Assert.All(fresh, reading => Assert.InRange(reading.Cm, -0.0101, 0.0101));
         }
 
         [Fact]

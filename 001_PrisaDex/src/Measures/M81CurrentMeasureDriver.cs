@@ -693,6 +693,8 @@ namespace PrisaDex.Measures
             this.Model = "CM-10";
             // This sets the scaling used by the simulator base.
             this.ScalingFactor = 1e-3;
+            // The base made its first readings at its own scaling; they are made again at this one.
+            this.MeasureMode = MeasureMode.Dc;
             // The simulated bias starts off at 0 V, so a simulated connection never begins with
             // the output live.
             this.OutputEnabled = false;

@@ -31,9 +31,9 @@ namespace PrisaDex.Measures
         public M81MeasureSimulatorBase(double[] validRanges, bool autoRangeEnabled = true)
         {
             ValidRanges = validRanges;
+            ScalingFactor = 1;
             MeasureMode = MeasureMode.Dc;
             AutoRangeEnabled = autoRangeEnabled;
-            ScalingFactor = 1;
 
             LockInHighpassDigitalFilterEnabled = true;
             TraditionalLowpassFilterEnabled = true;
