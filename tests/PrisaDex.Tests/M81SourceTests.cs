@@ -387,6 +387,12 @@ namespace PrisaDex.Tests
             Assert.Empty(Errors(smu));
             (smu.SourceMode, smu.CurrentSourceAmplitude, smu.CurrentSourceDcOffset) = (SourceMode.Current, 0.08, -0.03);
             Assert.Contains("Combined peak current amplitude and DC offset must be <= 100 mA.", Errors(smu));
+            // A sine given in RMS counts at its peak: 60 mA peak with 30 mA offset holds, 60 mA RMS does not.
+            (smu.ApplyShape, smu.Shape, smu.CurrentSourceAmplitude, smu.ApplyAmplitudeAtFinish, smu.CurrentAmplitudeAtFinish) = (true, SourceShape.Sine, 0.06, true, 0.06);
+            Assert.Empty(Errors(smu));
+            smu.AcValueMode = AcValueMode.Rms;
+            Assert.Contains("Combined peak current amplitude and DC offset must be <= 100 mA.", Errors(smu));
+            Assert.Contains("Combined peak current amplitude at finish and DC offset must be <= 100 mA.", Errors(smu));
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace PrisaDex.Sources.Validators
 		/// </summary>
 		private static double TotalCurrentAmplitude(M81SourceMeasureUnitSettings settings)
 		{
-			// FromRms is applied only when the value is given as an amplitude and the shape is
+			// FromRms is applied only when the value is given as RMS and the shape is
 			// sine. Every other shape uses the entered value as it stands.
 			var isAcMode = settings.AcValueMode == AcValueMode.Rms && settings.Shape == SourceShape.Sine;
 			// An amplitude that is not applied counts as 0, so the offset alone is then checked.
