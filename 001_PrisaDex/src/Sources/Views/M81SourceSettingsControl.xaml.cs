@@ -12,13 +12,13 @@ namespace PrisaDex.Sources.Views
         public M81SourceSettingsControl()
         {
             InitializeComponent();
-            Run1.DataContext = this;
-            Run2.DataContext = this;
-            Run3.DataContext = this;
             // These are plain properties without change notification. Set them before the Runs
             // first bind, or the displayed text will not update.
             SourceUnits = "V";
             SourceDescription = "voltage";
+            Run1.DataContext = this;
+            Run2.DataContext = this;
+            Run3.DataContext = this;
         }
 
         public string SourceUnits { get; set; }
