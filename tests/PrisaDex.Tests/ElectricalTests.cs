@@ -10,6 +10,7 @@ using PrisaDex.MCSPlatform.Sequence.Models;
 using PrisaDex.MCSPlatform.Sequence.ScriptGenerator;
 using PrisaDex.MeasurementSteps;
 using PrisaDex.MLInfrastructure.Models;
+using PrisaDex.MLInfrastructure.Types;
 using PrisaDex.Models;
 using Xunit;
 
@@ -150,6 +151,11 @@ namespace PrisaDex.Tests
                 "For Each electricalSourceLoopIndex_1 As Double in Script.LoopLogSpacing(0.01, 0.02, 5, LoopTravel.OneWay)", "VS1.VoltageDcOffset = electricalSourceLoopIndex_1");
             Assert.DoesNotContain(script, l => l.StartsWith("VS1.SourceMode"));
             Assert.Equal("Voltage Offset Setpoint (V)", builder.MeasurementResultsMetadata.Single().Columns[0].Header);
+            // A named loop heads its setpoint column with its name and the swept value's units.
+            (loop.LoopName, loop.LoopParameter) = ("Drive", SourceSweepParameter.Frequency);
+            builder = new ScriptBuilder();
+            builder.Build(loop);
+            Assert.Equal(("Drive (Hz)", DataType.Double), (builder.MeasurementResultsMetadata.Single().Columns[0].Header, builder.MeasurementResultsMetadata.Single().Columns[0].DataType));
 
             // The cutoff reads the loop's instrument, so it takes one that is a source and a meter: the M81 current measure.
             loop = new DiscreteElectricalSourceLoopNode { SelectedInstrument = new DeviceInfo(bench.Cm), InstrumentSourceMode = SourceMode.Voltage, AmplitudeStartingValueInSourceModeUnits = 0.5, AmplitudeEndingValueInSourceModeUnits = 2, UseAmplitudeMeasureCutoffLimit = true, AmplitudeMeasureCutoffLimit = 0.001 };

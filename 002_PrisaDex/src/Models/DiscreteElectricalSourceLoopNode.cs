@@ -1131,10 +1131,11 @@ namespace PrisaDex.Models
             ColumnInfo c;
             if (!string.IsNullOrWhiteSpace(LoopName))
             {
-                // A named loop uses its name together with the source units for the setpoint
-                // column header, even when frequency is swept.
-                string columnName = LoopName + " (" + SourceModeUnits + ")";
-                c = new ColumnInfo(Id, loopIndexVar.Name, InstrumentSourceMode.ToDataType(), loop, columnName);
+                // A named loop uses its name together with the swept value's units for the setpoint
+                // column header: hertz when frequency is swept, else the source units.
+                bool frequency = LoopParameter == SourceSweepParameter.Frequency;
+                string columnName = LoopName + " (" + (frequency ? "Hz" : SourceModeUnits) + ")";
+                c = new ColumnInfo(Id, loopIndexVar.Name, frequency ? DataType.Double : InstrumentSourceMode.ToDataType(), loop, columnName);
             }
             else
             {
